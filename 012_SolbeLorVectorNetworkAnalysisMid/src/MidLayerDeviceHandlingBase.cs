@@ -1,0 +1,99 @@
+using System;
+using System.Threading.Tasks;
+using SolbeLor.BaseCommon.Enumerations;
+
+namespace SolbeLor.VectorNetworkAnalysis.MidLayer
+{
+    /// <summary>
+    /// A class actualizes the interface. Provides device handling method. 
+    /// </summary>
+    public class MidLayerDeviceHandlingBase : IDisposable
+    {
+        /// <summary>
+        /// Delegate for internal calibration callback.
+        /// </summary>
+        /// <param name="percentage">Calibration percentage (0-100).</param>
+        public delegate void InternalCalibrationCallbackDelegate(double percentage);
+
+        /// <summary>
+        /// Occurs when internal calibration progress is updated.
+        /// </summary>
+        public event InternalCalibrationCallbackDelegate? InternalCalibrationUpdate;
+
+        #region IDispose
+
+        private bool disposedValue;
+
+        protected virtual void Dispose(bool disposing)
+        {
+            // This guard makes repeated Dispose calls do nothing, so DeviceManager is disposed
+            // only once.
+            if (!disposedValue)
+            {
+                // Managed objects are released only on an explicit Dispose call, never on the
+                // finalizer path.
+                if (disposing)
+                {
+                    // dispose managed state (managed objects)
+                    DeviceManager.Dispose();
+                }
+                disposedValue = true;
+            }
+        }
+
+        /// <summary>
+        /// Releses all resources.
+        /// </summary>
+        public void Dispose()
+        {
+            // Do not change this code. Put cleanup code in 'Dispose(bool disposing)' method
+            Dispose(disposing: true);
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Whether or not UnitTestMode is enabled.
+        /// </summary>
+        internal static bool EnableUnitTestMode { get; set; }
+        /// <summary>
+        /// Device manager.
+        /// </summary>
+        internal VnaDeviceManager DeviceManager { get; }
+        /// <summary>
+        /// Local internal calibration callback.
+        /// </summary>
+        internal Action<double>? LocalInternalCalibrationCallback { get; private set; }
+
+        /// <summary>
+        /// Validates if a device group should be processed.
+        /// This method can be overridden by derived classes to filter devices.
+        /// </summary>
+        /// <param name="group">The device group to validate.</param>
+        /// <returns>True if the device group should be processed, false otherwise.</returns>
+        protected virtual bool IsValidDeviceGroup(DeviceGroup group)
+        {
+            // Only these three groups are accepted. Any other group is rejected unless a derived
+            // class overrides this method.
+            return group is DeviceGroup.EvaluationBoard or
+                   DeviceGroup.BaseDevice or
+                   DeviceGroup.Combined;
+        }
+
+        /// <summary>
+        /// The constructor is protected, so only derived classes can create an instance, and each
+        /// one owns its own DeviceManager.
+        /// </summary>
+        protected MidLayerDeviceHandlingBase()
+        {
+#pragma warning disable IDE0028 // DO NOT simplify the lambda expression.
+            // The explicit delegate types fix the argument types for the device manager
+            // constructor. Both callbacks run the given work at once on the calling thread. The
+            // Task returned by the second one is dropped and never awaited.
+            DeviceManager = new(new Action<Action>(a => a()),
+                                new Action<Func<Task>>(a => a()));
+#pragma warning restore IDE0028
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using Microsoft.AspNetCore.Components;
+using SolbeLor.Embedded.Helper.Configuration.Models;
+using SolbeLor.Embedded.WebInterface.Helper;
+using SolbeLor.Tools.Common.Collections;
+using SolbeLor.Tools.Common.Logging;
+
+namespace SolbeLor.Embedded.WebInterface.Components;
+
+public partial class LogSettingsSection : IDisposable
+{
+	/// <summary>
+	/// Filled in by dependency injection before rendering; the markup reads its
+	/// CurrentSettings.LogConfiguration to build one card per service.
+	/// </summary>
+	[Inject]
+	private SettingsService SettingsService { get; set; } = null!;
+
+	public void Dispose()
+	{
+		// No finalizer is declared here, so this call only stops finalization that a derived type
+		// might add.
+		GC.SuppressFinalize(this);
+	}
+}

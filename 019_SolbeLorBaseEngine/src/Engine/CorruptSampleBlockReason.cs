@@ -1,0 +1,16 @@
+namespace SolbeLor.BaseEngine.Engine;
+
+/// <summary>
+/// Reasons for a corrupt sample block, as distinct bit values.
+/// </summary>
+public enum CorruptSampleBlockReason
+{
+    Unknown = 0x00000000,
+    AdcFiFoOverflow = 0x00000001,
+    SlaveFiFoOverflow = 0x00000002,
+    SlaveFiFoNotSynchronized = 0x00000004,
+    CommandFiFoOverflow = 0x00000008,
+    InvalidCommandRaised = 0x00000100,
+    DataIndexMismatch = 0x00000200,
+    DeviceConnectionLost = 0x00002000,
+}

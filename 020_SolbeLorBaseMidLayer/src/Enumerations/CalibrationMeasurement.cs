@@ -1,0 +1,23 @@
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// Calibration measurement
+    /// </summary>
+    public enum CalibrationMeasurement
+    {
+        /// <summary>
+        /// None
+        /// </summary>
+        None,
+
+        /// <summary>
+        /// Radio frequency range
+        /// </summary>
+        RadioFrequencyRange,
+
+        /// <summary>
+        /// Audio frequency range
+        /// </summary>
+        AudioFrequencyRange
+    }
+}

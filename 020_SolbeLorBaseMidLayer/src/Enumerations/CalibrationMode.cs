@@ -1,0 +1,14 @@
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// Calibration mode
+    /// </summary>
+    public enum CalibrationMode
+    {
+        /// <summary>
+        /// FullRange is fixed at 0, so a default value selects full range.
+        /// </summary>
+        FullRange = 0,
+        UserRange
+    }
+}

@@ -1,0 +1,18 @@
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// Execution mode of measurement
+    /// </summary>
+    public enum ExecutionMode
+    {
+        /// <summary>
+        /// Run the measurement once
+        /// </summary>
+        Once,
+
+        /// <summary>
+        /// Run the measurement continuously
+        /// </summary>
+        Continuous
+    }
+}

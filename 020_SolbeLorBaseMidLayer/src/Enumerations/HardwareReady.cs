@@ -1,0 +1,11 @@
+namespace SolbeLor.BaseMidLayer.Enumerations {
+
+    /// <summary>
+    /// NotReady is the default value 0, so an uninitialised field reads as not ready.
+    /// </summary>
+    public enum HardwareReady {
+        NotReady = 0,
+        Ready,
+        Reconnecting
+    }
+}

@@ -1,0 +1,66 @@
+using SolbeLor.BaseMidLayer.Attributes;
+
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// Real measurement mode
+    /// </summary>
+    public enum MeasurementMode
+    {
+        /// <summary>
+        /// Gain / Phase measurement, 50 MHz DDS source
+        /// </summary>
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        GainPhase,
+
+        /// <summary>
+        /// Gain / Phase measurement, internal 10 MHz reference clock
+        /// </summary>
+        [ChannelConfiguration(true, false)]
+        [CalibrationConfiguration(1, -1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        GainPhaseInternal,
+
+        /// <summary>
+        /// Impedance one-port measurement
+        /// </summary>
+        [ChannelConfiguration(true, true)]
+        [CalibrationConfiguration(-1, -1, 1, -1, 0, -1)]
+        [ImpedanceMeasurementMode(false, false, false, false)]
+        ImpedanceOnePort,
+
+        /// <summary>
+        /// Impedance measurement with an external coupler
+        /// </summary>
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, -1, 1, 1)]
+        [ImpedanceMeasurementMode(false, false, false, false)]
+        ImpedanceExternalCoupler,
+
+        /// <summary>
+        /// Impedance shunt thru measurement
+        /// </summary>
+        [ChannelConfiguration(true, false)]
+        [CalibrationConfiguration(1, -1, -1, 0, 0, 1)]
+        [ImpedanceMeasurementMode(true, false, false, true)]
+        ImpedanceShuntThru,
+
+        /// <summary>
+        /// Impedance series thru measurement
+        /// </summary>
+        [ChannelConfiguration(true, false)]
+        [CalibrationConfiguration(1, -1, -1, 0, 0, 1)]
+        [ImpedanceMeasurementMode(false, true, false, true)]
+        ImpedanceSeriesThru,
+
+        /// <summary>
+        /// Impedance voltage current gain thru measurement
+        /// </summary>
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, 0, 1)]
+        [ImpedanceMeasurementMode(false, false, true, true)]
+        ImpedanceVoltageCurrentGain,
+    }
+}

@@ -1,0 +1,23 @@
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// Measurement Queue State
+    /// </summary>
+    public enum MeasurementQueueState
+    {
+        /// <summary>
+        /// Queue is empty (cleared state)
+        /// </summary>
+        PreBufferEmpty,
+
+        /// <summary>
+        /// Queue is filling...
+        /// </summary>
+        PreBufferQueueing,
+
+        /// <summary>
+        /// Queue is (fully) filled
+        /// </summary>
+        PreBufferFull
+    }
+}

@@ -1,0 +1,63 @@
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// State of measurement task
+    /// </summary>
+    public enum MeasurementTaskState
+    {
+        /// <summary>
+        /// New measurement task has been constructed
+        /// </summary>
+        New,                // created
+
+        /// <summary>
+        /// Pre-processing complete, and ready to begin hardware sampling
+        /// </summary>
+        InMeasurementQueue, // queued
+
+        /// <summary>
+        /// Hardware sampling has started
+        /// </summary>
+        HardwareSampling,   // started
+
+        /// <summary>
+        /// Hardware sampling complete and samples are available in memory
+        /// </summary>
+        SamplingComplete,
+
+        /// <summary>
+        /// Samples have been peak detected and corrected using dynamic calibration data
+        /// </summary>
+        SamplesProcessed,
+
+        /// <summary>
+        /// Samples have been static-calibrated
+        /// </summary>
+        Calibrated,
+
+        /// <summary>
+        /// Samples have been peak detected and corrected using dynamic calibration data
+        /// </summary>
+        PreProcessed,
+
+        /// <summary>
+        /// Samples have been peak detected and corrected using dynamic calibration data
+        /// </summary>
+        Corrected,
+
+        /// <summary>
+        /// Peaks of samples have been detected using peak detection
+        /// </summary>
+        PostProcessed,
+
+        /// <summary>
+        /// Measurement task is complete
+        /// </summary>
+        Done,               // done
+
+        /// <summary>
+        /// Measurement was canceled
+        /// </summary>
+        Canceled            // stopped
+    }
+}

@@ -1,0 +1,23 @@
+namespace SolbeLor.BaseMidLayer.Enumerations
+{
+    /// <summary>
+    /// Sensor type
+    /// </summary>
+    public enum SensorType
+    {
+        /// <summary>
+        /// Sensor for CPU
+        /// </summary>
+        CPU,
+
+        /// <summary>
+        /// Sensor for source
+        /// </summary>
+        Source,
+
+        /// <summary>
+        /// Sensor for local oscillator
+        /// </summary>
+        LocalOscillator
+    }
+}

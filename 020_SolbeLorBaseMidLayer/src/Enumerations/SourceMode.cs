@@ -1,0 +1,24 @@
+namespace SolbeLor.BaseMidLayer.Enumerations {
+
+    using System.Runtime.InteropServices;
+    using System.ComponentModel.DataAnnotations;
+    using ResourceLibrary = SolbeLor.BaseCommon.ResourceLibrary;
+
+    /// <summary>
+    /// Visible to COM under a fixed GUID. The numeric values 0 and 1 form part of that contract and
+    /// must stay stable.
+    /// </summary>
+    [ComVisible(true)]
+    [Guid("A0336394-B657-4DE6-BAB6-64CBB62BC31D")]
+    public enum SourceMode : int {
+        /// <summary>
+        /// Display names come from localized resources in ResourceLibrary.Common, not from literal
+        /// text.
+        /// </summary>
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        StaysOn = 0,
+
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        AutoOff = 1
+    }
+}

@@ -1,0 +1,98 @@
+using System.Numerics;
+
+namespace SolbeLor.BaseMidLayer.Helper;
+
+/// <summary>
+/// Extension helpers for results, impedance conversion and attenuation checks.
+/// </summary>
+public static class BaseMidLayerExtensions
+{
+    #region Methods
+
+    /// <summary>
+    /// Converts value to an impedance at Z0
+    /// </summary>
+    public static Complex ToSmith(
+        this Complex value,
+        double z0
+    ) =>
+        (1f + value) / (1f - value) * z0;
+
+    /// <summary>
+    /// Picks the sub-result for the measurement type; any value outside the four listed throws.
+    /// </summary>
+    public static Interfaces.IResult GetTypeResult( 
+        this Interfaces.IMeasurementResult result,
+        Enumerations.MeasurementType measurementType) => 
+        measurementType switch
+        {
+            Enumerations.MeasurementType.GainPhase => result.GainPhase,
+            Enumerations.MeasurementType.Impedance => result.Impedance,
+            Enumerations.MeasurementType.Reflection => result.Reflection,
+            Enumerations.MeasurementType.Admittance => result.Admittance,
+            _ => throw new ArgumentOutOfRangeException(nameof(measurementType)),
+        };
+    #endregion
+
+    #region Attenuation
+
+    /// <summary>
+    /// Each fixed setting needs the internal flag when isInternal is true, otherwise the external
+    /// flag; null counts as external.
+    /// </summary>
+    public static bool IsValid(
+        this Enumerations.Attenuation attenuation,
+        BaseCommon.Enumerations.DeviceCapabilities deviceCapabilities,
+        bool? isLinear,
+        bool? isInternal) =>
+        attenuation switch
+        {
+            Enumerations.Attenuation.dB10 =>
+                (
+                    isInternal is true &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator10Internal)
+                ) ||
+                (
+                    (isInternal is not true) &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator10External)
+                ),
+            Enumerations.Attenuation.dB20 =>
+                (
+                    isInternal is true &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator20Internal)
+                ) ||
+                (
+                    (isInternal is not true) &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator20External)
+                ),
+            Enumerations.Attenuation.dB30 =>
+                (
+                    isInternal is true &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator30Internal)
+                ) ||
+                (
+                    (isInternal is not true) &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator30External)
+                ),
+            Enumerations.Attenuation.dB40 =>
+                (
+                    isInternal is true &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator40Internal)
+                ) ||
+                (
+                    (isInternal is not true) &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator40External)
+                ),
+            Enumerations.Attenuation.AutoAttenuation =>
+                (
+                    isLinear is true &&
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.LinearSweepInternalAttenuatorAutoSwitch)
+                ) ||
+                (
+                    (isInternal is true && deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.InternalAttenuatorAutoSwitch)) ||
+                    (isInternal is not true && deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.ExternalAttenuatorAutoSwitch))
+                ),
+            _ => throw new ArgumentOutOfRangeException(nameof(attenuation)),
+        };
+    #endregion
+}

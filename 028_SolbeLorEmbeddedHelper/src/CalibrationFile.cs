@@ -1,0 +1,43 @@
+using SolbeLor.BaseCommon;
+using SolbeLor.Embedded.ResourceLibrary;
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace SolbeLor.Embedded.Helper
+{
+    /// <summary>
+    /// The calibration file class
+    /// </summary>
+    public static class CalibrationFile
+    {
+        /// <summary>
+        /// Get the date from the calibration file
+        /// </summary>
+        /// <returns>The date from the calibration file or a default string if unavailable</returns>
+        public static string GetDate()
+        {
+            if (!File.Exists(CommonBodeDefinitions.CalibrationFile))
+            {
+                return Configuration.NoDateString;
+            }
+
+            // A missing element or attribute yields null, which TryParse rejects, so the caller
+            // gets the placeholder rather than an exception.
+            var calibrationDate = XElement.Load(CommonBodeDefinitions.CalibrationFile)
+                                                   ?.Descendants("CalibrationDateTime")
+                                                   ?.Attributes()
+                                                   ?.FirstOrDefault(x => x.Name == "Value")?.Value;
+            // Parsing uses the current culture, so the same file text may read differently on
+            // other locales.
+            if (!DateTime.TryParse(calibrationDate, out DateTime calDate))
+            {
+                return Configuration.NoDateString;
+            }
+
+            // Drops any offset and fractional seconds.
+            return calDate.ToString("yyyy-MM-ddTHH:mm:ss");
+        }
+    }
+}

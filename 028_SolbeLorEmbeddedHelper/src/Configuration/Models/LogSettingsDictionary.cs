@@ -1,0 +1,76 @@
+using System.ComponentModel;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using SolbeLor.BaseCommon;
+using SolbeLor.Embedded.Helper.Configuration.Helper;
+using SolbeLor.Tools.Common.Collections;
+using SolbeLor.Tools.Common.Extensions;
+using SolbeLor.Tools.Common.Helper;
+
+namespace SolbeLor.Embedded.Helper.Configuration.Models;
+
+/// <summary>
+/// This class represents a dictionary for log settings, containing the names of log settings as keys and log settings as values.
+/// </summary>
+public class LogSettingsDictionary : ObservableDictionary<string, LogSettings>, IDisposable
+{
+    /// <summary>
+    /// Initializes a new instance of the <see cref="LogSettingsDictionary"/> class.
+    /// </summary>
+    public LogSettingsDictionary() : base(
+        new Dictionary<string, LogSettings>
+        {
+            { CommonBodeDefinitions.LocalMeasurementLogName, DefaultSettingsDefinition.LocalMeasurementHostLogger },
+            { CommonBodeDefinitions.SystemConfigurationLogName, DefaultSettingsDefinition.SystemConfigurationLogger },
+        })
+    {
+        // The handlers are attached to shared static logger instances, so each instance holds a
+        // subscription until Dispose is called.
+        DefaultSettingsDefinition.LocalMeasurementHostLogger.PropertyChanged += Logger_PropertyChanged;
+        DefaultSettingsDefinition.SystemConfigurationLogger.PropertyChanged += Logger_PropertyChanged;
+    }
+
+    /// <summary>
+    /// Initializes a new instance of the <see cref="LogSettingsDictionary"/> class.
+    /// </summary>
+    /// <param name="logSettings">The log settings dictionary.</param>
+    public LogSettingsDictionary(IDictionary<string, LogSettings> logSettings) : base(
+        logSettings.ToDictionary(
+            e => e.Key,
+            e => new LogSettings(e.Value)))
+    {
+    }
+    
+    /// <summary>
+    /// Populates the object with the data from the specified XML reader.
+    /// </summary>
+    /// <param name="reader">The XML reader from which to deserialize the object.</param>
+    public override void ReadXml(XmlReader reader)
+    {
+        reader.Deserialize(this, DeserializeValue, DeserializeKey, null);
+    }
+    
+    /// <summary>
+    /// Unsubscribes from the property change events of the default loggers.
+    /// </summary>
+    public void Dispose()
+    {
+        // Only the defaults are unsubscribed; instances made with the copying constructor never
+        // subscribed.
+        DefaultSettingsDefinition.LocalMeasurementHostLogger.PropertyChanged -= Logger_PropertyChanged;
+        DefaultSettingsDefinition.SystemConfigurationLogger.PropertyChanged -= Logger_PropertyChanged;
+    }
+
+    /// <summary>
+    /// Event handler for the PropertyChanged event of the Logger object.
+    /// </summary>
+    /// <param name="sender">The sender of the event.</param>
+    /// <param name="e">The event arguments.</param>
+    private void Logger_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // The inner property name is forwarded with this dictionary as the sender, so listeners
+        // cannot tell which logger changed.
+        OnPropertyChanged(this, new PropertyChangedEventArgs(e.PropertyName));
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Timers;
+
+namespace SolbeLor.Tools.Common.Helper;
+
+public static class TimingHelper
+{
+    /// <summary>
+    /// time is in milliseconds; the action runs on a thread-pool thread.
+    /// </summary>
+    public static void ExecuteAfterTime(double time, Action action)
+    {
+        var timer = new Timer(time);
+        timer.Elapsed += (_, _) =>
+        {
+            action();
+            timer.Enabled = false;
+        };
+        timer.Enabled = true;
+    }
+}

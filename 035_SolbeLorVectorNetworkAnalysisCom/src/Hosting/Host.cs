@@ -1,0 +1,166 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using SolbeLor.Tools.Common.Logging;
+using SolbeLor.Tools.Common.Logging.Enumerations;
+using SolbeLor.Embedded.Helper;
+using SolbeLor.Embedded.Helper.Configuration;
+using SolbeLor.Embedded.Helper.Enumerations;
+
+namespace SolbeLor.VectorNetworkAnalysis.Communication.Hosting;
+
+/// <summary>
+/// Owns one Kestrel web application that is built on first start and then reused across later stops
+/// and starts.
+/// </summary>
+public class Host : IDisposable, IAsyncDisposable
+{
+
+    #region Member fields
+
+    private WebApplication? host;
+
+    private bool isRunning = false;
+
+    #endregion
+
+    #region Public methods
+    public string Address { get; }
+
+    public int Port { get; }
+
+    public Host(string address, int port)
+    {
+        Address = address;
+        Port = port;
+    }
+
+    ~Host()
+    {
+        Dispose(false);
+    }
+
+    public void Start()
+    {
+        if (isRunning)
+            return;
+
+        // Built once and kept after StopAsync, so a restart reuses the same service provider and
+        // endpoints.
+        host ??= CreateHost();
+        host.Start();
+        isRunning = true;
+    }
+
+    public Task StartAsync()
+    {
+        if (isRunning)
+            return Task.CompletedTask;
+
+        host ??= CreateHost();
+        var task = host.StartAsync();
+        // Marked running as soon as startup is issued, so a second call returns at once instead of
+        // starting again.
+        isRunning = true;
+        return task;
+    }
+
+    public Task StopAsync()
+    {
+        if (!isRunning)
+            return Task.CompletedTask;
+
+        var task = host!.StopAsync(TimeSpan.FromSeconds(3));
+        isRunning = false;
+        return task;
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+    public async ValueTask DisposeAsync()
+    {
+        await DisposeCoreAsync().ConfigureAwait(false);
+        GC.SuppressFinalize(this);
+    }
+
+    #endregion
+
+    #region Protected methods
+
+    protected virtual void Dispose(bool disposing)
+    {
+        // From the finalizer only a short 10 ms stop is attempted, and the host is not disposed
+        // there.
+        if (isRunning)
+            host!.StopAsync(disposing ? TimeSpan.FromSeconds(3) : TimeSpan.FromMilliseconds(10)).Wait();
+        if (disposing)
+            host?.Dispose();
+        isRunning = false;
+    }
+
+    protected virtual async Task DisposeCoreAsync()
+    {
+        if (isRunning)
+            await host!.StopAsync(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
+        if (host != null)
+            await host.DisposeAsync().ConfigureAwait(false);
+        isRunning = false;
+    }
+
+
+    protected virtual void ConfigureServices(IServiceCollection services)
+    {
+        services.AddCors(o =>
+            o.AddPolicy(
+                "Everything",
+                p => { p.AllowAnyHeader().AllowAnyMethod().AllowAnyOrigin(); }));
+        services.AddRouting();
+    }
+
+    protected virtual void Configure(WebApplication app)
+    {
+        app.UseCors("Everything");
+        app.UseRouting();
+        if (Helper.DefaultSettingsDefinition.TransportSecurity == TransportSecurity.Https)
+            app.UseHttpsRedirection();
+        app.MapGet("health-check",
+            context => context.Response.WriteAsync($"OK @ {DateTime.UtcNow:s} [{context.Connection.RemoteIpAddress}]"));
+    }
+    #endregion
+
+    #region Private methods
+
+    private WebApplication CreateHost()
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions());
+        builder.WebHost.UseKestrel(serverOptions =>
+        {
+            serverOptions.ListenAnyIP(Port, options =>
+            {
+                // Any setting other than Http serves TLS with the self-signed certificate.
+                if (Helper.DefaultSettingsDefinition.TransportSecurity != TransportSecurity.Http)
+                    options.UseHttps(CertificateHelper.GetSelfSignedCertificate());
+            });
+            serverOptions.ConfigureHttpsDefaults(o => o.CheckCertificateRevocation = false);
+        });
+        // Only messages whose numeric level is at or above Log.Level are logged.
+        builder.Logging.AddFilter(logLevel => (int)logLevel >= (int)Log.Level);
+        // Registered before ConfigureServices, so an override can add its own IHostLifetime, and
+        // the later registration wins.
+        builder.Services.AddSingleton<IHostLifetime, HostLifetime>();
+        ConfigureServices(builder.Services);
+        var host = builder.Build();
+        Configure(host);
+        return host;
+    }
+    #endregion
+}

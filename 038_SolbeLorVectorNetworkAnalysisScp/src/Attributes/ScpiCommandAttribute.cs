@@ -1,0 +1,17 @@
+using System;
+using SolbeLor.BaseCommon;
+
+namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Attributes
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal class ScpiCommandAttribute : ScpiBaseAttribute
+    {
+        public string Name { get; }
+
+        public ScpiCommandAttribute(string resourceName)
+        {
+            // Name holds the looked-up resource value, not the resource key passed in.
+            Name = ResourceHelper.GetResourceLookup<string>(ResourceType, resourceName);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations;
+using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
+
+namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiErrors;
+
+/// <summary>
+/// Reports error number -200 with the execution error title, in the command error category; extra
+/// text follows a semicolon.
+/// </summary>
+public class ExecutionError : DeviceErrorOrEvent
+{ 
+    public ExecutionError(string deviceDependentInfo = "") : base(deviceDependentInfo)
+    { }
+    
+    public override ErrorOrEvents ErrorType => ErrorOrEvents.CommandError;
+
+    public override int ErrorNumber => -200;
+
+    public override string Description => ErrorTitles.ExecutionError;
+}

@@ -1,0 +1,23 @@
+namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Settings
+{
+    /// <summary>
+    /// Lists which series-thru impedance settings a client may change; attenuation and channel 2
+    /// termination can be changed.
+    /// </summary>
+    public static class MeasurementZSeriesThru
+    {
+        public static bool IsAttenuationSettableCh1 => true;
+
+        public static bool IsAttenuationSettableCh2 => true;
+
+        public static bool IsGainSettableCh1 => false;
+
+        public static bool IsGainSettableCh2 => false;
+
+        public static bool IsTerminationSettableCh1 => false;
+
+        public static bool IsTerminationSettableCh2 => true;
+
+        public static bool IsNominalImpedanceZ0Settable => false;
+    }
+}
