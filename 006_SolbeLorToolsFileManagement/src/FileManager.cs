@@ -251,7 +251,7 @@ public class FileManager
 
         if (!openFiles.ContainsKey(file))
         {
-            file.PropertyChanged -= File_ContainerSaved;
+            file.ContainerSaved -= File_ContainerSaved;
             return;
         }
 

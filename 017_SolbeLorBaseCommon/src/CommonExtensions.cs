@@ -15,7 +15,7 @@ using static SolbeLor.Tools.Common.Helper.CommonExtensions;
 
 namespace SolbeLor.BaseCommon;
 
-public static class CommonExtensions
+public static class BaseCommonExtensions
 {
     /// <summary>
     /// Mirrors all 16 bits, so bit 0 goes to bit 15, e.g. 0x0001 -&gt; 0x8000 and 0x00F0 -&gt;

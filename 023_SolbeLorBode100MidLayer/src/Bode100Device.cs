@@ -23,7 +23,7 @@ using SolbeLor.LibUsbDevice;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
-using CommonExtensions = SolbeLor.BaseCommon.CommonExtensions;
+using CommonExtensions = SolbeLor.BaseCommon.BaseCommonExtensions;
 
 #pragma warning disable CS1591
 

@@ -8,7 +8,7 @@ using SolbeLor.BaseEngine.Engine.Interfaces;
 
 using static SolbeLor.BaseCommon.CommonDefinitions;
 using static SolbeLor.BaseCommon.CommonBode500Definitions;
-using static SolbeLor.BaseCommon.CommonExtensions;
+using static SolbeLor.BaseCommon.BaseCommonExtensions;
 
 namespace SolbeLor.BaseEngine.Engine;
 

@@ -11,6 +11,22 @@ namespace SolbeLor.Tools.Common.Logging
         Info,
         Warning,
         Error,
-        Critical
+        Critical,
+
+        // Other names of the same levels, as the parts call them.
+        Trace = Verbose,
+        Extended = Verbose,
+        None = Verbose,
+        DEBUG = Debug,
+        Information = Info,
+        InfoLogs = Info,
+        Warn = Warning,
+        WRN = Warning,
+        WarningLogs = Warning,
+        NotifyUser = Warning,
+        ERR = Error,
+        ErrorLogs = Error,
+        Exception = Error,
+        Fatal = Critical
     }
 }

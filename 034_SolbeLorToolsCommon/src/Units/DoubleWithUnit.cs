@@ -96,7 +96,7 @@ namespace SolbeLor.Tools.Common.Units
                 // Only a one-character suffix is tested as an exponent symbol.
                 if (DoubleRepresentation.IsExponentSymbol(last, out var exponent))
                 {
-                    string data = str.Clean(exponent.ToString(), exponent.AliasOf());
+                    string data = str.Clean(new[] { exponent.ToString(), exponent.AliasOf() });
                     double value = Convert.ToDouble(data);
                     // Example: a number part of 4.7 and an exponent value of 3 give 4700.
                     return value*Math.Pow(10, (int) exponent);

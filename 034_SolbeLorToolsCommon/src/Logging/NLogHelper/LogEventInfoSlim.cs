@@ -21,7 +21,7 @@ namespace SolbeLor.Tools.Common.Logging.NLogHelper
 
         public int LineNumber { get; set; }
 
-        public LogEventInfoSlim(LogLevel level, string? loggerName, string? message) : base(level, loggerName, message)
+        public LogEventInfoSlim(NLog.LogLevel level, string? loggerName, string? message) : base(level, loggerName, message)
         {
         }
     }
