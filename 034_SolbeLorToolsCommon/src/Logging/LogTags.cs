@@ -1,0 +1,25 @@
+namespace SolbeLor.Tools.Common.Logging
+{
+    /// <summary>
+    /// Log sources (the source argument of <see cref="Log.Write"/>) shared by the parts.
+    /// </summary>
+    public static class LogTags
+    {
+        public const string Generic = "Generic";
+        public const string Configuration = "Configuration";
+        public const string Hardware = "Hardware";
+        public const string Engine = "Engine";
+        public const string WebInterface = "WebInterface";
+        public const string BoardInit = "BoardInit";
+    }
+
+    /// <summary>
+    /// Log sources of the device parts.
+    /// </summary>
+    public static class LogCategory
+    {
+        public const string Generic = LogTags.Generic;
+        public const string Hardware = LogTags.Hardware;
+        public const string Engine = LogTags.Engine;
+    }
+}
