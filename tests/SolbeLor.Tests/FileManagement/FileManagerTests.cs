@@ -78,7 +78,7 @@ public class FileManagerTests : IDisposable
         try
         {
             await manager.AddFileAsync(older);
-            await Task.Delay(20);
+            await Task.Delay(1100); // the list keeps whole seconds
             await manager.AddFileAsync(newer);
             await manager.AddFileAsync(Path.Combine(folder, "missing.mcalx"));
 

@@ -35,6 +35,6 @@ public class UnitsTests
     {
         var representation = new DoubleRepresentation(4.7e-9, "F");
         Assert.Equal(ExponentSymbol.n, representation.ExponentSymbol);
-        Assert.Equal(4.7e-9, representation.ToDouble()!.Value, 18);
+        Assert.Equal(4.7, representation.ToDouble()!.Value * 1e9, 9);
     }
 }
