@@ -10,6 +10,11 @@ namespace SolbeLor.Tools.Common.Logging
 {
     public static class Log
     {
+        /// <summary>
+        /// The source of entries that belong to no part in particular.
+        /// </summary>
+        public const string GenericLog = LogTags.Generic;
+
         private static readonly ConcurrentQueue<Tuple<Func<string>, string, LogLevel, object, Exception, Tuple<string, string, int>>> CachedLogs = new ConcurrentQueue<Tuple<Func<string>, string, LogLevel, object, Exception, Tuple<string, string, int>>>();
         /// <summary>
         /// The fallback handler writes to Trace and also queues the entry, so that a handler set
