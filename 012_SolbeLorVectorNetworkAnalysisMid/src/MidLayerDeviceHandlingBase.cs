@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using SolbeLor.BaseCommon.Enumerations;
+using SolbeLor.BaseMidLayer.Interfaces;
 
 namespace SolbeLor.VectorNetworkAnalysis.MidLayer
 {
@@ -67,6 +68,45 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer
         internal Action<double>? LocalInternalCalibrationCallback { get; private set; }
 
         /// <summary>
+        /// The devices of the accepted groups as "Type-SerialNumber" with the device.
+        /// </summary>
+        /// <param name="performSearchReconnect">True searches the connected devices again; false
+        /// takes the devices found so far.</param>
+        public IEnumerable<KeyValuePair<string, IVnaDevice>> ScanForVnaDevices(bool performSearchReconnect)
+        {
+            var devices = performSearchReconnect || DeviceManager.ConnectedDevices is null
+                ? Task.Run(DeviceManager.SearchConnectedDevicesAsync).Result
+                : DeviceManager.ConnectedDevices;
+
+            return devices.Values
+                          .Where(d => IsValidDeviceGroup(d.Hardware.Group))
+                          .Select(d => new KeyValuePair<string, IVnaDevice>(d.ToString(), d))
+                          .ToList();
+        }
+
+        /// <summary>
+        /// The devices of the accepted groups as "Type-SerialNumber".
+        /// </summary>
+        public IEnumerable<string> ScanForDevices(bool performSearchReconnect) =>
+            ScanForVnaDevices(performSearchReconnect).Select(d => d.Key);
+
+        /// <summary>
+        /// Opens the device with the serial number for the user. The progress of an internal
+        /// calibration that runs on opening is reported through <see cref="InternalCalibrationUpdate"/>.
+        /// </summary>
+        /// <exception cref="ArgumentException">When no such device is connected.</exception>
+        protected IMeasurementTaskHandler CreateHandler(string user, string serialNumber)
+        {
+            var device = ScanForVnaDevices(DeviceManager.ConnectedDevices is null)
+                             .Select(d => d.Value)
+                             .FirstOrDefault(d => d.SerialNumber == serialNumber)
+                         ?? throw new ArgumentException(serialNumber, nameof(serialNumber));
+
+            LocalInternalCalibrationCallback = percentage => InternalCalibrationUpdate?.Invoke(percentage);
+            return device.Open(user, internalCalibrationStatusCallback: LocalInternalCalibrationCallback);
+        }
+
+        /// <summary>
         /// Validates if a device group should be processed.
         /// This method can be overridden by derived classes to filter devices.
         /// </summary>
@@ -74,11 +114,11 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer
         /// <returns>True if the device group should be processed, false otherwise.</returns>
         protected virtual bool IsValidDeviceGroup(DeviceGroup group)
         {
-            // Only these three groups are accepted. Any other group is rejected unless a derived
-            // class overrides this method.
-            return group is DeviceGroup.EvaluationBoard or
-                   DeviceGroup.BaseDevice or
-                   DeviceGroup.Combined;
+            // Only the three device families are accepted. Any other group is rejected unless a
+            // derived class overrides this method.
+            return group is DeviceGroup.Bode100 or
+                   DeviceGroup.Bode500 or
+                   DeviceGroup.Franeo;
         }
 
         /// <summary>

@@ -24,6 +24,7 @@ using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
 using CommonExtensions = SolbeLor.BaseCommon.BaseCommonExtensions;
+using Bode100DeviceType = SolbeLor.Tools.Common.Devices.DeviceType;
 
 #pragma warning disable CS1591
 
@@ -35,6 +36,12 @@ namespace SolbeLor.Bode100.MidLayer
     public static class Bode100Device
     {
         public static bool IsTestEngineAvailable { get; set; } = false;
+
+        /// <summary>
+        /// Type of a Bode 100 that reports the product id of a device without firmware, which
+        /// <see cref="CheckIsBode100"/> accepts besides the R1 and R2 ids.
+        /// </summary>
+        public static DeviceType TypeOfBode100 => (DeviceType)0xF000;
 
         /// <summary>
         /// Dictionary for created measurement task handlers
@@ -84,8 +91,9 @@ namespace SolbeLor.Bode100.MidLayer
         /// </returns>
         public static Dictionary<string, DeviceInformation> QueryConnectedDevices()
         {
-            // Both device lists are queried in parallel. A COMException from the R1 query is
-            // logged and treated as an empty list, so a failing R1 driver cannot hide R2 devices.
+            // Both device lists are queried in parallel. A failing query, for example without the
+            // USB driver or library, is logged and treated as an empty list, so it can hide
+            // neither the other revision nor the devices of other families.
             List<Task<Dictionary<string, DeviceInformation>>> tasks = new()
             {
                 Task.Run(() =>
@@ -94,7 +102,7 @@ namespace SolbeLor.Bode100.MidLayer
                     {
                         return Bode100R1Engine<Bode100R1Device>.ConnectedDevices;
                     }
-                    catch (COMException exp)
+                    catch (Exception exp)
                     {
                         Log.Write(
                             () => string.Format(LogMessages.ErrorGettingR1DeviceList, exp.Message),
@@ -102,7 +110,20 @@ namespace SolbeLor.Bode100.MidLayer
                         return new Dictionary<string, DeviceInformation>();
                     }
                 }),
-                Task.Run(() => Bode100R2Engine.ConnectedDevices)
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        return Bode100R2Engine.ConnectedDevices;
+                    }
+                    catch (Exception exp)
+                    {
+                        Log.Write(
+                            () => string.Format(LogMessages.ErrorGettingR2DeviceList, exp.Message),
+                            "Engine", LogLevel.Error, null, exp);
+                        return new Dictionary<string, DeviceInformation>();
+                    }
+                })
             };
 
             Task[] tasksArray = tasks.Cast<Task>().ToArray();
@@ -319,7 +340,7 @@ namespace SolbeLor.Bode100.MidLayer
             swpMeasurement.CheckIsInitialized = false;
             swpMeasurement.ConfigureSweep(new FrequencySweepSettings(100.kHz()));
             if (!swpMeasurement.Execute())
-                Log.Write(()=>"Execute => " + Boolean.FalseString, areaName: "Hardware");
+                Log.Write(()=>"Execute => " + Boolean.FalseString, source: "Hardware");
             else if (UseSourceSettling)
                 Thread.Sleep(500);
 

@@ -288,6 +288,27 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         OffsetValues[Overload.Channel2LowSense] = OffsetValues[Overload.Channel2];
     }
 
+    /// <summary>
+    /// Reads the device serial number at 13 and the board number at 20, six bytes each.
+    /// </summary>
+    internal void ReadSerialNumbers(ReadOnlySpan<byte> flash)
+    {
+        SerialNumber = ReadSerialNumber(flash, 13);
+        BoardNumber = ReadSerialNumber(flash, 20);
+    }
+
+    /// <summary>
+    /// A first byte of 'A'..'Z' marks a text serial, and all 6 bytes are decoded as ASCII.
+    /// Otherwise the first four bytes are a little-endian Int32.
+    /// </summary>
+    private static string ReadSerialNumber(ReadOnlySpan<byte> flash, int offset)
+    {
+        var bytes = flash.Slice(offset, 6);
+        return bytes[0] is >= 65 and <= 90
+            ? System.Text.Encoding.ASCII.GetString(bytes)
+            : BitConverter.ToInt32(bytes).ToString();
+    }
+
     internal void ReadAttenuatorDeviations(ReadOnlySpan<byte> flash)
     {
         const int offset = 64;

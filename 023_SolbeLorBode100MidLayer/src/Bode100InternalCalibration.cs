@@ -270,7 +270,7 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
             // The file is saved under the device serial number before isEnabled becomes true. A
             // failed save therefore goes through the catch block and leaves the calibration
             // disabled.
-            AsyncPump.Run(() => SaveCalibrationAsync(null));
+            AsyncPump.Run(() => SaveCalibrationAsync((string)null));
             statusCallback(100);
             isEnabled = true;
         }

@@ -26,11 +26,11 @@ namespace SolbeLor.Bode100.MidLayer
             // The command definition type is chosen from the calibration type read from the
             // device. A calibration that is neither R1 nor R2, such as a demo unit's, is not
             // supported here.
-            if (MeasurementSuite.MeasurementTaskHandler.DeviceCalibration is Bode100R1DeviceCalibration)
+            if ((MeasurementSuite.MeasurementTaskHandler as MeasurementTaskHandler)?.DeviceCalibration is Bode100R1DeviceCalibration)
             {
                 UpdateR1CommandDefinition(configuration);
             }
-            else if (MeasurementSuite.MeasurementTaskHandler.DeviceCalibration is Bode100R2DeviceCalibration)
+            else if ((MeasurementSuite.MeasurementTaskHandler as MeasurementTaskHandler)?.DeviceCalibration is Bode100R2DeviceCalibration)
             {
                 UpdateR2CommandDefinition(configuration);
             }

@@ -20,7 +20,6 @@ using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseMidLayer.Attributes;
 using SolbeLor.BaseMidLayer.Calibration;
 using SolbeLor.BaseMidLayer.Calibration.Serialization;
-using SolbeLor.BaseMidLayer.Common;
 using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
@@ -326,7 +325,10 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
 
     public Dictionary<double, PowerLimitsPoint> PowerLimits { get => _powerLimits; set { if (Equals(_powerLimits, value)) return; _powerLimits = value; OnPropertyChanged(); } }
     public override List<double> CalibrationFrequencies => BodeCalibrationFrequenciesList;
-    public override string SerialNumber => Engine.Device.SerialNumber;
+    /// <summary>
+    /// The serial number is the device's own, so a value set from outside is not kept.
+    /// </summary>
+    public override string SerialNumber { get => Engine.Device.SerialNumber; set { } }
     public override DateTime FactoryCalibrationDate => _factoryCalibrationDate;
     internal override double PhaseShiftFrequencyForAFAttenuators { get; }
     internal override double PhaseShiftFrequencyForRFAttenuators { get; }
@@ -679,7 +681,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         return new Bode500FrequencyConfiguration(setup, filterQueue, fSAdc, MaxAFFrequency);
     }
 
-    internal override (bool? MeasurementInvalid, IProcessingState? Processing) PerformOverloadDetection(MeasurementTask task)
+    internal override (bool?, IProcessingState?) PerformOverloadDetection(MeasurementTask task)
     {
         var result = base.PerformOverloadDetection(task);
 

@@ -153,8 +153,8 @@ namespace SolbeLor.Bode500.MidLayer
         {
             base.ApplyDefaults(mode);
 
-            Attenuation[Channel.A] = Attenuation.OdB;
-            Attenuation[Channel.B] = Attenuation.OdB;
+            Attenuation[Channel.A] = BaseMidLayer.Enumerations.Attenuation.OdB;
+            Attenuation[Channel.B] = BaseMidLayer.Enumerations.Attenuation.OdB;
         }
 
         /// <summary>

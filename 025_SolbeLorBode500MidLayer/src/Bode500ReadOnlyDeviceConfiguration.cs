@@ -2,7 +2,6 @@ using SolbeLor.BaseCommon.ResourceLibrary;
 using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
-using SolbeLor.BaseMidLayer.MathFunctions;
 
 namespace SolbeLor.Bode500.MidLayer
 {

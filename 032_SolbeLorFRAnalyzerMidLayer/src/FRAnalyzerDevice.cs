@@ -249,7 +249,7 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                 }
                 catch
                 {
-                    (engine as EngineBase)?.ShutDown();
+                    (engine as EngineBase)?.ShutDown(false);
                     // On any failure the engine is shut down before rethrowing, but a handler that
                     // was already registered is not removed here.
                     throw;

@@ -9,6 +9,7 @@ using SolbeLor.BaseCommon;
 using SolbeLor.BaseCommon.ResourceLibrary;
 using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseMidLayer.Calibration;
+using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
@@ -137,9 +138,9 @@ namespace SolbeLor.FRAnalyzer.MidLayer {
     internal override double PhaseShiftFrequencyForAFAttenuators { get; } = 30e3;
 #pragma warning restore 1591
 
-    protected internal override double ACInputTimeChannel1 => throw new NotSupportedException();
+    protected internal override double ACInputTimeChannel1 { get => throw new NotSupportedException(); protected set => throw new NotSupportedException(); }
 
-    protected internal override double ACInputTimeChannel2 => throw new NotSupportedException();
+    protected internal override double ACInputTimeChannel2 { get => throw new NotSupportedException(); protected set => throw new NotSupportedException(); }
 
     protected override void DefineAttenuatorFrequencies() {
       AttenuatorFrequencies = attenuatorFrequencies.ToImmutableList();

@@ -12,6 +12,7 @@ using SolbeLor.Bode100.MidLayer;
 using SolbeLor.Bode500.MidLayer;
 using SolbeLor.FRAnalyzer.MidLayer;
 using SolbeLor.Tools.Common.Devices;
+using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Interfaces;
 using SolbeLor.Tools.Common.Logging;
@@ -70,7 +71,7 @@ public class VnaDevice : DeviceItem, IVnaDevice
         OnPropertyChanged(nameof(Status));
     }}
 
-    public string StatusDescription => _status.GetName();
+    public string StatusDescription => _status.GetFriendlyName();
 
     public DeviceInformation Hardware { get; }
    
@@ -185,7 +186,7 @@ public class VnaDevice : DeviceItem, IVnaDevice
                 DeviceGroup.Bode100 => Bode100Device.Open(Hardware, (h, m) => new VnaMeasurementSuite<Bode100DeviceConfiguration>(h, m), engineStatusCallback,
                     internalCalibrationStatusCallback, enforceProgramming: enforceProgramming, initializeInBackground: initializeInBackground, pipeline: pipeline),
                 DeviceGroup.Bode500 => Bode500Device.Open(Hardware, (h, m) => new VnaMeasurementSuite<Bode500DeviceConfiguration>(h, m), engineStatusCallback, pipeline),
-                DeviceGroup.FrAnalyzer => FRAnalyzerDevice.Open(Hardware, engineStatusCallback, initializeInBackground: initializeInBackground),
+                DeviceGroup.Franeo => FRAnalyzerDevice.Open(Hardware, engineStatusCallback, initializeInBackground: initializeInBackground),
                 DeviceGroup.Unknown when Hardware.Type == Bode100Device.TypeOfBode100 && Hardware.SerialNumber == DeviceDefinitions.DeviceWithUnknownSerialNumber =>
                     Bode100Device.Open(Hardware, (h, m) => new VnaMeasurementSuite<Bode100DeviceConfiguration>(h, m), engineStatusCallback, internalCalibrationStatusCallback, initializeInBackground: initializeInBackground, pipeline: pipeline),
                 _ => throw new InvalidOperationException(nameof(Hardware.Group))
@@ -203,7 +204,7 @@ public class VnaDevice : DeviceItem, IVnaDevice
             // Handing back a handler that is not hardware-ready still frees the device lock; a
             // ready handler keeps the lock until its shutdown completes. When an exception was
             // thrown, Release runs here as well as in the catch block.
-            if (handler is not { IsHardwareReady: HardwareReady.Success })
+            if (handler is not { IsHardwareReady: HardwareReady.Ready })
                 Release();
             else
                 handler.ShutDownCompleted += (_, _) => Release();
@@ -264,7 +265,7 @@ public class VnaDevice : DeviceItem, IVnaDevice
 
     private void DeviceStatusChangedEvent_Raised(object sender, DeviceStatusChangedEventArgs e)
     {
-        Log.Write(() => $"{nameof(DeviceStatusChangedEvent)} of device {e.SerialNumber} changed to {e.DeviceStatus.GetName()}", LogGroupDefinitions.RemoteDeviceManagementGroup, LogLevel.Info);
+        Log.Write(() => $"{nameof(DeviceStatusChangedEvent)} of device {e.SerialNumber} changed to {e.DeviceStatus.GetFriendlyName()}", LogGroupDefinitions.RemoteDeviceManagementGroup, LogLevel.Info);
         // Serial numbers are compared ignoring case. The log line above is written for every
         // device's status, not only this one.
         if (SerialNumber.Equals(e.SerialNumber, StringComparison.OrdinalIgnoreCase))

@@ -119,7 +119,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
         /// </summary>
         private static void ApplyS11OnePortDefaults(MeasurementMode mode, DeviceType deviceType, IDeviceSettings settings)
         {
-            settings.StartFrequency = kHz(100.0);
+            settings.StartFrequency = 100.0.kHz();
             settings.StopFrequency = mode.DefaultStopFrequency(deviceType);
             settings.NumberOfPoints = 201;
             settings.SweepMode = SweepMode.Linear;
@@ -170,7 +170,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
         /// </summary>
         private static void ApplyGainPhaseInternalDefaults(MeasurementMode mode, DeviceType deviceType, IDeviceSettings settings, bool applyOverAllSettings)
         {
-            settings.StartFrequency = kHz(100.0);
+            settings.StartFrequency = 100.0.kHz();
             settings.StopFrequency = DefaultStopFrequency(mode, deviceType);
             settings.NumberOfPoints = 201;
             settings.SweepMode = SweepMode.Linear;
@@ -297,7 +297,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
         private static void ApplyImpedanceAdapterDefaults(IDeviceSettings settings)
         {
             settings.StartFrequency = 100.0;
-            settings.StopFrequency = MHz(40.0);
+            settings.StopFrequency = 40.0.MHz();
             settings.SweepMode = SweepMode.Logarithmic;
             settings.NumberOfPoints = 201;
             settings.SourceLevelDBm = 13.0;
@@ -341,7 +341,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
 
         private static void ApplyS11ExternalCouplerDefaults(MeasurementMode mode, DeviceType deviceType, IDeviceSettings settings)
         {
-            settings.StartFrequency = kHz(100.0);
+            settings.StartFrequency = 100.0.kHz();
             settings.StopFrequency = DefaultStopFrequency(mode, deviceType);
             settings.SweepMode = SweepMode.Linear;
             settings.NumberOfPoints = 201;
@@ -373,21 +373,21 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
         {
             if (measurementMode == MeasurementMode.GainPhase)
             {
-                return MHz(1.0);
+                return 1.0.MHz();
             }
             if (measurementMode == MeasurementMode.VoltageCurrentGain)
             {
-                return MHz(10.0);
+                return 10.0.MHz();
             }
             if (deviceType.IsBode500())
             {
-                return MHz(450.0);
+                return 450.0.MHz();
             }
             if (deviceType == DeviceType.FRAnalyzer)
             {
-                return MHz(30.0);
+                return 30.0.MHz();
             }
-            return MHz(40.0);
+            return 40.0.MHz();
         }
 
         /// <summary>

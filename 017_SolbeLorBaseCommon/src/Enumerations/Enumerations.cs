@@ -109,6 +109,10 @@ public enum DeviceCapabilities : long
     UsbPdStatus                     = 1L << 35,
     RealTimeClock                   = 1L << 36,
     EmbeddedScpiServer              = 1L << 37,
+    //The device chooses the attenuation of the receivers itself
+    InternalAttenuatorAutoSwitch    = 1L << 38,
+    ExternalAttenuatorAutoSwitch    = 1L << 39,
+    LinearSweepInternalAttenuatorAutoSwitch = 1L << 40,
 
     /// <summary>
     /// Composite masks; HasFlag on one of them needs every listed bit set.

@@ -8,7 +8,6 @@ using SolbeLor.BaseMidLayer.Attributes;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.Tools.Common.Helper;
-using SolbeLor.Tools.Common.Threading;
 using SolbeLor.Tools.FileManagement;
 using SolbeLor.Tools.FileManagement.Container;
 using SolbeLor.Tools.FileManagement.FileContent;
@@ -22,7 +21,6 @@ using System.Reflection;
 using System.Xml;
 using System.Xml.Serialization;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.Tools.Common.Exceptions;
 using SolbeLor.Tools.Common.Devices;
 
 namespace SolbeLor.BaseMidLayer.Calibration

@@ -4,9 +4,7 @@ using System.Numerics;
 using SolbeLor.BaseCommon.Interfaces;
 using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseMidLayer.Configuration;
-using SolbeLor.BaseMidLayer.Configuration.I2CEepromComponents;
 using SolbeLor.BaseMidLayer.Enumerations;
-using SolbeLor.BaseMidLayer.Extensions;
 using SolbeLor.BaseMidLayer.Helper;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
@@ -210,6 +208,47 @@ internal abstract class DeviceCalibrationBase : CalibrationBase, IDeviceCalibrat
     }
 
     /// <summary>
+    /// Checks the samples received since the last call against the overload limits. The input
+    /// level of a channel is the largest distance of a sample from the ADC offset, normalized by the
+    /// overload definition, so 1.0 is the overload limit; it only grows while the task is sampled.
+    /// </summary>
+    /// <returns>Always valid, with the state that tells the following processors how far the samples were checked.</returns>
+    private (bool?, IProcessingState?) MeasurementOverloadDetection(MeasurementTask task)
+    {
+        var state = task.ProcessingStates.GetOrAddState<Type, ProcessedSamplesCount>(typeof(SamplesProcessors.OverloadDetection), () => default);
+        PooledSegmentedBuffer<Sample>? samples = task.Samples;
+        if (samples == null)
+        {
+            return (true, state);
+        }
+
+        double channel1 = 0;
+        double channel2 = 0;
+        int count = samples.Count;
+        for (int i = state.ProcessedSamples; i < count; i++)
+        {
+            Sample sample = samples[i];
+            channel1 = Math.Max(channel1, Math.Abs(sample.Channel1 - OffsetValueCh1));
+            channel2 = Math.Max(channel2, Math.Abs(sample.Channel2 - OffsetValueCh2));
+        }
+
+        state.ProcessedSamples = Math.Max(state.ProcessedSamples, count);
+        task.InputLevel.Channel1 = Math.Max(task.InputLevel.Channel1, channel1 / OverloadDefinitionCh1);
+        task.InputLevel.Channel2 = Math.Max(task.InputLevel.Channel2, channel2 / OverloadDefinitionCh2);
+        return (true, state);
+    }
+
+    /// <summary>
+    /// State of the overload check, which only counts the samples it has checked.
+    /// </summary>
+    private readonly struct ProcessedSamplesCount : IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
     /// Performs the detectors overload detection.
     /// </summary>
     private void DetectorOverloadDetection(MeasurementTask task)
@@ -372,7 +411,7 @@ internal abstract class DeviceCalibrationBase : CalibrationBase, IDeviceCalibrat
         {
             Log.Write(() =>
                     string.Format(exceptions.OutputLevelToHigh, Vs, VRefDds1, VOutPP, D5dB, D10dB, D20dB, nameof(setup.SourceLevel))
-                , nameof(Engine), LogLevel.Error);
+                , "Engine", LogLevel.Error);
             Vs = 4.095;
         }
 
@@ -380,7 +419,7 @@ internal abstract class DeviceCalibrationBase : CalibrationBase, IDeviceCalibrat
         {
             Log.Write(() =>
                     string.Format(exceptions.OutputLevelTooLow, Vs, VRefDds1, VOutPP, D5dB, D10dB, D20dB, nameof(setup.SourceLevel))
-                , nameof(Engine), LogLevel.Error);
+                , "Engine", LogLevel.Error);
             Vs = 0;
         }
 

@@ -157,7 +157,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
             {
                 // Blocks until the asynchronous load finishes, so it can be called from the
                 // constructor.
-                return AsyncPump.Run(() => LoadCalibrationAsync(null));
+                return AsyncPump.Run(() => LoadCalibrationAsync((string?)null));
             }
             catch (Exception ex)
             {

@@ -1,7 +1,6 @@
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseCommon.ResourceLibrary;
 using SolbeLor.BaseMidLayer.Attributes;
-using SolbeLor.BaseMidLayer.Common;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.Tools.Common.Collections;
@@ -10,6 +9,7 @@ using SolbeLor.Tools.Common.Helper;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Collections.Specialized;
 using System.Linq;
 
@@ -392,11 +392,25 @@ namespace SolbeLor.BaseMidLayer.Configuration
     /// Called when a property changed.
     /// </summary>
     /// <param name="name">The name of the property.</param>
-    public virtual void OnPropertyChanged(string name)
+    public virtual void OnPropertyChanged([CallerMemberName] string name = null)
     {
       // Standard PropertyChanged handlers are passed into the priority event's Raise call, so
       // every notification is raised through that single call.
       PropertyChangedWithPriority.Raise(this, name, propertyChanged);
+    }
+
+    /// <summary>
+    /// Sets the field and raises the change of the calling property when the value differs.
+    /// </summary>
+    /// <returns>True when the value changed.</returns>
+    protected bool SetField<T>(ref T field, T value, [CallerMemberName] string name = null)
+    {
+      if (EqualityComparer<T>.Default.Equals(field, value))
+        return false;
+
+      field = value;
+      OnPropertyChanged(name);
+      return true;
     }
 
     private void Termination_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)

@@ -104,6 +104,29 @@ public abstract class ReadOnlyDeviceConfiguration : IReadOnlyDeviceConfiguration
     }
 
     /// <summary>
+    /// Snapshot of a device configuration for one measurement point. The frequency, level,
+    /// bandwidth and attenuation given for the point replace the configured ones; the termination
+    /// and attenuation are copied, so later changes of the configuration do not reach the snapshot.
+    /// </summary>
+    protected ReadOnlyDeviceConfiguration(DeviceConfigurationBase configuration, double? frequency = default, double? sourceLevel = default,
+        ReceiverBandwidth? bandwidth = default, IReadOnlyDictionary<Channel, Attenuation>? attenuation = null) : this(
+        sourceLevel ?? configuration.SourceLevel,
+        frequency ?? configuration.Frequency,
+        bandwidth ?? configuration.Bandwidth,
+        new Dictionary<Channel, Termination>(configuration.Termination),
+        attenuation ?? new Dictionary<Channel, Attenuation>(configuration.Attenuation),
+        configuration.DutDelay,
+        configuration.DisableOverflowDetection,
+        configuration.CalibrationMeasurement,
+        configuration.CalibrationType,
+        configuration.HardwareSettlingTimeFactor,
+        configuration.FilterPeriods,
+        configuration.TransientFactor,
+        configuration.DetectorTimeFactor)
+    {
+    }
+
+    /// <summary>
     /// Values are stored exactly as given, with no range checks. HardwareSettlingTimeFactor and
     /// DetectorTimeFactor multiply the matching times in FrequencyConfiguration, so a factor of 1
     /// leaves them unchanged.

@@ -35,6 +35,48 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// 40 dB
         /// </summary>
         [Display(Name = "40 dB")]
-        dB40 = -40
+        dB40 = -40,
+
+        /// <summary>
+        /// 10 dB by the first 10 dB stage alone (FRAnalyzer and Bode 100 switch settings)
+        /// </summary>
+        [Display(Name = "10 dB")]
+        dB11 = -11,
+
+        /// <summary>
+        /// 20 dB by the 20 dB stage alone, where dB20 uses both 10 dB stages (FRAnalyzer), or by
+        /// both 10 dB stages, where dB20 uses the 20 dB stage (Bode 100)
+        /// </summary>
+        [Display(Name = "20 dB")]
+        dB20Alternative = -21,
+
+        /// <summary>
+        /// The device chooses the attenuation
+        /// </summary>
+        [Display(Name = "Auto")]
+        AutoAttenuation = 1,
+
+        // Other names of the same settings, as the device families call them.
+        [Display(Name = "0 dB")] Attenuation0dB = dB0,
+        [Display(Name = "0 dB")] OdB = dB0,
+        [Display(Name = "0 dB")] Off = dB0,
+        [Display(Name = "0 dB")] a0dB = dB0,
+        [Display(Name = "0 dB")] A0 = dB0,
+        [Display(Name = "10 dB")] TendB = dB10,
+        [Display(Name = "10 dB")] a10dB = dB10,
+        [Display(Name = "20 dB")] TwentydB = dB20,
+        [Display(Name = "20 dB")] Minus20dB = dB20,
+        [Display(Name = "20 dB")] Plus20Db = dB20,
+        [Display(Name = "20 dB")] A_20dB = dB20,
+        [Display(Name = "20 dB")] a20dB = dB20,
+        [Display(Name = "20 dB")] A20 = dB20,
+        [Display(Name = "30 dB")] ThirtydB = dB30,
+        [Display(Name = "30 dB")] a30dB = dB30,
+        [Display(Name = "30 dB")] A30 = dB30,
+        [Display(Name = "40 dB")] FourtydB = dB40,
+        [Display(Name = "40 dB")] a40dB = dB40,
+        [Display(Name = "40 dB")] A40 = dB40,
+        [Display(Name = "10 dB")] A11 = dB11,
+        [Display(Name = "20 dB")] A20Alternative = dB20Alternative
     }
 }

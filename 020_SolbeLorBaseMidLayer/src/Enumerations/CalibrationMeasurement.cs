@@ -18,6 +18,15 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Audio frequency range
         /// </summary>
-        AudioFrequencyRange
+        AudioFrequencyRange,
+
+        /// <summary>
+        /// Switchover between the ranges
+        /// </summary>
+        Switchover,
+
+        // Other names of the same ranges.
+        RF = RadioFrequencyRange,
+        AF = AudioFrequencyRange
     }
 }

@@ -9,6 +9,7 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// FullRange is fixed at 0, so a default value selects full range.
         /// </summary>
         FullRange = 0,
-        UserRange
+        UserRange,
+        FullBand = FullRange
     }
 }

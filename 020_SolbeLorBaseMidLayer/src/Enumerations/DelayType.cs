@@ -28,6 +28,15 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Load
         /// </summary>
-        Load
+        Load,
+
+        // Other names of the same delays, as each device calibration stores them.
+        DdsDelay = InternalRefernece,
+        InternalChannels = InternalRefernece,
+        OutputImpedancePathPhaseDelay = ExternalReference,
+        ExternalChannels = ExternalReference,
+        Channel1PhaseDelay = Open,
+        Channel2PhaseDelay = Short,
+        AcInputTimeDelay = Load
     }
 }

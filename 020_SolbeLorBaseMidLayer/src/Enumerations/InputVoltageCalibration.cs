@@ -33,6 +33,14 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// RF correction channel 2
         /// </summary>
-        RFCorrectionChannel2
+        RFCorrectionChannel2,
+
+        // Other names of the same values, as the internal calibration stores them.
+        DC0dB = Gain1VChannel1,
+        DC20dB = Gain1VChannel2,
+        DC0V = Gain10VChannel1,
+        DC20dBCH2 = Gain10VChannel2,
+        RfCalCh1 = RFCorrectionChannel1,
+        RfCalCh2 = RFCorrectionChannel2
     }
 }

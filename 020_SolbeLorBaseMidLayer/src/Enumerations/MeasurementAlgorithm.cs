@@ -18,6 +18,21 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// Radio frequency (RF) Mode
         /// </summary>
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))]
-        RadioFrequencyMode = 1
+        RadioFrequencyMode = 1,
+
+        // Other names of the same two ranges, as the device families call their algorithms.
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] FFT = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] IntermediateFrequencyMode = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] DirectMode = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] OneLO = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Algorithm3D = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] SwappedLowAccuracy = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Goertzel = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Heterodyne = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] MixerForRF = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] TwoLO = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] IQ = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] SingleFrequencyConversion = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] DualAccuracy = RadioFrequencyMode
     }
 }

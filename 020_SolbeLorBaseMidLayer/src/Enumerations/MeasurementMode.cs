@@ -62,5 +62,53 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [CalibrationConfiguration(-1, 1, -1, 0, 0, 1)]
         [ImpedanceMeasurementMode(false, false, true, true)]
         ImpedanceVoltageCurrentGain,
+
+        // Other names of the same modes, as the callers call them. Each carries the attributes of
+        // the mode it names, because the attributes are looked up by name.
+        [ChannelConfiguration(true, true)]
+        [CalibrationConfiguration(-1, -1, 1, -1, 0, -1)]
+        [ImpedanceMeasurementMode(false, false, false, false)]
+        OnePort = ImpedanceOnePort,
+
+        /// <summary>
+        /// Raw measurement of the internal calibration
+        /// </summary>
+        [ChannelConfiguration(true, true)]
+        [CalibrationConfiguration(-1, -1, 1, -1, 0, -1)]
+        [ImpedanceMeasurementMode(false, false, false, false)]
+        Scalar = ImpedanceOnePort,
+
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, -1, 1, 1)]
+        [ImpedanceMeasurementMode(false, false, false, false)]
+        Free = ImpedanceExternalCoupler,
+
+        [ChannelConfiguration(true, false)]
+        [CalibrationConfiguration(1, -1, -1, 0, 0, 1)]
+        [ImpedanceMeasurementMode(true, false, false, true)]
+        ShuntThru = ImpedanceShuntThru,
+
+        [ChannelConfiguration(true, false)]
+        [CalibrationConfiguration(1, -1, -1, 0, 0, 1)]
+        [ImpedanceMeasurementMode(false, true, false, true)]
+        SeriesThru = ImpedanceSeriesThru,
+
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, 0, 1)]
+        [ImpedanceMeasurementMode(false, false, true, true)]
+        VoltageCurrentGain = ImpedanceVoltageCurrentGain,
+
+        /// <summary>
+        /// Initialization sweep of a device
+        /// </summary>
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        Sweep = GainPhase,
+
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        VectorMode = GainPhase,
     }
 }

@@ -33,6 +33,16 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Transmission Reflection
         /// </summary>
-        TransmissionReflection
+        TransmissionReflection,
+
+        /// <summary>
+        /// Reflection (S11) in one-port mode
+        /// </summary>
+        S11OnePort,
+
+        /// <summary>
+        /// Other name of <see cref="ReflectionWithExternalCoupler"/>
+        /// </summary>
+        S11WithExternalCoupler = ReflectionWithExternalCoupler
     }
 }

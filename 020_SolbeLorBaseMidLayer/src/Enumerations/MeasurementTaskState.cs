@@ -58,6 +58,21 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Measurement was canceled
         /// </summary>
-        Canceled            // stopped
+        Canceled,           // stopped
+
+        /// <summary>
+        /// Measurement failed; the task gets no calibration
+        /// </summary>
+        Failed,
+
+        /// <summary>
+        /// Measured with the reference path open; the task gets no device calibration
+        /// </summary>
+        ReferenceOpen,
+
+        /// <summary>
+        /// Other name of <see cref="Failed"/>
+        /// </summary>
+        GeneralTaskError = Failed
     }
 }

@@ -56,6 +56,16 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// bits with it when (value &amp; ImpedanceBased) is nonzero, so Both matches too through
         /// Impedance.
         /// </summary>
-        ImpedanceBased = Impedance | Reflection | Admittance
+        ImpedanceBased = Impedance | Reflection | Admittance,
+
+        /// <summary>
+        /// Impedance and admittance, the types that have a quality factor
+        /// </summary>
+        Q = Impedance | Admittance,
+
+        // Other names of the same types, as the display formats call them.
+        [Display(Name = "GainPhase", ResourceType = typeof(Resources))] Data = GainPhase,
+        [Display(Name = "Reflection", ResourceType = typeof(Resources))] ImageOnly = Reflection,
+        DataAndImage = All
     }
 }

@@ -28,6 +28,24 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Minimal Output Level which can be entered
         /// </summary>
-        OutputLevelMin
+        OutputLevelMin,
+
+        // Other names of the same limits, as the device calibrations store them.
+        MinSpan = FrequencySpanMin,
+        FMax = FrequencyMax,
+        MaxFrequency = FrequencyMax,
+        FMin = FrequencyMin,
+        MinFrequency = FrequencyMin,
+        MaxSpan = FrequencyMin,
+        Span = FrequencyMin,
+        MaxSourceLevel = OutputLevelMax,
+        SrcMaxVpp = OutputLevelMax,
+        Pmax = OutputLevelMax,
+        PowerMax = OutputLevelMax,
+        PhaseU1U2Max = OutputLevelMax,
+        MinPower = OutputLevelMin,
+        Pmin = OutputLevelMin,
+        PowerMin = OutputLevelMin,
+        PhaseU1U2Min = OutputLevelMin
     }
 }

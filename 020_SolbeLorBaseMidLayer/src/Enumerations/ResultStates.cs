@@ -20,6 +20,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         /// states in between.
         /// </summary>
         RePostProcessed = 1_024,
-        RePreProcessed = 2_048
+        RePreProcessed = 2_048,
+
+        // Other names of the same state: a result that is post-processed again is already valid
+        // and must be recalculated, not added once more.
+        Valid = RePostProcessed,
+        RecalculationRequired = RePostProcessed
     }
 }

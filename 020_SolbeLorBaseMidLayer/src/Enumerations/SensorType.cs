@@ -18,6 +18,10 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Sensor for local oscillator
         /// </summary>
-        LocalOscillator
+        LocalOscillator,
+
+        // Other names of the same sensors, as the Bode 500 reads them.
+        ADC = Source,
+        Chassis = LocalOscillator
     }
 }

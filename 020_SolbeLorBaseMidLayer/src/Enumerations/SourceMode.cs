@@ -19,6 +19,16 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         StaysOn = 0,
 
         [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
-        AutoOff = 1
+        AutoOff = 1,
+
+        // Other names of the same modes, as the device initializations call them.
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        SinusoidalContinuousWave = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        Fixed = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        Channel1 = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        Default = AutoOff
     }
 }

@@ -18,6 +18,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         /// <summary>
         /// Mixed ascending and descending order
         /// </summary>
-        Mixed = 2
+        Mixed = 2,
+
+        /// <summary>
+        /// A single frequency, so no direction
+        /// </summary>
+        Fixed = 3
     }
 }

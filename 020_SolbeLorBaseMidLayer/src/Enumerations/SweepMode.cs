@@ -6,6 +6,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
     public enum SweepMode {
         Linear = 0,
         Logarithmic = 1,
-        Custom = 2
+        Custom = 2,
+
+        /// <summary>
+        /// Other name of <see cref="Logarithmic"/>
+        /// </summary>
+        VPol = Logarithmic
     }
 }

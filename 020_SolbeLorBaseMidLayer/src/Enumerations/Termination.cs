@@ -10,6 +10,14 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         Ohm50 = 0,
 
         [Display(Name = "1 MΩ")]
-        Ohm1M = 1
+        Ohm1M = 1,
+
+        // Other names of the same terminations, as the device families call them.
+        [Display(Name = "50 Ω")] FiftyOhm = Ohm50,
+        [Display(Name = "50 Ω")] Fifty = Ohm50,
+        [Display(Name = "50 Ω")] T50Ohm = Ohm50,
+        [Display(Name = "1 MΩ")] OneMegOhm = Ohm1M,
+        [Display(Name = "1 MΩ")] Open = Ohm1M,
+        [Display(Name = "1 MΩ")] Ten = Ohm1M
     }
 }

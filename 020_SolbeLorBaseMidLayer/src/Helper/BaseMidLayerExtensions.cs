@@ -50,38 +50,38 @@ public static class BaseMidLayerExtensions
             Enumerations.Attenuation.dB10 =>
                 (
                     isInternal is true &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator10Internal)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.InternalAttenuation10dB)
                 ) ||
                 (
                     (isInternal is not true) &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator10External)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.ExternalAttenuation10dB)
                 ),
             Enumerations.Attenuation.dB20 =>
                 (
                     isInternal is true &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator20Internal)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.InternalAttenuation20dB)
                 ) ||
                 (
                     (isInternal is not true) &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator20External)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.ExternalAttenuation20dB)
                 ),
             Enumerations.Attenuation.dB30 =>
                 (
                     isInternal is true &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator30Internal)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.InternalAttenuation30dB)
                 ) ||
                 (
                     (isInternal is not true) &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator30External)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.ExternalAttenuation30dB)
                 ),
             Enumerations.Attenuation.dB40 =>
                 (
                     isInternal is true &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator40Internal)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.InternalAttenuation40dB)
                 ) ||
                 (
                     (isInternal is not true) &&
-                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.Attenuator40External)
+                    deviceCapabilities.HasFlag(BaseCommon.Enumerations.DeviceCapabilities.ExternalAttenuation40dB)
                 ),
             Enumerations.Attenuation.AutoAttenuation =>
                 (

@@ -74,7 +74,7 @@ public static class SamplesProcessorsHelpers
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static bool NearlyEqual(
-        double a,
+        this double a,
         double b,
         double relativeTolerance = 1e-12,
         double absoluteTolerance = 1e-15)

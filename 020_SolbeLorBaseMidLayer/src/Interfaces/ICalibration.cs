@@ -2,8 +2,6 @@ namespace SolbeLor.BaseMidLayer.Interfaces {
     using System;
     using System.Numerics;
     using System.Collections.Generic;
-    using Data;
-    using BaseCommon.DataProvider.Interfaces;
     using SolbeLor.BaseCommon.Enumerations;
     using SolbeLor.BaseCommon.Interfaces;
     using SolbeLor.BaseMidLayer.Enumerations;

@@ -158,7 +158,7 @@ public interface IMeasurementTaskHandler : IDisposable, IAsyncDisposable
     /// Get the Switchover calculation definitions for the current device.
     /// </summary>
     /// <returns>The current Switchover calculation definitions</returns>
-    Task<(double b1, double b2, ReceiverBandwidth c, double d1, double d2)> GetSwitchoverValuesAsync(IReadOnlyDeviceConfiguration? configuration = default);
+    Task<(double MaxAfFrequency, double MinRfFrequency, ReceiverBandwidth MaxSwitchoverRangeBandwidth, double SwitchoverFrequency, double IntermediateFrequency)> GetSwitchoverValuesAsync(IReadOnlyDeviceConfiguration? configuration = default);
 
     /// <summary>
     /// Get a list of all frequencies, for which a device calibration is available.

@@ -223,7 +223,7 @@ internal class MeasurementQueue
          targetSampleCount += 10; // We need some space for the source command to propagate to source as it has a delay between device time and source time.
       }
 
-      if (task.State != MeasurementTaskState.Canceled && task.MeasurementSuite.State == MeasurementState.Idle && !TaskHandler.Engine.CancellationToken.IsCancellationRequested && TaskHandler.Engine.IsActive)
+      if (task.State != MeasurementTaskState.Canceled && task.MeasurementSuite.State == MeasurementSuiteState.Active && !TaskHandler.Engine.CancellationToken.IsCancellationRequested && TaskHandler.Engine.IsActive)
       {
          // The first chunk is queued before the state change so that the HardwareSampling handler
          // finds the task in ActiveTasks and does not throw.
@@ -260,7 +260,7 @@ internal class MeasurementQueue
                await ThreadTools.WaitDefaultAsync().ConfigureAwait(false);
             }
             isWaitingForHardware = false;
-            if (task.State == MeasurementTaskState.Canceled || task.MeasurementSuite.State != MeasurementState.Idle || TaskHandler.Engine.CancellationToken.IsCancellationRequested || !TaskHandler.Engine.IsActive) { break; }
+            if (task.State == MeasurementTaskState.Canceled || task.MeasurementSuite.State != MeasurementSuiteState.Active || TaskHandler.Engine.CancellationToken.IsCancellationRequested || !TaskHandler.Engine.IsActive) { break; }
             // A single-chunk command is sent as the task's own definition. Every chunk of a split
             // command is sent as a clone whose total equals the samples sent so far plus this
             // chunk.

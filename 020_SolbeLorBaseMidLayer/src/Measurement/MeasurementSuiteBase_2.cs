@@ -162,7 +162,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          OnPropertyChanged(nameof(State));
 
          // Debug builds attach the current stack trace, so the log shows who changed the state.
-         Log.Write(() =>  $"{nameof(MeasurementSuiteState)} @ {MeasurementMode}/{Id}: {state}", logSource, caller: this, exception: CommonExtensions.IsDebug ? new Exception(Environment.StackTrace) : null);
+         Log.Write(() =>  $"{nameof(MeasurementSuiteState)} @ {MeasurementMode}/{Id}: {state}", logSource, sender: this, exception: CommonExtensions.IsDebug ? new Exception(Environment.StackTrace) : null);
          if (state == MeasurementSuiteState.Active)
          {
             if (!measurementTaskHandler.ActiveSuites.Contains(this)) 
@@ -637,7 +637,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          return;
 
       double frequency = task.DeviceConfiguration.Frequency;
-      Log.Write(() => string.Format(LogMessages.TaskDone, frequency, task.Definition?.CommandIndex ?? -1), logSource, caller: this);
+      Log.Write(() => string.Format(LogMessages.TaskDone, frequency, task.Definition?.CommandIndex ?? -1), logSource, sender: this);
       results[frequency] = GetResult(task);
       inputLevel[frequency] = task.InputLevel;
 
@@ -675,7 +675,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
 
    private void TaskHandler_IsHardwareReadyChanged(object? sender, EventArgs eventArgs)
    {
-      bool isHardwareReady = measurementTaskHandler?.IsHardwareReady ?? true;
+      bool isHardwareReady = measurementTaskHandler?.IsHardwareReady != HardwareReady.NotReady;
 
       if (!isHardwareReady)
          state = MeasurementSuiteState.Stopped;
@@ -688,10 +688,10 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       if (isDisposed || MeasurementPoints is null || MeasurementPoints.IsEmpty)
          return;
 
-      ShapedSettings? rawSettings = new (ShapedLevel: rawShapedSettings?.ShapedLevel,
-                                         ShapedLevelToVppConverter: rawShapedSettings?.ShapedLevelToVppConverter,
-                                         ShapedAttenuator: rawShapedSettings?.ShapedAttenuator,
-                                         ShapedBandwidth: rawShapedSettings?.ShapedBandwidth);
+      ShapedSettings? rawSettings = new (shapedLevel: rawShapedSettings?.ShapedLevel,
+                                         shapedLevelToVppConverter: rawShapedSettings?.ShapedLevelToVppConverter,
+                                         shapedAttenuator: rawShapedSettings?.ShapedAttenuator,
+                                         shapedBandwidth: rawShapedSettings?.ShapedBandwidth);
       if (SweepMode is SweepMode.Custom)
       {
          ConfigureCustomSweep(MeasurementPoints, rawSettings, keepShaping: false);
@@ -704,7 +704,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       ConfigureSweep(new FrequencySweepSettings(MeasurementPoints.First(), MeasurementPoints.Last(), MeasurementPoints.Count, SweepMode), rawSettings, keepShaping: false);
    }
 
-   private void TaskHandler_AuxiliaryMeasurementReady(object? s, SolbeLor.BaseEngine.Engine.AuxiliaryMeasurementReadyEventArgs e) => AuxiliaryMeasurementReady?.Invoke(this, new AuxiliaryMeasurementReadyEventArgs(e));
+   private void TaskHandler_AuxiliaryMeasurementReady(object? s, SolbeLor.BaseEngine.Engine.AuxiliaryMeasurementReadyEventArgs e) => AuxiliaryMeasurementReady?.Invoke(this, e);
 
    private void PrepareTaskHandlingActionBlocks()
    {
@@ -725,7 +725,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          }
          catch (Exception exception)
          {
-            Log.Write(() => Exceptions.UnhandledException, logSource, LogLevel.Warning, caller: this, exception: exception);
+            Log.Write(() => Exceptions.UnhandledException, logSource, LogLevel.Warning, sender: this, exception: exception);
          }
       }, new ()
       {
@@ -741,7 +741,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
    private void TaskHandler_CorruptSampleBlock(object? sender, CorruptSampleBlockEventArgs e)
    {
       //Calibration is not valid anymore. Can be caused either by ground loop detection further reducing bandwidth
-      if (e.Reason is CorruptSampleReasons.GroundLoopDetected)
+      if (e.Reason is CorruptSampleBlockReason.GroundLoopDetected)
          PrecalculateMeasurementPointsCorrectionValues();
 
       if (State != MeasurementSuiteState.Stopped)
@@ -749,12 +749,12 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          // A running suite is recovered when AutoHandleErrors is on and stopped otherwise.
          if (AutoHandleErrors)
          {
-            Log.Write(() => string.Format(LogMessages.FiFoOverflowTryingToRecover, $"{errorCount + 1} @ {e.Reason} [{MeasurementMode}/{Id}]"), logSource, LogLevel.Warning, caller: this);
+            Log.Write(() => string.Format(LogMessages.FiFoOverflowTryingToRecover, $"{errorCount + 1} @ {e.Reason} [{MeasurementMode}/{Id}]"), logSource, LogLevel.Warning, sender: this);
             ResetAndContinue();
          }
          else
          {
-            Log.Write(() => $"{LogMessages.FiFoOverflow} @ {e.Reason} [{MeasurementMode}/{Id}]", logSource, LogLevel.Warning, caller: this);
+            Log.Write(() => $"{LogMessages.FiFoOverflow} @ {e.Reason} [{MeasurementMode}/{Id}]", logSource, LogLevel.Warning, sender: this);
             // This runs on the handler's event thread, so an exception from Stop is passed to the
             // global handler instead of being thrown.
             try
@@ -770,7 +770,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       }
 
       //Measurement sweep not interrupted but FiFo overflow occur anyway. Recalibration required
-      Log.Write(() => $"{LogMessages.FifoOverflowOccurred} @ {e.Reason} [{MeasurementMode}/{Id}]", logSource, MeasurementTaskHandler.ActiveSuites.Count > 0 ? LogLevel.Debug : LogLevel.Error, caller: this);// Error if this is the last cal suite
+      Log.Write(() => $"{LogMessages.FifoOverflowOccurred} @ {e.Reason} [{MeasurementMode}/{Id}]", logSource, MeasurementTaskHandler.ActiveSuites.Count > 0 ? LogLevel.Debug : LogLevel.Error, sender: this);// Error if this is the last cal suite
    }
    #endregion
    #region Measurement suite configuration
@@ -849,10 +849,10 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
 
       // The clone is configured from the raw input, as after a calibration. Shaping already
       // applied here is not copied.
-      ShapedSettings? settings = new (ShapedLevel: rawShapedSettings?.ShapedLevel,
-                                      ShapedLevelToVppConverter: rawShapedSettings?.ShapedLevelToVppConverter,
-                                      ShapedAttenuator: rawShapedSettings?.ShapedAttenuator,
-                                      ShapedBandwidth: rawShapedSettings?.ShapedBandwidth);
+      ShapedSettings? settings = new (shapedLevel: rawShapedSettings?.ShapedLevel,
+                                      shapedLevelToVppConverter: rawShapedSettings?.ShapedLevelToVppConverter,
+                                      shapedAttenuator: rawShapedSettings?.ShapedAttenuator,
+                                      shapedBandwidth: rawShapedSettings?.ShapedBandwidth);
 
       if (SweepMode is SweepMode.Custom)
          suite.ConfigureCustomSweep(MeasurementPoints, settings, keepShaping: false);
@@ -877,12 +877,12 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       if (State is MeasurementSuiteState.Active && !isInResetAndContinue
           && !(oldBandwidth >= ReceiverBandwidth.kHz100 && DeviceConfiguration.DutDelay < 100 && !(lastCompletedFrequency <= 100 && lastCompletedFrequency > 0)))
       {
-         Log.Write(() => LogMessages.ReconfigureMeasurement + " [" + propertyName + "]", logSource, LogLevel.Info, caller: this);
+         Log.Write(() => LogMessages.ReconfigureMeasurement + " [" + propertyName + "]", logSource, LogLevel.Info, sender: this);
          errorCount = 0;
          ResetAndContinue();
       }
 
-      Log.Write(() => LogMessages.ReconfigureMeasurementSkipped, logSource, caller: this);
+      Log.Write(() => LogMessages.ReconfigureMeasurementSkipped, logSource, sender: this);
    }
 
    private void DeviceConfiguration_PropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -913,7 +913,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
                               or (nameof(IDeviceConfiguration.FilterPeriods))
                               or (nameof(IDeviceConfiguration.TransientFactor))
                               or (nameof(IDeviceConfiguration.DetectorTimeFactor))
-                              or (nameof(IDeviceConfiguration.PathSwitchSettlingTime)))
+                              or (nameof(IPathSwitchSettlingTimeConfiguration.PathSwitchSettlingTime)))
       {
          UpdateOpenMeasurementTimeAsync();
       }
@@ -966,25 +966,25 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          // missing samples while paused.
          if (State == MeasurementSuiteState.Active && e.Value is MissingSamplesException)
          {
-            Log.Write(() => string.Format(LogMessages.MissingSamplesTryingToRecover, errorCount + 1), logSource, LogLevel.Warning, caller: this);
+            Log.Write(() => string.Format(LogMessages.MissingSamplesTryingToRecover, errorCount + 1), logSource, LogLevel.Warning, sender: this);
             ResetAndContinue(); //stacks with other requests
          }
          else if (!isInResetAndContinue && State != MeasurementSuiteState.Stopped)
          {
             // All other exceptions will lead to stop of the measurement, if occurred in the measurement thread
-            Log.Write(() => Exceptions.UnhandledExceptionSuite, logSource, LogLevel.Error, caller: this, exception: e.Value);
+            Log.Write(() => Exceptions.UnhandledExceptionSuite, logSource, LogLevel.Error, sender: this, exception: e.Value);
             if (!(State == MeasurementSuiteState.Paused && e.Value is MissingSamplesException))
                Stop();
          }
       }
       else if (!isInResetAndContinue && e.Value is BackgroundOperationNotCompleteException)
       {
-         Log.Write(()=> $"{nameof(BackgroundOperationNotCompleteException)}", logSource, LogLevel.Info, caller: this, exception: e.Value);
+         Log.Write(()=> $"{nameof(BackgroundOperationNotCompleteException)}", logSource, LogLevel.Info, sender: this, exception: e.Value);
          e.IsHandled = true;
       }
       else if (State != MeasurementSuiteState.Stopped && e.Value is TaskCanceledException)
       {
-         Log.Write(()=> $"{nameof(TaskCanceledException)}", logSource, caller: this, exception: e.Value);
+         Log.Write(()=> $"{nameof(TaskCanceledException)}", logSource, sender: this, exception: e.Value);
          e.IsHandled = true;
       }
    }
@@ -1152,7 +1152,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
             if (MeasurementPoints.Count < measurementPoints.Count)
             {
                MeasurementPoints = ImmutableList<double>.Empty;
-               Log.Write(() => string.Join(" - > ", MeasurementPoints) + " | " + string.Join(" - > ", measurementPoints), logSource, LogLevel.Info, caller: this);
+               Log.Write(() => string.Join(" - > ", MeasurementPoints) + " | " + string.Join(" - > ", measurementPoints), logSource, LogLevel.Info, sender: this);
                throw new ArgumentException(string.Format(Exceptions.DuplicatePointsNotAllowed, CommonDefinitions.MaxFrequencyPrecision), nameof(measurementPoints));
             }
             // Mixed is the default. CheckCustomMeasurementPoints narrows it only for a strictly
@@ -1259,7 +1259,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
 
       // The sort and the log writes run only when Debug output is enabled.
       if ((int)Log.Level <= (int)LogLevel.Debug)
-          ShapedLevel?.OrderBy(l => l.Key).ToList().ForEach(l => Log.Write(() => $"{l}", logSource, caller: this));
+          ShapedLevel?.OrderBy(l => l.Key).ToList().ForEach(l => Log.Write(() => $"{l}", logSource, sender: this));
 
       ShapedAttenuator = shapedSettings?.GetShapedAttenuator(MeasurementPoints);
       ShapedBandwidth = shapedSettings?.GetShapedBandwidth(MeasurementPoints);
@@ -1451,7 +1451,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
              || State is MeasurementSuiteState.Stopping or MeasurementSuiteState.Stopped
              || !measurementTaskHandler.IsActive)
          {
-            Log.Write(() => $"{nameof(RunTestAsync)}->{nameof(isEngineCancelled)}: {isEngineCancelled}/{State}/{measurementTaskHandler?.IsActive} @ {currentIndex}", logSource, LogLevel.Info, caller: this);
+            Log.Write(() => $"{nameof(RunTestAsync)}->{nameof(isEngineCancelled)}: {isEngineCancelled}/{State}/{measurementTaskHandler?.IsActive} @ {currentIndex}", logSource, LogLevel.Info, sender: this);
             return false;
          }
 
@@ -1460,7 +1460,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
 
          if (!await measurementTaskHandler.EnqueueNewTaskAsync(deviceConfiguration, this).ConfigureAwait(false))
          {
-            Log.Write(() => $"{nameof(RunTestAsync)}->{nameof(MeasurementTaskHandler.EnqueueNewTaskAsync)}: {false} @ {currentIndex}", logSource, LogLevel.Warning, caller: this);
+            Log.Write(() => $"{nameof(RunTestAsync)}->{nameof(MeasurementTaskHandler.EnqueueNewTaskAsync)}: {false} @ {currentIndex}", logSource, LogLevel.Warning, sender: this);
             return false;
          }
 
@@ -1473,7 +1473,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          // sent.
          if (currentIndex == maxIndex)
          {
-            Log.Write(() => $"{nameof(RunTestAsync)}->{nameof(MeasurementTaskHandler.FlushAsync)} @ {currentIndex}", logSource, caller: this);
+            Log.Write(() => $"{nameof(RunTestAsync)}->{nameof(MeasurementTaskHandler.FlushAsync)} @ {currentIndex}", logSource, sender: this);
             await measurementTaskHandler.FlushAsync().ConfigureAwait(false);
          }
 
@@ -1503,7 +1503,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       }
       catch (EngineNotAvailableException exp)
       {
-         Log.Write(() => Exceptions.UnhandledException, "Engine [" + SerialNumber + "]", LogLevel.Warning, caller: this, exception: exp);
+         Log.Write(() => Exceptions.UnhandledException, "Engine [" + SerialNumber + "]", LogLevel.Warning, sender: this, exception: exp);
          return;
       }
 
@@ -1512,7 +1512,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       currentIndex = lastCompletedIndex;
       State = MeasurementSuiteState.Active;
 
-      Log.Write(() => LogMessages.ResumingTasksDone, logSource, LogLevel.Info, caller: this);
+      Log.Write(() => LogMessages.ResumingTasksDone, logSource, LogLevel.Info, sender: this);
    }
 
    //full initialize that may be executed without holding the execution lock! Resumes or Initializes suite execution state.
@@ -1532,7 +1532,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       await measurementTaskHandler.OnEngineCancelAsync(() =>
                                                        {
                                                           isEngineCancelled = true;
-                                                          Log.Write(() => $"{nameof(isEngineCancelled)} = {isEngineCancelled}", logSource, caller: this);
+                                                          Log.Write(() => $"{nameof(isEngineCancelled)} = {isEngineCancelled}", logSource, sender: this);
                                                        }).ConfigureAwait(false);
       isEngineCancelledRegistered = true;
    }
@@ -1645,11 +1645,11 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
          if (State is not (MeasurementSuiteState.Stopped or MeasurementSuiteState.Paused)
             && !await measurementTaskHandler.CheckWatchdogAsync(false).ConfigureAwait(false))
          {
-            Log.Write(()=>string.Format(LogMessages.WatchdogTimeout, "-", State, "-"), logSource, LogLevel.Error, caller: this);
+            Log.Write(()=>string.Format(LogMessages.WatchdogTimeout, "-", State, "-"), logSource, LogLevel.Error, sender: this);
             ResetAndContinue();
          }
          else
-            Log.Write(() => LogMessages.WatchdogNothingToDo, logSource, caller: this);
+            Log.Write(() => LogMessages.WatchdogNothingToDo, logSource, sender: this);
       }
    }
 
@@ -1705,23 +1705,23 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
                _ => MeasurementSuiteState.Stopping// Stopping to avoid starting new requests in ContinuousExecution loop
             };
 
-            Log.Write(() => "CancelEngineAsync...", logSource, caller: this);
+            Log.Write(() => "CancelEngineAsync...", logSource, sender: this);
             bool cancelled = await measurementTaskHandler.CancelEngineAsync().ConfigureAwait(false);
             if (cancelled == false)
                return false;
 
-            Log.Write(() => "ClearAsync...", logSource, caller: this);
+            Log.Write(() => "ClearAsync...", logSource, sender: this);
             await measurementTaskHandler.ClearAsync().ConfigureAwait(false);
 
             if (measurementTaskHandler.IsActive)
             {
-               Log.Write(() => LogMessages.SendingEndCommand, logSource, caller: this);
+               Log.Write(() => LogMessages.SendingEndCommand, logSource, sender: this);
                // The source is powered down only in AutoOff mode and never during recovery.
                bool powerDown = SourceMode == SourceMode.AutoOff && targetState != MeasurementSuiteState.Recovering;//Do not send power down if engine cancel is triggered. Power down will always be triggered by engine recovery, which is triggered by the RRC
                Task.Run(async () => await measurementTaskHandler.MeasurementCompletedAsync(powerDown).ConfigureAwait(false)).Wait();
             }
             else
-               Log.Write(() => LogMessages.SendingEndCommandSkipped, logSource, caller: this);
+               Log.Write(() => LogMessages.SendingEndCommandSkipped, logSource, sender: this);
 
             State = targetState;
             // Reports whether the handler is still active after the end command.
@@ -1730,7 +1730,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       }
       catch (TaskCanceledException tce)
       {
-         Log.Write(()=>tce.Message, logSource, LogLevel.Error, caller: this, exception: tce);
+         Log.Write(()=>tce.Message, logSource, LogLevel.Error, sender: this, exception: tce);
          return false;
       }
    }

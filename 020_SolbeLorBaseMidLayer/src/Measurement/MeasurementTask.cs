@@ -11,13 +11,12 @@ using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Helper;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.Tools.Common.Collections;
-using SolbeLor.Tools.Common.Expressions;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
 
 namespace SolbeLor.BaseMidLayer.Measurement;
 
-public abstract class MeasurementTask : IMeasurementTask, INotifyPropertyChanged
+public abstract class MeasurementTask : IMeasurementTask, INotifyPropertyChanged, IEngineTask, IDisposable
 {
     public abstract void UpdateCommandDefinition(int hardwareRevision);
 

@@ -612,8 +612,13 @@ namespace SolbeLor.BaseMidLayer.Measurement
         /// </param>
         public Task PerformInternalCalibrationAsync(Action<double> status)
         {
-            // Needs an internal calibration, and the base GetInternalCalibration returns null. The
-            // calibration runs synchronously, so the returned task is already complete.
+            // Only devices with an internal calibration (Bode 100) can run one. The calibration
+            // runs synchronously, so the returned task is already complete.
+            if (this.InternalCalibration == null)
+            {
+                return Task.FromException(new NotSupportedException(Exceptions.NotSupportedByDevice));
+            }
+
             this.InternalCalibration.RunCalibration(this, status);
             return Task.CompletedTask;
         }
@@ -627,6 +632,11 @@ namespace SolbeLor.BaseMidLayer.Measurement
         /// <exception cref="InternalCalibrationException">If no internal calibration is found.</exception>
         public Task<DateTime> LoadInternalCalibrationAsync()
         {
+            if (this.InternalCalibration == null)
+            {
+                return Task.FromException<DateTime>(new NotSupportedException(Exceptions.NotSupportedByDevice));
+            }
+
             this.InternalCalibration.LoadInternalCalibration();
             return Task.FromResult(this.InternalCalibrationDate);
         }
@@ -672,7 +682,7 @@ namespace SolbeLor.BaseMidLayer.Measurement
         private static bool CheckMeasurementSuiteState(IMeasurementResult task)
         {
             var state = task.MeasurementSuite.State;
-            return state == MeasurementSuiteState.Stopping || state == MeasurementSuiteState.Stopped || state == MeasurementSuiteState.MeasurementFailed || state == MeasurementSuiteState.MeasurementSuccessful;
+            return state == MeasurementSuiteState.Stopping || state == MeasurementSuiteState.Stopped;
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using SolbeLor.BaseCommon.ResourceLibrary;
 using SolbeLor.BaseEngine.Engine;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Helper;
-using SolbeLor.BaseMidLayer.Helper.SamplesProcessorsHelpers;
+using static SolbeLor.BaseMidLayer.Helper.SamplesProcessorsHelpers;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
 using SolbeLor.Tools.Common.Collections;

@@ -130,7 +130,7 @@ public partial class LowPassFilter : ISamplesProcessor
 	/// Entry point for filter execution. Selects the best available SIMD
 	/// strategy and dispatches to the corresponding processing path.
 	/// </summary>
-	public (bool? Success, IProcessingState? ProcessingState) Execute(MeasurementTask task, IProcessingState? previousState)
+	public (bool?, IProcessingState?) Execute(MeasurementTask task, IProcessingState? previousState)
 	{
 		// Below the switch frequency this filter is not used; the task counts as successful and
 		// the preceding state passes through unchanged.

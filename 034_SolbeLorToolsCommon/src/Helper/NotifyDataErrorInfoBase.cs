@@ -54,5 +54,19 @@ namespace SolbeLor.Tools.Common.Helper
         {
             PropertyChangedWithPriority.Raise(sender, propertyName, PropertyChanged);
         }
+
+        /// <summary>
+        /// Sets the field and raises the change of the calling property when the value differs.
+        /// </summary>
+        /// <returns>True when the value changed.</returns>
+        protected bool SetField<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+
+            field = value;
+            OnPropertyChanged(propertyName);
+            return true;
+        }
     }
 }

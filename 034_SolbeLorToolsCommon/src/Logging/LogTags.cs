@@ -22,4 +22,21 @@ namespace SolbeLor.Tools.Common.Logging
         public const string Hardware = LogTags.Hardware;
         public const string Engine = LogTags.Engine;
     }
+
+    /// <summary>
+    /// Log sources of the measurement layer's calibrations.
+    /// </summary>
+    public static class LogTopics
+    {
+        public const string Calibration = "Calibration";
+    }
+
+    /// <summary>
+    /// Log sources of the device handling (lock, release, remote devices).
+    /// </summary>
+    public static class LogGroupDefinitions
+    {
+        public const string HardwareGroup = LogTags.Hardware;
+        public const string RemoteDeviceManagementGroup = "RemoteDeviceManagement";
+    }
 }

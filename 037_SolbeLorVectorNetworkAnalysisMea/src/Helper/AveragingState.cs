@@ -3,8 +3,6 @@ using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.Tools.Common;
 using SolbeLor.Tools.Common.Helper;
-using SolbeLor.BaseMidLayer.Measurement.GainPhase;
-using SolbeLor.BaseMidLayer.Measurement.Impedance;
 using SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.PostProcessors;
 namespace SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.Helper
 {

@@ -151,6 +151,6 @@ public static class PortExtensionCalculator
         // Perform linear interpolation to calculate the cable attenuation
         return frequency.Interpolate(lowerFrequency, higherFrequency,
             sweepMode == SweepMode.VPol, cableLoss[lowerFrequency],
-            cableLoss[higherFrequency]);
+            cableLoss[higherFrequency], false);
     }
 }

@@ -59,7 +59,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.Helper
         /// remain after filtering or no crossing is found.
         /// </summary>
         public static double? FindKey(this IEnumerable<IMeasurementTask> values, double value, Func<IMeasurementTask, double?> getValue, bool xLog, bool yLog, bool isReverse,
-            bool searchLeftValue, double? resonanceFrequency, double? startKey = null, double? rangeStart = null, double? rangeEnd = null, bool searchTopDown = false,
+            bool searchLeftValue = false, double? resonanceFrequency = null, double? startKey = null, double? rangeStart = null, double? rangeEnd = null, bool searchTopDown = false,
             double? discontinuityThreshold = null)
         {
             // The range filter applies only when both bounds are given; a single bound is ignored.

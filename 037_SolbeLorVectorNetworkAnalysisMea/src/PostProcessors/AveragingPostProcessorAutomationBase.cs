@@ -4,9 +4,6 @@ using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
-using SolbeLor.BaseMidLayer.Measurement.Collections;
-using SolbeLor.BaseMidLayer.Measurement.GainPhase;
-using SolbeLor.BaseMidLayer.Measurement.Impedance;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.Helper;
 
