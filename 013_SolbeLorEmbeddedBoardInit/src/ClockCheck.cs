@@ -74,7 +74,7 @@ internal static class ClockCheck
                     do
                     {
                         Log.Write(() => "Trying to reach time server....");
-                        t = Shell.Ash(CommonBode500Definitions.OmicronNtpServer);
+                        t = Shell.Ash(CommonBode500Definitions.NtpServer);
                     }
                     while (t.ExitCode != 0);
                     // The RTC is written only if the fetched UTC time is past the reference date,

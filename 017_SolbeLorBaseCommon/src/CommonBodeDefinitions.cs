@@ -15,6 +15,13 @@ namespace SolbeLor.BaseCommon
         #region FIELDS
 
         /// <summary>
+        /// folder in which the board's data flash and run folders lie: empty on the board; the
+        /// environment variable SOLBELOR_BOARD_ROOT moves them below another folder (tests, board stand-in)
+        /// </summary>
+        public static readonly string BoardRoot =
+            Environment.GetEnvironmentVariable("SOLBELOR_BOARD_ROOT") ?? string.Empty;
+
+        /// <summary>
         /// current calibration version
         /// </summary>
         public static readonly Version InternalDeviceCalibrationVersion = new(1, 5);
@@ -230,7 +237,7 @@ namespace SolbeLor.BaseCommon
         /// pidfile which contains the current service id
         /// </summary>
         public static readonly string PidFileName =
-            "/var/run/{0}.pid";
+            BoardRoot + "/var/run/{0}.pid";
         /// <summary>
         /// This is a fixed pid file path for board init, not built from the PidFileName template.
         /// </summary>
@@ -385,7 +392,7 @@ namespace SolbeLor.BaseCommon
         /// path to linux file system of flash partition
         /// </summary>
         public static readonly
-            string PathToDataFlash = "/mnt/board_data";
+            string PathToDataFlash = BoardRoot + "/mnt/board_data";
 
         /// <summary>
         /// path to directory of linux tool scripts

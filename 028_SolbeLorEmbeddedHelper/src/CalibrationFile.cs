@@ -20,7 +20,7 @@ namespace SolbeLor.Embedded.Helper
         {
             if (!File.Exists(CommonBodeDefinitions.CalibrationFile))
             {
-                return Configuration.NoDateString;
+                return ResourceLibrary.Configuration.NoDateString;
             }
 
             // A missing element or attribute yields null, which TryParse rejects, so the caller
@@ -33,7 +33,7 @@ namespace SolbeLor.Embedded.Helper
             // other locales.
             if (!DateTime.TryParse(calibrationDate, out DateTime calDate))
             {
-                return Configuration.NoDateString;
+                return ResourceLibrary.Configuration.NoDateString;
             }
 
             // Drops any offset and fractional seconds.

@@ -70,18 +70,16 @@ public static class SettingsContainer
 	}
 
 	/// <summary>
-	/// Serializes the settings and copies the resulting file into the temp folder
+	/// Serializes the settings into a file in the temp folder (for the export)
 	/// </summary>
 	/// <param name="modal">The settings object to serialize</param>
 	/// <returns>The path of the temp file</returns>
 	public static string SerializeToTempFile(Settings modal)
 	{
-		// File.Copy without overwrite throws if the temp copy already exists, so call
-		// DeleteTempFile between uses.
+		// Written straight to the temp file: the device settings file keeps what was applied.
 		string sourceFile = Path.Combine(Path.GetTempPath(), CommonBodeDefinitions.DeviceSettingsFileName);
-		// This also overwrites the device settings file with the given object.
-		Serialize(modal);
-		System.IO.File.Copy(CommonBodeDefinitions.DeviceSettingsFile, sourceFile);
+		using (XmlWriter writer = XmlWriter.Create(sourceFile, new XmlWriterSettings { Indent = true }))
+			new XmlSerializer(typeof(Settings)).Serialize(writer, modal);
 		return sourceFile;
 	}
 

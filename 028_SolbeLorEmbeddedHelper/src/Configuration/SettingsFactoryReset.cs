@@ -18,7 +18,7 @@ public static class SettingsFactoryReset
 		Log.Write(() => Resources.LogMessageFactoryReset, "Configuration", LogLevel.Info);
 		// The hostname is reset first, then the settings are deleted; File.Delete does nothing if
 		// the file is missing, and the next load then writes defaults.
-		DeviceInformation.ResetHostname();
+		SolbeLor.Embedded.Helper.DeviceInformation.ResetHostname();
 		System.IO.File.Delete(CommonBodeDefinitions.DeviceSettingsFile);
 		FormatDataPartition.Execute();
 	}

@@ -45,7 +45,7 @@ namespace SolbeLor.Embedded.Helper.Validation
           ErrorHandling.Validation_IpHasWrongFormat,
           new List<string>
           {
-            nameof(Ipv4Settings.Ip),
+            validationContext.MemberName!,
           });
       }
 
@@ -58,7 +58,7 @@ namespace SolbeLor.Embedded.Helper.Validation
           ErrorHandling.Validation_WrongIpv4Format,
           new List<string>
           {
-            nameof(Ipv4Settings.Ip),
+            validationContext.MemberName!,
           });
       }
 
@@ -69,7 +69,7 @@ namespace SolbeLor.Embedded.Helper.Validation
           ErrorHandling.Validation_WrongIpv4Format,
           new List<string>
           {
-            nameof(Ipv4Settings.Ip),
+            validationContext.MemberName!,
           });
       }
 
@@ -79,7 +79,7 @@ namespace SolbeLor.Embedded.Helper.Validation
           ErrorHandling.Validation_IpHasWrongFormat,
           new List<string>
           {
-            nameof(Ipv4Settings.Ip),
+            validationContext.MemberName!,
           });
       }
 

@@ -164,6 +164,8 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             };
             BrightnessSourceOn = ledData.BrightnessSourceOn / 2.55;
             UseColoredButtons = DefaultSettingsDefinition.LedSettingsUseColoredButtons;
+            // The device colour already carries the power LED brightness.
+            BrightnessPowerStatus = DefaultSettingsDefinition.LedSettingsBrightnessPowerStatus;
         }
 
         /// <summary>

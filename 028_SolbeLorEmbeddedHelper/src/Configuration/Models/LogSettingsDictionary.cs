@@ -21,14 +21,14 @@ public class LogSettingsDictionary : ObservableDictionary<string, LogSettings>, 
     public LogSettingsDictionary() : base(
         new Dictionary<string, LogSettings>
         {
-            { CommonBodeDefinitions.LocalMeasurementLogName, DefaultSettingsDefinition.LocalMeasurementHostLogger },
-            { CommonBodeDefinitions.SystemConfigurationLogName, DefaultSettingsDefinition.SystemConfigurationLogger },
+            { CommonBodeDefinitions.LocalMeasurementLogName, new LogSettings(DefaultSettingsDefinition.LocalMeasurementHostLogger) },
+            { CommonBodeDefinitions.SystemConfigurationLogName, new LogSettings(DefaultSettingsDefinition.SystemConfigurationLogger) },
         })
     {
-        // The handlers are attached to shared static logger instances, so each instance holds a
-        // subscription until Dispose is called.
-        DefaultSettingsDefinition.LocalMeasurementHostLogger.PropertyChanged += Logger_PropertyChanged;
-        DefaultSettingsDefinition.SystemConfigurationLogger.PropertyChanged += Logger_PropertyChanged;
+        // Each dictionary holds its own copies of the defaults, so editing one never changes the
+        // defaults or another dictionary; each holds a subscription until Dispose is called.
+        this[CommonBodeDefinitions.LocalMeasurementLogName].PropertyChanged += Logger_PropertyChanged;
+        this[CommonBodeDefinitions.SystemConfigurationLogName].PropertyChanged += Logger_PropertyChanged;
     }
 
     /// <summary>
@@ -56,10 +56,10 @@ public class LogSettingsDictionary : ObservableDictionary<string, LogSettings>, 
     /// </summary>
     public void Dispose()
     {
-        // Only the defaults are unsubscribed; instances made with the copying constructor never
+        // Only the defaults are subscribed; instances made with the copying constructor never
         // subscribed.
-        DefaultSettingsDefinition.LocalMeasurementHostLogger.PropertyChanged -= Logger_PropertyChanged;
-        DefaultSettingsDefinition.SystemConfigurationLogger.PropertyChanged -= Logger_PropertyChanged;
+        foreach (var logSettings in Values)
+            logSettings.PropertyChanged -= Logger_PropertyChanged;
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.CompilerServices;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
-using SolbeLor.Embedded.Helper.RealTimeOperatingSystem;
 using SolbeLor.Embedded.Helper.Validation;
 
 namespace SolbeLor.Embedded.Helper.Configuration.Models
