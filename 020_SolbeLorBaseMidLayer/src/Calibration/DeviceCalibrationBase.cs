@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using SolbeLor.BaseCommon.Interfaces;
 using SolbeLor.BaseEngine.Engine.Interfaces;
+using SolbeLor.BaseEngine.Enumerations;
 using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Helper;
@@ -371,34 +372,34 @@ internal abstract class DeviceCalibrationBase : CalibrationBase, IDeviceCalibrat
         // never carry over. Example: index 5 enables the 20 dB and 5 dB stages.
         if (Dindex > 3)
         {
-            config.SourceAttenuator |= (ushort)AttenuatorStatusFlags.DDSAttenuator3;
+            config.SourceAttenuator |= (ushort)SourceAttenuator.dB20;
             Dindex -= 4;
             dAtt += D20dB;
         }
         else
         {
-            config.SourceAttenuator &= (ushort)~AttenuatorStatusFlags.DDSAttenuator3;
+            config.SourceAttenuator &= (ushort)~SourceAttenuator.dB20;
         }
 
         if (Dindex > 1)
         {
-            config.SourceAttenuator |= (ushort)AttenuatorStatusFlags.DDSAttenuator2;
+            config.SourceAttenuator |= (ushort)SourceAttenuator.dB10;
             Dindex -= 2;
             dAtt += D10dB;
         }
         else
         {
-            config.SourceAttenuator &= (ushort)~AttenuatorStatusFlags.DDSAttenuator2;
+            config.SourceAttenuator &= (ushort)~SourceAttenuator.dB10;
         }
 
         if (Dindex > 0)
         {
-            config.SourceAttenuator |= (ushort)AttenuatorStatusFlags.DDSAttenuator1;
+            config.SourceAttenuator |= (ushort)SourceAttenuator.dB5;
             dAtt += D5dB;
         }
         else
         {
-            config.SourceAttenuator &= (ushort)~AttenuatorStatusFlags.DDSAttenuator1;
+            config.SourceAttenuator &= (ushort)~SourceAttenuator.dB5;
         }
 
         // The remaining level error after the attenuators is corrected by the DAC voltage. At pOut
