@@ -12,12 +12,15 @@ public static class DirectoryHelper
 {
     /// <summary>
     /// On macOS a fixed shared path is used instead of the special-folder lookup. Elsewhere the
-    /// value comes from the runtime's CommonApplicationData mapping.
+    /// value comes from the runtime's CommonApplicationData mapping. Like the other board folders,
+    /// it lies below the folder that the environment variable SOLBELOR_BOARD_ROOT names, if set
+    /// (tests).
     /// </summary>
     public static string CommonApplicationDataFolder =>
-        RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
-            ?  "/usr/local/share"
-            : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        Path.Join(Environment.GetEnvironmentVariable("SOLBELOR_BOARD_ROOT"),
+                  RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
+                      ?  "/usr/local/share"
+                      : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
 
     public static void CreateDirectoryAllAccessRights(string path)
     {
