@@ -49,7 +49,7 @@ public static class BaseUsbNotifier
                 {
                     // A WMI start failure is logged and swallowed, leaving the application running
                     // without USB events.
-                    Log.Write(() => Exceptions.UnhandledException, "Engine", LogLevel.Error, e: e);
+                    Log.Write(() => Exceptions.UnhandledException, "Engine", LogLevel.Error, exception: e);
                 }
             }
         }

@@ -94,6 +94,38 @@ internal abstract class EmbeddedEngine<TDevice, TCommandDefinition> : EngineBase
 
     protected abstract List<TCommandDefinition>? GetMeasurementCompletedConfig(bool powerDown);
 
+    /// <summary>
+    /// Writes the source-off commands of the last queued command in one block and reads the source
+    /// state back from the device status.
+    /// </summary>
+    protected override bool SwitchSourceOff()
+    {
+        var sourceOffCommands = GetMeasurementCompletedConfig(true);
+        if (sourceOffCommands is not { Count: > 0 })
+        {
+            Log.Write(() => LogMessages.NoPowerDownConfigAvailable, LogSource, LogLevel.Warning);
+            return false;
+        }
+
+        // Up to 64 bytes per command, as in the command pool.
+        Span<byte> commandBuffer = new byte[64 * sourceOffCommands.Count];
+        var length = 0;
+        foreach (var command in sourceOffCommands)
+        {
+            length += command.PrepareCommand(commandBuffer[length..]);
+        }
+
+        if (!EngineCommands.WriteMeasurementCommand(commandBuffer[..length]))
+        {
+            Log.Write(() => LogMessages.CouldNotWritePowerDownConfig, LogSource, LogLevel.Warning);
+            return false;
+        }
+
+        LastCommandQueued = sourceOffCommands[^1];
+        IsPowerOn = ReadSourceState();
+        return !IsPowerOn;
+    }
+
     private bool ReadSourceState()
     {
         var getStatusCommand = new GetStatusCommand();

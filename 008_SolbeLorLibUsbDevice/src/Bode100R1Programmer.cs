@@ -51,7 +51,7 @@ namespace SolbeLor.LibUsbDevice
                 // Set before programming begins, so a re-entrant call from DeviceAdded cannot
                 // restart the full sequence.
                 areAllDevicesProgrammed = true;
-                Engine.EngineBase.DeviceAdded += (_, _) =>
+                BaseEngine.Engine.EngineBase.DeviceAdded += (_, _) =>
                 {
                     // A zero timeout skips device-added events while another handler holds the
                     // lock, rather than queueing them. Tasks started from here are not awaited.

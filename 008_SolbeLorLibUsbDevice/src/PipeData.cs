@@ -7,10 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LibUsbDotNet.Main;
 using SolbeLor.BaseCommon;
-using SolbeLor.BaseCommon.Engine.Interfaces;
 using SolbeLor.BaseCommon.ResourceLibrary;
-using SolbeLor.BaseCommon.Extensions;
-using SolbeLor.BaseCommon.Helper;
 using SolbeLor.BaseEngine.Engine;
 using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseEngine.Extensions;
@@ -74,7 +71,7 @@ internal class PipeData: IDisposable
 			}, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 		
 
-		Log.Write(() => LogMessages.DataCollectorStarted, logSource, this);
+		Log.Write(() => LogMessages.DataCollectorStarted, logSource, sender: this);
 	}
 	public void Stop()
 	{

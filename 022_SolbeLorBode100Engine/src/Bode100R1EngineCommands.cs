@@ -13,6 +13,7 @@ namespace SolbeLor.Bode100.Engine
     using SolbeLor.BaseEngine.Enumerations;
     using SolbeLor.LibUsbDevice;
     using SolbeLor.LibUsbDevice.Interfaces;
+    using SolbeLor.Tools.Common.Devices;
     using SolbeLor.Tools.Common.Logging;
 
     [ExcludeFromCodeCoverage]

@@ -67,7 +67,7 @@ internal class Bode500Engine<TDevice> : EmbeddedEngine<TDevice, Bode500CommandDe
         // command without counting as a measurement.
         offMoveCommand.CommandIndex = InvalidCommandIndex;
         // Twice the minimum time places the command behind the end of the last command.
-        offMoveCommand.CommandTime = CommonDefinitions.MinCommandTime * 2;
+        offMoveCommand.CommandTime = (uint)(CommonDefinitions.MinCommandTime * 2);
         commandList.Add(offMoveCommand);
         if (powerDown && this.LastCommandQueued is not null)
         {

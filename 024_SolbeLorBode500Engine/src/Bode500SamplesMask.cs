@@ -46,7 +46,7 @@ internal unsafe class Bode500SamplesMask : IEmbeddedMeasurementSamplesMask
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool CheckSamplesBlockLength(in ReadOnlySequence<byte> samplesBlock)
     {
-        return samplesBlock.Length == MeasurementBlockSize;
+        return samplesBlock.Length == CommonBode500Definitions.MeasurementBlockSize;
     }
 
     /// <inheritdoc />
@@ -74,7 +74,7 @@ internal unsafe class Bode500SamplesMask : IEmbeddedMeasurementSamplesMask
         // raised.
         if (currentPackageIndex > 0 && currentPackageIndex != this.expectedPackageIndex)
         {
-            Log.Write(() => $"{nameof(this.expectedPackageIndex)}: {currentPackageIndex} != {this.expectedPackageIndex}", LogCategories.DataCollector, LogLevel.Error, sourceMemberName: nameof(LoadSamplesBlock));
+            Log.Write(() => $"{nameof(this.expectedPackageIndex)}: {currentPackageIndex} != {this.expectedPackageIndex}", LogCategories.DataCollector, LogLevel.Error, method: nameof(LoadSamplesBlock));
             this.BlockError = CorruptSampleBlockReason.WrongOrder;
         }
 
@@ -90,7 +90,7 @@ internal unsafe class Bode500SamplesMask : IEmbeddedMeasurementSamplesMask
         var channel1Count = *(dataPointer + 7) * 2; // *2 - switching from word to byte
         if (channel1Count > this.valuesBuffer.Length)
         {
-            Log.Write(() => $"{nameof(channel1Count)}: {channel1Count} > {this.valuesBuffer.Length}", LogCategories.DataCollector, LogLevel.Error, sourceMemberName: nameof(LoadSamplesBlock));
+            Log.Write(() => $"{nameof(channel1Count)}: {channel1Count} > {this.valuesBuffer.Length}", LogCategories.DataCollector, LogLevel.Error, method: nameof(LoadSamplesBlock));
             // An oversized count is clamped rather than rejected, so the block is still returned
             // with BlockError unchanged.
             channel1Count = this.valuesBuffer.Length;
@@ -98,8 +98,7 @@ internal unsafe class Bode500SamplesMask : IEmbeddedMeasurementSamplesMask
 
         fixed (double* valuesPtr = this.valuesBuffer)
         {
-            (dataPointer + 8)
-                .ConvertToDouble(valuesPtr, channel1Count);
+            BufferListenerExtensions.ConvertToDouble(dataPointer + 8, valuesPtr, channel1Count);
         }
 
         currentCommandAdcValues = new Span<double>(this.valuesBuffer, 0, channel1Count);

@@ -23,7 +23,6 @@ using BaseEngine.Engine;
 using BaseEngine.Engine.Interfaces;
 using BaseEngine.Enumerations;
 using Commands;
-using Enumerations;
 using FileResources;
 using global::SolbeLor.EmbeddedDevice.Helper;
 using Interfaces;
@@ -31,7 +30,6 @@ using Iot.Device.CpuTemperature;
 using Iot.Device.Lm75;
 using Iot.Device.Rtc;
 using Results;
-using SolbeLor.Tools.Common.Exceptions;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Devices;
@@ -42,7 +40,7 @@ using BaseCommon.Enumerations;
 /// Implements the <see cref="SolbeLor.EmbeddedDevice.Interfaces.IEmbeddedDevice" />
 /// </summary>
 /// <seealso cref="SolbeLor.EmbeddedDevice.Interfaces.IEmbeddedDevice" />
-internal class Bode500R1Device : IEmbeddedDevice
+internal class Bode500R1Device : IEmbeddedDevice, IDevice<Bode500R1Device>
 {
     #region Static Fields
 
@@ -264,13 +262,13 @@ internal class Bode500R1Device : IEmbeddedDevice
         };
         this.commandFiFoOverflowHandler = (_, e) =>
         {
-            Log.Write(() => $"{nameof(ResourcesText.CommandFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
+            Log.Write(() => $"{nameof(CorruptSampleBlockReason.CommandFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
             this.Engine?.RaiseCorruptSamplesError(CorruptSampleBlockReason.CommandFiFoOverflow, () => Exceptions.CommandFiFoOverflow);
         };
         this.dataFiFoOverflowHandler = (_, e) =>
         {
-            Log.Write(() => $"{nameof(ResourcesText.AdcFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
-            this.Engine?.RaiseCorruptSamplesError(CorruptSampleBlockReason.DataFiFoOverflow, () => Exceptions.CommandFiFoOverflow);
+            Log.Write(() => $"{nameof(CorruptSampleBlockReason.AdcFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
+            this.Engine?.RaiseCorruptSamplesError(CorruptSampleBlockReason.DataFiFoOverflow, () => Exceptions.AdcFifoOverflow);
         };
         this.ledErrorHandler = (_, e) =>
         {
@@ -544,7 +542,7 @@ internal class Bode500R1Device : IEmbeddedDevice
             {
                 try
                 {
-                    (double newCpuTemperature, double newTemperature2, double newTemperature1) = this.ReadSensorTemperatures();
+                    (double newCpuTemperature, double newTemperature1, double newTemperature2) = this.ReadSensorTemperatures();
 
                     if (Math.Abs(newCpuTemperature - this.cpuTemperature) < 0.1
                         && Math.Abs(newTemperature1 - this.temperature1) < 0.1
@@ -696,7 +694,6 @@ internal class Bode500R1Device : IEmbeddedDevice
         this.commandFiFoOverflowPin = null;
         this.dataFiFoOverflowPin = null;
         this.ledErrorPin = null;
-        GpioController?.Dispose();
 
         Log.Write(() => $"{nameof(Bode500R1Device)} -> {nameof(this.Dispose)}={disposing}", DebugLogLevel);
         // When called from the finalizer, only the native resources are released, and the managed

@@ -24,7 +24,7 @@ namespace SolbeLor.EmbeddedDevice
     /// <summary>
     ///     Test device instance to be used when no hardware device can be connected.
     /// </summary>
-    internal class Bode500TestDevice : IEmbeddedDevice
+    internal class Bode500TestDevice : IEmbeddedDevice, BaseEngine.Engine.Interfaces.IDevice<Bode500TestDevice>
     {
         /// <summary>
         /// Scales the 10-bit step-rate field into the synthetic signal amplitude; the maximum field
@@ -248,10 +248,8 @@ namespace SolbeLor.EmbeddedDevice
                 var command = data[i..(i + CommonBode500Definitions.MeasurementQueueSize)];
                 var bytes = command.ToArray();
                 lastMeasurementCommand = new Memory<byte>(bytes);
-                fixed (byte* ptr = &data.GetPinnableReference())
+                fixed (byte* ptr = bytes)
                 {
-                    // These fields are read at fixed offsets from the start of data, so every
-                    // slice reuses the first command's parameters.
                     var reportRate = *(ushort*)(ptr + 1);
                     var blockLength = *(uint*)(ptr + 3);
                     byte* mptr = ptr + 7;
@@ -288,8 +286,11 @@ namespace SolbeLor.EmbeddedDevice
                                 // frequency, which gives a sine whose rate follows the requested
                                 // frequency.
                                 var signal = (int)(sinusValues[(int)(((k + j) * frequencyStart) % sinusValues.Length)] * sourceLevel);
+                                // Two 3-byte values; the second is written in two parts so that
+                                // the last pair ends at the end of the block.
                                 *(int*)(sptr + pos) = signal >> 8;
-                                *(int*)(sptr + pos + 3) = signal >> 8;
+                                *(ushort*)(sptr + pos + 3) = (ushort)(signal >> 8);
+                                *(sptr + pos + 5) = (byte)(signal >> 24);
                             }
                         }
 
@@ -330,25 +331,24 @@ namespace SolbeLor.EmbeddedDevice
                         lastMeasurementCommand[8..31].Span.CopyTo(pos);
                     }
 
-                    // Writes the FIFO counts at offset 26 of the request's own memory, and the
-                    // reply is a copy made before this point.
-                    fixed (byte* sptr = &data[2 + 24])
+                    // The FIFO counts go to offset 31 of the reply, where GetStatusCommand reads
+                    // them.
+                    fixed (byte* sptr = &result[31])
                     {
                         *(int*)sptr = dataBuffer.Count;
                         *(short*)(sptr + 4) = commandCount;
                     }
 
-                    // Needs the command byte plus 8 LED bytes before copying into the status reply
-                    // at offset 32.
-                    if (ledState.Length > 8)
+                    // The LED bytes after the command byte go to offset 37 of the reply.
+                    if (ledState.Length > LedData.Length)
                     {
-                        ledState[1..9].Span.CopyTo(pos[32..]);
+                        ledState[1..(LedData.Length + 1)].Span.CopyTo(result[37..]);
                     }
 
-                    // Needs the command byte plus 4 offset bytes before copying into the status
-                    // reply at offset 40.
+                    // The two offsets after the command byte go to offset 49 of the reply, where
+                    // SourceOffset2 and SourceOffset3 are read.
                     if (sourceOffsetState.Length > 4)
-                        sourceOffsetState[1..5].Span.CopyTo(pos[40..]);
+                        sourceOffsetState[1..5].Span.CopyTo(result[49..]);
                     break;
                 }
                 case (byte)EmbeddedCommandCodes.SetHardwareResetState:

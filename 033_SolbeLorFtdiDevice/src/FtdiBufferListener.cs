@@ -7,7 +7,8 @@ using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseEngine.Extensions;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
-using LogMessages = SolbeLor.Tools.Common.ResourceLibrary.LogMessages;
+
+using SolbeLor.FtdiDevice.FtdiWin;
 
 namespace SolbeLor.FtdiDevice;
 

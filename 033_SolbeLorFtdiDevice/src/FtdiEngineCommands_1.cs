@@ -8,6 +8,8 @@ using SolbeLor.BaseEngine.Enumerations;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
 
+using SolbeLor.FtdiDevice.FtdiWin;
+
 namespace SolbeLor.FtdiDevice;
 
 internal abstract partial class FtdiEngineCommands<TDevice> : IEngineCommands

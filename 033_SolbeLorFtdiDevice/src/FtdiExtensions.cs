@@ -1,6 +1,6 @@
 using System;
 using SolbeLor.BaseEngine.Engine;
-using SolbeLor.FtdiDevice.CustomException;
+using SolbeLor.FtdiDevice.FtdiWin;
 
 namespace SolbeLor.FtdiDevice;
 

@@ -11,6 +11,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
+using SolbeLor.FtdiDevice.FtdiWin;
+
 namespace SolbeLor.FtdiDevice;
 
 [ExcludeFromCodeCoverage]

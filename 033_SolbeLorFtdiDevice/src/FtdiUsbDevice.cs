@@ -12,8 +12,9 @@ using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseEngine.Enumerations;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.Tools.ResourceLibrary;
 using static System.String;
+
+using SolbeLor.FtdiDevice.FtdiWin;
 
 namespace SolbeLor.FtdiDevice;
 
@@ -187,7 +188,7 @@ internal abstract class FtdiUsbDevice<TDevice> : IDevice<TDevice>
     /// </summary>
     protected virtual IFtdiDevice GetIFdtiDevice()
     {
-        return RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? new FtdiWin() : new FtdiLinux();
+        return RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? new FtdiWin.FtdiWin() : new FtdiLinux();
     }
 
     /// <summary>

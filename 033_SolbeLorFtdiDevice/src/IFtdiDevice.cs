@@ -4,6 +4,8 @@ using System.Threading;
 using SolbeLor.BaseCommon;
 using SolbeLor.Tools.Common.Devices;
 
+using SolbeLor.FtdiDevice.FtdiWin;
+
 namespace SolbeLor.FtdiDevice;
 
 /// <summary>

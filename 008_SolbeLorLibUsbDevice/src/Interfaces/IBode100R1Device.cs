@@ -1,5 +1,4 @@
 using System;
-using SolbeLor.BaseCommon.Engine.Interfaces;
 
 namespace SolbeLor.LibUsbDevice.Interfaces;
 

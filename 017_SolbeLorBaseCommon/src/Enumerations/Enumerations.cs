@@ -38,6 +38,12 @@ public enum DeviceConnectionType
     Ethernet             = 4,
     EthernetViaUsb       = 8,
     Virtual              = 128,
+    // Other names of the same connections, as the device layer calls them.
+    UsbWcid              = Usb,
+    LibUsbDotNet         = Usb,
+    Embedded             = Internal,
+    Offline              = Virtual,
+    Simulation           = Virtual,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.

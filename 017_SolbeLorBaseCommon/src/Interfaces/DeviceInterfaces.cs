@@ -22,6 +22,13 @@ internal interface IStartable
 }
 
 /// <summary>
+/// A part that is started, stopped and released, such as a device's buffer listener.
+/// </summary>
+internal interface IStartStopable : IStartable, IStopable, IDisposable
+{
+}
+
+/// <summary>
 /// Contract for one device family; Init takes an optional serial number, null by default.
 /// </summary>
 internal interface IDevice

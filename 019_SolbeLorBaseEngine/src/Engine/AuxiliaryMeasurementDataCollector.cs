@@ -27,7 +27,7 @@ internal class AuxiliaryMeasurementDataCollector<TDevice> : DataCollectorBase<TD
 
     protected void TransformAuxMeasurement(in ReadOnlySequence<byte> samplesData)
     {
-        Log.Write(() => LogMessages.AuxiliaryBufferBlockReceived, source: "Data-Collector", instance: this);
+        Log.Write(() => LogMessages.AuxiliaryBufferBlockReceived, source: "Data-Collector", sender: this);
         //abort collector if commanded
         if (Engine.CancellationToken.IsCancellationRequested)
         {

@@ -12,5 +12,12 @@ public enum CorruptSampleBlockReason
     CommandFiFoOverflow = 0x00000008,
     InvalidCommandRaised = 0x00000100,
     DataIndexMismatch = 0x00000200,
+    PackageNotReceived = 0x00000400,
+    WrongOrder = 0x00000800,
+    InvalidTask = 0x00001000,
     DeviceConnectionLost = 0x00002000,
+
+    // Other names of the same reasons, as the devices report them.
+    InvalidCommand = InvalidCommandRaised,
+    DataFiFoOverflow = AdcFiFoOverflow,
 }

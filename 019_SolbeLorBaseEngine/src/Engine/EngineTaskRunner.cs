@@ -56,7 +56,7 @@ namespace SolbeLor.BaseEngine.Engine
             catch (Exception e)
             {
                 Log.Write(() => Exceptions.UnhandledException,
-                          Log.Sources.Engine,
+                          LogTags.Engine,
                           LogLevel.Critical,
                           exception: new Exception(name, e));
                 if (engine!.IsActive)
@@ -127,7 +127,7 @@ namespace SolbeLor.BaseEngine.Engine
         private void ProcessTask(EngineTask task)
         {
             Log.Write(() => $"{nameof(EngineTaskRunner)}.{nameof(ProcessTask)}: {task.Name}",
-                      Log.Sources.Engine,
+                      LogTags.Engine,
                       LogLevel.Trace,
                       this);
 
@@ -148,7 +148,7 @@ namespace SolbeLor.BaseEngine.Engine
                 var exception = new Exception(task.Name, e);
 
                 Log.Write(() => Exceptions.UnhandledException,
-                          Log.Sources.Engine,
+                          LogTags.Engine,
                           LogLevel.Critical,
                           this,
                           exception);

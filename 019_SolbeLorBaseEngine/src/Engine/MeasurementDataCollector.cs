@@ -246,7 +246,7 @@ internal class MeasurementDataCollector<TDevice> : DataCollectorBase<TDevice>
 
         SamplesReady?.Invoke(this, task);
         Log.Write(() => $"{nameof(SamplesReady)} @ {currentTask.CommandIndex}",
-                  Log.Sources.Hardware);
+                  LogTags.Hardware);
 
         // Cleared so the next block must pick a new task from the queue.
         currentTask = null;
@@ -259,7 +259,7 @@ internal class MeasurementDataCollector<TDevice> : DataCollectorBase<TDevice>
                   LogLevel.Warning,
                   this);
 
-        var logMessage = reason switch
+        Func<string> logMessage = reason switch
                          {
                              CorruptSampleBlockReason.AdcFiFoOverflow => () =>
                                  ResourceLibrary.Exceptions.AdcFifoOverflow,

@@ -9,7 +9,13 @@ namespace SolbeLor.BaseEngine.Enumerations
     {
         Removing,
         Removed,
-        KeepAliveTimeout
+        KeepAliveTimeout,
+
+        // Other names of the same states, as the parts call them.
+        Remove = Removing,
+        Exit = Removed,
+        UsbDetached = Removed,
+        Expired = KeepAliveTimeout
     }
 
 
@@ -20,7 +26,32 @@ namespace SolbeLor.BaseEngine.Enumerations
         Success,
         FirmwareDownloadFailed,
         WrongFirmwareFile,
-        Canceled
+        Canceled,
+        ProgrammingDeviceError,
+        Timeout,
+        FpgaIsNotResponding,
+        FirmwareIsAlreadyThere,
+        EngineErrorFirmwareCopyFailed,
+        EngineErrorHexReadFailed,
+        EngineErrorUsbHandoffFailed,
+        NotSupportedDeviceType,
+        ArgumentNull,
+
+        /// <summary>Programmed; the download is to be verified by CheckFirmwareDownload.</summary>
+        ShouldVerify,
+
+        // Other names of the same results, as the device families report them.
+        Ok = Success,
+        NoError = Success,
+        Ready = Success,
+        FirmwareProgramOk = Success,
+        EngineAlreadyInUsbExecutionMode = Success,
+        SUCCESS_SKIPPED = Success,
+        EngineSuccess = ShouldVerify,
+        CanceledByUser = Canceled,
+        ABORTED = Canceled,
+        UpdateAborted = Canceled,
+        ProgrammingAborted = Canceled
     }
 
     /// <summary>
@@ -39,6 +70,8 @@ namespace SolbeLor.BaseEngine.Enumerations
     internal enum PurgeMode
     {
         PurgeByReading = 0,
-        PurgeByPurging = 1
+        PurgeByPurging = 1,
+        Read = PurgeByReading,
+        UsePurgeMethod = PurgeByPurging
     }
 }

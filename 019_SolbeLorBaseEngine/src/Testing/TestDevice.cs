@@ -65,7 +65,7 @@ namespace SolbeLor.BaseEngine.Testing
         public void LogDeviceStatus(LogLevel logLevel)
         {
             Log.Write(() => $"{"DeviceType"}: {DeviceType}, {"VendorId"}: 0x{VendorId:X}, {"ProductId"}: 0x{ProductId:X}",
-                BaseCommon.Common.Hardware, logLevel, this);
+                LogTags.Hardware, logLevel, this);
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace SolbeLor.BaseEngine.Testing
         public void SimulateMeasurement(TestEngineTask task)
         {
             Log.Write(() => $"{nameof(SimulateMeasurement)} @ {task.CommandDefinition?.CommandIndex} [{MeasurementQueue.InputCount}]",
-                BaseCommon.Common.Engine, LogLevel.Debug, this);
+                LogTags.Engine, LogLevel.Debug, this);
 
             // Reset swaps in a new block, but items already posted to the old one still run. The
             // reference check drops them. Dropped tasks never raise SamplesReady, so anyone
@@ -77,7 +77,7 @@ namespace SolbeLor.BaseEngine.Testing
             if (task.MeasurementQueue != this.MeasurementQueue || DoNotProcessTasks || CancellationToken.IsCancellationRequested)
             {
                 Log.Write(() => $"{nameof(SimulateMeasurement)} @ {task.CommandDefinition?.CommandIndex}: {task.MeasurementQueue != this.MeasurementQueue} | {DoNotProcessTasks} | {CancellationToken.IsCancellationRequested} [{MeasurementQueue.InputCount}]",
-                    BaseCommon.Common.Engine, LogLevel.Debug, this);
+                    LogTags.Engine, LogLevel.Debug, this);
                 return;
             }
 
@@ -87,7 +87,7 @@ namespace SolbeLor.BaseEngine.Testing
                 task.CommandDefinition.CommandIndex > CommonDefinitions.MaxCommandIndex)
             {
                 Log.Write(() => $"{nameof(SimulateMeasurement)} @ {task.CommandDefinition?.CommandIndex}... [{this.MeasurementQueue.InputCount}]",
-                    BaseCommon.Common.Engine, LogLevel.Debug, this);
+                    LogTags.Engine, LogLevel.Debug, this);
                 return;
             }
 
@@ -96,7 +96,7 @@ namespace SolbeLor.BaseEngine.Testing
             if (IsPowerOn != (task.CommandDefinition as IUsbChipCommandDefinition)?.DdsPowerOn)
             {
                 Log.Write(() => $"{LogMessages.TurningSourceOn}: {(task.CommandDefinition as IUsbChipCommandDefinition)?.DdsPowerOn == true}",
-                    BaseCommon.Common.Engine, LogLevel.Extended, this);
+                    LogTags.Engine, LogLevel.Extended, this);
                 IsPowerOn = (task.CommandDefinition as IUsbChipCommandDefinition)?.DdsPowerOn == true;
             }
 
@@ -104,7 +104,7 @@ namespace SolbeLor.BaseEngine.Testing
             // duration.
             Stopwatch watch = Stopwatch.StartNew();
             Log.Write(() => $"{nameof(SimulateMeasurement)} @ {task.CommandDefinition.CommandIndex}: {task.CommandDefinition.CommandTime} [{MeasurementQueue.InputCount}]",
-                BaseCommon.Common.Engine, LogLevel.Debug, this);
+                LogTags.Engine, LogLevel.Debug, this);
 
             Sample[] generatedSamples = SamplesGenerator.GenerateSamples(task.CommandDefinition, SamplingRate, DeviationGain, DeviationPhase);
 
@@ -178,13 +178,13 @@ namespace SolbeLor.BaseEngine.Testing
             watch.Stop();
             Log.Write(() => $"Simulated measurement @ {task.CommandDefinition.CommandIndex} ({task.CommandDefinition.CommandTime} samples): {watch.Elapsed.TotalMilliseconds} ms " +
                 $"[{receivedSamplesCount} vs. {engineTask.RequestedSamplesCount}]  [{MeasurementQueue.InputCount}]",
-                BaseCommon.Common.Engine, LogLevel.Debug, this);
+                LogTags.Engine, LogLevel.Debug, this);
 
             // Raised on the queue's worker thread after both counters are stored. It fires even
             // when no sample was stored.
             this.SamplesReady?.Invoke(this, engineTask);
             Log.Write(() => $"{nameof(SimulateMeasurement)} @ {task.CommandDefinition?.CommandIndex} DONE [{MeasurementQueue.InputCount}]",
-                BaseCommon.Common.Engine, LogLevel.Debug, this);
+                LogTags.Engine, LogLevel.Debug, this);
         }
 
         public event EventHandler IsProgrammedChanged;
@@ -237,7 +237,7 @@ namespace SolbeLor.BaseEngine.Testing
             // Post returns false once ShutDown has completed the block; the result is only logged.
             bool result = this.MeasurementQueue.Post(testEngineTask);
             Log.Write(() => $"{nameof(SendMeasureCommand)} @ {commandDefinition?.CommandIndex}: {result} [{MeasurementQueue.InputCount}]",
-                BaseCommon.Common.Engine, LogLevel.Debug, this);
+                LogTags.Engine, LogLevel.Debug, this);
         }
 
         public void FlushMeasureCommands() { }
@@ -251,14 +251,14 @@ namespace SolbeLor.BaseEngine.Testing
             }
 
             Log.Write(() => TestEngineCommandReset,
-                BaseCommon.Common.MeasurementSuite, LogLevel.Extended, this);
+                LogTags.MeasurementSuite, LogLevel.Extended, this);
 
             // A fresh block. Tasks still pending in the old one are discarded by the reference
             // check in SimulateMeasurement.
             PrepareMeasurementQueue();
 
             Log.Write(() => TestEngineDataReset,
-                BaseCommon.Common.MeasurementSuite, LogLevel.Extended, this);
+                LogTags.MeasurementSuite, LogLevel.Extended, this);
         }
 
         public void RaiseCorruptSamplesError(CorruptSampleBlockReason reason, Func<string> logMessage)
@@ -314,7 +314,7 @@ namespace SolbeLor.BaseEngine.Testing
 
         public void MeasurementCompleted(bool powerDown)
         {
-            Log.Write(() => "powerDownDevice: " + powerDown, BaseCommon.Common.MeasurementSuite, LogLevel.Extended, this);
+            Log.Write(() => "powerDownDevice: " + powerDown, LogTags.MeasurementSuite, LogLevel.Extended, this);
 
             // Passing false leaves the source on. IsSourceOnChanged is raised either way.
             IsPowerOn = !powerDown;
@@ -400,7 +400,7 @@ namespace SolbeLor.BaseEngine.Testing
             this.CancellationToken.Register(() =>
             {
                 Log.Write(() => LogMessages.EngineTokenCanceled,
-                    BaseCommon.Common.Engine, LogLevel.Error, this);
+                    LogTags.Engine, LogLevel.Error, this);
                 EngineCancelled?.Invoke(this, EventArgs.Empty);
             });
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SolbeLor.BaseEngine.Engine;
 using SolbeLor.BaseEngine.Engine.Interfaces;
+using SolbeLor.BaseEngine.Enumerations;
 
 namespace SolbeLor.BaseEngine.Testing;
 
@@ -73,17 +74,17 @@ internal class TestSamplesGenerator
         var ch1Magnitude = config.SourceDdsDacSignalLevel * SourceLevelFactor;
 
         // Each source attenuator flag divides the level by the linear magnitude of 5, 10 or 20 dB.
-        if ((config.SourceAttenuator & AttenuatorFlags.Fixed5Db) != 0)
+        if ((config.SourceAttenuator & (ushort)SourceAttenuator.dB5) != 0)
         {
             ch1Magnitude /= Db5Mag;
         }
 
-        if ((config.SourceAttenuator & AttenuatorFlags.Modular2Db) != 0)
+        if ((config.SourceAttenuator & (ushort)SourceAttenuator.dB10) != 0)
         {
             ch1Magnitude /= Db10Mag;
         }
 
-        if ((config.SourceAttenuator & AttenuatorFlags.Modular1Db) != 0)
+        if ((config.SourceAttenuator & (ushort)SourceAttenuator.dB20) != 0)
         {
             ch1Magnitude /= Db20Mag;
         }

@@ -10,7 +10,7 @@ namespace SolbeLor.Bode100.Engine.Default
     /// </summary>
     internal static class Bode100DefaultMemory
     {
-        public static byte[] DefaultMemory(IEngine engine, uint? deviceRevision)
+        public static byte[] DefaultMemory(IEngine engine, uint? deviceRevision = null)
         {
             var rtn = new byte[engine.Flash.Length];
 

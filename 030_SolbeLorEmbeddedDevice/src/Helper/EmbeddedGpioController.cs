@@ -51,7 +51,7 @@ namespace SolbeLor.EmbeddedDevice.Helper
                                                                              // The controller is bound to the chip's driver, so
                                                                              // it must be disposed before that driver.
                                                                              GpioController controller = openControllers.GetOrAdd(chipId, (_) =>
-                                                                                                                                  new GpioController(PinNumberingScheme.Logical, driver));
+                                                                                                                                  new GpioController(driver));
                                                                              EmbeddedGpioPin gpioPin = new EmbeddedGpioPin(gpioBank, ioPin, mode, controller, this);
                                                                              return gpioPin;
                                                                          });

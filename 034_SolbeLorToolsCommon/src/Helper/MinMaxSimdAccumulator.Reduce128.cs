@@ -9,7 +9,7 @@ public ref partial struct MinMaxSimdAccumulator
     ///     128-bit vector reduced horizontally (2 doubles -> 1 min)
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static double ReduceMin128(Vector128<double> vector, double seed)
+    internal static double ReduceMin128(Vector128<double> vector, double seed)
     {
         return Math.Min(seed, Math.Min(vector.GetElement(0), vector.GetElement(1)));
     }
@@ -18,7 +18,7 @@ public ref partial struct MinMaxSimdAccumulator
     ///     128-bit vector reduced horizontally (2 doubles -> 1 max)
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static double ReduceMax128(Vector128<double> vector, double seed)
+    internal static double ReduceMax128(Vector128<double> vector, double seed)
     {
         return Math.Max(seed, Math.Max(vector.GetElement(0), vector.GetElement(1)));
     }

@@ -101,5 +101,13 @@ namespace SolbeLor.Tools.Common.Logging
             }
 
         }
+
+        /// <summary>
+        /// Writes to the generic source; for callers that name only the level.
+        /// </summary>
+        public static void Write(Func<string> message, LogLevel level, Exception exception = null, [CallerMemberName] string method = null, [CallerFilePath] string filePath = null, [CallerLineNumber] int lineNumber = 0)
+        {
+            Write(message, "Generic", level, null, exception, method, filePath, lineNumber);
+        }
     }
 }

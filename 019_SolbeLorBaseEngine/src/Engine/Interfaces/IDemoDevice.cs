@@ -39,4 +39,13 @@ namespace SolbeLor.BaseEngine.Engine.Interfaces
 
         void RemoveDeviceConfiguration();
     }
+
+    /// <summary>
+    /// A simulated device that its engine opens like a real one.
+    /// </summary>
+    internal interface IDemoDevice<out TDeviceConfiguration, in TDevice> : IDemoDevice<TDeviceConfiguration>, IDevice<TDevice>
+        where TDeviceConfiguration : IDemoDeviceConfiguration
+        where TDevice : class, IDevice<TDevice>
+    {
+    }
 }

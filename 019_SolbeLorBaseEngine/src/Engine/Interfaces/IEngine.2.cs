@@ -34,4 +34,13 @@ namespace SolbeLor.BaseEngine.Engine.Interfaces
         /// </summary>
         void RaiseCorruptSamplesError(CorruptSampleBlockReason reason, Func<string> logMessage);
     }
+
+    /// <summary>
+    /// An engine on its device and command type, as the engine bases implement it.
+    /// </summary>
+    internal interface IEngine<out TDevice, out TCommandDefinition> : IEngine<TDevice>, IInternalEngine<TCommandDefinition>
+        where TDevice : class, IDevice
+        where TCommandDefinition : ICommandDefinition
+    {
+    }
 }
