@@ -1,23 +1,33 @@
-// The parts name the log source constants under several names; all of them are this class.
-global using LogCategory = SolbeLor.Tools.Common.Logging.LogTags;
+// The parts name the log sources under several names; these are LogTags.
 global using LogCategories = SolbeLor.Tools.Common.Logging.LogTags;
 global using LogConstants = SolbeLor.Tools.Common.Logging.LogTags;
 global using LogSubject = SolbeLor.Tools.Common.Logging.LogTags;
 global using LogSources = SolbeLor.Tools.Common.Logging.LogTags;
 
-namespace SolbeLor.Tools.Common.Logging;
-
-/// <summary>
-/// Log sources (the category of a log entry) shared by the parts.
-/// </summary>
-public static class LogTags
+namespace SolbeLor.Tools.Common.Logging
 {
-    public const string Generic = "Generic";
-    public const string Engine = "Engine";
-    public const string Hardware = "Hardware";
-    public const string DataCollector = "Data-Collector";
-    public const string MeasurementSuite = "MeasurementSuite";
-    public const string Configuration = "Configuration";
-    public const string WebInterface = "WebInterface";
-    public const string BoardInit = "BoardInit";
+    /// <summary>
+    /// Log sources (the source argument of <see cref="Log.Write"/>) shared by the parts.
+    /// </summary>
+    public static class LogTags
+    {
+        public const string Generic = "Generic";
+        public const string Configuration = "Configuration";
+        public const string Hardware = "Hardware";
+        public const string Engine = "Engine";
+        public const string WebInterface = "WebInterface";
+        public const string BoardInit = "BoardInit";
+        public const string DataCollector = "Data-Collector";
+        public const string MeasurementSuite = "MeasurementSuite";
+    }
+
+    /// <summary>
+    /// Log sources of the device parts.
+    /// </summary>
+    public static class LogCategory
+    {
+        public const string Generic = LogTags.Generic;
+        public const string Hardware = LogTags.Hardware;
+        public const string Engine = LogTags.Engine;
+    }
 }
