@@ -262,12 +262,12 @@ internal class Bode500R1Device : IEmbeddedDevice, IDevice<Bode500R1Device>
         };
         this.commandFiFoOverflowHandler = (_, e) =>
         {
-            Log.Write(() => $"{nameof(CorruptSampleBlockReason.CommandFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
+            Log.Write(() => $"{nameof(ResourcesText.CommandFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
             this.Engine?.RaiseCorruptSamplesError(CorruptSampleBlockReason.CommandFiFoOverflow, () => Exceptions.CommandFiFoOverflow);
         };
         this.dataFiFoOverflowHandler = (_, e) =>
         {
-            Log.Write(() => $"{nameof(CorruptSampleBlockReason.AdcFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
+            Log.Write(() => $"{nameof(ResourcesText.AdcFiFoOverflow)}: {SerialNumber} -> {e.ChangeType}", LogLevel.Error);
             this.Engine?.RaiseCorruptSamplesError(CorruptSampleBlockReason.DataFiFoOverflow, () => Exceptions.AdcFifoOverflow);
         };
         this.ledErrorHandler = (_, e) =>
