@@ -251,6 +251,17 @@ namespace SolbeLor.BaseCommon
         /// </summary>
         public static readonly Version MinimalBASVersion = new(3, 53, 3376);
 
+        /// <summary>
+        /// intermediate frequency of the receivers in Hz, as the device calibration sets it
+        /// </summary>
+        public static readonly double IntermediateFrequency = 80_000;
+
+        /// <summary>
+        /// default delay in ms after a signal path switch before measuring (the shortest delay a
+        /// command definition raises a changed path to)
+        /// </summary>
+        public static readonly double PathSwitchSettlingTime = 1;
+
         #endregion
     }
 }

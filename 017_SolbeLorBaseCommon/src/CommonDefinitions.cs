@@ -115,6 +115,18 @@ internal static class CommonDefinitions
 
     public static readonly TimeSpan MainWatchdogInterval = TimeSpan.FromSeconds(10);
 
+    /// <summary>
+    /// USB vendor id of the Bode 100; its product ids are the values of DeviceType.
+    /// </summary>
+    public const uint Bode100VendorId = 0x156D;
+    public const uint Bode100R1ProductId = (uint)Tools.Common.Devices.DeviceType.Bode100R1;
+    public const uint Bode100R2ProductId = (uint)Tools.Common.Devices.DeviceType.Bode100R2;
+
+    /// <summary>
+    /// The device type of the demo Bode 100 (DeviceType.Bode100) as a number.
+    /// </summary>
+    public const int Bode100DemoProductId = (int)Tools.Common.Devices.DeviceType.Bode100;
+
     public static readonly string TestEngineNameSplitter = ".";
     public static readonly string GenericTestDeviceSerialNumber = "TESTENGINE";
     /// <summary>

@@ -16,5 +16,8 @@ internal static class CommonFRAnalyzerDefinitions
     /// </summary>
     public static readonly double MaxAFFrequency = 30.kHz();
     public static readonly double MinRFFrequency = 30.kHz();
-    public static readonly double MaxSwitchoverRangeBandwidth = 3000;
+    /// <summary>
+    /// 3 kHz in millihertz, the unit of ReceiverBandwidth it is cast to.
+    /// </summary>
+    public static readonly double MaxSwitchoverRangeBandwidth = 3_000_000;
 }

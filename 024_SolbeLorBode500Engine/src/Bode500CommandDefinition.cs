@@ -447,5 +447,63 @@ public enum Bode500SourceAttenuator : ushort
     /// 16dB attenuator on second placement.
     /// </summary>
     [Display(Name = nameof(Properties.Resources.Attenuator2_16dB), ResourceType = typeof(Properties.Resources))]
-    Attenuator2_16dB = 2048
+    Attenuator2_16dB = 2048,
+
+    // Other names of the same attenuators, as the mid layer's calibration (025) reads them: by bit value
+    // (Attenuator0DB..Attenuator2048DB, the keys of the calibration document), the lower-case "p" names,
+    // and D60..D1p86 for the first placement, D60R2..D1p86R2 for the second (largest to smallest step).
+    [Display(Name = nameof(Properties.Resources.NoAttenuation), ResourceType = typeof(Properties.Resources))]
+    Attenuator0DB = NoAttenuation,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_0P5dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator1DB = Attenuator1_0P5dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_1dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator2DB = Attenuator1_1dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_2dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator4DB = Attenuator1_2dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_4dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator8DB = Attenuator1_4dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_8dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator16DB = Attenuator1_8dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_16dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator32DB = Attenuator1_16dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_0P5dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator64DB = Attenuator2_0P5dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_1dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator128DB = Attenuator2_1dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_2dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator256DB = Attenuator2_2dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_4dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator512DB = Attenuator2_4dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_8dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator1024DB = Attenuator2_8dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_16dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator2048DB = Attenuator2_16dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_0P5dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator1_0p5dB = Attenuator1_0P5dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_0P5dB), ResourceType = typeof(Properties.Resources))]
+    Attenuator2_0p5dB = Attenuator2_0P5dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_16dB), ResourceType = typeof(Properties.Resources))]
+    D60 = Attenuator1_16dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_8dB), ResourceType = typeof(Properties.Resources))]
+    D30 = Attenuator1_8dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_4dB), ResourceType = typeof(Properties.Resources))]
+    D15 = Attenuator1_4dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_2dB), ResourceType = typeof(Properties.Resources))]
+    D7p5 = Attenuator1_2dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_1dB), ResourceType = typeof(Properties.Resources))]
+    D3p75 = Attenuator1_1dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator1_0P5dB), ResourceType = typeof(Properties.Resources))]
+    D1p86 = Attenuator1_0P5dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_16dB), ResourceType = typeof(Properties.Resources))]
+    D60R2 = Attenuator2_16dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_8dB), ResourceType = typeof(Properties.Resources))]
+    D30R2 = Attenuator2_8dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_4dB), ResourceType = typeof(Properties.Resources))]
+    D15R2 = Attenuator2_4dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_2dB), ResourceType = typeof(Properties.Resources))]
+    D7p5R2 = Attenuator2_2dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_1dB), ResourceType = typeof(Properties.Resources))]
+    D3p75R2 = Attenuator2_1dB,
+    [Display(Name = nameof(Properties.Resources.Attenuator2_0P5dB), ResourceType = typeof(Properties.Resources))]
+    D1p86R2 = Attenuator2_0P5dB
 }

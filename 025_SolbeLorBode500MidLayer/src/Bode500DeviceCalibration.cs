@@ -10,8 +10,6 @@ using System.Numerics;
 using System.Xml;
 using System.Xml.Serialization;
 using SolbeLor.Bode500.Engine;
-using SolbeLor.Bode500.Engine.Interfaces;
-using SolbeLor.Bode500.Engine.State;
 using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.Bode500.MidLayer.Calibration.Enumerations;
 using SolbeLor.BaseCommon;

@@ -131,7 +131,7 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                     var moduleDevice = new DeviceInformation(CommonDefinitions.FraneoTestDeviceSerialNumber.TestEngineTicked(1),
                         Common.Franeo800 + " " + Common.TestDeviceName,
                         DeviceType.FRAnalyzer,
-                        DeviceConnectionType.NET,
+                        DeviceConnectionType.Virtual,
                         5485u,
                         15u,
                         typeof(FRAnalyzerDevice).Assembly.GetName().Version,

@@ -1,4 +1,5 @@
 using SolbeLor.BaseCommon;
+using SolbeLor.BaseCommon.Enumerations;
 using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;

@@ -17,6 +17,11 @@ public enum CorruptSampleBlockReason
     InvalidTask = 0x00001000,
     DeviceConnectionLost = 0x00002000,
 
+    /// <summary>
+    /// A ground loop was found; the measurement suite recalculates its corrections (020).
+    /// </summary>
+    GroundLoopDetected = 0x00004000,
+
     // Other names of the same reasons, as the devices report them.
     InvalidCommand = InvalidCommandRaised,
     DataFiFoOverflow = AdcFiFoOverflow,

@@ -380,7 +380,7 @@ namespace SolbeLor.Bode500.MidLayer.Calibration
             // not be reached.
             if (FSC is < 0 or > 1023)
             {
-                Log.Write(() => $"{nameof(pOut)}={pOut}; {nameof(FSC)}={FSC}", LogSource.Engine, LogLevel.Warning);
+                Log.Write(() => $"{nameof(pOut)}={pOut}; {nameof(FSC)}={FSC}", LogTags.Engine, LogLevel.Warning);
                 FSC = Math.Min(Math.Max(FSC, 0), 1023);
             }
 
