@@ -554,9 +554,10 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
             Nz = Convert.ToUInt16(Data.DeviceCalibration.DcCalibrationOffset.Value)
         };
 
-        // The test device uses default settings instead of reading the stored settings container.
-        var settings = engine.Device is Bode500TestDevice ? new Settings() : SettingsContainer.Deserialize(false);
-        settings.LedConfiguration?.UpdateLedData(engine.Device.InitValues.LedData);
+        // The test device uses the default LED settings instead of reading the stored settings
+        // container (the whole default Settings would read and write the board's network files).
+        var ledSettings = engine.Device is Bode500TestDevice ? new LedSettings() : SettingsContainer.Deserialize(false).LedConfiguration;
+        ledSettings?.UpdateLedData(engine.Device.InitValues.LedData);
     }
 
     /// <summary>

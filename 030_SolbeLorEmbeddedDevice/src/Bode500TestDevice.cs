@@ -252,15 +252,17 @@ namespace SolbeLor.EmbeddedDevice
                 {
                     var reportRate = *(ushort*)(ptr + 1);
                     var blockLength = *(uint*)(ptr + 3);
-                    byte* mptr = ptr + 7;
-                    // Reads 5 bytes from offset 8; bits 24 to 33 of this value hold the step-rate
-                    // field.
-                    var startFrequency = *(long*)(mptr + 1) & 0xFF_FFFF_FFFFL;
-                    var frequencyStepRate = (startFrequency >> 24) & 0x3FF;
-                    var sourceLevel = SourceLevelFactor * frequencyStepRate;
-                    // Reads a 48-bit tuning word at offset 13 and converts it to Hz through
-                    // FrequencyFactor.
-                    var frequencyStart = (*(long*)(mptr + 6) & 0xFFFF_FFFF_FFFFL) * FrequencyFactor;
+                    // The hardware configuration of the command (HardwareConfiguration's layout):
+                    // the amplitude follows the source DAC level, the frequency the source DDS
+                    // tuning word, or the intermediate frequency (LO - source) when the local
+                    // oscillator is tuned (it idles at 2^47, half the DDS clock).
+                    var configuration = new HardwareConfiguration();
+                    configuration.ParseBytes(command);
+                    var sourceLevel = configuration.SourceOn ? SourceLevelFactor * (long)configuration.SourceDdsDacSignalLevel : 0;
+                    var sourceFrequency = configuration.SourceDdsFrequency * FrequencyFactor;
+                    var frequencyStart = configuration.LocalOscillatorDdsFrequency == 1UL << 47
+                        ? sourceFrequency
+                        : Math.Abs(configuration.LocalOscillatorDdsFrequency * FrequencyFactor - sourceFrequency);
 
                     // Each sample pair takes 6 bytes after the 8-byte header, so this many pairs
                     // fill one block.

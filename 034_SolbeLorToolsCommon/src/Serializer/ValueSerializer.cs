@@ -26,6 +26,7 @@ namespace SolbeLor.Tools.Common.Serializer
                                                object value,
                                                Type conversionType)
         {
+            value = EnumNames.Canonical(value);
             // In Element state a start tag is open, so the value becomes its attribute. Otherwise
             // a separate element is written.
             if (writer.WriteState == WriteState.Element)
@@ -58,6 +59,7 @@ namespace SolbeLor.Tools.Common.Serializer
                                           object value,
                                           Type conversionType)
         {
+            value = EnumNames.Canonical(value);
             // Same element-or-attribute rule as the asynchronous overload.
             if (writer.WriteState == WriteState.Element)
                 writer.WriteAttributeString(name,
@@ -189,6 +191,34 @@ namespace SolbeLor.Tools.Common.Serializer
             return (typeof (Double) == conversionType) ||
                    (typeof (Single) == conversionType) ||
                    (typeof (BigInteger) == conversionType);
+        }
+    }
+
+    /// <summary>
+    /// Names enum values by their first declared name. An enum whose members share a value (aliases,
+    /// the names the parts read) would otherwise be written under whichever name ToString picks;
+    /// every alias is still read back by Enum.Parse.
+    /// </summary>
+    internal static class EnumNames
+    {
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, System.Collections.Generic.Dictionary<object, string>> FirstNames = new();
+
+        /// <summary>
+        /// The first declared name of an enum value that is a member, else the value unchanged
+        /// (no enum, or a combination of flags).
+        /// </summary>
+        public static object Canonical(object value)
+        {
+            if (value is not Enum)
+                return value;
+            var names = FirstNames.GetOrAdd(value.GetType(), type =>
+            {
+                var result = new System.Collections.Generic.Dictionary<object, string>();
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                    result.TryAdd(field.GetValue(null)!, field.Name);
+                return result;
+            });
+            return names.TryGetValue(value, out var name) ? name : value;
         }
     }
 

@@ -132,8 +132,10 @@ namespace SolbeLor.BaseMidLayer.Calibration.Serialization
         public void ReadXml(XmlReader reader)
         {
             // Any attribute triggers the metadata read. KeyUnit, ValueUnit or Description that are
-            // absent become null.
-            if (reader.HasAttributes)
+            // absent become null. A table that is the value of another table's item is read from
+            // its first item (the reader has stepped into the item), whose attributes are the
+            // item's key and value, not metadata.
+            if (reader.HasAttributes && reader.Name != DictionaryHelper.ItemNode)
             {
                 this.KeyUnit = reader.GetAttribute("KeyUnit");
                 this.ValueUnit = reader.GetAttribute("ValueUnit");
