@@ -10,7 +10,7 @@ internal static class CommonBode100R1Definitions
 
     // Frequency range and lowest output level of the revision 1 (its flash holds no limits).
     public static readonly double MinFrequency = 1;
-    public static readonly double MaxFrequency = 40.MHz();
+    public static readonly double MaxFrequency = 50.MHz();
     public static readonly double OutputLevelMin = -27; // dBm
 
     /// <summary>

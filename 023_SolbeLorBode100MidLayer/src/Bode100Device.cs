@@ -145,6 +145,26 @@ namespace SolbeLor.Bode100.MidLayer
             return result;
         }
 
+        /// <summary>
+        /// The demo devices of the demo folder (026), read from their configuration files by
+        /// <see cref="QueryDemoDevices"/>.
+        /// </summary>
+        private static readonly Lazy<DemoDeviceManager> DemoDevices = new(() => new DemoDeviceManager());
+
+        /// <summary>
+        /// Folder holding the demo device folder (<see cref="CommonDemoDeviceDefinitions.DemoDeviceDirectory"/>)
+        /// and the folder of their devices under test (<see cref="CommonDemoDeviceDefinitions.DuTDirectory"/>).
+        /// </summary>
+        public static string DemoDeviceFolderPath => DemoDevices.Value.DemoDeviceFolderPath;
+
+        /// <summary>
+        /// Lists the demo Bode 100 devices of the demo folder. Each entry carries the demo device
+        /// manager in its additional data, so <see cref="Open"/> opens it on the demo engine.
+        /// </summary>
+        /// <returns>Dictionary with serial number as key and the device information as value</returns>
+        public static Dictionary<string, DeviceInformation> QueryDemoDevices() =>
+            Bode100DemoDevice.QueryAvailableDevices(DemoDevices.Value);
+
         private static readonly object OpenLock = new();
 
         public static bool UseDeviceInitialization { get; set; } = true;

@@ -599,7 +599,8 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
         MeasurementSuiteBase<Bode100DeviceConfiguration, MeasurementTask> suite,
         MeasurementAlgorithm algorithm)
     {
-        foreach (CalibrationType type in Enum.GetValues(typeof(CalibrationType)))
+        // Each table once: the other names of a table (aliases) have the same value.
+        foreach (var type in Enum.GetValues<CalibrationType>().Distinct())
         {
             // Only calibration types marked with InternalCalibrationAttribute are measured. Types
             // without a case in ExecuteCalibration are passed over silently.

@@ -62,13 +62,18 @@ internal class TestEngineCalibration : Bode100R1DeviceCalibration
 
     private void InitializeTestEngine()
     {
-        // Only serials starting with the test-device prefix are affected, and only on processors
-        // that are neither x86 nor x64; everywhere else the defaults of UpTo3MHz and the
-        // calibrated fSAdc stay.
+        // Only serials starting with the test-device prefix are affected. On x86 and x64 the
+        // default of UpTo3MHz and the calibrated fSAdc stay; elsewhere both widen.
         if (!engine.SerialNumber.StartsWith(CommonDefinitions.Bode100TestDeviceSerialNumber))
             return;
         if (RuntimeInformation.ProcessArchitecture == Architecture.X86 ||
-            RuntimeInformation.ProcessArchitecture == Architecture.X64) return;
+            RuntimeInformation.ProcessArchitecture == Architecture.X64)
+        {
+            // The engine samples at the rate the samples processors mix with: the calibrated
+            // fSAdc (the engine's own default, 25 MHz / 256, is the rate of the revision 2).
+            engine.SamplingRate = fSAdc;
+            return;
+        }
 
         maxBandwidth = ReceiverBandwidth.UpTo30MHz;
         // The engine and the calibration must use the same sampling rate, so both are set to 500

@@ -286,9 +286,11 @@ internal abstract class DeviceCalibrationBase : CalibrationBase, IDeviceCalibrat
 
         // The linked task keeps the larger of its previous level and the detector level, so a
         // detector reading can only raise the reported input level, never lower it.
+        // The linked task may not have been processed yet, so it may have no input level.
+        var linkedInputLevel = task.LinkedTask.InputLevel ?? new MeasurementInputLevel();
         task.LinkedTask.InputLevel = new MeasurementInputLevel(
-            Math.Max(task.LinkedTask.InputLevel.Channel1, inputLevelChannel1),
-            Math.Max(task.LinkedTask.InputLevel.Channel2, inputLevelChannel2),
+            Math.Max(linkedInputLevel.Channel1, inputLevelChannel1),
+            Math.Max(linkedInputLevel.Channel2, inputLevelChannel2),
             0, 
             0
 

@@ -289,7 +289,7 @@ public abstract class MeasurementTask : IMeasurementTask, INotifyPropertyChanged
 
     #region Private Properties
 
-    private static readonly ConcurrentDictionary<double, (int maxSegmentSize, int SegmentCountShiftRight)> SegmentSizes = new();
+    private static readonly ConcurrentDictionary<double, int> SegmentSizes = new();
 
     private IMeasurementTask? LastTask
     {
@@ -434,7 +434,6 @@ public abstract class MeasurementTask : IMeasurementTask, INotifyPropertyChanged
         }
 
         var segmentSize = CommonDefinitions.MeasurementBufferSize;
-        var maxSegments = 1;
         // When four times the requested count is still below the buffer size, a quarter-size
         // single segment is enough and the sample-rate sizing below is skipped.
         if (measurementTime << 2 < CommonDefinitions.MeasurementBufferSize)
@@ -447,30 +446,31 @@ public abstract class MeasurementTask : IMeasurementTask, INotifyPropertyChanged
             var fSAdc = MeasurementSuite?.MeasurementTaskHandler?.fSAdc ?? 50.kHz();
             // Cached per sample rate and shared by all tasks, so the halving loop runs once per
             // distinct fSAdc.
-            var sizes = SegmentSizes.GetOrAdd(fSAdc, _ =>
+            segmentSize = SegmentSizes.GetOrAdd(fSAdc, _ =>
             {
                 var maxSegmentSize = CommonDefinitions.MeasurementBufferSize;
                 // Halves the segment until five segments fit within one second of ADC samples.
-                // With a buffer size of 16384 and 50 kHz, 81920 is too large, so the result is
+                // With a buffer size of 65536 and 50 kHz, 327680 is too large, so the result is
                 // 8192.
                 while (maxSegmentSize * 5 > fSAdc)
                 {
                     maxSegmentSize = maxSegmentSize >> 1;
                 }
-                return (maxSegmentSize, BitOperations.Log2((uint)maxSegmentSize));
+                return maxSegmentSize;
             });
-            segmentSize = sizes.maxSegmentSize;
-
-            // The exponent is Log2(segmentSize) minus the leading zeros of measurementTime - 1,
-            // clamped at zero. With a segment of 8192 (Log2 13) and 1,048,576 samples, 1,048,575
-            // has 12 leading zeros, so 1 << 1 gives 2 segments.
-            maxSegments = 1 << Math.Max(0, sizes.SegmentCountShiftRight - BitOperations.LeadingZeroCount((uint)(measurementTime - 1)));
         }
+
+        // The ring of segments gets room for all segments of the requested samples and one more
+        // (the tail needs a free slot after it), so it never grows while the engine appends and
+        // the processors read: growing swaps the ring under a reader. Example: 20000 samples in
+        // segments of 16384 need 2 segments, a ring of 2^2 = 4 slots.
+        var segments = Math.Max(1, (measurementTime + segmentSize - 1) / segmentSize);
+        var ringPower = BitOperations.Log2((uint)segments) + 1;
 
         // Samples and ComplexSamples use the same segment layout, so a sample and its complex
         // value share one index.
-        Samples = new(segmentSize, maxSegments, true);
-        ComplexSamples = new(segmentSize, maxSegments, true);
+        Samples = new(segmentSize, ringPower, true);
+        ComplexSamples = new(segmentSize, ringPower, true);
         RequestedSamplesCount = measurementTime;
         return this;
     }

@@ -41,7 +41,9 @@ namespace SolbeLor.DemoDevice.DuTs
             bool ohmSwitch2, bool calibration50Ohm, bool calibrationShort, bool calibrationOpen, bool commonIn)
         {
             Complex channel1 = channel1ImpedanceBridgeOn ? 1 : 0;
-            Complex channel2 = !channel2ImpedanceBridgeOn || calibrationShort ? 0 : calibrationOpen ? 1 : calibration50Ohm ? 0.5 : 0;
+            // The internal standards: the short wins over the 50 Ω load, the load over the open
+            // (the mid layer switches the open path on for all three).
+            Complex channel2 = !channel2ImpedanceBridgeOn || calibrationShort ? 0 : calibration50Ohm ? 0.5 : calibrationOpen ? 1 : 0;
             FunctionChannel1 = (_, _, _) => channel1;
             FunctionChannel2 = (_, _, _) => channel2;
         }
