@@ -1,0 +1,53 @@
+using System.Numerics;
+using SolbeLor.BaseEngine.Engine;
+using SolbeLor.BaseMidLayer.SamplesProcessors;
+using Xunit;
+
+namespace SolbeLor.Tests.Measurement;
+
+/// <summary>The mixers and the low-pass filter on samples of known level and phase.</summary>
+public class SamplesProcessorTests
+{
+    [Fact]
+    public void DcMixerAndLowPassGiveTheDcLevelOfEachChannel()
+    {
+        var task = Points.At(1000);
+        var lowPass = new LowPassFilter();
+        Points.Sample(task, lowPass.GetRequiredSamplesCount(task.FrequencyConfiguration), _ => new Sample { Channel1 = 2, Channel2 = -3 });
+
+        var (mixed, state) = new DCMixerFilter().Execute(task, null);
+        var (filtered, _) = lowPass.Execute(task, state);
+
+        Assert.True(mixed);
+        Assert.True(filtered);
+        Assert.Equal(2, task.ValueChannel1.Real, 1e-3);
+        Assert.Equal(0, task.ValueChannel1.Imaginary, 1e-3);
+        Assert.Equal(-3, task.ValueChannel2.Real, 1e-3);
+        Assert.Equal(0, task.ValueChannel2.Imaginary, 1e-3);
+    }
+
+    [Fact]
+    public void MixerAndLowPassGiveTheGainAndPhaseBetweenTwoSines()
+    {
+        // 1 kHz at 50 kHz: channel 1 of amplitude 0.8, channel 2 of 0.4 leading by 60°.
+        const double frequency = 1000;
+        var phase = 60 * Math.PI / 180;
+        var task = Points.At(frequency);
+        var lowPass = new LowPassFilter();
+        Points.Sample(task, lowPass.GetRequiredSamplesCount(task.FrequencyConfiguration), n =>
+        {
+            var angle = 2 * Math.PI * frequency * n / Points.SamplingRate;
+            return new Sample { Channel1 = 0.8 * Math.Sin(angle), Channel2 = 0.4 * Math.Sin(angle + phase) };
+        });
+
+        var (_, state) = new MixerFilter(Points.SamplingRate).Execute(task, null);
+        var (filtered, _) = lowPass.Execute(task, state);
+
+        Assert.True(filtered);
+        // Mixing keeps half the amplitude of a sine.
+        Assert.Equal(0.4, task.ValueChannel1.Magnitude, 1e-3);
+        var ratio = task.ValueChannel2 / task.ValueChannel1;
+        Assert.Equal(0.5, ratio.Magnitude, 1e-3);
+        Assert.Equal(60, ratio.Phase * 180 / Math.PI, 0.05);
+    }
+}
