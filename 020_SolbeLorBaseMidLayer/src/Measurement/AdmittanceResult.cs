@@ -68,24 +68,10 @@ public class AdmittanceResult : ResultBase
         // The admittance is the inverse of the impedance the owner stands for.
         value = new Lazy<Complex>(() => 1 / Result.Impedance.Value);
 
-        magnitudeDB = new Lazy<double>(() => Magnitude.ToDB());
-
-        phaseDegree = new Lazy<double>(() => PhaseRadian.ToDegree());
-
-        ResetNeighborDependentValues(true);
+        ResetDerivedValues(t => t.Admittance);
     }
 
-    internal bool ResetNeighborDependentValues(bool force = false)
-    {
-        if (!force && !tg.IsValueCreated && !unwrappedPhase.IsValueCreated)
-            return false;
-
-        tg = new Lazy<double?>(() => CalculateTg(t => t.Admittance));
-        qTg = new Lazy<double?>(CalculateQTg);
-        unwrappedPhase = new Lazy<double>(() => CalculateUnwrappedPhase(t => t.Admittance));
-
-        return true;
-    }
+    internal bool ResetNeighborDependentValues(bool force = false) => ResetNeighborDependentValues(t => t.Admittance, force);
 
     #endregion
 }

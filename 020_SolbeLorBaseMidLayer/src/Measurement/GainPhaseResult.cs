@@ -44,28 +44,10 @@ public class GainPhaseResult : ResultBase
     {
         value = new Lazy<Complex>(() => Result.Result);
 
-        magnitudeDB = new Lazy<double>(() => Magnitude.ToDB());
-
-        phaseDegree = new Lazy<double>(() => PhaseRadian.ToDegree());
-
-        ResetNeighborDependentValues(true);
+        ResetDerivedValues(t => t.GainPhase);
     }
 
-    /// <summary>
-    /// Recreates neighbour-based values only when forced or when one of them was already computed;
-    /// returns whether anything was reset.
-    /// </summary>
-    internal bool ResetNeighborDependentValues(bool force = false)
-    {
-        if (!force && !tg.IsValueCreated && !unwrappedPhase.IsValueCreated)
-            return false;
-
-        tg = new Lazy<double?>(() => CalculateTg(t => t.GainPhase));
-        qTg = new Lazy<double?>(CalculateQTg);
-        unwrappedPhase = new Lazy<double>(() => CalculateUnwrappedPhase(t => t.GainPhase));
-
-        return true;
-    }
+    internal bool ResetNeighborDependentValues(bool force = false) => ResetNeighborDependentValues(t => t.GainPhase, force);
 
     #endregion
 }

@@ -68,24 +68,10 @@ public class ImpedanceResult : ResultBase
         // Impedance modes turn their result into the impedance in the post-processing.
         value = new Lazy<Complex>(() => Result.Result);
 
-        magnitudeDB = new Lazy<double>(() => Magnitude.ToDB());
-
-        phaseDegree = new Lazy<double>(() => PhaseRadian.ToDegree());
-
-        ResetNeighborDependentValues(true);
+        ResetDerivedValues(t => t.Impedance);
     }
 
-    internal bool ResetNeighborDependentValues(bool force = false)
-    {
-        if (!force && !tg.IsValueCreated && !unwrappedPhase.IsValueCreated)
-            return false;
-
-        tg = new Lazy<double?>(() => CalculateTg(t => t.Impedance));
-        qTg = new Lazy<double?>(CalculateQTg);
-        unwrappedPhase = new Lazy<double>(() => CalculateUnwrappedPhase(t => t.Impedance));
-
-        return true;
-    }
+    internal bool ResetNeighborDependentValues(bool force = false) => ResetNeighborDependentValues(t => t.Impedance, force);
 
     #endregion
 }

@@ -104,6 +104,40 @@ public abstract class ResultBase : IResult
 
     #endregion
 
+    #region Reset
+
+    /// <summary>
+    /// Recreates the magnitude in dB, the phase in degrees and the neighbour-based values from
+    /// the (reset) value.
+    /// </summary>
+    /// <param name="ofTask">The result of this kind of a neighbouring task.</param>
+    protected void ResetDerivedValues(Func<IMeasurementResult, ResultBase> ofTask)
+    {
+        magnitudeDB = new Lazy<double>(() => Magnitude.ToDB());
+        phaseDegree = new Lazy<double>(() => PhaseRadian.ToDegree());
+        ResetNeighborDependentValues(ofTask, true);
+    }
+
+    /// <summary>
+    /// Recreates neighbour-based values (group delay, unwrapped phase) only when forced or when
+    /// one of them was already computed; returns whether anything was reset. Values not yet read
+    /// need no reset, they are computed with the current neighbours.
+    /// </summary>
+    /// <param name="ofTask">The result of this kind of a neighbouring task.</param>
+    protected bool ResetNeighborDependentValues(Func<IMeasurementResult, ResultBase> ofTask, bool force)
+    {
+        if (!force && !tg.IsValueCreated && !unwrappedPhase.IsValueCreated)
+            return false;
+
+        tg = new Lazy<double?>(() => CalculateTg(ofTask));
+        qTg = new Lazy<double?>(CalculateQTg);
+        unwrappedPhase = new Lazy<double>(() => CalculateUnwrappedPhase(ofTask));
+
+        return true;
+    }
+
+    #endregion
+
     #region Tg calculation
 
     /// <summary>
