@@ -78,16 +78,14 @@ public static class Program
             };
 
             // Wait max 40 sec. for startup event to kick in
-            if (appRunning.WaitOne(para.WaitTime) == false)
+            var started = appRunning.WaitOne(para.WaitTime);
+            SetupLogger();
+            if (!started)
             {
                 // A timeout is logged as an error but does not stop startup; the watcher carries
                 // on either way.
-                SetupLogger();
                 Log.Write(() => LogMessages.ProcessWatcher_NoEvent, "ProcessHandling", LogLevel.Error);
             }
-            // On timeout SetupLogger runs twice, which subscribes to the log settings event a
-            // second time.
-            SetupLogger();
             Log.Write(() => $"Processwatcher PID: {Process.GetCurrentProcess().Id}", "ProcessHandling", LogLevel.Information);
             Log.Write(() => string.Format(LogMessages.ProcessWatcher_StartAfterEvent, version), "ProcessHandling", LogLevel.Information);
         }

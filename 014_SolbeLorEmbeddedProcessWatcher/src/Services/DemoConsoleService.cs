@@ -22,7 +22,7 @@ internal class DemoConsoleService : ProcessWatcherServiceBase
     protected override ProcessStartInfo ProcessInfo {get;} = new ProcessStartInfo
     {
         FileName = ProcessPath,
-        ArgumentList = { ProcessWatcherResources.ProcessName_DemoConsole, "-n CONFIG-DEMO", "-r 2" },
+        ArgumentList = { ProcessWatcherResources.ProcessName_DemoConsole, "-n", "CONFIG-DEMO", "-r", "2" },
         RedirectStandardInput = true,
         RedirectStandardOutput = true,
         RedirectStandardError = true,

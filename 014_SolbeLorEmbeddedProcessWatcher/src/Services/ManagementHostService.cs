@@ -63,11 +63,9 @@ internal class ManagementHostService : ProcessWatcherServiceBase
             // An empty or null reply counts as unresponsive, the same as a timeout.
             if (deviceInfoResult?.Count >= 1)
                 return;
-            Log.Write(() => "ManagementHostService watcher: StopAsync->StartAsync", "RemoteDeviceManagement", LogLevel.Error);
-            // StopAsync disposes this timer, and StartAsync then creates a new one, so only one
-            // poll loop runs after a restart.
-            await StopAsync().ConfigureAwait(false);
-            await StartAsync(CancellationToken.None).ConfigureAwait(false);
+            Log.Write(() => "ManagementHostService watcher: restart", "RemoteDeviceManagement", LogLevel.Error);
+            // The Exited handler starts the host again, within the restart budget.
+            await StopActiveProcessAsync().ConfigureAwait(false);
         };
         watcher.Start();
     }

@@ -24,6 +24,13 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   private bool ManualStopOrRestart { get; set; }
   private GlobalSystemEvent<string>? ProcessStopServiceEvent { get; set; }
   private GlobalSystemEvent<string>? ProcessStartServiceEvent { get; set; }
+  private bool RestartAfterExit { get; set; }
+
+  /// <summary>
+  /// The name the manual start, stop and restart events and the pid file use: the file name of the
+  /// executable, which is the name the system gives the child process.
+  /// </summary>
+  private string ExecutableName => Path.GetFileName(ProcessInfo.FileName);
 
   protected ProcessWatcherServiceBase()
   {
@@ -62,7 +69,18 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   }
 
   /// <inheritdoc />
-  public virtual async Task StopAsync(CancellationToken cancellationToke = default)
+  public virtual Task StopAsync(CancellationToken cancellationToke = default)
+  {
+    // The watcher stops (or the child is stopped by hand): the child is not started again once it
+    // has exited.
+    RestartDisabled = true;
+    return StopActiveProcessAsync();
+  }
+
+  /// <summary>
+  /// Stops the child; its Exited handler starts it again unless restarts are disabled.
+  /// </summary>
+  protected async Task StopActiveProcessAsync()
   {
     Log.Write(() => string.Format(LogMessages.LogProcess_Stop, ProcessName), "ProcessHandling", LogLevel.Debug);
 
@@ -159,17 +177,21 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   {
     ActiveProcess = new Process { StartInfo = ProcessInfo };
 
-    ProcessRestartServiceEvent =
-      new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherRestartServiceEventId);
-    ProcessRestartServiceEvent.Raised += ProcessManuallyRestartServiceEventOnRaised;
+    // The control events are subscribed once, not again on every restart.
+    if (ProcessStartServiceEvent == null)
+    {
+      ProcessRestartServiceEvent =
+        new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherRestartServiceEventId);
+      ProcessRestartServiceEvent.Raised += ProcessManuallyRestartServiceEventOnRaised;
 
-    ProcessStopServiceEvent =
-      new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStopServiceEventId);
-    ProcessStopServiceEvent.Raised += ProcessManuallyStopServiceEventOnRaised;
+      ProcessStopServiceEvent =
+        new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStopServiceEventId);
+      ProcessStopServiceEvent.Raised += ProcessManuallyStopServiceEventOnRaised;
 
-    ProcessStartServiceEvent =
-      new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStartServiceEventId);
-    ProcessStartServiceEvent.Raised += ProcessManuallyStartServiceEventOnRaised;
+      ProcessStartServiceEvent =
+        new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStartServiceEventId);
+      ProcessStartServiceEvent.Raised += ProcessManuallyStartServiceEventOnRaised;
+    }
 
     ActiveProcess.OutputDataReceived += (_, ev) =>
     {
@@ -214,13 +236,11 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
             ProcessName, ActiveProcess?.Id, RestartDisabled, RestartCount), "ProcessHandling", LogLevel.Error);
       }
 
-      if (ActiveProcess != null)
-      {
-        PidFile.Delete(ActiveProcess.ProcessName);
-      }
+      PidFile.Delete(ExecutableName);
 
-      if (!RestartDisabled)
+      if (!RestartDisabled || RestartAfterExit)
       {
+        RestartAfterExit = false;
         RestartActiveProcess();
       }
     };
@@ -248,7 +268,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     ActiveProcess.BeginOutputReadLine();
     ActiveProcess.BeginErrorReadLine();
 
-    PidFile.Create(ActiveProcess.ProcessName, ActiveProcess.Id);
+    PidFile.Create(ExecutableName, ActiveProcess.Id);
 
     Log.Write(() => string.Format(LogMessages.LogProcess_Started,
       ProcessName,
@@ -278,20 +298,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   {
     Log.Write(() => "ProcessManuallyStartServiceEventOnRaised @ " + ProcessName, string.Empty, LogLevel.Debug);
 
-    string? activeProcessName;
-    try
-    {
-      // ProcessName throws when no process is associated. The name is then treated as unknown, and
-      // a start signal for any name is accepted.
-      activeProcessName = ActiveProcess?.ProcessName;
-    }
-    catch (InvalidOperationException)
-    {
-      activeProcessName = null;
-    }
-
-    if (ActiveProcess.IsRunning() ||
-        (!string.IsNullOrEmpty(activeProcessName) && !processName.Equals(activeProcessName)))
+    if (ActiveProcess.IsRunning() || !processName.Equals(ExecutableName))
     {
       return;
     }
@@ -303,7 +310,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
 
   private void ProcessManuallyRestartServiceEventOnRaised(object? o, string processName)
   {
-    if (!processName.Equals(ActiveProcess.ProcessName))
+    if (!processName.Equals(ExecutableName))
     {
       return;
     }
@@ -313,7 +320,15 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     // unchanged. It also works when the budget is 0: 0 goes to 1, then back to 0.
     RestartCount++;
 
-    RestartActiveProcess();
+    if (!ActiveProcess.IsRunning())
+    {
+      RestartActiveProcess();
+      return;
+    }
+
+    // A running child is stopped first; its Exited handler starts it again.
+    RestartAfterExit = true;
+    _ = StopActiveProcessAsync();
   }
 
   private void ProcessManuallyStopServiceEventOnRaised(object? o, string processName)
@@ -321,7 +336,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     Log.Write(() => "ProcessManuallyStopServiceEventOnRaised @ " + ProcessName, string.Empty, LogLevel.Debug);
 
     if (!ActiveProcess.IsRunning() ||
-        !processName.Equals(ActiveProcess.ProcessName))
+        !processName.Equals(ExecutableName))
     {
       return;
     }
