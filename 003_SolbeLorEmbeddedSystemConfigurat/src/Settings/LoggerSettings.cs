@@ -3,7 +3,6 @@ using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Logging;
 using System.Diagnostics.CodeAnalysis;
-using SolbeLor.VectorNetworkAnalysis.MidLayer.Logging;
 using SolbeLor.Embedded.ResourceLibrary;
 using LogLevel = SolbeLor.Tools.Common.Logging.LogLevel;
 
@@ -53,8 +52,8 @@ internal static class LoggerSettings
 
     private static bool LogConfigHasChanged(KeyValuePair<string, LogSettings> config)
     {
-        // A logger key not yet recorded in this process is treated as unchanged.
-        if (!ActualProcessLogSettings.ContainsKey(config.Key)) return false;
+        // A logger key not yet recorded in this process counts as changed, so its settings are sent once.
+        if (!ActualProcessLogSettings.ContainsKey(config.Key)) return true;
         if (config.Value.Equals(ActualProcessLogSettings[config.Key])) return false;
 
         if (!config.Value.LogFilename.Equals(ActualProcessLogSettings[config.Key].LogFilename))

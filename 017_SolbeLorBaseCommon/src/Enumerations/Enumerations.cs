@@ -15,6 +15,9 @@ public enum DeviceStatus
     Booted      = 0x0010,
     Ready       = 0x0100,
     InUse       = 0x1000,
+    SoftwareUpdate       = 0x10000,
+    SystemConfiguration  = 0x100000,
+    OfflineOrUnavailable = 0x1000000,
 }
 
 /// <summary>
