@@ -15,8 +15,9 @@ namespace SolbeLor.BaseCommon
         #region FIELDS
 
         /// <summary>
-        /// folder in which the board's data flash and run folders lie: empty on the board; the
-        /// environment variable SOLBELOR_BOARD_ROOT moves them below another folder (tests, board stand-in)
+        /// folder in which the board's data flash, run, log, variables and program folders lie: empty on
+        /// the board; the environment variable SOLBELOR_BOARD_ROOT moves them below another folder (tests,
+        /// board stand-in)
         /// </summary>
         public static readonly string BoardRoot =
             Environment.GetEnvironmentVariable("SOLBELOR_BOARD_ROOT") ?? string.Empty;
@@ -274,13 +275,13 @@ namespace SolbeLor.BaseCommon
         /// path to variables folder
         /// </summary>
         public static readonly
-            string PathToVariablesFolder = "/etc/variables";
+            string PathToVariablesFolder = BoardRoot + "/etc/variables";
 
         /// <summary>
         /// path to linux log files
         /// </summary>
         public static readonly string PathToLogFiles =
-            "/var/log";
+            BoardRoot + "/var/log";
 
         /// <summary>
         /// Path to tmp files
@@ -302,7 +303,7 @@ namespace SolbeLor.BaseCommon
         /// does not move this path.
         /// </summary>
         public static readonly
-            string PathToLogFileBackup = "/usr/share/logBackup";
+            string PathToLogFileBackup = BoardRoot + "/usr/share/logBackup";
 
         /// <summary>
         /// Alias for userdata folder
@@ -398,7 +399,7 @@ namespace SolbeLor.BaseCommon
         /// path to directory of linux tool scripts
         /// </summary>
         public static readonly string PathToSolbeLorTools =
-            "/usr/solbelor";
+            BoardRoot + "/usr/solbelor";
 
         /// <summary>
         /// working directory of webinterface
