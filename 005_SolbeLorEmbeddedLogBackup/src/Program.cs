@@ -10,6 +10,7 @@ using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Embedded.ResourceLibrary;
 using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Logging;
+using FileAccess = System.IO.FileAccess;
 #pragma warning disable ERP022
 namespace SolbeLor.Embedded.LogBackup;
 public static class Program

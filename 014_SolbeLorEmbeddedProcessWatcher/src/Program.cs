@@ -143,6 +143,9 @@ public static class Program
                 if (!File.Exists(CommonBode500Definitions.NoLogBackupFile))
                     services.AddHostedService<LogBackupService>();
 
+                if (!File.Exists(CommonBode500Definitions.NoFactoryResetHandlerFile))
+                    services.AddHostedService<FactoryResetHandlerService>();
+
                 // Keeps a reference to the registered services after the host has been configured.
                 serviceCollection = services;
             })

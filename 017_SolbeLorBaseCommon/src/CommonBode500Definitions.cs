@@ -112,6 +112,11 @@ namespace SolbeLor.BaseCommon
         public static readonly string NoLogBackupFile = Path.Combine(CommonBodeDefinitions.PathToDataFlash, "noLogBackup");
 
         /// <summary>
+        /// flag file: the factory reset handler is not started
+        /// </summary>
+        public static readonly string NoFactoryResetHandlerFile = Path.Combine(CommonBodeDefinitions.PathToDataFlash, "noFactoryResetHandler");
+
+        /// <summary>
         /// flag file: the demo console runs once
         /// </summary>
         public static readonly string RunOneTimeDemoConsoleServiceFile = Path.Combine(CommonBodeDefinitions.PathToDataFlash, "runOneTimeDemoConsole");

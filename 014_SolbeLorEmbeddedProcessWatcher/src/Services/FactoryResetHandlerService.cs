@@ -7,8 +7,8 @@ using ProcessWatcherResources = SolbeLor.Embedded.ResourceLibrary.ProcessWatcher
 namespace SolbeLor.Embedded.ProcessWatcher.Services;
 
 /// <summary>
-/// Describes how to start the factory reset handler, but Program does not register it, so it never
-/// runs from here.
+/// Starts the factory reset handler; it is registered unless the NoFactoryResetHandler flag file
+/// exists.
 /// </summary>
 internal class FactoryResetHandlerService : ProcessWatcherServiceBase
 {

@@ -11,6 +11,7 @@ using SolbeLor.Embedded.Helper.Enumerations;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery;
 using CommonBodeDefinitions = SolbeLor.BaseCommon.CommonBodeDefinitions;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 using ConfigurationHelper = SolbeLor.Embedded.Helper.Configuration.Helper;
 using ProcessWatcherResources = SolbeLor.Embedded.ResourceLibrary.ProcessWatcher;
 using Timer = System.Timers.Timer;

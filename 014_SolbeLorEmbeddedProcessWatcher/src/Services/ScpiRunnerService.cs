@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using SolbeLor.BaseCommon;
-using SolbeLor.BaseCommon.ProcessWatcher;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Embedded.Helper.Enumerations;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using SolbeLor.BaseCommon;
-using SolbeLor.BaseCommon.ProcessWatcher;
 using SolbeLor.Tools.Common;
 using SolbeLor.Tools.Common.Logging;
 using static SolbeLor.Embedded.ResourceLibrary.ProcessWatcher;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using SolbeLor.BaseCommon;
-using SolbeLor.BaseCommon.ProcessWatcher;
 using static SolbeLor.Embedded.ResourceLibrary.ProcessWatcher;
 
 namespace SolbeLor.Embedded.ProcessWatcher.Services;
