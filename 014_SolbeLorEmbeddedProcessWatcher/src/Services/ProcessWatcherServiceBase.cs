@@ -84,23 +84,27 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   {
     Log.Write(() => string.Format(LogMessages.LogProcess_Stop, ProcessName), "ProcessHandling", LogLevel.Debug);
 
+    // The Exited handler may put a restarted process in ActiveProcess meanwhile; only this one is
+    // stopped.
+    var process = ActiveProcess;
+
     // Returns when no process exists or it has already exited, so signals go only to a live
     // process.
-    if (ActiveProcess?.HasExited != false)
+    if (process?.HasExited != false)
     {
       return;
     }
 
     // ProcessName throws once the process has exited, so the name is captured here for the log
     // lines that run after it stops.
-    var activeProcessName = ActiveProcess.ProcessName;
+    var activeProcessName = process.ProcessName;
 
     Log.Write(() => string.Format(LogMessages.LogProcess_Sending, "SIGTERM", activeProcessName),
       "ProcessHandling", LogLevel.Debug);
 
     // SIGTERM comes first so the helper can shut down on its own. SIGKILL follows only if it is
     // still alive after HardwareTimeout.
-    Mono.Unix.Native.Syscall.kill(ActiveProcess.Id, Mono.Unix.Native.Signum.SIGTERM);
+    Mono.Unix.Native.Syscall.kill(process.Id, Mono.Unix.Native.Signum.SIGTERM);
 
     var cts = new CancellationTokenSource(CommonDefinitions.HardwareTimeout);
     try
@@ -108,9 +112,9 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
       Log.Write(() => "WaitForExit: \"" + activeProcessName + "\" ...", "ProcessHandling", LogLevel.Debug);
       try
       {
-        if (ActiveProcess != null)
+        if (process != null)
         {
-          await ActiveProcess.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+          await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
         }
       }
       catch (TaskCanceledException)
@@ -118,15 +122,15 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
         Log.Write(() => "WaitForExit: TaskCanceledException", "ProcessHandling", LogLevel.Warning);
       }
 
-      Log.Write(() => $"WaitForExit: {nameof(ActiveProcess.HasExited)} = {ActiveProcess.HasExited}",
+      Log.Write(() => $"WaitForExit: {nameof(process.HasExited)} = {process.HasExited}",
         "ProcessHandling", LogLevel.Debug);
 
-      if (ActiveProcess is { HasExited: false })
+      if (process is { HasExited: false })
       {
         Log.Write(() => string.Format(LogMessages.LogProcess_Sending, "SIGKILL", activeProcessName),
           "ProcessHandling", LogLevel.Debug);
         // Kill(true) ends the whole process tree, not just the main process.
-        ActiveProcess.Kill(true);
+        process.Kill(true);
       }
     }
     finally
@@ -173,7 +177,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     ProcessRestartServiceEvent = null;
   }
 
-  private void StartProcess()
+  private void StartProcess(bool manualStart = false)
   {
     ActiveProcess = new Process { StartInfo = ProcessInfo };
 
@@ -251,7 +255,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
 
     // Even without autostart, the process object and signal handlers are set up, so a later start
     // signal can launch it.
-    if (!AutostartDisabled)
+    if (!AutostartDisabled || manualStart)
     {
       StartActiveProcess();
     }
@@ -305,7 +309,8 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
 
     Log.Write(() => "ProcessManuallyStartServiceEventOnRaised -> " + ProcessName, string.Empty, LogLevel.Info);
 
-    StartActiveProcess();
+    // A process object that ran once cannot read the output of a second run: a new one is made.
+    StartProcess(true);
   }
 
   private void ProcessManuallyRestartServiceEventOnRaised(object? o, string processName)

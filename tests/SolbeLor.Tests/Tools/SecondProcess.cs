@@ -45,7 +45,13 @@ public static class SecondProcess
     /// <summary>
     /// Runs this assembly in a new process with the given arguments.
     /// </summary>
-    public static Process Start(params string[] args)
+    public static Process Start(params string[] args) => StartAssembly(typeof(SecondProcess).Assembly.Location, args);
+
+    /// <summary>
+    /// Runs an assembly with a Main (this one, or a program the tests reference, such as
+    /// "logBackup.dll" of this output folder) in a new process with the given arguments.
+    /// </summary>
+    public static Process StartAssembly(string path, params string[] args)
     {
         var startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
@@ -53,7 +59,7 @@ public static class SecondProcess
             RedirectStandardOutput = true,
         };
         startInfo.ArgumentList.Add("exec");
-        startInfo.ArgumentList.Add(typeof(SecondProcess).Assembly.Location);
+        startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, path));
         foreach (var arg in args)
             startInfo.ArgumentList.Add(arg);
         return Process.Start(startInfo)!;
