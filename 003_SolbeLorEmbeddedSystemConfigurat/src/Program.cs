@@ -14,6 +14,7 @@ using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.MidLayer.Helper;
 using FileAccess = SolbeLor.Embedded.Helper.FileAccess;
 using ServiceDiscovery = SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.Embedded.SystemConfiguration;
 

@@ -1,6 +1,7 @@
 using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Embedded.Helper.Network;
 using NetworkInterface = SolbeLor.Embedded.Helper.Network.NetworkInterface;
+using IpSettings = SolbeLor.Embedded.Helper.Configuration.Models.IpSettings;
 
 namespace SolbeLor.Embedded.SystemConfiguration.Settings;
 

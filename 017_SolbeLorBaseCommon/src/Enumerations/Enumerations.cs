@@ -41,6 +41,8 @@ public enum DeviceConnectionType
     Ethernet             = 4,
     EthernetViaUsb       = 8,
     Virtual              = 128,
+    Nic                  = Ethernet,
+    NicUsbFallback       = EthernetViaUsb,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.

@@ -96,11 +96,13 @@ public static class NetworkSettingsHelper
         }, config.Mode == InterfaceModeIpv6.None);
     }
 
+    /// <summary>
+    /// Written whatever the mode, which is set after it; setting a mode other than Static drops it.
+    /// </summary>
     public static void SetIpAddressIpv6(Ipv6Settings config, NetworkInterface networkInterface)
     {
         UpdateStanza(networkInterface, Ipv6Family, stanza =>
         {
-            if (stanza.Method != "static") return;
             SetOption(stanza, "address", config.Ip);
             SetOption(stanza, "netmask", IPAddress.TryParse(config.SubnetMask, out var mask) ? PrefixLength(mask).ToString() : null);
         });
