@@ -225,7 +225,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
       }
     };
     // ManualStopOrRestart only changes how the exit is logged. Whether a restart happens depends
-    // on RestartDisabled and RestartCount alone.
+    // on RestartDisabled, RestartAfterExit (a manual restart) and RestartCount.
     ActiveProcess.Exited += (_, _) =>
     {
       if (ManualStopOrRestart)
