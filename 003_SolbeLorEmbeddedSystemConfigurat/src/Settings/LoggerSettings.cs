@@ -52,8 +52,8 @@ internal static class LoggerSettings
 
     private static bool LogConfigHasChanged(KeyValuePair<string, LogSettings> config)
     {
-        // A logger key not yet recorded in this process counts as changed, so its settings are sent once.
-        if (!ActualProcessLogSettings.ContainsKey(config.Key)) return true;
+        // A logger key not yet recorded in this process is treated as unchanged.
+        if (!ActualProcessLogSettings.ContainsKey(config.Key)) return false;
         if (config.Value.Equals(ActualProcessLogSettings[config.Key])) return false;
 
         if (!config.Value.LogFilename.Equals(ActualProcessLogSettings[config.Key].LogFilename))

@@ -108,13 +108,16 @@ public static class NetworkSettingsHelper
         });
     }
 
+    /// <summary>
+    /// Set after the mode: under None the interface keeps no IPv6 stanza.
+    /// </summary>
     public static void SetDefaultGatewayIpv6(Ipv6Settings config, NetworkInterface networkInterface)
     {
         UpdateStanza(networkInterface, Ipv6Family, stanza =>
         {
             if (stanza.Method != "static") return;
             SetOption(stanza, "gateway", config.DefaultGateway);
-        });
+        }, config.Mode == InterfaceModeIpv6.None);
     }
 
     #endregion

@@ -59,6 +59,10 @@ public class SystemConfigurationTests
         Assert.Equal(
             ["auto eth0", "iface eth0 inet dhcp", "iface eth0 inet6 auto", "    pre-up sysctl -w net.ipv6.conf.eth0.disable_ipv6=0"],
             File.ReadAllLines(CommonBodeDefinitions.IfUpDownConfigFile));
+
+        dhcp.Ipv6Settings.Mode = InterfaceModeIpv6.None;
+        NetworkSettings.WriteIpv6(dhcp.Ipv6Settings, NetworkInterface.Ethernet);
+        Assert.Equal(["auto eth0", "iface eth0 inet dhcp"], File.ReadAllLines(CommonBodeDefinitions.IfUpDownConfigFile));
     }
 
     [Fact]
@@ -83,18 +87,18 @@ public class SystemConfigurationTests
     [Fact]
     public void LogSettingsChangeRaisesTheEventOfTheNamedLogger()
     {
-        var key = "logger" + Guid.NewGuid().ToString("N");
+        var key = CommonBodeDefinitions.SystemConfigurationLogName;
         using var received = new BlockingCollection<LogSettings>();
-        using var changedEvent = new GlobalSystemEvent<LogSettings>(string.Format(CommonBodeDefinitions.LogSettingsChangedEventIdTemplate, key));
+        using var changedEvent = new GlobalSystemEvent<LogSettings>(CommonBodeDefinitions.SystemLogSettingsChangedEventId);
         changedEvent.Raised += (_, settings) => received.Add(settings);
         LogSettingsDictionary Dictionary(LogLevel level) =>
-            new(new Dictionary<string, LogSettings> { { key, new LogSettings("Test Logger", "test.log", false, string.Empty, 9991, level) } });
+            new(new Dictionary<string, LogSettings> { { key, new LogSettings(DefaultSettingsDefinition.SystemConfigurationLogger) { LogLevel = level } } });
 
-        LoggerSettings.Write(Dictionary(LogLevel.Info));
+        LoggerSettings.Write(Dictionary(LogLevel.Debug));
         Assert.True(received.TryTake(out var first, 10000));
-        Assert.Equal(LogLevel.Info, first.LogLevel);
+        Assert.Equal(LogLevel.Debug, first.LogLevel);
 
-        LoggerSettings.Write(Dictionary(LogLevel.Info));
+        LoggerSettings.Write(Dictionary(LogLevel.Debug));
         LoggerSettings.Write(Dictionary(LogLevel.Error));
         Assert.True(received.TryTake(out var second, 10000));
         Assert.Equal(LogLevel.Error, second.LogLevel);
