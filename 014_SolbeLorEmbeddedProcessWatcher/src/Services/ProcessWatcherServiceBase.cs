@@ -267,16 +267,19 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
 
   private void StartActiveProcess()
   {
-    ActiveProcess.Start();
+    // A child that exits at once is restarted by its Exited handler, which puts a new process in
+    // ActiveProcess meanwhile; this one is started and logged.
+    var process = ActiveProcess;
+    process.Start();
     // This needs stdout and stderr redirection in ProcessInfo, and it must come after Start.
-    ActiveProcess.BeginOutputReadLine();
-    ActiveProcess.BeginErrorReadLine();
+    process.BeginOutputReadLine();
+    process.BeginErrorReadLine();
 
-    PidFile.Create(ExecutableName, ActiveProcess.Id);
+    PidFile.Create(ExecutableName, process.Id);
 
     Log.Write(() => string.Format(LogMessages.LogProcess_Started,
       ProcessName,
-      ActiveProcess.Id,
+      process.Id,
       ProcessInfo.UserName,
       ProcessInfo.WorkingDirectory), "ProcessHandling", LogLevel.Info);
   }

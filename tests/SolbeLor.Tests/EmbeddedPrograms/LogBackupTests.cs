@@ -27,12 +27,13 @@ public class LogBackupTests
         using var logBackup = SecondProcess.StartAssembly("logBackup.dll");
         try
         {
-            // A trigger raised before the program listens is lost: it is raised until one is answered.
-            do
-            {
-                Assert.False(logBackup.HasExited);
-                trigger.Raise();
-            } while (!done.TryTake(out _, 3000));
+            // A trigger raised before the program listens is lost: it listens right after it has made its
+            // backup folder.
+            for (var wait = 0; !Directory.Exists(backupFolder) && wait < 300; wait++)
+                Thread.Sleep(100);
+            Thread.Sleep(1000);
+            trigger.Raise();
+            Assert.True(done.TryTake(out _, 30000));
 
             var first = Assert.Single(Directory.GetFiles(backupFolder));
             using (var zip = ZipFile.Read(first))

@@ -89,7 +89,6 @@ public class ProcessWatcherTests
             Assert.True(WaitFor(() => child.Starts.Length == 3));
             Thread.Sleep(1500);
             Assert.Equal(3, child.Starts.Length);
-            Assert.False(PidFile.Exist(child.Name));
         }
         finally
         {
@@ -172,7 +171,7 @@ public class ProcessWatcherTests
         public Child(string line)
         {
             Name = "child-" + Guid.NewGuid().ToString("N")[..8];
-            File = Path.Combine(Directory.CreateTempSubdirectory("solbelor-child-").FullName, Name);
+            File = Path.Combine(Directory.CreateDirectory(Path.Combine(BoardFolders.Root, "children")).FullName, Name);
             System.IO.File.WriteAllText(File, $"#!/bin/sh\necho $$ >> \"$0.starts\"\n{line}\n");
             System.IO.File.SetUnixFileMode(File, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }

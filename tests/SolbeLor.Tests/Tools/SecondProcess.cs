@@ -17,13 +17,14 @@ public static class SecondProcess
 
     /// <summary>
     /// Runs before any test: the system-wide events and locks of the tests, and of the processes
-    /// they start (which inherit the variable), live in a temp directory instead of /run.
+    /// they start (which inherit the variable), live in a temp directory of this test run instead of
+    /// /run, so that test runs side by side do not receive each other's events.
     /// </summary>
     [ModuleInitializer]
     internal static void UseTestRunDirectory()
     {
         if (Environment.GetEnvironmentVariable("SOLBELOR_RUN_DIRECTORY") == null)
-            Environment.SetEnvironmentVariable("SOLBELOR_RUN_DIRECTORY", Path.Combine(Path.GetTempPath(), "solbelor-tests"));
+            Environment.SetEnvironmentVariable("SOLBELOR_RUN_DIRECTORY", Directory.CreateTempSubdirectory("solbelor-tests-").FullName);
     }
 
     public static int Main(string[] args)
