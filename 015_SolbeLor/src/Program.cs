@@ -107,7 +107,7 @@ internal class Program
             // Every request passes while login is not required; otherwise it needs an
             // authenticated identity named "admin".
             options.AddPolicy("CheckLogin", policy => policy.RequireAssertion(context => 
-                !currentSettings.UserConfiguration.IsLoginRequired ||
+                !new SettingsService().CurrentSettings.UserConfiguration.IsLoginRequired ||
                 context.User.Identities.FirstOrDefault(i => i is { Name: "admin", IsAuthenticated: true}) != null
                 )); //User is authenticated if logged in
         });
@@ -116,7 +116,6 @@ internal class Program
          builder.Services.AddBlazorise(options =>
          {
              options.Immediate = false;
-             options.ProductToken = CommonBode500Definitions.BlazoriseProductToken;
          })
              .AddBootstrap5Providers()
              .AddFontAwesomeIcons();

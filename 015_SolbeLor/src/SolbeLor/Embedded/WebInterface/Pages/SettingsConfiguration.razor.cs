@@ -1,30 +1,16 @@
 using SolbeLor.BaseCommon;
-using SolbeLor.Embedded.BoardHelper.Common;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
 using SolbeLor.Embedded.Helper.Configuration.Models;
-using SolbeLor.Embedded.Helper.Configuration.Models.Device;
-using SolbeLor.Embedded.Helper.Helper;
-using SolbeLor.Embedded.Helper.Scpi.Models;
 using SolbeLor.Embedded.ResourceLibrary;
 using SolbeLor.Embedded.WebInterface.Helper;
-using SolbeLor.Embedded.XmlConversionValidation.Common;
 using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Helper;
-using SolbeLor.VectorNetworkAnalysis.MidLayer;
 using Blazorise;
-using ExtensionMethods = SolbeLor.Tools.Common.Helper.ExtensionMethods;
-using RefreshResult = SolbeLor.Embedded.Helper.Configuration.Helper.RefreshResult;
-using System.Timers;
-using SolbeLor.Tools.Common;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using SolbeLor.Tools.Common.Collections;
-using SolbeLor.Tools.Common.EventArgs;
-using SolbeLor.VectorNetworkAnalysis.MidLayer.Helper;
-using MidLayerHelper = SolbeLor.VectorNetworkAnalysis.MidLayer.Helper.MidLayerHelper;
 
 namespace SolbeLor.Embedded.WebInterface.Pages;
 
@@ -32,7 +18,7 @@ namespace SolbeLor.Embedded.WebInterface.Pages;
 [Route("/config")]
 public partial class SettingsConfiguration : IDisposable
 {
-	public static Validations? Validations { get; set; }
+	private Validations? Validations { get; set; }
 
 	[Inject]
 	private OverlayService OverlayService { get; set; } = null!;
