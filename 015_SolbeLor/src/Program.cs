@@ -23,6 +23,8 @@ using LogLevel = SolbeLor.Tools.Common.Logging.LogLevel;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.DataProtection;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 internal class Program
 {

@@ -11,6 +11,7 @@ using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery;
 using SolbeLor.VectorNetworkAnalysis.MidLayer.Helper;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.Embedded.WebInterface.Components;
 
@@ -132,18 +133,18 @@ public partial class DashboardSection : IDisposable
     {
         Log.Write(() => string.Format(ResourceLibrary.Configuration._ComponentDisposed, nameof(DashboardSection)));
 
-        // CurrentUserEvent and DeviceStatusChangedEvent are assigned in OnInitializedAsync, and
-        // this block expects that to have run.
+        // CurrentUserEvent and DeviceStatusChangedEvent are assigned in OnInitializedAsync, which
+        // may not have finished yet.
         if (disposing)
         {
             // Unsubscribe from the state change event to prevent potential memory leaks
             UpdateService.OnStateChange -= asyncFunctionDelegate;
 
             // Unsubscribe from the CurrentUserEvent to prevent potential memory leaks
-            CurrentUserEvent.Raised -= CurrentUserEvent_Raised;
+            CurrentUserEvent?.Raised -= CurrentUserEvent_Raised;
 
             // Unsubscribe from the DeviceStatusChangedEvent to prevent potential memory leaks
-            DeviceStatusChangedEvent.Raised -= DeviceStatusChangedEvent_Raised;
+            DeviceStatusChangedEvent?.Raised -= DeviceStatusChangedEvent_Raised;
 
             // Cancel the task controller and dispose of it
             taskController.Cancel();
@@ -295,7 +296,7 @@ public partial class DashboardSection : IDisposable
                     dateAndTime = DateAndTime.SystemDateTime;
 
                     // Trace level, because this runs once per second.
-                    Log.Write(() => "dateAndTime = " + dateAndTime.ToString("yyyy-MM-dd HH:mm:ss"), LogLevel.Trace);
+                    Log.Write(() => "dateAndTime = " + dateAndTime.ToString("yyyy-MM-dd HH:mm:ss"), "WebInterface", LogLevel.Trace);
 
                     updateDisplay = true;
 
@@ -312,7 +313,7 @@ public partial class DashboardSection : IDisposable
             }
             catch (Exception e)
             {
-                Log.Write(() => e.Message, LogLevel.Error);
+                Log.Write(() => e.Message, "WebInterface", LogLevel.Error, this, e);
                 throw;
             }
         }, token).ConfigureAwait(false);

@@ -21,6 +21,7 @@ using SolbeLor.Embedded.XmlConversionValidation.Helper;
 using SolbeLor.Embedded.XmlConversionValidation.Properties;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.Tools.Common.Events;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.Embedded.WebInterface.Components;
 
@@ -94,7 +95,7 @@ public class ImportExportSection : ComponentBase
         }
         catch (Exception exp)
         {
-            Log.Write(() => exp.Message, exp);
+            Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
         }
         finally
         {
@@ -140,7 +141,7 @@ public class ImportExportSection : ComponentBase
         }
         catch (Exception exp)
         {
-            Log.Write(() => exp.Message, exp);
+            Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
         }
     }
 
@@ -151,7 +152,7 @@ public class ImportExportSection : ComponentBase
         {
             await NotificationService.Error(string.Format(ErrorHandling.FileSizeTooBig, MaxFileSizeSettingsXml / 1024), ErrorHandling.ImportError);
             var exp = new OverflowException(string.Format(ErrorHandling.FileSizeTooBig, MaxFileSizeSettingsXml / 1024));
-            Log.Write(() => exp.Message, exp);
+            Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
             return;
         }
         
@@ -190,12 +191,12 @@ public class ImportExportSection : ComponentBase
                 await NotificationService.Error(XmlValidationHelper.ErrorMessage, ErrorHandling.ImportError);
                 fileName = string.Empty;
                 var exp = new IOException(XmlValidationHelper.ErrorMessage);
-                Log.Write(() => exp.Message, exp);
+                Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
             }
         }
         catch (Exception exp)
         {
-            Log.Write(() => exp.Message, exp);
+            Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
         }
         finally
         {
@@ -213,7 +214,7 @@ public class ImportExportSection : ComponentBase
             isFileAvailable = false;
             isUserSettingValid = true;
             var exp = new InvalidCastException(ErrorHandling.XmlConversionError);
-            Log.Write(() => exp.Message, exp);
+            Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
             UpdateService.StateChanged();
             return;
         }
@@ -297,7 +298,8 @@ public class ImportExportSection : ComponentBase
         ConfigurationBlocks configurationBlocks = 0;
         if (systemSettingsSelected)
         {
-            configurationBlocks |= ConfigurationBlocks.SystemSettings;
+            // The LED settings are imported with the system settings.
+            configurationBlocks |= ConfigurationBlocks.SystemSettings | ConfigurationBlocks.Led;
         }
         
         if (ethernetSettingsSelected)
@@ -329,7 +331,7 @@ public class ImportExportSection : ComponentBase
         {
             await NotificationService.Error(string.Format(ErrorHandling.FileSizeTooBig, MaxFileSizeUserDataZip / 1024), ErrorHandling.ImportError);
             var exp = new OverflowException(string.Format(ErrorHandling.FileSizeTooBig, MaxFileSizeUserDataZip / 1024));
-            Log.Write(() => exp.Message, exp);
+            Log.Write(() => exp.Message, "WebInterface", LogLevel.Error, this, exp);
             return;
         }
         

@@ -18,6 +18,7 @@ using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
 using HelperConfiguration = SolbeLor.Embedded.Helper.Configuration;
+using FileAccess = System.IO.FileAccess;
 
 namespace SolbeLor.Embedded.WebInterface.Components;
 
@@ -717,6 +718,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 		builder.AddAttribute(37, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, (string value) =>
 		{
 			CurrentLogFiles.SelectedId = value;
+			LogFileSelectionChanged(value);
 		}));
 		builder.AddAttribute(38, "SelectedValueExpression", (Expression<Func<string>>)(() => CurrentLogFiles.SelectedId));
 		builder.AddAttribute(39, "ChildContent", (RenderFragment)(selectBuilder =>

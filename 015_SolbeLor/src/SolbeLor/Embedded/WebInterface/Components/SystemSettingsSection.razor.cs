@@ -54,10 +54,9 @@ public partial class SystemSettingsSection : ComponentBase, IDisposable
 
 	protected virtual void Dispose(bool disposing)
 	{
-		_ =Log.Write(
+		Log.Write(
 			() => string.Format(Configuration._ComponentDisposed, $"{nameof(SystemSettingsSection)}"),
-			logLevel: LogLevel.Debug,
-			sender: this);
+			"WebInterface", LogLevel.Debug, this);
 		if (!disposing) return;
 		// Cancelling stops the ticking loop and interrupts its delay.
 		this.taskController.Cancel();
@@ -71,10 +70,9 @@ public partial class SystemSettingsSection : ComponentBase, IDisposable
 		this.asyncFunctionDelegate = async () => await this.StateHasChangedHandlerAsync().ConfigureAwait(false);
 		this.UpdateService.OnStateChange += this.asyncFunctionDelegate;
 		this.DateInput = this.TimeInput = DateAndTime.SystemDateTime;
-		_ = Log.Write(
+		Log.Write(
 			() => string.Format(Configuration._ComponentInitialized, $"{nameof(SystemSettingsSection)}"),
-			logLevel: LogLevel.Debug,
-			sender: this);
+			"WebInterface", LogLevel.Debug, this);
 		// Assigning DateInput and TimeInput above enabled the button through their setters, so it
 		// is disabled again until the user changes a value.
 		this.DisableSetTimeConfigureButton = true;
@@ -82,10 +80,9 @@ public partial class SystemSettingsSection : ComponentBase, IDisposable
 
 	private Task ChangeDateTime()
 	{
-		_ = Log.Write(
+		Log.Write(
 			() => string.Format(Configuration._SaveSuccess, $"{nameof(ChangeDateTime)}"),
-			logLevel: LogLevel.Information,
-			sender: this);
+			"WebInterface", LogLevel.Information, this);
 
 		// Joins the date part of DateInput with the time-of-day part of TimeInput into one value.
 		EmbeddedHelper.Configuration.Helper.SystemEventHelper.SaveDateTime(
@@ -106,10 +103,9 @@ public partial class SystemSettingsSection : ComponentBase, IDisposable
 		// Ticking the checkbox turns browser-time mode on and disables the inputs. Unticking it
 		// turns the mode off and reloads the system time.
 		this.DateTimeDisabled = !this.DateTimeDisabled;
-		_ = Log.Write(
+		Log.Write(
 			() => @$"DateTimeDisabled = {this.DateTimeDisabled}",
-			logLevel: LogLevel.Debug,
-			sender: this);
+			"WebInterface", LogLevel.Debug, this);
 		var dateTime = DateAndTime.SystemDateTime;
 		if (this.DateTimeDisabled)
 		{
@@ -155,9 +151,8 @@ public partial class SystemSettingsSection : ComponentBase, IDisposable
 	private async Task StateHasChangedHandlerAsync()
 	{
 		await this.InvokeAsync(this.StateHasChanged).ConfigureAwait(false);
-		_ = Log.Write(
+		Log.Write(
 			() => string.Format(Configuration.Updated_ThroughUpdateService, $"{nameof(SystemSettingsSection)}"),
-			logLevel: LogLevel.Debug,
-			sender: this);
+			"WebInterface", LogLevel.Debug, this);
 	}
 }

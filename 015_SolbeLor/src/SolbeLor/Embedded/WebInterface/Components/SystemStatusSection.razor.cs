@@ -13,6 +13,7 @@ using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.ResourceLibrary;
 using SolbeLor.Embedded.WebInterface.Properties;
 using SolbeLor.Tools.Common.Logging;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.Embedded.WebInterface.Components;
 
@@ -410,7 +411,7 @@ public class SystemStatusSection : ComponentBase, IDisposable
     {
         try
         {
-            var cmd = Common.Shell.Ash("free -m");
+            var cmd = SolbeLor.Embedded.Helper.Common.Shell.Ash("free -m");
             var result = cmd.StandardOutput;
 
             if (cmd.ExitCode == 0)
@@ -491,7 +492,7 @@ public class SystemStatusSection : ComponentBase, IDisposable
 
         try
         {
-            var cmd = Common.Shell.Ash("df -h");
+            var cmd = SolbeLor.Embedded.Helper.Common.Shell.Ash("df -h");
             var result = cmd.StandardOutput;
 
             if (cmd.ExitCode == 0)

@@ -125,7 +125,7 @@ namespace SolbeLor.Embedded.WebInterface.Components;
                 {
                     // Errors are logged and not rethrown, so the picker's Upload callback always
                     // completes normally.
-                    Log.Error(() => string.Format(LogMessages.LogError_FileUpload, exc.Message));
+                    Log.Write(() => string.Format(LogMessages.LogError_FileUpload, exc.Message), "WebInterface", LogLevel.Error, this, exc);
                 }
                 finally
                 {

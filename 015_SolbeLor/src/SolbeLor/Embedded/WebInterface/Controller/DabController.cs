@@ -12,6 +12,7 @@ using System.Net.Mime;
 using SolbeLor.Embedded.XmlConversionValidation;
 using SolbeLor.Embedded.XmlConversionValidation.Helper;
 using Configuration = SolbeLor.Embedded.ResourceLibrary.Configuration;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.Embedded.WebInterface.Controller;
 

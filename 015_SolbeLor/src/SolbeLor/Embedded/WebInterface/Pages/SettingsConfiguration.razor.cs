@@ -123,6 +123,7 @@ public partial class SettingsConfiguration : IDisposable
 				ConfigurationBlocks.System |
 				ConfigurationBlocks.ScpiRunner |
 				ConfigurationBlocks.Ethernet |
+				ConfigurationBlocks.Led |
 				ConfigurationBlocks.Usb |
 				ConfigurationBlocks.Log |
 				ConfigurationBlocks.WebInterface
