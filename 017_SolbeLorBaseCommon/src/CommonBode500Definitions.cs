@@ -205,5 +205,69 @@ namespace SolbeLor.BaseCommon
         public static readonly string RaucNotFound = "not found";
 
         #endregion
+
+        #region LOG VIEWER
+
+        /// <summary>
+        /// name under which the log viewer lists the system log
+        /// </summary>
+        public static readonly string SystemLogFileNameLogViewer = "System log";
+
+        /// <summary>
+        /// name under which the log viewer lists the system error log
+        /// </summary>
+        public static readonly string SystemErrorLogFileNameLogViewer = "System errors";
+
+        /// <summary>
+        /// name under which the log viewer lists the board init log
+        /// </summary>
+        public static readonly string BoardInitResultsFileNameLogViewerPart1 = "Board init";
+
+        /// <summary>
+        /// name under which the log viewer lists the board init log of the startup
+        /// </summary>
+        public static readonly string BoardInitResultsFileNameLogViewerPart2 = "Board init (startup)";
+
+        /// <summary>
+        /// name under which the log viewer lists the log of remote measurements
+        /// </summary>
+        public static readonly string RemoteMeasurementFileNameLogViewer = "Remote measurement";
+
+        /// <summary>
+        /// name under which the log viewer lists the log backup log
+        /// </summary>
+        public static readonly string LogBackupFileNameLogViewer = "Log backup";
+
+        /// <summary>
+        /// name under which the log viewer lists the management host log
+        /// </summary>
+        public static readonly string ManagementHostFileNameLogViewer = "Management host";
+
+        /// <summary>
+        /// name under which the log viewer lists the process watcher log
+        /// </summary>
+        public static readonly string ProcessWatcherFileNameLogViewer = "Process watcher";
+
+        /// <summary>
+        /// name under which the log viewer lists the system configuration log
+        /// </summary>
+        public static readonly string SystemConfigurationFileNameLogViewer = "System configuration";
+
+        /// <summary>
+        /// name under which the log viewer lists the web interface log
+        /// </summary>
+        public static readonly string WebInterfaceFileNameLogViewer = "Web interface";
+
+        /// <summary>
+        /// name under which the log viewer lists the log of local measurements
+        /// </summary>
+        public static readonly string LocalMeasurementFileNameLogViewer = "Local measurement";
+
+        /// <summary>
+        /// name under which the log viewer lists the update watcher log
+        /// </summary>
+        public static readonly string UpdateWatcherFileNameLogViewer = "Update watcher";
+
+        #endregion
     }
 }

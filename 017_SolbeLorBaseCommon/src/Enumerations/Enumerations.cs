@@ -15,6 +15,10 @@ public enum DeviceStatus
     Booted      = 0x0010,
     Ready       = 0x0100,
     InUse       = 0x1000,
+    /// <summary>
+    /// The device's host did not answer.
+    /// </summary>
+    OfflineOrUnavailable = 0x10000,
 }
 
 /// <summary>
@@ -38,6 +42,8 @@ public enum DeviceConnectionType
     Ethernet             = 4,
     EthernetViaUsb       = 8,
     Virtual              = 128,
+    Nic                  = Ethernet,
+    NicUsbFallback       = EthernetViaUsb,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.

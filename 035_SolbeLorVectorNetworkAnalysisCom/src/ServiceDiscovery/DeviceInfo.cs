@@ -10,7 +10,7 @@ using Makaretu.Dns;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseCommon.Enumerations;
 using SolbeLor.Embedded.Helper;
-using SolbeLor.Embedded.Helper.Configuration.Helper.BodeSettings;
+using DeviceInformation = SolbeLor.BaseCommon.DeviceInformation;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.Communication.Helper;
@@ -147,7 +147,7 @@ public class DeviceInfo
             if (!string.IsNullOrEmpty(json))
                 Log.Write(() => $"{nameof(GetFromDeviceAsync)} @ {deviceAddress}: {json}", "RemoteDeviceManagement",
                     LogLevel.Warning);
-            Log.Write(() => exp.Message, "RemoteDeviceManagement", LogLevel.Error, exSrc: exp);
+            Log.Write(() => exp.Message, "RemoteDeviceManagement", LogLevel.Error, exception: exp);
             return null;
         }
     }
@@ -176,7 +176,7 @@ public class DeviceInfo
                 Log.Write(() => $"{nameof(GetFromDeviceAsync)} @ {deviceAddress}: {json}", "RemoteDeviceManagement",
                     LogLevel.Warning);
             Log.Write(() => $"{nameof(Exception)} @ {deviceAddress}/device/{serialNumber}: {exp.Message}",
-                "RemoteDeviceManagement", LogLevel.Error, exSrc: exp);
+                "RemoteDeviceManagement", LogLevel.Error, exception: exp);
             return null;
         }
     }
@@ -244,7 +244,7 @@ public class DeviceInfo
         }
         catch (Exception exp)
         {
-            Log.Write(() => exp.Message, "RemoteDeviceManagement", LogLevel.Error, exSrc: exp);
+            Log.Write(() => exp.Message, "RemoteDeviceManagement", LogLevel.Error, exception: exp);
             return null;
         }
     }

@@ -34,8 +34,18 @@ public static class ColorExtensions
     /// <summary>
     /// Black on light colours, white on dark ones (by the perceived brightness).
     /// </summary>
-    public static Color ContrastColor(Color color) =>
+    public static Color ContrastColor(this Color color) =>
         0.299 * color.R + 0.587 * color.G + 0.114 * color.B > 127.5 ? Color.Black : Color.White;
+
+    /// <summary>
+    /// The colour of a button under the mouse: a sixth nearer to the contrast colour.
+    /// </summary>
+    public static Color HoverColor(this Color color)
+    {
+        var target = color.ContrastColor();
+        int Mix(byte from, byte to) => from + (to - from) / 6;
+        return Color.FromArgb(Mix(color.R, target.R), Mix(color.G, target.G), Mix(color.B, target.B));
+    }
 
     /// <summary>
     /// A fraction from 0 to 1 as a byte from 0 to 255.
