@@ -19,14 +19,17 @@ public class LoginModel(SettingsService settingsService) : PageModel
     /// <summary>
     /// Signs the user in with the cookie scheme (kept over the browser session when rememberMe is
     /// set) and goes to the configuration page when the password matches the stored hash; else
-    /// back to the login page with a message.
+    /// back to the login page with a message. At the first login no password is set yet: the user
+    /// is signed in and sent to the password page to set one.
     /// </summary>
     public async Task<IActionResult> OnGetAsync(string paramUsername, string paramPassword, bool rememberMe)
     {
         var userConfiguration = settingsService.CurrentSettings.UserConfiguration;
-        var passwordMatches = paramUsername == "admin" && !string.IsNullOrEmpty(userConfiguration.Password) &&
-                              new PasswordHasher<string>().VerifyHashedPassword(paramUsername, userConfiguration.Password, paramPassword ?? string.Empty) !=
-                              PasswordVerificationResult.Failed;
+        var passwordMatches = paramUsername == "admin" &&
+                              (userConfiguration.IsFirstLogin ||
+                               !string.IsNullOrEmpty(userConfiguration.Password) &&
+                               new PasswordHasher<string>().VerifyHashedPassword(paramUsername, userConfiguration.Password, paramPassword ?? string.Empty) !=
+                               PasswordVerificationResult.Failed);
         if (!passwordMatches)
         {
             Log.Write(() => Authentication.LoginFailed, "WebInterface", LogLevel.Warning, this);
@@ -38,6 +41,6 @@ public class LoginModel(SettingsService settingsService) : PageModel
         await HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity),
             new AuthenticationProperties { IsPersistent = rememberMe });
         Log.Write(() => "Login of " + paramUsername, "WebInterface", LogLevel.Info, this);
-        return LocalRedirect("/config");
+        return LocalRedirect(userConfiguration.IsFirstLogin ? "/register" : "/config");
     }
 }
