@@ -1,0 +1,98 @@
+using Bunit;
+using SolbeLor.BaseCommon;
+using SolbeLor.Embedded.Helper.Configuration;
+using SolbeLor.Embedded.Helper.Configuration.Helper;
+using SolbeLor.Embedded.WebInterface.Components;
+using SolbeLor.Embedded.WebInterface.Helper;
+using SolbeLor.Embedded.WebInterface.Pages;
+using SolbeLor.Embedded.WebInterface.Shared;
+using SolbeLor.Tools.Common.Events;
+using Xunit;
+
+namespace SolbeLor.Tests.WebInterface;
+
+/// <summary>
+/// "Save all" of the settings page, with the sections that edit settings; the others (status,
+/// files, device control, navigation) are left out.
+/// </summary>
+public sealed class SaveAllTests : IDisposable
+{
+    private readonly BunitContext context = WebSettings.CreateContext();
+    private readonly GlobalSystemEvent<ConfigurationBlocks> saveSettingsEvent = new(CommonBodeDefinitions.WebInterfaceSaveSettingsEventId);
+    private readonly List<ConfigurationBlocks> sent = [];
+
+    public SaveAllTests()
+    {
+        WebSettings.Reset();
+        Type[] leftOut = [typeof(NavMenu), typeof(Header), typeof(DashboardSection), typeof(ImportExportSection), typeof(UploadSection),
+            typeof(SystemStatusSection), typeof(ResetAndRestartSection), typeof(AnchorNavigation)];
+        context.ComponentFactories.AddStub(type => leftOut.Contains(type));
+
+        saveSettingsEvent.Raised += (_, blocks) =>
+        {
+            lock (sent)
+            {
+                sent.Add(blocks);
+            }
+        };
+    }
+
+    public void Dispose()
+    {
+        saveSettingsEvent.Dispose();
+        context.Dispose();
+    }
+
+    [Fact]
+    public void SaveAllWritesTheChangedSettingsAndSendsTheirBlocks()
+    {
+        var page = context.Render<SettingsConfiguration>();
+
+        page.Find("#systemSettingsSectionNameInput").Change("bode-lab");
+        page.Find("#colorSectionPreset-Red").Click();
+        page.Find("button.btn-save-all").Click();
+
+        var saved = SettingsContainer.Deserialize();
+        Assert.Equal("bode-lab", saved.SystemSettingsConfiguration.DeviceName);
+        Assert.Equal("#FF0000", saved.LedConfiguration.StatusLedColor);
+        var blocks = WaitForSent();
+        Assert.True(blocks.HasFlag(ConfigurationBlocks.System), blocks.ToString());
+        Assert.True(blocks.HasFlag(ConfigurationBlocks.Led), blocks.ToString());
+        Assert.True(blocks.HasFlag(ConfigurationBlocks.Ethernet | ConfigurationBlocks.Usb | ConfigurationBlocks.Log | ConfigurationBlocks.ScpiRunner), blocks.ToString());
+    }
+
+    [Fact]
+    public void SaveAllWritesNothingWhileAFieldIsNotValid()
+    {
+        var page = context.Render<SettingsConfiguration>();
+
+        page.Find("#systemSettingsSectionNameInput").Change("no spaces allowed");
+        page.Find("button.btn-save-all").Click();
+
+        Assert.NotEqual("no spaces allowed", SettingsContainer.Deserialize().SystemSettingsConfiguration.DeviceName);
+        Assert.Contains("is-invalid", page.Find("#systemSettingsSectionNameInput").ClassName);
+        Thread.Sleep(500);
+        lock (sent)
+        {
+            Assert.Empty(sent);
+        }
+    }
+
+    private ConfigurationBlocks WaitForSent()
+    {
+        for (var wait = 0; wait < 100; wait++)
+        {
+            lock (sent)
+            {
+                if (sent.Count > 0)
+                {
+                    return Assert.Single(sent);
+                }
+            }
+
+            Thread.Sleep(50);
+        }
+
+        throw new TimeoutException("WEBINTERFACE_SAVE_SETTINGS was not raised");
+    }
+}
