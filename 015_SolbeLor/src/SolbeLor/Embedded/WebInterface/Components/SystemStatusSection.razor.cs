@@ -143,6 +143,8 @@ public class SystemStatusSection : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
+        // The component renders at the first await below already, so every name has a status.
+        processList.ForEach(process => processStatus[process] = string.Empty);
         await SetBuildDatesAndRunningStateAsync().ConfigureAwait(false);
 
         foreach (var process in processList)
