@@ -13,6 +13,7 @@ using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.ResourceLibrary;
 using SolbeLor.Embedded.WebInterface.Properties;
 using SolbeLor.Tools.Common.Logging;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.Embedded.WebInterface.Components;
 
@@ -142,6 +143,8 @@ public class SystemStatusSection : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
+        // The component renders at the first await below already, so every name has a status.
+        processList.ForEach(process => processStatus[process] = string.Empty);
         await SetBuildDatesAndRunningStateAsync().ConfigureAwait(false);
 
         foreach (var process in processList)
@@ -410,7 +413,7 @@ public class SystemStatusSection : ComponentBase, IDisposable
     {
         try
         {
-            var cmd = Common.Shell.Ash("free -m");
+            var cmd = SolbeLor.Embedded.Helper.Common.Shell.Ash("free -m");
             var result = cmd.StandardOutput;
 
             if (cmd.ExitCode == 0)
@@ -491,7 +494,7 @@ public class SystemStatusSection : ComponentBase, IDisposable
 
         try
         {
-            var cmd = Common.Shell.Ash("df -h");
+            var cmd = SolbeLor.Embedded.Helper.Common.Shell.Ash("df -h");
             var result = cmd.StandardOutput;
 
             if (cmd.ExitCode == 0)
