@@ -44,7 +44,7 @@ internal static class Eeprom
         s_dev.WriteByte(0x00);
         byte[] eepromContent = new byte[overallSize];
 
-        _ = s_dev.Read(eepromContent);
+        s_dev.Read(eepromContent);
         UInt16 morc = (UInt16)((eepromContent[magicOffset] << 8) | (eepromContent[magicOffset + 1]));
 
         if (morc != magicNumber)

@@ -3,6 +3,7 @@ using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Properties;
 using SolbeLor.Embedded.ResourceLibrary;
+using SolbeLor.EmbeddedDevice.FileResources;
 using SolbeLor.Tools.Common.Logging;
 using System.IO;
 using System.Linq;
@@ -68,7 +69,7 @@ namespace SolbeLor.Embedded.BoardInit
             }
             if (File.Exists(CommonBodeDefinitions.CalibrationFile) == false)
             {
-                File.WriteAllText(CommonBodeDefinitions.CalibrationFile, Files.calibration);
+                File.WriteAllBytes(CommonBodeDefinitions.CalibrationFile, Files.TestCalibrationData);
                 Log.Write(() => string.Format(Resources.FileCheck_FileCreated, CommonBodeDefinitions.CalibrationFile), LogComponentText, LogLevel.Trace);
             }
             else

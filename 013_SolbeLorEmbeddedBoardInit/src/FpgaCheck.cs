@@ -1,12 +1,10 @@
 using SolbeLor.BaseCommon;
-using SolbeLor.BaseCommon.Data;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.EmbeddedDevice;
 using SolbeLor.EmbeddedDevice.Commands;
 using SolbeLor.EmbeddedDevice.Data;
 using SolbeLor.Tools.Common.Logging;
-using StatusData = SolbeLor.BaseCommon.Data.StatusData;
 using SolbeLor.Embedded.Helper.Properties;
 
 namespace SolbeLor.Embedded.BoardInit;
@@ -26,9 +24,8 @@ internal class FpgaCheck : IDisposable
     #region Public methods
     public void Dispose()
     {
-        // This throws if InitBodeDevice was never called or if its construction failed, because
-        // Device is then null.
-        Device.Dispose();
+        // Device is null if InitBodeDevice was never called or if its construction failed.
+        Device?.Dispose();
     }
     #endregion
 

@@ -120,7 +120,7 @@ namespace SolbeLor.Embedded.BoardInit
                     return;
                 }
 
-                deviceSettingMissing = returnValue < 0;
+                deviceSettingMissing |= returnValue < 0;
                 UbootEnvironmentVariable.SyncMacAddressesWithFiles();
 
                 if (deviceSettingMissing)
@@ -135,7 +135,7 @@ namespace SolbeLor.Embedded.BoardInit
                 var createDefaultSettings = !FileHandling.CheckSettingsFile(true);
                 if (createDefaultSettings)
                 {
-                    UsbNetwork.CheckAndReconfigureIpSettings();
+                    UsbNetwork.CheckAndReconfigureIpSettings(true);
                 }
 
                 SetFileCapabilities.Execute();

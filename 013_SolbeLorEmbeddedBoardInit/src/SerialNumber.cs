@@ -6,6 +6,7 @@ using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Tools.Common.Logging;
 using Properties = SolbeLor.Embedded.Helper.Properties;
+using FileAccess = SolbeLor.Embedded.Helper.FileAccess;
 
 namespace SolbeLor.Embedded.BoardInit;
 

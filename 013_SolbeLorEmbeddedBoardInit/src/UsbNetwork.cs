@@ -3,6 +3,7 @@ using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Embedded.Helper.Network;
 using SolbeLor.Tools.Common.Logging;
 using Properties = SolbeLor.Embedded.Helper.Properties;
+using IpSettings = SolbeLor.Embedded.Helper.Configuration.Models.IpSettings;
 
 namespace SolbeLor.Embedded.BoardInit;
 

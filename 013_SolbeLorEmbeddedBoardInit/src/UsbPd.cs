@@ -83,10 +83,10 @@ internal static class UsbPd
         Log.Write(() => $"{Properties.Resources.UsbPdCheck_MaxCurrent} {rdo.MaximalCurrent:0.##}");
         Log.Write(() => $"{Properties.Resources.UsbPdCheck_UsbCommCapable} {rdo.UsbCommunicationsCapable}");
         Log.Write(() => $"{Properties.Resources.UsbPdCheck_CapabilityMissmatch} {rdo.CapabilityMismatch}");
-        ElectricPotentialDc voltage = StUsb.RequestedVoltage;
+        ElectricPotential voltage = StUsb.RequestedVoltage;
         Log.Write(() => $"{Properties.Resources.UsbPdCheck_RequestedVoltage} {voltage:0.##}");
         // Power is volts times the maximum current, e.g. 20 V x 3 A = 60 W.
-        Log.Write(() => $"{Properties.Resources.UsbPdCheck_AvailablePower} {Power.FromWatts(voltage.VoltsDc * rdo.MaximalCurrent.Amperes):0.##}{Environment.NewLine}");
+        Log.Write(() => $"{Properties.Resources.UsbPdCheck_AvailablePower} {Power.FromWatts(voltage.Volts * rdo.MaximalCurrent.Amperes):0.##}{Environment.NewLine}");
     }
 
     private static void PrintNvmData(byte[] data)

@@ -48,6 +48,16 @@ namespace SolbeLor.BaseCommon
         public static readonly string UdhcpCompareString = "start 192.168.7.1";
 
         /// <summary>
+        /// bytes read from the measurement data interface at once: one 4 KiB page of the QSPI data
+        /// </summary>
+        public static readonly int MeasurementDataReadBufferSize = 4096;
+
+        /// <summary>
+        /// first byte of a measurement command that makes the device deliver data
+        /// </summary>
+        public static readonly byte MeasurementQueueCommandType = 0x03;
+
+        /// <summary>
         /// lower limit of temperature sensor 1 (source) in °C
         /// </summary>
         public static readonly double LowerTempSensor1Limit = 0;

@@ -268,19 +268,19 @@ namespace SolbeLor.BaseCommon
         /// <summary>
         /// path to linux etc
         /// </summary>
-        public static readonly string PathToEtcFolder = "/etc";
+        public static readonly string PathToEtcFolder = BoardRoot + "/etc";
 
         /// <summary>
         /// path to variables folder
         /// </summary>
         public static readonly
-            string PathToVariablesFolder = "/etc/variables";
+            string PathToVariablesFolder = BoardRoot + "/etc/variables";
 
         /// <summary>
         /// path to linux log files
         /// </summary>
         public static readonly string PathToLogFiles =
-            "/var/log";
+            BoardRoot + "/var/log";
 
         /// <summary>
         /// Path to tmp files
