@@ -48,6 +48,16 @@ namespace SolbeLor.BaseCommon
         public static readonly string UdhcpCompareString = "start 192.168.7.1";
 
         /// <summary>
+        /// bytes read from the measurement data interface at once: one 4 KiB page of the QSPI data
+        /// </summary>
+        public static readonly int MeasurementDataReadBufferSize = 4096;
+
+        /// <summary>
+        /// first byte of a measurement command that makes the device deliver data
+        /// </summary>
+        public static readonly byte MeasurementQueueCommandType = 0x03;
+
+        /// <summary>
         /// lower limit of temperature sensor 1 (source) in °C
         /// </summary>
         public static readonly double LowerTempSensor1Limit = 0;
@@ -208,6 +218,116 @@ namespace SolbeLor.BaseCommon
         /// value shown for a slot status key that the slot does not report
         /// </summary>
         public static readonly string RaucNotFound = "not found";
+
+        #endregion
+
+        #region MEASUREMENT
+
+        /// <summary>
+        /// one block of measurement data: an 8-byte header (status, command index, detector values,
+        /// value count) and 84 pairs of 3-byte channel values
+        /// </summary>
+        public const int MeasurementBlockSize = 512;
+
+        /// <summary>
+        /// one measurement command: 7 header bytes (report id, command index, command time) and 30
+        /// hardware configuration bytes
+        /// </summary>
+        public const int MeasurementQueueSize = 37;
+
+        /// <summary>
+        /// report id of a measurement command, the command code that makes the device deliver data
+        /// </summary>
+        public const byte Bsp1ReportIndex = 0x03;
+
+        /// <summary>
+        /// shortest and longest measurement command, in samples
+        /// </summary>
+        public const uint MinCommandTime = 10;
+        public const uint MaxCommandTime = ushort.MaxValue;
+
+        /// <summary>
+        /// the calibration is a file; length the flash data check would look at
+        /// </summary>
+        public const int CalibrationBufferSize = 0x400;
+
+        /// <summary>
+        /// file holding the serial number of the board
+        /// </summary>
+        public static readonly string BoardSerialNumberFile = Path.Combine(CommonBodeDefinitions.PathToVariablesFolder, "boardserialnumber");
+
+        /// <summary>
+        /// board serial number of a board that has none written yet ("-" as in DeviceInformation)
+        /// </summary>
+        public const string InitializationBoardSerialNumber = "-";
+
+        /// <summary>
+        /// the first analyzer suite version that handles the Bode 500 configuration with offset correction
+        /// </summary>
+        public static readonly Version MinimalBASVersion = new(3, 53, 3376);
+        #endregion
+
+        #region LOG VIEWER
+
+        /// <summary>
+        /// name under which the log viewer lists the system log
+        /// </summary>
+        public static readonly string SystemLogFileNameLogViewer = "System log";
+
+        /// <summary>
+        /// name under which the log viewer lists the system error log
+        /// </summary>
+        public static readonly string SystemErrorLogFileNameLogViewer = "System errors";
+
+        /// <summary>
+        /// name under which the log viewer lists the board init log
+        /// </summary>
+        public static readonly string BoardInitResultsFileNameLogViewerPart1 = "Board init";
+
+        /// <summary>
+        /// name under which the log viewer lists the board init log of the startup
+        /// </summary>
+        public static readonly string BoardInitResultsFileNameLogViewerPart2 = "Board init (startup)";
+
+        /// <summary>
+        /// name under which the log viewer lists the log of remote measurements
+        /// </summary>
+        public static readonly string RemoteMeasurementFileNameLogViewer = "Remote measurement";
+
+        /// <summary>
+        /// name under which the log viewer lists the log backup log
+        /// </summary>
+        public static readonly string LogBackupFileNameLogViewer = "Log backup";
+
+        /// <summary>
+        /// name under which the log viewer lists the management host log
+        /// </summary>
+        public static readonly string ManagementHostFileNameLogViewer = "Management host";
+
+        /// <summary>
+        /// name under which the log viewer lists the process watcher log
+        /// </summary>
+        public static readonly string ProcessWatcherFileNameLogViewer = "Process watcher";
+
+        /// <summary>
+        /// name under which the log viewer lists the system configuration log
+        /// </summary>
+        public static readonly string SystemConfigurationFileNameLogViewer = "System configuration";
+
+        /// <summary>
+        /// name under which the log viewer lists the web interface log
+        /// </summary>
+        public static readonly string WebInterfaceFileNameLogViewer = "Web interface";
+
+        /// <summary>
+        /// name under which the log viewer lists the log of local measurements
+        /// </summary>
+        public static readonly string LocalMeasurementFileNameLogViewer = "Local measurement";
+
+        /// <summary>
+        /// name under which the log viewer lists the update watcher log
+        /// </summary>
+        public static readonly string UpdateWatcherFileNameLogViewer = "Update watcher";
 
         #endregion
     }

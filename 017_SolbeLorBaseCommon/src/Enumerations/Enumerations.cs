@@ -17,6 +17,9 @@ public enum DeviceStatus
     InUse       = 0x1000,
     SoftwareUpdate       = 0x10000,
     SystemConfiguration  = 0x100000,
+    /// <summary>
+    /// The device's host did not answer.
+    /// </summary>
     OfflineOrUnavailable = 0x1000000,
 }
 
@@ -41,6 +44,12 @@ public enum DeviceConnectionType
     Ethernet             = 4,
     EthernetViaUsb       = 8,
     Virtual              = 128,
+    // Other names of the same connections, as the device layer calls them.
+    UsbWcid              = Usb,
+    LibUsbDotNet         = Usb,
+    Embedded             = Internal,
+    Offline              = Virtual,
+    Simulation           = Virtual,
     Nic                  = Ethernet,
     NicUsbFallback       = EthernetViaUsb,
     /// <summary>

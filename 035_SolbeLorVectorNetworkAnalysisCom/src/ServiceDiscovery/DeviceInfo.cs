@@ -10,6 +10,7 @@ using Makaretu.Dns;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseCommon.Enumerations;
 using SolbeLor.Embedded.Helper;
+using DeviceInformation = SolbeLor.BaseCommon.DeviceInformation;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.Communication.Helper;
