@@ -14,7 +14,6 @@ using DeviceInformation = SolbeLor.BaseCommon.DeviceInformation;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.Communication.Helper;
-using DeviceInformation = SolbeLor.BaseCommon.DeviceInformation;
 
 namespace SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery;
 
