@@ -41,6 +41,12 @@ public enum DeviceConnectionType
     Ethernet             = 4,
     EthernetViaUsb       = 8,
     Virtual              = 128,
+    // Other names of the same connections, as the device layer calls them.
+    UsbWcid              = Usb,
+    LibUsbDotNet         = Usb,
+    Embedded             = Internal,
+    Offline              = Virtual,
+    Simulation           = Virtual,
     Nic                  = Ethernet,
     NicUsbFallback       = EthernetViaUsb,
     /// <summary>

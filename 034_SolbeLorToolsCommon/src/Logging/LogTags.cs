@@ -1,3 +1,9 @@
+// The parts name the log sources under several names; these are LogTags.
+global using LogCategories = SolbeLor.Tools.Common.Logging.LogTags;
+global using LogConstants = SolbeLor.Tools.Common.Logging.LogTags;
+global using LogSubject = SolbeLor.Tools.Common.Logging.LogTags;
+global using LogSources = SolbeLor.Tools.Common.Logging.LogTags;
+
 namespace SolbeLor.Tools.Common.Logging
 {
     /// <summary>
@@ -11,6 +17,8 @@ namespace SolbeLor.Tools.Common.Logging
         public const string Engine = "Engine";
         public const string WebInterface = "WebInterface";
         public const string BoardInit = "BoardInit";
+        public const string DataCollector = "Data-Collector";
+        public const string MeasurementSuite = "MeasurementSuite";
     }
 
     /// <summary>
