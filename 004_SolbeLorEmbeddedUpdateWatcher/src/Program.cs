@@ -102,7 +102,7 @@ namespace SolbeLor.Embedded.UpdateWatcher
                         {
                             appFsInstallationtimestamp = RaucNotFound;
                         }
-                        if (!line.Item2.TryGetValue(RaucSlotstate, out appFsSlotstate))
+                        if (!line.Item2.TryGetValue(SolbeLor.BaseCommon.CommonBode500Definitions.RaucSlotstate, out appFsSlotstate))
                         {
                             appFsSlotstate = RaucNotFound;
                         }
@@ -117,7 +117,7 @@ namespace SolbeLor.Embedded.UpdateWatcher
                         {
                             appFsAltInstallationtimestamp = RaucNotFound;
                         }
-                        if (!line.Item2.TryGetValue(RaucSlotstate, out appFsAltSlotstate))
+                        if (!line.Item2.TryGetValue(SolbeLor.BaseCommon.CommonBode500Definitions.RaucSlotstate, out appFsAltSlotstate))
                         {
                             appFsAltSlotstate = RaucNotFound;
                         }
@@ -156,7 +156,7 @@ namespace SolbeLor.Embedded.UpdateWatcher
             // Handlers run from event callbacks; this loop only keeps Main alive until SIGTERM.
             while (!cancellationTokenSource.IsCancellationRequested)
             {
-                await Task.Delay(100, cancellationTokenSource.Token).ConfigureAwait(false);
+                await Task.Delay(100, cancellationTokenSource.Token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
     }

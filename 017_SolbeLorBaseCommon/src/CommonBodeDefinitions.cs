@@ -10,7 +10,7 @@ namespace SolbeLor.BaseCommon
     /// <summary>
     /// common definition for bode platform
     /// </summary>
-    static class CommonBodeDefinitions
+    public static class CommonBodeDefinitions
     {
         #region FIELDS
 

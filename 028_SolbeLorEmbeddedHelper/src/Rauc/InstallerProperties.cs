@@ -5,20 +5,20 @@ using Tmds.DBus;
 namespace SolbeLor.Embedded.Helper.Rauc
 {
     /// <summary>
-    /// Tmds.DBus maps these properties from a D-Bus property dictionary by name, so the names must
-    /// match the remote keys.
+    /// Tmds.DBus maps the D-Bus property dictionary to these fields by name (it fills fields, not
+    /// properties), so the names must match the remote keys.
     /// </summary>
     [Dictionary]
     public class InstallerProperties
     {
-        public string Operation { get; }
-        public string LastError { get; }
+        public string Operation;
+        public string LastError;
         /// <summary>
         /// Field order is kept as received: an int, a string, then an int.
         /// </summary>
-        public (int, string, int) Progress { get; }
-        public string Compatible { get; }
-        public string Variant { get; }
-        public string BootSlot { get; }
+        public (int, string, int) Progress;
+        public string Compatible;
+        public string Variant;
+        public string BootSlot;
     }
 }

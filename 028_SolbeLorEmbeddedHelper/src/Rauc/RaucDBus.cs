@@ -79,14 +79,15 @@ namespace SolbeLor.Embedded.Helper.Rauc
         /// </summary>
         public static async Task WatchPropertiesAsync()
         {
-            propertiesWatcher = await Installer.WatchPropertiesAsync(async changes =>
+            propertiesWatcher = await Installer.WatchPropertiesAsync(changes =>
             {
                 if (!changes.Changed.Any(c => c.Key == nameof(InstallerProperties.Progress)))
                 {
                     return;
                 }
 
-                var (percentage, message, nestingDepth) = (await Installer.GetAllAsync().ConfigureAwait(false)).Progress;
+                // The step of this change, in the order of the changes (read back, a later one may stand there).
+                var (percentage, message, nestingDepth) = changes.GetStruct<(int, string, int)>(nameof(InstallerProperties.Progress))!.Value;
                 new GlobalSystemEvent<RaucInstallationProgress>(CommonBodeDefinitions.UpdateWatcherInstallationStepEventId)
                     .Raise(new RaucInstallationProgress(percentage, message, nestingDepth));
             }).ConfigureAwait(false);
