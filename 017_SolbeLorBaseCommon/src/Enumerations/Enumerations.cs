@@ -15,6 +15,9 @@ public enum DeviceStatus
     Booted      = 0x0010,
     Ready       = 0x0100,
     InUse       = 0x1000,
+    SoftwareUpdate       = 0x10000,
+    SystemConfiguration  = 0x100000,
+    OfflineOrUnavailable = 0x1000000,
 }
 
 /// <summary>
@@ -38,6 +41,8 @@ public enum DeviceConnectionType
     Ethernet             = 4,
     EthernetViaUsb       = 8,
     Virtual              = 128,
+    Nic                  = Ethernet,
+    NicUsbFallback       = EthernetViaUsb,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.
