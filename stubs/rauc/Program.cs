@@ -20,7 +20,7 @@ public static class Program
         await connection.RegisterServiceAsync("de.pengutronix.rauc");
         Console.WriteLine($"rauc: de.pengutronix.rauc on {Address.System}");
 
-        var stop = new TaskCompletionSource();
+        var stop = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.TrySetResult(); });
         using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.TrySetResult(); });
         await stop.Task;
