@@ -161,7 +161,7 @@ public sealed class UpdateWatcherTests : IDisposable
 
     private Process Start(string fileName, string[] args, string? bus = null)
     {
-        var startInfo = new ProcessStartInfo(fileName, args) { RedirectStandardOutput = true };
+        var startInfo = new ProcessStartInfo(fileName, args) { RedirectStandardOutput = true, RedirectStandardError = true };
         if (bus != null)
             startInfo.Environment["DBUS_SYSTEM_BUS_ADDRESS"] = bus;
         var process = Process.Start(startInfo)!;
