@@ -23,6 +23,8 @@ using LogLevel = SolbeLor.Tools.Common.Logging.LogLevel;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.DataProtection;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 internal class Program
 {
@@ -107,7 +109,7 @@ internal class Program
             // Every request passes while login is not required; otherwise it needs an
             // authenticated identity named "admin".
             options.AddPolicy("CheckLogin", policy => policy.RequireAssertion(context => 
-                !currentSettings.UserConfiguration.IsLoginRequired ||
+                !new SettingsService().CurrentSettings.UserConfiguration.IsLoginRequired ||
                 context.User.Identities.FirstOrDefault(i => i is { Name: "admin", IsAuthenticated: true}) != null
                 )); //User is authenticated if logged in
         });
@@ -116,7 +118,6 @@ internal class Program
          builder.Services.AddBlazorise(options =>
          {
              options.Immediate = false;
-             options.ProductToken = CommonBode500Definitions.BlazoriseProductToken;
          })
              .AddBootstrap5Providers()
              .AddFontAwesomeIcons();

@@ -48,6 +48,16 @@ namespace SolbeLor.BaseCommon
         public static readonly string UdhcpCompareString = "start 192.168.7.1";
 
         /// <summary>
+        /// bytes read from the measurement data interface at once: one 4 KiB page of the QSPI data
+        /// </summary>
+        public static readonly int MeasurementDataReadBufferSize = 4096;
+
+        /// <summary>
+        /// first byte of a measurement command that makes the device deliver data
+        /// </summary>
+        public static readonly byte MeasurementQueueCommandType = 0x03;
+
+        /// <summary>
         /// lower limit of temperature sensor 1 (source) in °C
         /// </summary>
         public static readonly double LowerTempSensor1Limit = 0;
@@ -110,6 +120,11 @@ namespace SolbeLor.BaseCommon
         /// flag file: the log backup is not started
         /// </summary>
         public static readonly string NoLogBackupFile = Path.Combine(CommonBodeDefinitions.PathToDataFlash, "noLogBackup");
+
+        /// <summary>
+        /// flag file: the factory reset handler is not started
+        /// </summary>
+        public static readonly string NoFactoryResetHandlerFile = Path.Combine(CommonBodeDefinitions.PathToDataFlash, "noFactoryResetHandler");
 
         /// <summary>
         /// flag file: the demo console runs once
@@ -250,6 +265,69 @@ namespace SolbeLor.BaseCommon
         /// the first analyzer suite version that handles the Bode 500 configuration with offset correction
         /// </summary>
         public static readonly Version MinimalBASVersion = new(3, 53, 3376);
+        #endregion
+
+        #region LOG VIEWER
+
+        /// <summary>
+        /// name under which the log viewer lists the system log
+        /// </summary>
+        public static readonly string SystemLogFileNameLogViewer = "System log";
+
+        /// <summary>
+        /// name under which the log viewer lists the system error log
+        /// </summary>
+        public static readonly string SystemErrorLogFileNameLogViewer = "System errors";
+
+        /// <summary>
+        /// name under which the log viewer lists the board init log
+        /// </summary>
+        public static readonly string BoardInitResultsFileNameLogViewerPart1 = "Board init";
+
+        /// <summary>
+        /// name under which the log viewer lists the board init log of the startup
+        /// </summary>
+        public static readonly string BoardInitResultsFileNameLogViewerPart2 = "Board init (startup)";
+
+        /// <summary>
+        /// name under which the log viewer lists the log of remote measurements
+        /// </summary>
+        public static readonly string RemoteMeasurementFileNameLogViewer = "Remote measurement";
+
+        /// <summary>
+        /// name under which the log viewer lists the log backup log
+        /// </summary>
+        public static readonly string LogBackupFileNameLogViewer = "Log backup";
+
+        /// <summary>
+        /// name under which the log viewer lists the management host log
+        /// </summary>
+        public static readonly string ManagementHostFileNameLogViewer = "Management host";
+
+        /// <summary>
+        /// name under which the log viewer lists the process watcher log
+        /// </summary>
+        public static readonly string ProcessWatcherFileNameLogViewer = "Process watcher";
+
+        /// <summary>
+        /// name under which the log viewer lists the system configuration log
+        /// </summary>
+        public static readonly string SystemConfigurationFileNameLogViewer = "System configuration";
+
+        /// <summary>
+        /// name under which the log viewer lists the web interface log
+        /// </summary>
+        public static readonly string WebInterfaceFileNameLogViewer = "Web interface";
+
+        /// <summary>
+        /// name under which the log viewer lists the log of local measurements
+        /// </summary>
+        public static readonly string LocalMeasurementFileNameLogViewer = "Local measurement";
+
+        /// <summary>
+        /// name under which the log viewer lists the update watcher log
+        /// </summary>
+        public static readonly string UpdateWatcherFileNameLogViewer = "Update watcher";
 
         /// <summary>
         /// intermediate frequency of the receivers in Hz, as the device calibration sets it

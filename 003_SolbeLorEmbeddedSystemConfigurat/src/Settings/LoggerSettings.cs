@@ -3,7 +3,6 @@ using SolbeLor.Embedded.Helper.Configuration.Models;
 using SolbeLor.Tools.Common.Events;
 using SolbeLor.Tools.Common.Logging;
 using System.Diagnostics.CodeAnalysis;
-using SolbeLor.VectorNetworkAnalysis.MidLayer.Logging;
 using SolbeLor.Embedded.ResourceLibrary;
 using LogLevel = SolbeLor.Tools.Common.Logging.LogLevel;
 

@@ -24,6 +24,13 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   private bool ManualStopOrRestart { get; set; }
   private GlobalSystemEvent<string>? ProcessStopServiceEvent { get; set; }
   private GlobalSystemEvent<string>? ProcessStartServiceEvent { get; set; }
+  private bool RestartAfterExit { get; set; }
+
+  /// <summary>
+  /// The name the manual start, stop and restart events and the pid file use: the file name of the
+  /// executable, which is the name the system gives the child process.
+  /// </summary>
+  private string ExecutableName => Path.GetFileName(ProcessInfo.FileName);
 
   protected ProcessWatcherServiceBase()
   {
@@ -62,27 +69,42 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   }
 
   /// <inheritdoc />
-  public virtual async Task StopAsync(CancellationToken cancellationToke = default)
+  public virtual Task StopAsync(CancellationToken cancellationToke = default)
+  {
+    // The watcher stops (or the child is stopped by hand): the child is not started again once it
+    // has exited.
+    RestartDisabled = true;
+    return StopActiveProcessAsync();
+  }
+
+  /// <summary>
+  /// Stops the child; its Exited handler starts it again unless restarts are disabled.
+  /// </summary>
+  protected async Task StopActiveProcessAsync()
   {
     Log.Write(() => string.Format(LogMessages.LogProcess_Stop, ProcessName), "ProcessHandling", LogLevel.Debug);
 
+    // The Exited handler may put a restarted process in ActiveProcess meanwhile; only this one is
+    // stopped.
+    var process = ActiveProcess;
+
     // Returns when no process exists or it has already exited, so signals go only to a live
     // process.
-    if (ActiveProcess?.HasExited != false)
+    if (process?.HasExited != false)
     {
       return;
     }
 
     // ProcessName throws once the process has exited, so the name is captured here for the log
     // lines that run after it stops.
-    var activeProcessName = ActiveProcess.ProcessName;
+    var activeProcessName = process.ProcessName;
 
     Log.Write(() => string.Format(LogMessages.LogProcess_Sending, "SIGTERM", activeProcessName),
       "ProcessHandling", LogLevel.Debug);
 
     // SIGTERM comes first so the helper can shut down on its own. SIGKILL follows only if it is
     // still alive after HardwareTimeout.
-    Mono.Unix.Native.Syscall.kill(ActiveProcess.Id, Mono.Unix.Native.Signum.SIGTERM);
+    Mono.Unix.Native.Syscall.kill(process.Id, Mono.Unix.Native.Signum.SIGTERM);
 
     var cts = new CancellationTokenSource(CommonDefinitions.HardwareTimeout);
     try
@@ -90,9 +112,9 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
       Log.Write(() => "WaitForExit: \"" + activeProcessName + "\" ...", "ProcessHandling", LogLevel.Debug);
       try
       {
-        if (ActiveProcess != null)
+        if (process != null)
         {
-          await ActiveProcess.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+          await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
         }
       }
       catch (TaskCanceledException)
@@ -100,15 +122,15 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
         Log.Write(() => "WaitForExit: TaskCanceledException", "ProcessHandling", LogLevel.Warning);
       }
 
-      Log.Write(() => $"WaitForExit: {nameof(ActiveProcess.HasExited)} = {ActiveProcess.HasExited}",
+      Log.Write(() => $"WaitForExit: {nameof(process.HasExited)} = {process.HasExited}",
         "ProcessHandling", LogLevel.Debug);
 
-      if (ActiveProcess is { HasExited: false })
+      if (process is { HasExited: false })
       {
         Log.Write(() => string.Format(LogMessages.LogProcess_Sending, "SIGKILL", activeProcessName),
           "ProcessHandling", LogLevel.Debug);
         // Kill(true) ends the whole process tree, not just the main process.
-        ActiveProcess.Kill(true);
+        process.Kill(true);
       }
     }
     finally
@@ -155,21 +177,25 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     ProcessRestartServiceEvent = null;
   }
 
-  private void StartProcess()
+  private void StartProcess(bool manualStart = false)
   {
     ActiveProcess = new Process { StartInfo = ProcessInfo };
 
-    ProcessRestartServiceEvent =
-      new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherRestartServiceEventId);
-    ProcessRestartServiceEvent.Raised += ProcessManuallyRestartServiceEventOnRaised;
+    // The control events are subscribed once, not again on every restart.
+    if (ProcessStartServiceEvent == null)
+    {
+      ProcessRestartServiceEvent =
+        new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherRestartServiceEventId);
+      ProcessRestartServiceEvent.Raised += ProcessManuallyRestartServiceEventOnRaised;
 
-    ProcessStopServiceEvent =
-      new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStopServiceEventId);
-    ProcessStopServiceEvent.Raised += ProcessManuallyStopServiceEventOnRaised;
+      ProcessStopServiceEvent =
+        new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStopServiceEventId);
+      ProcessStopServiceEvent.Raised += ProcessManuallyStopServiceEventOnRaised;
 
-    ProcessStartServiceEvent =
-      new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStartServiceEventId);
-    ProcessStartServiceEvent.Raised += ProcessManuallyStartServiceEventOnRaised;
+      ProcessStartServiceEvent =
+        new GlobalSystemEvent<string>(CommonBodeDefinitions.ProcessWatcherStartServiceEventId);
+      ProcessStartServiceEvent.Raised += ProcessManuallyStartServiceEventOnRaised;
+    }
 
     ActiveProcess.OutputDataReceived += (_, ev) =>
     {
@@ -199,7 +225,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
       }
     };
     // ManualStopOrRestart only changes how the exit is logged. Whether a restart happens depends
-    // on RestartDisabled and RestartCount alone.
+    // on RestartDisabled, RestartAfterExit (a manual restart) and RestartCount.
     ActiveProcess.Exited += (_, _) =>
     {
       if (ManualStopOrRestart)
@@ -214,13 +240,11 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
             ProcessName, ActiveProcess?.Id, RestartDisabled, RestartCount), "ProcessHandling", LogLevel.Error);
       }
 
-      if (ActiveProcess != null)
-      {
-        PidFile.Delete(ActiveProcess.ProcessName);
-      }
+      PidFile.Delete(ExecutableName);
 
-      if (!RestartDisabled)
+      if (!RestartDisabled || RestartAfterExit)
       {
+        RestartAfterExit = false;
         RestartActiveProcess();
       }
     };
@@ -231,7 +255,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
 
     // Even without autostart, the process object and signal handlers are set up, so a later start
     // signal can launch it.
-    if (!AutostartDisabled)
+    if (!AutostartDisabled || manualStart)
     {
       StartActiveProcess();
     }
@@ -243,16 +267,19 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
 
   private void StartActiveProcess()
   {
-    ActiveProcess.Start();
+    // A child that exits at once is restarted by its Exited handler, which puts a new process in
+    // ActiveProcess meanwhile; this one is started and logged.
+    var process = ActiveProcess;
+    process.Start();
     // This needs stdout and stderr redirection in ProcessInfo, and it must come after Start.
-    ActiveProcess.BeginOutputReadLine();
-    ActiveProcess.BeginErrorReadLine();
+    process.BeginOutputReadLine();
+    process.BeginErrorReadLine();
 
-    PidFile.Create(ActiveProcess.ProcessName, ActiveProcess.Id);
+    PidFile.Create(ExecutableName, process.Id);
 
     Log.Write(() => string.Format(LogMessages.LogProcess_Started,
       ProcessName,
-      ActiveProcess.Id,
+      process.Id,
       ProcessInfo.UserName,
       ProcessInfo.WorkingDirectory), "ProcessHandling", LogLevel.Info);
   }
@@ -278,32 +305,20 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
   {
     Log.Write(() => "ProcessManuallyStartServiceEventOnRaised @ " + ProcessName, string.Empty, LogLevel.Debug);
 
-    string? activeProcessName;
-    try
-    {
-      // ProcessName throws when no process is associated. The name is then treated as unknown, and
-      // a start signal for any name is accepted.
-      activeProcessName = ActiveProcess?.ProcessName;
-    }
-    catch (InvalidOperationException)
-    {
-      activeProcessName = null;
-    }
-
-    if (ActiveProcess.IsRunning() ||
-        (!string.IsNullOrEmpty(activeProcessName) && !processName.Equals(activeProcessName)))
+    if (ActiveProcess.IsRunning() || !processName.Equals(ExecutableName))
     {
       return;
     }
 
     Log.Write(() => "ProcessManuallyStartServiceEventOnRaised -> " + ProcessName, string.Empty, LogLevel.Info);
 
-    StartActiveProcess();
+    // A process object that ran once cannot read the output of a second run: a new one is made.
+    StartProcess(true);
   }
 
   private void ProcessManuallyRestartServiceEventOnRaised(object? o, string processName)
   {
-    if (!processName.Equals(ActiveProcess.ProcessName))
+    if (!processName.Equals(ExecutableName))
     {
       return;
     }
@@ -313,7 +328,15 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     // unchanged. It also works when the budget is 0: 0 goes to 1, then back to 0.
     RestartCount++;
 
-    RestartActiveProcess();
+    if (!ActiveProcess.IsRunning())
+    {
+      RestartActiveProcess();
+      return;
+    }
+
+    // A running child is stopped first; its Exited handler starts it again.
+    RestartAfterExit = true;
+    _ = StopActiveProcessAsync();
   }
 
   private void ProcessManuallyStopServiceEventOnRaised(object? o, string processName)
@@ -321,7 +344,7 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     Log.Write(() => "ProcessManuallyStopServiceEventOnRaised @ " + ProcessName, string.Empty, LogLevel.Debug);
 
     if (!ActiveProcess.IsRunning() ||
-        !processName.Equals(ActiveProcess.ProcessName))
+        !processName.Equals(ExecutableName))
     {
       return;
     }

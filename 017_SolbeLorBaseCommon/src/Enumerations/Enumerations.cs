@@ -15,6 +15,12 @@ public enum DeviceStatus
     Booted      = 0x0010,
     Ready       = 0x0100,
     InUse       = 0x1000,
+    SoftwareUpdate       = 0x10000,
+    SystemConfiguration  = 0x100000,
+    /// <summary>
+    /// The device's host did not answer.
+    /// </summary>
+    OfflineOrUnavailable = 0x1000000,
 }
 
 /// <summary>
@@ -44,6 +50,8 @@ public enum DeviceConnectionType
     Embedded             = Internal,
     Offline              = Virtual,
     Simulation           = Virtual,
+    Nic                  = Ethernet,
+    NicUsbFallback       = EthernetViaUsb,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.

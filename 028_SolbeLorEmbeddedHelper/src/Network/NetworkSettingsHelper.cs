@@ -96,23 +96,28 @@ public static class NetworkSettingsHelper
         }, config.Mode == InterfaceModeIpv6.None);
     }
 
+    /// <summary>
+    /// Written whatever the mode, which is set after it; setting a mode other than Static drops it.
+    /// </summary>
     public static void SetIpAddressIpv6(Ipv6Settings config, NetworkInterface networkInterface)
     {
         UpdateStanza(networkInterface, Ipv6Family, stanza =>
         {
-            if (stanza.Method != "static") return;
             SetOption(stanza, "address", config.Ip);
             SetOption(stanza, "netmask", IPAddress.TryParse(config.SubnetMask, out var mask) ? PrefixLength(mask).ToString() : null);
         });
     }
 
+    /// <summary>
+    /// Set after the mode: under None the interface keeps no IPv6 stanza.
+    /// </summary>
     public static void SetDefaultGatewayIpv6(Ipv6Settings config, NetworkInterface networkInterface)
     {
         UpdateStanza(networkInterface, Ipv6Family, stanza =>
         {
             if (stanza.Method != "static") return;
             SetOption(stanza, "gateway", config.DefaultGateway);
-        });
+        }, config.Mode == InterfaceModeIpv6.None);
     }
 
     #endregion
