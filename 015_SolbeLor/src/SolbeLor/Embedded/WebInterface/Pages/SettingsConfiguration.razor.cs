@@ -32,6 +32,14 @@ public partial class SettingsConfiguration : IDisposable
 	[Inject]
 	private SettingsService SettingsService { get; set; } = null!;
 
+	[Inject]
+	private IUpdateService UpdateService { get; set; } = null!;
+
+	/// <summary>
+	/// The settings whose parts the save bar listens to.
+	/// </summary>
+	private Settings? subscribedSettings;
+
 	protected string RebootVisibility { get; set; } = "none";
 
 	private bool SaveAllSettingsButtonDisabled { get; set; }
@@ -50,7 +58,8 @@ public partial class SettingsConfiguration : IDisposable
 	{
 		if(!disposing) { return; }
 
-		// These must mirror the subscriptions in OnInitialized exactly. A leftover handler keeps
+		UpdateService.OnStateChange -= SubscribeToSettings;
+		// These must mirror the subscriptions in SubscribeToSettings exactly. A leftover handler keeps
 		// this disposed page receiving changes.
 		SettingsService.CurrentSettings.SystemSettingsConfiguration.PropertyChanged -= SettingsService_PropertyChanged;
 		SettingsService.CurrentSettings.LedConfiguration.PropertyChanged -= SettingsService_PropertyChanged;
@@ -73,6 +82,25 @@ public partial class SettingsConfiguration : IDisposable
 		SaveAllSettingsButtonDisabled = true;
 		SaveAllSettingsVisibility = false;
 
+		SubscribeToSettings();
+		// The reload on WEBINTERFACE_LOAD_SETTINGS, which follows every save, replaces the settings
+		// and their parts.
+		UpdateService.OnStateChange += SubscribeToSettings;
+
+		// A settings change that starts and ends with these events sets the page's settings in
+		// bulk. The flag keeps those updates from marking the page as having unsaved changes.
+		new GlobalSystemEvent(CommonBodeDefinitions.WebInterfaceChangeSettingsStartEventId).Raised += (_, _) => IgnoreOnSettingsImport = true;
+		new GlobalSystemEvent(CommonBodeDefinitions.WebInterfaceChangeSettingsEndEventId).Raised += (_, _) => IgnoreOnSettingsImport = false;
+	}
+
+	/// <summary>
+	/// Listens to the parts of the current settings, once for each settings object.
+	/// </summary>
+	private void SubscribeToSettings()
+	{
+		if(ReferenceEquals(subscribedSettings, SettingsService.CurrentSettings)) { return; }
+
+		subscribedSettings = SettingsService.CurrentSettings;
 		SettingsService.CurrentSettings.SystemSettingsConfiguration.PropertyChanged += SettingsService_PropertyChanged;
 		SettingsService.CurrentSettings.LedConfiguration.PropertyChanged += SettingsService_PropertyChanged;
 		SettingsService.CurrentSettings.LogConfiguration.PropertyChanged += SettingsService_PropertyChanged;
@@ -80,11 +108,6 @@ public partial class SettingsConfiguration : IDisposable
 		SettingsService.CurrentSettings.UsbConfiguration.PropertyChanged += SettingsService_PropertyChanged;
 		SettingsService.CurrentSettings.WebInterfaceSettings.PropertyChanged += SettingsService_PropertyChanged;
 		SettingsService.CurrentSettings.ScpiRunnerSettings.PropertyChanged += SettingsService_PropertyChanged;
-
-		// A settings change that starts and ends with these events sets the page's settings in
-		// bulk. The flag keeps those updates from marking the page as having unsaved changes.
-		new GlobalSystemEvent(CommonBodeDefinitions.WebInterfaceChangeSettingsStartEventId).Raised += (_, _) => IgnoreOnSettingsImport = true;
-		new GlobalSystemEvent(CommonBodeDefinitions.WebInterfaceChangeSettingsEndEventId).Raised += (_, _) => IgnoreOnSettingsImport = false;
 	}
 
 	private void SettingsService_PropertyChanged(object? _, System.ComponentModel.PropertyChangedEventArgs __)
