@@ -131,7 +131,7 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                     var moduleDevice = new DeviceInformation(CommonDefinitions.FraneoTestDeviceSerialNumber.TestEngineTicked(1),
                         Common.Franeo800 + " " + Common.TestDeviceName,
                         DeviceType.FRAnalyzer,
-                        DeviceConnectionType.NET,
+                        DeviceConnectionType.Virtual,
                         5485u,
                         15u,
                         typeof(FRAnalyzerDevice).Assembly.GetName().Version,
@@ -249,7 +249,7 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                 }
                 catch
                 {
-                    (engine as EngineBase)?.ShutDown();
+                    (engine as EngineBase)?.ShutDown(false);
                     // On any failure the engine is shut down before rethrowing, but a handler that
                     // was already registered is not removed here.
                     throw;
