@@ -24,7 +24,6 @@ using SolbeLor.VectorNetworkAnalysis.MidLayer.Devices;
 using System.Linq;
 using System.Net.NetworkInformation;
 
-using Datastructs = SolbeLor.Bode100.MidLayer.Communication.Device.Datastructs;
 
 namespace SolbeLor.VectorNetworkAnalysis.MidLayer;
 

@@ -60,8 +60,8 @@ public class NetworkDeviceManager : DeviceManagerBase<IDeviceItem>
 		if (string.IsNullOrWhiteSpace(device.Hardware.SerialNumber))
 		{
 			Log.Write(
-				() => $"{nameof(ManagementHub.SerialNumber)} = {nameof(string.Empty)} @ [{device.Name}]",
-				nameof(RemoteDeviceManagement),
+				() => $"{nameof(device.Hardware.SerialNumber)} = {nameof(string.Empty)} @ [{device.Name}]",
+				"RemoteDeviceManagement",
 				LogLevel.Warning,
 				this
 			);
@@ -116,5 +116,5 @@ public class NetworkDeviceManager : DeviceManagerBase<IDeviceItem>
 	}
 
 	protected override Task<IEnumerable<IDeviceItem>> QueryConnectedDevicesAsync() => 
-		Task.FromResult(ManagementHub.ConnectedDevices.Select(i => i.Value));
+		Task.FromResult(ManagementHub.ConnectedDevices.Select(i => (IDeviceItem)i.Value));
 }

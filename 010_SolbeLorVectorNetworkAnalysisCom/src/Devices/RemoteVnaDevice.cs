@@ -5,14 +5,9 @@ using SolbeLor.BaseCommon;
 using SolbeLor.BaseCommon.Enumerations;
 using SolbeLor.BaseEngine;
 using SolbeLor.BaseEngine.Interfaces;
-using SolbeLor.BaseEngine.Manager;
 using SolbeLor.BaseMidLayer.Interfaces;
-using SolbeLor.EmbeddedDevice.Interface;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.VectorNetworkAnalysis.Communication.Helper;
-using SolbeLor.VectorNetworkAnalysis.Engine;
-using SolbeLor.VectorNetworkAnalysis.Engine.Helper;
-using SolbeLor.VectorNetworkAnalysis.Communication.Manager;
 using SolbeLor.VectorNetworkAnalysis.MidLayer.Devices;
 using SolbeLor.VectorNetworkAnalysis.MidLayer;
 
@@ -30,7 +25,7 @@ namespace SolbeLor.VectorNetworkAnalysis.Communication.Client.Devices
         /// </summary>
         public override bool IsInUse => isInUse ?? (isInUse = this.Hardware.IsRemoteDeviceInUse()).GetValueOrDefault();
 
-        public RemoteVnaDevice(DeviceInformation info, VnaDeviceManager deviceManager, bool? isInUse = null, string currentUser = null) : base(
+        public RemoteVnaDevice(DeviceInformation info, VnaDeviceManager deviceManager = null, bool? isInUse = null, string currentUser = null) : base(
             info, deviceManager, 
 			info.GetDeviceDescription(), info.GetDeviceColor(), null, DeviceStatus.Unknown)
         {

@@ -19,6 +19,9 @@ public enum DeviceStatus
     /// The device's host did not answer.
     /// </summary>
     OfflineOrUnavailable = 0x10000,
+    // Other names of the same states, as the devices of the measurement layer set them.
+    LockedForLocal = InUse,
+    Free = Ready,
 }
 
 /// <summary>
@@ -50,6 +53,14 @@ public enum DeviceConnectionType
     Simulation           = Virtual,
     Nic                  = Ethernet,
     NicUsbFallback       = EthernetViaUsb,
+    // Other names, as the discovery of remote devices calls them: found by mDNS or reached over the
+    // network (server and client), or through the network adapter of the device's USB port.
+    MdnsService          = Ethernet,
+    ServerClient         = Ethernet,
+    SerialPort           = EthernetViaUsb,
+    Lan                  = EthernetViaUsb,
+    Emulator             = Virtual,
+    NotSupported         = Unknown,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.

@@ -6,6 +6,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
     public enum HardwareReady {
         NotReady = 0,
         Ready,
-        Reconnecting
+        Reconnecting,
+
+        // Other names of the same states, as the remote measurement handler calls them.
+        Initialized = Ready,
+        NotInitialized = Reconnecting,
+        NotInitializable = NotReady
     }
 }

@@ -18,6 +18,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Queue is (fully) filled
         /// </summary>
-        PreBufferFull
+        PreBufferFull,
+
+        // Other names of the same states, as the remote measurement handler calls them.
+        IsLow = PreBufferEmpty,
+        IsMedium = PreBufferQueueing,
+        IsHigh = PreBufferFull
     }
 }

@@ -38,6 +38,10 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// The measurement suite is waiting for Bode client connection
         /// </summary>
-        Recovering
+        Recovering,
+
+        // Other names of the same states, as the measurement hub sets them on its suites.
+        Init = Active,
+        ShuttingDown = Stopping
     }
 }

@@ -73,6 +73,13 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Other name of <see cref="Failed"/>
         /// </summary>
-        GeneralTaskError = Failed
+        GeneralTaskError = Failed,
+
+        // Other names of the same states, as the remote measurement handler and the remote
+        // processing pipeline set them.
+        Initialized = New,
+        Queued = InMeasurementQueue,
+        Measuring = HardwareSampling,
+        RemoteProcessing = PostProcessed
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using SolbeLor.Tools.Common.Logging;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 using System;
 using System.Collections.Concurrent;
 

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.Tools.Common.Logging.Enumerations;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Enumerations;
@@ -103,7 +102,7 @@ public class Host : IDisposable, IAsyncDisposable
         if (isRunning)
             host!.StopAsync(disposing ? TimeSpan.FromSeconds(3) : TimeSpan.FromMilliseconds(10)).Wait();
         if (disposing)
-            host?.Dispose();
+            (host as IDisposable)?.Dispose();
         isRunning = false;
     }
 
@@ -130,7 +129,7 @@ public class Host : IDisposable, IAsyncDisposable
     {
         app.UseCors("Everything");
         app.UseRouting();
-        if (Helper.DefaultSettingsDefinition.TransportSecurity == TransportSecurity.Https)
+        if (Embedded.Helper.Configuration.Helper.DefaultSettingsDefinition.TransportSecurity == TransportSecurity.Https)
             app.UseHttpsRedirection();
         app.MapGet("health-check",
             context => context.Response.WriteAsync($"OK @ {DateTime.UtcNow:s} [{context.Connection.RemoteIpAddress}]"));
@@ -147,7 +146,7 @@ public class Host : IDisposable, IAsyncDisposable
             serverOptions.ListenAnyIP(Port, options =>
             {
                 // Any setting other than Http serves TLS with the self-signed certificate.
-                if (Helper.DefaultSettingsDefinition.TransportSecurity != TransportSecurity.Http)
+                if (Embedded.Helper.Configuration.Helper.DefaultSettingsDefinition.TransportSecurity != TransportSecurity.Http)
                     options.UseHttps(CertificateHelper.GetSelfSignedCertificate());
             });
             serverOptions.ConfigureHttpsDefaults(o => o.CheckCertificateRevocation = false);

@@ -13,19 +13,17 @@ using SolbeLor.BaseCommon;
 using SolbeLor.BaseEngine.Engine;
 using SolbeLor.BaseMidLayer.Calibration.Serialization;
 using SolbeLor.BaseMidLayer.Configuration;
-using SolbeLor.BaseMidLayer.EmbeddedTasks;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Helper;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
-using SolbeLor.Bode.MidLayer;
+using BodeDevice = SolbeLor.EmbeddedDevice.Interfaces.IEmbeddedDevice;
 using SolbeLor.Bode500.MidLayer;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.VectorNetworkAnalysis.Communication.Helper;
 using SolbeLor.VectorNetworkAnalysis.Communication.Measurement;
 using SolbeLor.EmbeddedDevice.Interfaces;
-using SolbeLor.EmbeddedDevice.Tasks.InternalCalibration;
 using SolbeLor.FRAnalyzer.MidLayer;
 using SolbeLor.Tools.Common;
 using SolbeLor.Tools.Common.Events;
@@ -39,7 +37,6 @@ using System.Linq;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
-using SolbeLor.Embedded.Helper.Configuration.Models.Base;
 using SolbeLor.Embedded.Helper.Configuration.Models;
 using static SolbeLor.Embedded.Helper.Configuration.SettingsContainer;
 
@@ -235,7 +232,7 @@ public class MeasurementHub
                     () => $"{CommonBodeDefinitions.WebInterfaceSaveSettingsEventId} @ {nameof(ManagementHub)}: {blocks}"
                 );
 
-                var settings = Settings.Deserialize();
+                var settings = SettingsContainer.Deserialize();
 
                 if (vnaDevice is not BodeDevice bodeDevice)
                 {
@@ -269,7 +266,7 @@ public class MeasurementHub
                     handler.IsActive);
 
                 configuration.CurrentClient.SendSafeAsync(Events.IsHardwareReadyChanged,
-                    handler.IsHardwareReady);
+                    handler.IsHardwareReady == HardwareReady.Ready);
             };
 
             handler.IsSourceOnChanged += (_, _) =>
@@ -476,7 +473,7 @@ public class MeasurementHub
 
     public ChannelReader<RemoteMeasurementResult> TaskDoneChannel()
     {
-        configuration.TaskDoneChannel = Channel.CreateUnbounded<RemoteMeasurementResult>();
+        configuration.TaskDoneChannel = System.Threading.Channels.Channel.CreateUnbounded<RemoteMeasurementResult>();
         return configuration.TaskDoneChannel.Reader;
     }
 
@@ -711,6 +708,106 @@ public class MeasurementHub
         public static string KeepClientConnectionAlive => nameof(KeepClientConnectionAlive);
 
         public static string ErrorDuringInternalCalibration => nameof(ErrorDuringInternalCalibration);
+    }
+
+    /// <summary>
+    /// The names of the hub methods, as the clients invoke them.
+    /// </summary>
+    public static class Methods
+    {
+        public static string AuthenticateDevice => nameof(MeasurementHub.AuthenticateDevice);
+
+        public static string CancelEngineAsync => nameof(MeasurementHub.CancelEngineAsync);
+
+        public static string CheckWatchdogAsync => nameof(MeasurementHub.CheckWatchdogAsync);
+
+        public static string ClearAsync => nameof(MeasurementHub.ClearAsync);
+
+        public static string EnqueueNewTasksChannel => nameof(MeasurementHub.EnqueueNewTasksChannel);
+
+        public static string ForceDeviceResetAsync => nameof(MeasurementHub.ForceDeviceResetAsync);
+
+        public static string GetAdcFrequency => nameof(MeasurementHub.GetAdcFrequency);
+
+        public static string GetCalibrationFrequenciesAsync => nameof(MeasurementHub.GetCalibrationFrequenciesAsync);
+
+        public static string GetFactoryCalibrationDate => nameof(MeasurementHub.GetFactoryCalibrationDate);
+
+        public static string GetForceDetectorMeasurement => nameof(MeasurementHub.GetForceDetectorMeasurement);
+
+        public static string GetDeviceCertificate => nameof(MeasurementHub.GetDeviceCertificate);
+
+        public static string GetHardwareRevision => nameof(MeasurementHub.GetHardwareRevision);
+
+        public static string GetHardwareTimeout => nameof(MeasurementHub.GetHardwareTimeout);
+
+        public static string GetHostIpAddress => nameof(MeasurementHub.GetHostIpAddress);
+
+        public static string GetIntermediateFrequencyAsync => nameof(MeasurementHub.GetIntermediateFrequencyAsync);
+
+        public static string GetInternalCalibrationDate => nameof(MeasurementHub.GetInternalCalibrationDate);
+
+        public static string GetIsActive => nameof(MeasurementHub.GetIsActive);
+
+        public static string GetIsInitialized => nameof(MeasurementHub.GetIsInitialized);
+
+        public static string GetIsSourceOn => nameof(MeasurementHub.GetIsSourceOn);
+
+        public static string GetLogFiles => nameof(MeasurementHub.GetLogFiles);
+
+        public static string GetMaxBandwidth => nameof(MeasurementHub.GetMaxBandwidth);
+
+        public static string GetMaxQueueSize => nameof(MeasurementHub.GetMaxQueueSize);
+
+        public static string GetMeasurementTime => nameof(MeasurementHub.GetMeasurementTime);
+
+        public static string GetMinBandwidth => nameof(MeasurementHub.GetMinBandwidth);
+
+        public static string GetMinMaxValues => nameof(MeasurementHub.GetMinMaxValues);
+
+        public static string GetPowerLimits => nameof(MeasurementHub.GetPowerLimits);
+
+        public static string GetRxBufferFactor => nameof(MeasurementHub.GetRxBufferFactor);
+
+        public static string GetSensorTemperaturesAsync => nameof(MeasurementHub.GetSensorTemperaturesAsync);
+
+        public static string GetSwitchoverFrequencyAsync => nameof(MeasurementHub.GetSwitchoverFrequencyAsync);
+
+        public static string GetSwitchoverValuesAsync => nameof(MeasurementHub.GetSwitchoverValuesAsync);
+
+        public static string Initialize => nameof(MeasurementHub.Initialize);
+
+        public static string InitializeMeasurementAsync => nameof(MeasurementHub.InitializeMeasurementAsync);
+
+        public static string KeepServerConnectionAlive => nameof(MeasurementHub.KeepServerConnectionAlive);
+
+        public static string LoadInternalCalibrationAsync => nameof(MeasurementHub.LoadInternalCalibrationAsync);
+
+        public static string MeasurementCompletedAsync => nameof(MeasurementHub.MeasurementCompletedAsync);
+
+        public static string PerformAuxiliaryMeasurementAsync => nameof(MeasurementHub.PerformAuxiliaryMeasurementAsync);
+
+        public static string PerformInternalCalibrationAsync => nameof(MeasurementHub.PerformInternalCalibrationAsync);
+
+        public static string PrecalculateCorrectionValuesAsync => nameof(MeasurementHub.PrecalculateCorrectionValuesAsync);
+
+        public static string ProcessQueueAsync => nameof(MeasurementHub.ProcessQueueAsync);
+
+        public static string ReconfigureLogSettings => nameof(MeasurementHub.ReconfigureLogSettings);
+
+        public static string RegisterOnEngineCancelAsync => nameof(MeasurementHub.RegisterOnEngineCancelAsync);
+
+        public static string ResetAsync => nameof(MeasurementHub.ResetAsync);
+
+        public static string ResetInterpolationAsync => nameof(MeasurementHub.ResetInterpolationAsync);
+
+        public static string ShutDownAsync => nameof(MeasurementHub.ShutDownAsync);
+
+        public static string TaskDoneChannel => nameof(MeasurementHub.TaskDoneChannel);
+
+        public static string UpdateForceDetectorMeasurementAsync => nameof(MeasurementHub.UpdateForceDetectorMeasurementAsync);
+
+        public static string UpdateRxBufferFactorAsync => nameof(MeasurementHub.UpdateRxBufferFactorAsync);
     }
 
 #region Private Methods

@@ -22,7 +22,9 @@ public class RemoteMeasurementResult
     {
         Frequency = task.Frequency;
         InputLevel = task.InputLevel;
-        Result = task.Result;
+        // The remote processing pipeline leaves the result to the client, which processes the
+        // measured value.
+        Result = task.MeasuredResult;
         MeasurementSuiteId = task.MeasurementSuiteId;
         SequenceNumber = task.SequenceNumber;
         ReceivedSamplesCount = task.ReceivedSamplesCount;

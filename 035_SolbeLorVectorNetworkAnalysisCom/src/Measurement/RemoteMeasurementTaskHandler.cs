@@ -490,8 +490,7 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
         var statusEvent = DeviceHub.On<double>(MeasurementHub.Events.InternalCalibrationStatus, status);
 
         await this
-            .InvokeIfConnectedAsync(MeasurementHub.Methods.PerformInternalCalibrationAsync,
-                true).ConfigureAwait(false);
+            .InvokeIfConnectedAsync(MeasurementHub.Methods.PerformInternalCalibrationAsync).ConfigureAwait(false);
         InternalCalibrationDate = await this
             .InvokeIfConnectedAsync<DateTime>(MeasurementHub.Methods.GetInternalCalibrationDate).ConfigureAwait(false);
         statusEvent.Dispose();
@@ -503,13 +502,13 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
     public async Task<DateTime> LoadInternalCalibrationAsync()
     {
         InternalCalibrationDate = await this
-            .InvokeIfConnectedAsync<DateTime>(MeasurementHub.Methods.LoadInternalCalibrationAsync, true)
+            .InvokeIfConnectedAsync<DateTime>(MeasurementHub.Methods.LoadInternalCalibrationAsync)
             .ConfigureAwait(false);
         return InternalCalibrationDate;
     }
 
-    public async Task<(double thresholdPoint, double switchFrequency, ReceiverBandwidth maxBandwidthDuringSwitchover,
-            double deviceThresholdPoint, double currentSwitchFrequency)> GetSwitchoverValuesAsync(
+    public async Task<(double MaxAfFrequency, double MinRfFrequency, ReceiverBandwidth MaxSwitchoverRangeBandwidth,
+            double SwitchoverFrequency, double IntermediateFrequency)> GetSwitchoverValuesAsync(
                 IReadOnlyDeviceConfiguration configuration = null)
     {
         // The hub answer arrives as a Tuple and is reshaped into the named value tuple, so the
@@ -541,13 +540,13 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
     /// through PropertyChanged.
     /// </summary>
     public Task UpdateRxBufferFactorAsync(int newRxBufferFactor)
-        => this.SendIfConnectedAsync(MeasurementHub.Methods.UpdateRxBufferFactorAsync, newRxBufferFactor, false);
+        => this.SendIfConnectedAsync(MeasurementHub.Methods.UpdateRxBufferFactorAsync, newRxBufferFactor);
 
     /// <summary>
     /// The local ForceDetectorMeasurement likewise changes only through PropertyChanged.
     /// </summary>
     public Task UpdateForceDetectorMeasurementAsync(bool force)
-        => this.SendIfConnectedAsync(MeasurementHub.Methods.UpdateForceDetectorMeasurementAsync, force, false);
+        => this.SendIfConnectedAsync(MeasurementHub.Methods.UpdateForceDetectorMeasurementAsync, force);
 
     public Task<double> GetIntermediateFrequencyAsync(IReadOnlyDeviceConfiguration deviceConfiguration)
         => this.InvokeIfConnectedAsync<double>(MeasurementHub.Methods.GetIntermediateFrequencyAsync,
@@ -560,10 +559,10 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
     public Task PrecalculateCorrectionValuesAsync(Guid suiteId, int sequenceNumber,
         ImmutableList<double> measurementPoints, double switchoverFrequency, double shortDelayTime, double rLoad)
         => this.InvokeIfConnectedAsync(MeasurementHub.Methods.PrecalculateCorrectionValuesAsync, suiteId,
-            sequenceNumber, measurementPoints.ToList(), switchoverFrequency, shortDelayTime, rLoad, false);
+            sequenceNumber, measurementPoints.ToList(), switchoverFrequency, shortDelayTime, rLoad);
 
     public Task ResetInterpolationAsync(Guid suiteId)
-        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.ResetInterpolationAsync, suiteId, false);
+        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.ResetInterpolationAsync, suiteId);
 
     public async Task<double> GetMeasurementTimeAsync(IMeasurementSuite suite,
         ICollection<IReadOnlyDeviceConfiguration> measurementPointConfigurations)
@@ -596,7 +595,7 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
     }
 
     public Task InitializeMeasurementAsync(MeasurementMode mode)
-        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.InitializeMeasurementAsync, mode, false);
+        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.InitializeMeasurementAsync, mode);
 
     /// <summary>
     /// Always returns true. The task is only queued locally here and reaches the device now or on a
@@ -707,16 +706,16 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
     }
 
     public Task MeasurementCompletedAsync(bool powerDown)
-        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.MeasurementCompletedAsync, powerDown, false);
+        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.MeasurementCompletedAsync, powerDown);
 
     public Task<bool> CheckWatchdogAsync(bool throwOnTimeout = true)
-        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.CheckWatchdogAsync, throwOnTimeout, false);
+        => this.InvokeIfConnectedAsync(MeasurementHub.Methods.CheckWatchdogAsync, throwOnTimeout);
 
     public Task ResetAsync(MeasurementTask lastCompletedTask = null)
     {
         // The next enqueued task links to lastCompletedTask, and null starts a new chain.
         lastTask = lastCompletedTask;
-        return this.InvokeIfConnectedAsync(MeasurementHub.Methods.ResetAsync, false);
+        return this.InvokeIfConnectedAsync(MeasurementHub.Methods.ResetAsync);
     }
 
     public async Task ForceDeviceResetAsync(bool recoverBrokenConnection = false)
@@ -729,7 +728,7 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
             await RecoverBrokenConnectionAsync(TimeOnly.FromDateTime(DateTime.UtcNow)).ConfigureAwait(false);
         }
         
-        await this.InvokeIfConnectedAsync(MeasurementHub.Methods.ForceDeviceResetAsync, false).ConfigureAwait(false);
+        await this.InvokeIfConnectedAsync(MeasurementHub.Methods.ForceDeviceResetAsync).ConfigureAwait(false);
     }
 
     public async Task<bool> CancelEngineAsync()
@@ -809,7 +808,7 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
         // InitializeChannelsAsync.
         enqueueTaskChannel?.Writer.Complete();
 
-        await this.SendIfConnectedAsync(MeasurementHub.Methods.ShutDownAsync, false).ConfigureAwait(false);
+        await this.SendIfConnectedAsync(MeasurementHub.Methods.ShutDownAsync).ConfigureAwait(false);
 
         await DeviceHub.StopAsync().ConfigureAwait(false);
 
@@ -1065,7 +1064,7 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
 
                 PhaseShiftErrorDetected?.Invoke(this, new EventArgs<MeasurementTask>(task));
             }));
-        disposables.Add(DeviceHub.On<string>("CalibrationFinished", _ =>
+        disposables.Add(DeviceHub.On("CalibrationFinished", () =>
         {
             CalibrationFinished?.Invoke(this, EventArgs.Empty);
         }));
@@ -1106,8 +1105,8 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
             return time;
         }));
 
-        disposables.Add(DeviceHub.On<string>(MeasurementHub.Events.ErrorDuringInternalCalibration,
-            _ => { ErrorDuringInternalCalibration?.Invoke(this, EventArgs.Empty); }));
+        disposables.Add(DeviceHub.On(MeasurementHub.Events.ErrorDuringInternalCalibration,
+            () => { ErrorDuringInternalCalibration?.Invoke(this, EventArgs.Empty); }));
 
         // One-shot, and disabled until InitializeAsync starts it.
         serverConnectionCheckerTimer = new Timer(1000)
@@ -1138,7 +1137,7 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
         // Completing the old writer ends the upload stream of an earlier initialization before a
         // new channel replaces it.
         enqueueTaskChannel?.Writer.Complete();
-        enqueueTaskChannel = Channel.CreateUnbounded<RemoteMeasurementConfiguration>();
+        enqueueTaskChannel = System.Threading.Channels.Channel.CreateUnbounded<RemoteMeasurementConfiguration>();
         Log.Write(() => $"{nameof(InitializeChannelsAsync)}", LogSource, LogLevel.Debug, this);
 
         // Passing a ChannelReader streams every item written later to the hub method, so
@@ -1181,9 +1180,12 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
                             inputTask.SequenceNumber == remoteTaskTemp.SequenceNumber &&
                             remoteTaskTemp.SequenceNumber != int.MaxValue)
                         {
-                            inputTask.SetMeasurementResult(remoteTaskTemp.MeasurementSamplesList,
-                                remoteTaskTemp.ResultValues);
-                            inputTask.SinusPowerPoint = remoteTaskTemp.SinusPowerPoint;
+                            // The device measures; corrections and processing of the suite run here.
+                            inputTask.MeasuredResult = remoteTaskTemp.Result;
+                            inputTask.InputLevel = remoteTaskTemp.InputLevel;
+                            inputTask.ReceivedSamplesCount = remoteTaskTemp.ReceivedSamplesCount;
+                            inputTask.ReceivedSettlingSamplesCount = remoteTaskTemp.ReceivedSettlingSamplesCount;
+                            Pipeline.ProcessTaskPreProcessing(inputTask, _ => false);
                             inputTask.State = MeasurementTaskState.Done;
                             TaskDone?.Invoke(this, new EventArgs<MeasurementTask>(inputTask));
                         }

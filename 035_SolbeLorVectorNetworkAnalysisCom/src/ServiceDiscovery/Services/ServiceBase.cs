@@ -49,7 +49,7 @@ public class ServiceBase : IService
 
                     // Re-announcing tells peers about the new addresses; it runs in the background
                     // so the handler does not wait on it.
-                    Task.Run(() => ServiceDiscovery.Announce(profile, 1000));
+                    Task.Run(() => ServiceDiscovery.Announce(profile));
                 }
             }
         }, 100, false);
@@ -105,7 +105,7 @@ public class ServiceBase : IService
 
         ServiceDiscovery.Advertise(profile);
 
-        Task.Run(() => ServiceDiscovery.Announce(profile, 1000));
+        Task.Run(() => ServiceDiscovery.Announce(profile));
 
         return profile;
     }
@@ -136,7 +136,7 @@ public class ServiceBase : IService
         // Announcing a service that is not advertised does nothing.
         if (AdvertisedServices.TryGetValue(service, out var profile))
         {
-            Task.Run(() => ServiceDiscovery.Announce(profile, 1000));
+            Task.Run(() => ServiceDiscovery.Announce(profile));
         }
     }
 
