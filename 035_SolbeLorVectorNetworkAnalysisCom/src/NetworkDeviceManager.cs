@@ -98,6 +98,8 @@ public class NetworkDeviceManager : DeviceManagerBase<IDeviceItem>
 			service.Unadvertise();
 			deviceServices.TryRemove(key, out _);
 		}
+
+		ManagementHub.ConnectedDevices.TryRemove(device.Hardware.SerialNumber, out _);
 	}
 
 	public void Announce()

@@ -89,7 +89,7 @@ public class DeviceHost : IHostRunner
         var deviceManager = new VnaDeviceManager(action => action(), func => func());
         if (CommonBodeDefinitions.IsDeviceType(Tools.Common.Devices.DeviceType.Bode500).GetValueOrDefault())
         {
-            var devices = Bode500Engine.StaticDevice.EnumerateDevices();
+            var devices = Bode500Engine<Bode500R1Device>.StaticDevice.EnumerateDevices();
             // This lookup uses the dictionary's own key comparison, while the fallback search
             // below ignores case.
             if (devices.TryGetValue(this.parameter!.SerialNumber, out var deviceInformation))
@@ -200,7 +200,7 @@ public class DeviceHost : IHostRunner
         }
         catch (Exception exp)
         {
-            Log.Write(() => exp.Message, exp: exp);
+            Log.Write(() => exp.Message, exception: exp);
         }
 
         // This runs after the catch, so the hub is stopped and disposed even when starting or
@@ -236,7 +236,7 @@ public class DeviceHost : IHostRunner
 
             if (string.IsNullOrWhiteSpace(configuration.MeasurementClientId))
             {
-                Log.Write(() => $"{nameof(configuration.MeasurementClientId)} = {configuration.MeasurementClientId} @ {this.parameter.SerialNumber}-{this.parameter.InstanceKey} -> {nameof(ManagementHub.StopAsync)}", LogLevel.Warning);
+                Log.Write(() => $"{nameof(configuration.MeasurementClientId)} = {configuration.MeasurementClientId} @ {this.parameter.SerialNumber}-{this.parameter.InstanceKey} -> {nameof(Host.StopAsync)}", LogLevel.Warning);
                 return;
             }
         }
@@ -262,30 +262,30 @@ public class DeviceHost : IHostRunner
 /// </summary>
 public class Parameter
 {
-    [Option('k', nameof(InstanceKey), Required = true, ResourceType = typeof(Resources), HelpText = nameof(InstanceKeyHelp))]
+    [Option('k', nameof(InstanceKey), Required = true, ResourceType = typeof(Resources), HelpText = nameof(Resources.InstanceKeyHelp))]
     public string InstanceKey { get; set; }
 
-    [Option('s', nameof(SerialNumber), Required = true, ResourceType = typeof(Resources), HelpText = nameof(SerialNumberHelp))]
+    [Option('s', nameof(SerialNumber), Required = true, ResourceType = typeof(Resources), HelpText = nameof(Resources.SerialNumberHelp))]
     public string SerialNumber { get; set; }
 
-    [Option('p', nameof(Port), Required = true, ResourceType = typeof(Resources), HelpText = nameof(PortHelp))]
+    [Option('p', nameof(Port), Required = true, ResourceType = typeof(Resources), HelpText = nameof(Resources.PortHelp))]
     public int Port { get; set; }
 
-    [Option('i', nameof(IpAddress), Required = false, Default = "*", ResourceType = typeof(Resources), HelpText = nameof(IpAddressHelp))]
+    [Option('i', nameof(IpAddress), Required = false, Default = "*", ResourceType = typeof(Resources), HelpText = nameof(Resources.IpAddressHelp))]
     public string IpAddress { get; set; }
 
-    [Option('l', nameof(LogLevel), Required = false, Default = LogLevel.Warning, ResourceType = typeof(Resources), HelpText = nameof(LogLevelHelp))]
+    [Option('l', nameof(LogLevel), Required = false, Default = LogLevel.Warning, ResourceType = typeof(Resources), HelpText = nameof(Resources.LogLevelHelp))]
     public LogLevel LogLevel { get; set; }
 
-    [Option('a', nameof(KeepAlive), Required = false, Default = false, ResourceType = typeof(Resources), HelpText = nameof(KeepAliveHelp))]
+    [Option('a', nameof(KeepAlive), Required = false, Default = false, ResourceType = typeof(Resources), HelpText = nameof(Resources.KeepAliveHelp))]
     public bool KeepAlive { get; set; }
 
-    [Option(nameof(ParentProcessId), Required = false, Default = null, ResourceType = typeof(Resources), HelpText = nameof(ParentProcessIdHelp))]
+    [Option(nameof(ParentProcessId), Required = false, Default = null, ResourceType = typeof(Resources), HelpText = nameof(Resources.ParentProcessIdHelp))]
     public int? ParentProcessId { get; set; }
 
-    [Option('d', nameof(Debug), Required = false, Default = false, ResourceType = typeof(Resources), HelpText = nameof(DebugHelp))]
+    [Option('d', nameof(Debug), Required = false, Default = false, ResourceType = typeof(Resources), HelpText = nameof(Resources.DebugHelp))]
     public bool Debug { get; set; }
 
-    [Option('c', nameof(ClientIpAddress), Required = false, ResourceType = typeof(Resources), HelpText = nameof(ClientIpAddressHelp))]
+    [Option('c', nameof(ClientIpAddress), Required = false, ResourceType = typeof(Resources), HelpText = nameof(Resources.ClientIpAddressHelp))]
     public string ClientIpAddress { get; set; }
 }

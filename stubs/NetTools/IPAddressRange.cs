@@ -1,8 +1,10 @@
 // Stand-in for IPAddressRange (namespace NetTools) of the IPAddressRange package, which is not served
 // here: only the members the gateway validation calls. The network arithmetic is handed on to
 // IPNetwork2.
+extern alias IPNetworkPackage;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
+using IPNetwork2 = IPNetworkPackage::System.Net.IPNetwork;
 
 namespace NetTools;
 
@@ -26,7 +28,7 @@ public class IPAddressRange
     /// <summary>
     /// Last address of the range.
     /// </summary>
-    public IPAddress End => network.Broadcast ?? network.Last;
+    public IPAddress End => network.Broadcast ?? network.LastUsable;
 
     /// <summary>
     /// Reads "address/prefix length" or "address/mask" (IPv4 or IPv6).

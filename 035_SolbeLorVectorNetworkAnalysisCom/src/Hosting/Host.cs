@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -143,12 +144,17 @@ public class Host : IDisposable, IAsyncDisposable
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions());
         builder.WebHost.UseKestrel(serverOptions =>
         {
-            serverOptions.ListenAnyIP(Port, options =>
+            // "*" listens on every address, any other address on that one only.
+            Action<ListenOptions> configureListen = options =>
             {
                 // Any setting other than Http serves TLS with the self-signed certificate.
                 if (Embedded.Helper.Configuration.Helper.DefaultSettingsDefinition.TransportSecurity != TransportSecurity.Http)
                     options.UseHttps(CertificateHelper.GetSelfSignedCertificate());
-            });
+            };
+            if (Address == "*")
+                serverOptions.ListenAnyIP(Port, configureListen);
+            else
+                serverOptions.Listen(System.Net.IPAddress.Parse(Address), Port, configureListen);
             serverOptions.ConfigureHttpsDefaults(o => o.CheckCertificateRevocation = false);
         });
         // Only messages whose numeric level is at or above Log.Level are logged.
