@@ -518,7 +518,7 @@ namespace SolbeLor.BaseCommon
                         .CommonApplicationDataFolder,
                     CommonPathDefinitions.CommonAppDataFolder,
                     "DeviceCommunicationHost")
-                : "/usr/solbelor/hosts";
+                : BoardRoot + "/usr/solbelor/hosts";
 
         /// <summary>
         /// path to upload file system

@@ -155,7 +155,7 @@ public class ManagementHub : Hub
             using var ecdsa = signer.GetECDsaPublicKey();
             if (ecdsa != null)
             {
-                return ecdsa.VerifyData(data, signatureBytes, HashAlgorithmName.SHA256);
+                return ecdsa.VerifyData(data, signatureBytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
             }
 
             using var rsa = signer.GetRSAPublicKey();
