@@ -15,8 +15,9 @@ namespace SolbeLor.BaseCommon
         #region FIELDS
 
         /// <summary>
-        /// folder in which the board's data flash and run folders lie: empty on the board; the
-        /// environment variable SOLBELOR_BOARD_ROOT moves them below another folder (tests, board stand-in)
+        /// folder in which the board's data flash, run, log, variables, configuration and program folders
+        /// lie: empty on the board; the environment variable SOLBELOR_BOARD_ROOT moves them below another
+        /// folder (tests, board stand-in)
         /// </summary>
         public static readonly string BoardRoot =
             Environment.GetEnvironmentVariable("SOLBELOR_BOARD_ROOT") ?? string.Empty;
@@ -268,19 +269,19 @@ namespace SolbeLor.BaseCommon
         /// <summary>
         /// path to linux etc
         /// </summary>
-        public static readonly string PathToEtcFolder = "/etc";
+        public static readonly string PathToEtcFolder = BoardRoot + "/etc";
 
         /// <summary>
         /// path to variables folder
         /// </summary>
         public static readonly
-            string PathToVariablesFolder = "/etc/variables";
+            string PathToVariablesFolder = BoardRoot + "/etc/variables";
 
         /// <summary>
         /// path to linux log files
         /// </summary>
         public static readonly string PathToLogFiles =
-            "/var/log";
+            BoardRoot + "/var/log";
 
         /// <summary>
         /// Path to tmp files
@@ -302,7 +303,7 @@ namespace SolbeLor.BaseCommon
         /// does not move this path.
         /// </summary>
         public static readonly
-            string PathToLogFileBackup = "/usr/share/logBackup";
+            string PathToLogFileBackup = BoardRoot + "/usr/share/logBackup";
 
         /// <summary>
         /// Alias for userdata folder
@@ -398,7 +399,7 @@ namespace SolbeLor.BaseCommon
         /// path to directory of linux tool scripts
         /// </summary>
         public static readonly string PathToSolbeLorTools =
-            "/usr/solbelor";
+            BoardRoot + "/usr/solbelor";
 
         /// <summary>
         /// working directory of webinterface
@@ -1035,7 +1036,7 @@ namespace SolbeLor.BaseCommon
                         .CommonApplicationDataFolder,
                     CommonPathDefinitions.CommonAppDataFolder,
                     "EmbeddedDevice", "Testing", "ifupdown.conf")
-                : "/etc/network/ifupdown.conf";
+                : BoardRoot + "/etc/network/ifupdown.conf";
 
         /// <summary>
         /// path of resolver configuration
@@ -1047,7 +1048,7 @@ namespace SolbeLor.BaseCommon
                         .CommonApplicationDataFolder,
                     CommonPathDefinitions.CommonAppDataFolder,
                     "EmbeddedDevice", "Testing", "resolv.conf")
-                : "/etc/resolv.conf";
+                : BoardRoot + "/etc/resolv.conf";
 
         /// <summary>
         /// path of fw_printenv lock file
@@ -1067,7 +1068,7 @@ namespace SolbeLor.BaseCommon
                         .CommonApplicationDataFolder,
                     CommonPathDefinitions.CommonAppDataFolder,
                     "EmbeddedDevice", "Testing", "udhcpd.conf")
-                : "/etc/udhcpd.conf";
+                : BoardRoot + "/etc/udhcpd.conf";
 
         /// <summary>
         /// path of usb network serial number file
