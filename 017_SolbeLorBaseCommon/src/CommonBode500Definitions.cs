@@ -252,11 +252,6 @@ namespace SolbeLor.BaseCommon
         public const int CalibrationBufferSize = 0x400;
 
         /// <summary>
-        /// bytes one read of measurement data over the remote engine hub asks for: four measurement blocks
-        /// </summary>
-        public const int MeasurementDataReadBufferSize = MeasurementBlockSize * 4;
-
-        /// <summary>
         /// lowest firmware version a remote Bode 500 may run without an upgrade
         /// </summary>
         public static readonly Version MinimalBode500FirmwareVersion = new(1, 0);
