@@ -173,7 +173,7 @@ public class RemoteMeasurementTests(ManagementHostFixture host) : IClassFixture<
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
         {
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => !f.Contains("SolbeLor.Tests")))
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => !Path.GetFileName(f).StartsWith("SolbeLor.Tests")))
                 zip.CreateEntryFromFile(file, Path.GetFileName(file));
         }
 
