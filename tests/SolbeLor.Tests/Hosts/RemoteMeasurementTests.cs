@@ -86,9 +86,19 @@ public sealed class ManagementHostFixture : IDisposable
     private static void ProvisionDeviceCertificate(string serialNumber)
     {
         using var tpm = new TpmBode500();
-        tpm.GenerateEccKey();
+        ECDsa publicKey;
+        try
+        {
+            publicKey = tpm.GetPublicPrimaryKey();
+        }
+        catch
+        {
+            tpm.GenerateEccKey();
+            publicKey = tpm.GetPublicPrimaryKey();
+        }
+
         using var ca = X509Certificate2.CreateFromPemFile(Pki("ca.pem"), Pki("ca.key.pem"));
-        var request = new CertificateRequest($"CN=BODE500-{serialNumber}", tpm.GetPublicPrimaryKey(), HashAlgorithmName.SHA256);
+        var request = new CertificateRequest($"CN=BODE500-{serialNumber}", publicKey, HashAlgorithmName.SHA256);
         using var certificate = request.Create(ca, ca.NotBefore, DateTimeOffset.UtcNow.AddDays(1), [1, 2, 3, 4]);
         Directory.CreateDirectory(CommonBodeDefinitions.PathToDataFlash);
         File.WriteAllText(CommonBodeDefinitions.DeviceCertificateFilePem, certificate.ExportCertificatePem());
