@@ -106,6 +106,10 @@ public sealed class ManagementHostFixture : IDisposable
 
     public void Dispose()
     {
+        // A device host that outlives its session would hold the test run's output open.
+        foreach (var process in System.Diagnostics.Process.GetProcessesByName("SolbeLor.VectorNetworkAnalysis.DeviceCommunicationHost"[..15]))
+            if (process.StartInfo is not null && process.Id != Environment.ProcessId && File.ReadAllText($"/proc/{process.Id}/stat").Split(' ')[3] == Environment.ProcessId.ToString())
+                process.Kill();
         ManagementHub.ConnectedDevices.Clear();
         NetworkDeviceManager.Dispose();
         DeviceManager.Dispose();
