@@ -2,13 +2,13 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.Tools.Common.Logging.Enumerations;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Enumerations;
@@ -103,7 +103,7 @@ public class Host : IDisposable, IAsyncDisposable
         if (isRunning)
             host!.StopAsync(disposing ? TimeSpan.FromSeconds(3) : TimeSpan.FromMilliseconds(10)).Wait();
         if (disposing)
-            host?.Dispose();
+            (host as IDisposable)?.Dispose();
         isRunning = false;
     }
 
@@ -130,7 +130,7 @@ public class Host : IDisposable, IAsyncDisposable
     {
         app.UseCors("Everything");
         app.UseRouting();
-        if (Helper.DefaultSettingsDefinition.TransportSecurity == TransportSecurity.Https)
+        if (Embedded.Helper.Configuration.Helper.DefaultSettingsDefinition.TransportSecurity == TransportSecurity.Https)
             app.UseHttpsRedirection();
         app.MapGet("health-check",
             context => context.Response.WriteAsync($"OK @ {DateTime.UtcNow:s} [{context.Connection.RemoteIpAddress}]"));
@@ -144,12 +144,17 @@ public class Host : IDisposable, IAsyncDisposable
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions());
         builder.WebHost.UseKestrel(serverOptions =>
         {
-            serverOptions.ListenAnyIP(Port, options =>
+            // "*" listens on every address, any other address on that one only.
+            Action<ListenOptions> configureListen = options =>
             {
                 // Any setting other than Http serves TLS with the self-signed certificate.
-                if (Helper.DefaultSettingsDefinition.TransportSecurity != TransportSecurity.Http)
+                if (Embedded.Helper.Configuration.Helper.DefaultSettingsDefinition.TransportSecurity != TransportSecurity.Http)
                     options.UseHttps(CertificateHelper.GetSelfSignedCertificate());
-            });
+            };
+            if (Address == "*")
+                serverOptions.ListenAnyIP(Port, configureListen);
+            else
+                serverOptions.Listen(System.Net.IPAddress.Parse(Address), Port, configureListen);
             serverOptions.ConfigureHttpsDefaults(o => o.CheckCertificateRevocation = false);
         });
         // Only messages whose numeric level is at or above Log.Level are logged.
