@@ -84,32 +84,36 @@ namespace SolbeLor.DemoDevice
         /// <returns>The devices by serial number.</returns>
         public Dictionary<string, DeviceInformation> QueryAvailableDevices()
         {
-            foreach (var (id, (extension, dutConfiguration)) in Load(CommonDemoDeviceDefinitions.DuTDirectory, DutFactories.ToDictionary(f => f.Key, f => f.Value.Serializer)))
+            // The device families query at the same time; the dictionaries take one query at a time.
+            lock (AvailableDevices)
             {
-                if (!AvailableDuts.ContainsKey(id))
+                foreach (var (id, (extension, dutConfiguration)) in Load(CommonDemoDeviceDefinitions.DuTDirectory, DutFactories.ToDictionary(f => f.Key, f => f.Value.Serializer)))
                 {
-                    var dut = DutFactories[extension].Create((IDutConfiguration)dutConfiguration);
-                    dut.DemoDeviceManager = this;
-                    AvailableDuts[id] = dut;
+                    if (!AvailableDuts.ContainsKey(id))
+                    {
+                        var dut = DutFactories[extension].Create((IDutConfiguration)dutConfiguration);
+                        dut.DemoDeviceManager = this;
+                        AvailableDuts[id] = dut;
+                    }
                 }
-            }
 
-            var files = Load(CommonDemoDeviceDefinitions.DemoDeviceDirectory, DeviceFactories.ToDictionary(f => f.Key, f => f.Value.Serializer));
-            foreach (var serialNumber in AvailableDevices.Keys.Except(files.Keys).ToList())
-            {
-                var device = AvailableDevices[serialNumber];
-                AvailableDevices.Remove(serialNumber);
-                DeviceRemoved.Raise(this, (CreateDeviceInformation(device, this), RemoveType.Removed));
-            }
+                var files = Load(CommonDemoDeviceDefinitions.DemoDeviceDirectory, DeviceFactories.ToDictionary(f => f.Key, f => f.Value.Serializer));
+                foreach (var serialNumber in AvailableDevices.Keys.Except(files.Keys).ToList())
+                {
+                    var device = AvailableDevices[serialNumber];
+                    AvailableDevices.Remove(serialNumber);
+                    DeviceRemoved.Raise(this, (CreateDeviceInformation(device, this), RemoveType.Removed));
+                }
 
-            foreach (var (serialNumber, (extension, configuration)) in files.Where(f => !AvailableDevices.ContainsKey(f.Key)))
-            {
-                var device = DeviceFactories[extension].Create((IDemoDeviceConfiguration)configuration, this);
-                AvailableDevices[serialNumber] = device;
-                DeviceAdded.Raise(this, CreateDeviceInformation(device, this));
-            }
+                foreach (var (serialNumber, (extension, configuration)) in files.Where(f => !AvailableDevices.ContainsKey(f.Key)))
+                {
+                    var device = DeviceFactories[extension].Create((IDemoDeviceConfiguration)configuration, this);
+                    AvailableDevices[serialNumber] = device;
+                    DeviceAdded.Raise(this, CreateDeviceInformation(device, this));
+                }
 
-            return AvailableDevices.Values.ToDictionary(d => d.DeviceConfiguration.SerialNumber, d => CreateDeviceInformation(d, this));
+                return AvailableDevices.Values.ToDictionary(d => d.DeviceConfiguration.SerialNumber, d => CreateDeviceInformation(d, this));
+            }
         }
 
         public IDemoDeviceConfiguration LoadDemoDeviceConfiguration(string serialNumber) =>
