@@ -11,6 +11,7 @@ using SolbeLor.DemoDevice;
 using SolbeLor.DemoDevice.DemoDevices.Configurations;
 using SolbeLor.DemoDevice.DuTs.Configurations;
 using SolbeLor.FRAnalyzer.MidLayer;
+using SolbeLor.VectorNetworkAnalysis.MidLayer;
 using SolbeLor.VectorNetworkAnalysis.MidLayer.Helper;
 
 namespace SolbeLor.Examples;
@@ -37,12 +38,9 @@ public static class Program
         Bode500Device.IsTestEngineAvailable = true;
         AddDemoDevice();
 
-        var devices = Bode100Device.QueryConnectedDevices()
-                                   .Concat(Bode500Device.QueryConnectedDevices())
-                                   .Concat(FRAnalyzerDevice.ConnectedDevices)
-                                   .Concat(Bode100Device.QueryDemoDevices())
-                                   .Select(d => d.Value)
-                                   .ToList();
+        VnaDeviceManager.EnableDemoDevices = true;
+        using var manager = new VnaDeviceManager(action => action(), func => func());
+        var devices = (await manager.SearchConnectedDevicesAsync()).Values.Select(d => d.Hardware).ToList();
         Console.WriteLine("Instruments:");
         devices.ForEach(d => Console.WriteLine($"  {d.Name} {d.SerialNumber} ({d.Group}, {d.Connection})"));
 
