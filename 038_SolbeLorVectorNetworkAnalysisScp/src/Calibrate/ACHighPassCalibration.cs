@@ -1,7 +1,6 @@
 using SolbeLor.Bode500.Calibrator;
 using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiErrors;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.ExtensionMethods;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;

@@ -11,7 +11,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
       /// <summary>
       /// The source frequency
       /// </summary>
-      public double SourceFrequency { get; set; } = kHz(1);
+      public double SourceFrequency { get; set; } = 1.kHz();
 
    }
 }

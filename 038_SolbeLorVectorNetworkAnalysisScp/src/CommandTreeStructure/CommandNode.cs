@@ -16,15 +16,18 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.CommandTreeStructure
     /// <param name="shortName"></param>
     /// <param name="longName"></param>
     /// <param name="writeMethod"></param>
-    /// <param name="queryMethod"></param>
+    /// <param name="queryAction"></param>
     /// <param name="children"></param>
     /// <param name="isChannelSelectable"></param>
     /// <param name="isTraceSelectable"></param>
-    public CommandNode(string shortName, string longName = "", Action<string[], uint?, uint?, ScpiDevice> writeMethod = null, Func<string[], uint?, uint?, ScpiDevice, byte[]> queryMethod = null, List<CommandNode> children = null, bool isChannelSelectable = false, bool isTraceSelectable = false, bool requiresLock = true)
-      : base(shortName, longName, isChannelSelectable, isTraceSelectable, requiresLock)
+    /// <param name="isOptional">The header may be left out of a command (SENSe, CALCulate, ...); it takes the channel number</param>
+    /// <param name="hasParameter">The header takes the trace number (CALCulate:PARameter&lt;n&gt;)</param>
+    public CommandNode(string shortName, string longName = "", Action<string[], uint?, uint?, ScpiDevice> writeMethod = null, Func<string[], uint?, uint?, ScpiDevice, byte[]> queryAction = null, List<CommandNode> children = null, bool isChannelSelectable = false, bool isTraceSelectable = false, bool requiresLock = true, bool isOptional = false, bool hasParameter = false)
+      : base(shortName, longName, isChannelSelectable || isOptional, isTraceSelectable || hasParameter, requiresLock)
     {
       this.WriteMethod = writeMethod;
-      this.QueryMethod = queryMethod;
+      this.QueryMethod = queryAction;
+      this.IsOptional = isOptional;
 
       if (children != null)
         this.Children = children;
@@ -37,6 +40,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.CommandTreeStructure
     /// The method that is called if a query command has been received for this node
     /// </summary>
     public Func<string[], uint?, uint?, ScpiDevice, byte[]> QueryMethod { get; }
+    /// <summary>
+    /// True if the header may be left out of a command
+    /// </summary>
+    public bool IsOptional { get; }
     /// <summary>
     /// List of child node
     /// </summary>

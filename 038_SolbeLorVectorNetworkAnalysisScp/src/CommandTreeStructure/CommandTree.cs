@@ -43,7 +43,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.CommandTreeStructure
     public (CommandNode command, uint? channel, uint? trace, bool lockRequired) FindNode(string[] hierarchy)
     {
       // Levels are matched breadth-first; when several nodes match, only the first candidate is
-      // checked against the hierarchy.
+      // checked against the hierarchy. Optional headers (SENSe, CALCulate, ...) may be left out.
       if (hierarchy == null)
         return (null, null, null, false);
 
@@ -63,6 +63,13 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.CommandTreeStructure
             if (success)
               candidates.Add(child);
           }
+        }
+
+        // An optional header may be left out: its children are matched in its place, after the direct matches.
+        foreach (var node in treeNodes)
+        {
+          foreach (var child in node.Children.Where(c => c.IsOptional))
+            candidates.AddRange(child.Children.Where(c => c.CheckName(h).Item1));
         }
 
         treeNodes = new List<CommandNode>(candidates);

@@ -260,7 +260,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device
             StatusByteBits returnVal = this.statusByteRegister;
 
             // Reset Master Summary Status Bit
-            this.statusByteRegister &= ~StatusByteBits.MasterStatusSummaryBit;
+            this.statusByteRegister &= ~StatusByteBits.Request;
 
             return returnVal;
         }
@@ -485,15 +485,15 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device
 
             // An empty intersection of the enable mask and the event register clears the summary
             // bit. Its value therefore always follows the registers and never stays latched.
-            this.statusByteRegister = ((this.operationStatusEnable & this.operationStatusEvent) > 0) ? this.statusByteRegister | StatusByteBits.OperationStatus : this.statusByteRegister & ~StatusByteBits.OperationStatus;
-            this.statusByteRegister = ((this.standardEventStatusEnable & this.standardEventStatusRegister) > 0) ? this.statusByteRegister | StatusByteBits.ErrorEventSummaryBit : this.statusByteRegister & ~StatusByteBits.ErrorEventSummaryBit;
-            this.statusByteRegister = ((this.questionableStatusEnable & this.questionableStatusEvent) > 0) ? this.statusByteRegister | StatusByteBits.QuestionableStatus : this.statusByteRegister & ~StatusByteBits.QuestionableStatus;
+            this.statusByteRegister = ((this.operationStatusEnable & this.operationStatusEvent) > 0) ? this.statusByteRegister | StatusByteBits.OperationSummary : this.statusByteRegister & ~StatusByteBits.OperationSummary;
+            this.statusByteRegister = ((this.standardEventStatusEnable & this.standardEventStatusRegister) > 0) ? this.statusByteRegister | StatusByteBits.StandardEventSummary : this.statusByteRegister & ~StatusByteBits.StandardEventSummary;
+            this.statusByteRegister = ((this.questionableStatusEnable & this.questionableStatusEvent) > 0) ? this.statusByteRegister | StatusByteBits.QuestionableSummary : this.statusByteRegister & ~StatusByteBits.QuestionableSummary;
             // The summary bit is computed from the byte as it stands after the three lines above,
             // so it must stay after them; the error queue bit is set only below, so a non-empty
             // queue alone does not raise the summary bit until a later Update sees it. A bit
             // already set by a previous Update also feeds this test.
-            this.statusByteRegister = ((this.serviceRequestEnable & this.statusByteRegister) > 0) ? this.statusByteRegister | StatusByteBits.MasterStatusSummaryBit : this.statusByteRegister & ~StatusByteBits.MasterStatusSummaryBit;
-            this.statusByteRegister = (this.ErrorEventQueue.Count > 0) ? this.statusByteRegister | StatusByteBits.ErrorqQueueStatus : this.statusByteRegister & ~StatusByteBits.ErrorqQueueStatus;
+            this.statusByteRegister = ((this.serviceRequestEnable & this.statusByteRegister) > 0) ? this.statusByteRegister | StatusByteBits.Request : this.statusByteRegister & ~StatusByteBits.Request;
+            this.statusByteRegister = (this.ErrorEventQueue.Count > 0) ? this.statusByteRegister | StatusByteBits.ErrorEventQueue : this.statusByteRegister & ~StatusByteBits.ErrorEventQueue;
 
             // The change event fires only when the byte actually differs, so a setter that writes
             // an unchanged value stays silent.

@@ -144,6 +144,8 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       }
    }
 
+   public double SweepTime => Task.Run(() => Measurement!.MeasurementSuite.CalculateMeasurementTimeAsync()).Result;
+
    public double PathSwitchSettlingTime
    {
       get => Measurement!.PathSwitchSettlingTime;
@@ -180,7 +182,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
          }
 
          trigger!.TriggerSource = value;
-         if (trigger.TriggerState == TriggerState.WaitForTrigger && trigger.TriggerSource == TriggerSourceOptions.Immediate) GenerateTrigger(TriggerType.Immediate);
+         if (trigger.TriggerState == TriggerState.WaitForTrigger && trigger.TriggerSource == TriggerSourceOptions.Internal) GenerateTrigger(TriggerType.Immediate);
       }
    }
 
@@ -398,7 +400,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public string Id()
    {
-      return string.Format(Resources.Identification, ConnectedDevice!.Hardware.Type.ToString(), device!.SerialNumber, ConnectedDevice.Hardware.FirmwareVersion);
+      return string.Format(Resources.Identification, Resources.Manufacturer, ConnectedDevice!.Hardware.Type.ToString(), device!.SerialNumber, ConnectedDevice.Hardware.FirmwareVersion);
    }
 
    public string? SerialNumber => device?.SerialNumber;
@@ -925,10 +927,10 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
          registers.ResetOperationConditionBit(OperationStatusBits.WaitingForTriggerSummary);
 
       if (trigger.TriggerState == TriggerState.WaitForTrigger)
-         if (trigger.TriggerSource == TriggerSourceOptions.Immediate || trigger.IsOneShot)
-            GenerateTrigger(trigger.TriggerSource == TriggerSourceOptions.Immediate
+         if (trigger.TriggerSource == TriggerSourceOptions.Internal || trigger.IsOneShot)
+            GenerateTrigger(trigger.TriggerSource == TriggerSourceOptions.Internal
                ? TriggerType.Immediate
-               : TriggerType.Interface);
+               : TriggerType.Ieee);
    }
 
    private void PerformSetMeasurementParameter(MeasurementParameters parameter, bool keepSettings)
@@ -1191,6 +1193,21 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
             AddError(new FileNotFoundError(string.Format(ErrorMessages.CouldNotSaveFile, fileName)));
          }
       });
+   }
+
+   public void EngineHardwareReset()
+   {
+      Calibrator!.SingleBoardTest.SendEngineHardwareReset();
+   }
+
+   public void CalibrateReadCalibrationFromDevice()
+   {
+      AsOpc(() => { Calibrator!.ReadFlash(); });
+   }
+
+   public void CalibrateWriteCalibrationToDevice()
+   {
+      AsOpc(() => { Calibrator!.WriteFlash(); });
    }
 
    public void CalibrateWriteSerialNumbers(string deviceSerial, string boardSerial)

@@ -95,12 +95,12 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device
       }
       Common.Logging.Log.Write(() => "SetOneShot ...", "Trigger", Common.Logging.LogLevel.Info);
 
-      // In continuous mode with a manual source, a running measurement is cancelled instead of
+      // In continuous mode with the bus source, a running measurement is cancelled instead of
       // refused, and the one-shot replaces it once the cancel completes; outside that case a
       // running action makes the call fail.
       bool continuousReset = false;
       if (this.triggerState == TriggerState.Action || this.triggerState == TriggerState.WaitForTrigger)
-        if (this.isInContinuousMode && this.TriggerSource == TriggerSourceOptions.Manual)
+        if (this.isInContinuousMode && this.TriggerSource == TriggerSourceOptions.Bus)
           continuousReset = this.triggerState == TriggerState.Action;
         else if (this.triggerState == TriggerState.Action)
         {

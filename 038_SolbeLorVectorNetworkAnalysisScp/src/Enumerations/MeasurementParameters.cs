@@ -43,6 +43,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations
         /// </summary>
         Calibrate,
         
-        Engine
+        Engine,
+
+        EngineReadReceiverBoardStatus,
+
+        EngineWriteReceiverBoardStatus
     }
 }

@@ -521,7 +521,7 @@ public static class ParameterChecker
     }
 
     public static bool CheckAmountOfArguments(IErrorHandler scpiDevice, string[]? arguments,
-        int amount, int amountOptional = 0)
+        int amount = 0, int amountOptional = 0)
     {
         if (scpiDevice == null || arguments == null)
         {
@@ -1265,7 +1265,7 @@ public static class ParameterChecker
     /// <param name="measurementUnits">The unit to remove</param>    
     private static string? RemoveDecibelMilliWatts(string? argument, MeasurementUnits measurementUnits)
     {
-        if ((measurementUnits & MeasurementUnits.DecibelMillivolts) > 0
+        if ((measurementUnits & MeasurementUnits.dBm) > 0
             && argument?.EndsWith(Units.dBm) == true)
         {
             argument = argument.Remove(argument.Length - Units.dBm.Length);
@@ -1281,7 +1281,7 @@ public static class ParameterChecker
     /// <param name="measurementUnits">The unit to remove</param>    
     private static string? RemoveDecibel(string? argument, MeasurementUnits measurementUnits)
     {
-        if ((measurementUnits & MeasurementUnits.Decibel) > 0
+        if ((measurementUnits & MeasurementUnits.dB) > 0
             && argument?.EndsWith(Units.dB) == true)
         {
             argument = argument.Remove(argument.Length - Units.dB.Length);
@@ -1297,7 +1297,7 @@ public static class ParameterChecker
     /// <param name="measurementUnits">The unit to remove</param>    
     private static string? RemoveOhm(string? argument, MeasurementUnits measurementUnits)
     {
-        if ((measurementUnits & MeasurementUnits.Ohms) > 0
+        if ((measurementUnits & MeasurementUnits.Ohm) > 0
             && argument?.EndsWith(Units.Ohm) == true)
         {
             argument = argument.Remove(argument.Length - Units.Ohm.Length);

@@ -3,15 +3,8 @@ using System.Linq;
 using System.Text;
 using SolbeLor.BaseMidLayer;
 using SolbeLor.BaseMidLayer.Enumerations;
-using SolbeLor.Base100.Helpers;
 using SolbeLor.Tools.Common;
-using SolbeLor.VectorNetworkAnalysis.Calibration;
-using SolbeLor.VectorNetworkAnalysis.Calibration.Calibrators;
 using SolbeLor.VectorNetworkAnalysis.Communication.Client;
-using SolbeLor.VectorNetworkAnalysis.Communication.Disk;
-using SolbeLor.VectorNetworkAnalysis.Communication.TraceDataStorage;
-using SolbeLor.VectorNetworkAnalysis.Events;
-using SolbeLor.VectorNetworkAnalysis.Parsers.DataTransformations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Interfaces;
@@ -19,7 +12,6 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiErrors;
 
 using System.Runtime.CompilerServices;
-using Version = SolbeLor.BaseCommon.Version;
 using System;
 using System.Globalization;
 using System.Numerics;
@@ -518,7 +510,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             return Encoding.ASCII.GetBytes(returnValue.ToString());
         }
 
-        private static byte[] FormatAscii(int[] valuesToTransmit)
+        private static byte[] FormatAscii(params int[] valuesToTransmit)
         {
             var returnValue = new StringBuilder();
             foreach (var value in valuesToTransmit)

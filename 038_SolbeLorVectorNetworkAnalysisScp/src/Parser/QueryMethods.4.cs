@@ -6,8 +6,6 @@ using SolbeLor.BaseMidLayer.ExtendedCalibratorMidLayer.ValueContainers;
 using SolbeLor.Bode500.MidLayer.Networks;
 using SolbeLor.Tools.Common;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Exceptions;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Features;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 using System.Data;
 using System.Runtime.CompilerServices;

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Numerics;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Exceptions;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;

@@ -44,7 +44,7 @@ public partial class ScpiParser
             // An empty path attaches the node directly to the root. The common commands below take
             // only one name form, so their long name is empty.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.AbortShort,
                     Commands.AbortLong,
@@ -53,7 +53,7 @@ public partial class ScpiParser
 
             // No query handler is given, so this command has only a set form.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.Clear,
                     string.Empty,
@@ -63,7 +63,7 @@ public partial class ScpiParser
             // the slot after the query handler, then three false flags. Other nodes rely on the
             // defaults instead, so check the defaults before converting one style to the other.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.EventStatusEnable,
                     string.Empty,
@@ -75,7 +75,7 @@ public partial class ScpiParser
                     false));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.OperationComplete,
                     string.Empty,
@@ -87,14 +87,14 @@ public partial class ScpiParser
                     false));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.Reset,
                     string.Empty,
                     CommandMethods.ResetDevice));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.ServiceRequestEnable,
                     string.Empty,
@@ -106,14 +106,14 @@ public partial class ScpiParser
                     false));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.Trigger,
                     string.Empty,
                     CommandMethods.GenerateTriggerIeee));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.Wait,
                     string.Empty,
@@ -126,7 +126,7 @@ public partial class ScpiParser
 
             // The named queryAction skips the command handler, making this node query-only.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.EventStatusRegister,
                     string.Empty,
@@ -134,7 +134,7 @@ public partial class ScpiParser
 
             // The command handler is null, so only the query form of identification is routed.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.Identification,
                     string.Empty,
@@ -146,7 +146,7 @@ public partial class ScpiParser
                     false));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.StatusByte,
                     string.Empty,
@@ -158,14 +158,14 @@ public partial class ScpiParser
                     false));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.Test,
                     string.Empty,
                     queryAction: QueryMethods.GetSelfTestResult));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.FormatShort,
                     Commands.FormatLong,
@@ -193,7 +193,7 @@ public partial class ScpiParser
             // INITIATE carries its own handler and is marked optional. Both the bare header and
             // the IMMEDIATE child below trigger the same immediate initiate.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.InitiateShort,
                     Commands.InitiateLong,
@@ -220,7 +220,7 @@ public partial class ScpiParser
             // INPUT is a pure header with no handler. It exists only to group the attenuation,
             // gain and impedance subsystems, and it is optional.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.InputShort,
                     Commands.InputLong,
@@ -354,7 +354,7 @@ public partial class ScpiParser
 
             // OUTPUT is only a grouping header. The bare header has no handler.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.OutputShort,
                     Commands.OutputLong));
@@ -370,7 +370,7 @@ public partial class ScpiParser
             // The SERVICE subtree is read-only. Every leaf below it has only a query handler
             // reporting device limits.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.ServiceShort,
                     Commands.ServiceLong));
@@ -433,7 +433,7 @@ public partial class ScpiParser
                     queryAction: QueryMethods.GetMaximumPoints));
 
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.SystemShort,
                     Commands.SystemLong));
@@ -655,7 +655,7 @@ public partial class ScpiParser
             // STATUS is only a header. The preset below resets all status registers, separately
             // from the system preset.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.StatusShort,
                     Commands.StatusLong));
@@ -771,7 +771,7 @@ public partial class ScpiParser
 
             // SENSE is optional, so its subsystems are also reachable without the SENSE header.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.SenseShort,
                     Commands.SenseLong,
@@ -1330,7 +1330,7 @@ public partial class ScpiParser
 
             // CALCULATE is optional, so parameter, format and data commands also work without it.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.CalculateShort,
                     Commands.CalculateLong,
@@ -1477,7 +1477,7 @@ public partial class ScpiParser
 
             // SOURCE is optional, so the power commands also work without it.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Parameter.SourceShort,
                     Parameter.SourceLong,
@@ -1615,7 +1615,7 @@ public partial class ScpiParser
             // TRIGGER and TRIGGER:IMMEDIATE both generate an immediate trigger. SEQUENCE below
             // repeats the IMMEDIATE, SINGLE and SOURCE children with the same handlers.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.TriggerShort,
                     Commands.TriggerLong,
@@ -1692,7 +1692,7 @@ public partial class ScpiParser
             // MEMORY covers storing, loading, listing and deleting calibration data. Loading
             // distinguishes the full-range and user-range data.
             this.commandTree.AddNode(
-                [],
+                Array.Empty<string>(),
                 new CommandNode(
                     Commands.MemoryShort,
                     Commands.MemoryLong));

@@ -1,9 +1,6 @@
-using SolbeLor.VectorNetworkAnalysis.Helper;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Exception;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Helper;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
-using SolbeLor.VectorNetworkAnalysis.Tasks;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -25,18 +22,18 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // Execute is registered with a null Query, so it can only be sent as a command and has
             // no query form. The Execute commands in the gain/phase tree follow the same rule.
             AddCommand(calibratorImpedance, Commands.Execute, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceExecute(commands, head, end, device),
-                Query: null
+                queryMethod: null
                 );
             // This registers CalibrationKit as a leaf with the same handlers as
             // CalibrationKit:Select below, so the bare header and the Select form behave alike. If
             // either pair of handlers is changed, change the other too, or the two spellings will
             // drift apart.
             AddCommand(calibratorImpedance, Commands.CalibrationKit, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceCalibrationKitSelect(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceCalibrationKitSelect(commands, head, end, device)
                 );
 
@@ -46,21 +43,21 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             string[] calibratorImpedanceCalibrationKit = AddSubSystem(calibratorImpedance, Commands.CalibrationKit);
 
             AddCommand(calibratorImpedanceCalibrationKit, Commands.Select, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceCalibrationKitSelect(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceCalibrationKitSelect(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceCalibrationKit, Commands.Impedance, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceCalibrationKitStandardImpedance(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceCalibrationKitStandardImpedance(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceCalibrationKit, Commands.Delay, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceCalibrationKitStandardDelay(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceCalibrationKitStandardDelay(commands, head, end, device)
                 );
 
@@ -74,18 +71,18 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             string[] calibratorImpedanceResultsOpen = AddSubSystem(calibratorImpedanceResults, Commands.Open);
 
             AddCommand(calibratorImpedanceResultsOpen, Commands.Tau, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceResultsOpenTau(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsOpenTau(commands, head, end, device)
                 );
 
             string[] calibratorImpedanceResultsShort = AddSubSystem(calibratorImpedanceResults, Commands.Short);
 
             AddCommand(calibratorImpedanceResultsShort, Commands.Tau, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceResultsShortTau(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsShortTau(commands, head, end, device)
                 );
 
@@ -95,29 +92,29 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // deviation results, while the Load, Open and Short entries next to it take both
             // forms.
             AddCommand(calibratorImpedanceResultsDeviations, Commands.Frequencies, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsDeviationsFrequencies(commands, head, end, device)
                 );
             // Load, Open and Short under Deviations have both an Action and a Query, so a client
             // can write deviation data back as well as read it. This differs from the AF and RF
             // result nodes, which are all query-only.
             AddCommand(calibratorImpedanceResultsDeviations, Commands.Load, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceResultsDeviationsLoad(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsDeviationsLoad(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsDeviations, Commands.Open, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceResultsDeviationsOpen(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsDeviationsOpen(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsDeviations, Commands.Short, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateImpedanceResultsDeviationsShort(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsDeviationsShort(commands, head, end, device)
                 );
 
@@ -126,41 +123,41 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             string[] calibratorImpedanceResultsAF = AddSubSystem(calibratorImpedanceResults, Commands.AF);
 
             AddCommand(calibratorImpedanceResultsAF, Commands.Frequencies, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfFrequencies(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsAF, Commands.Alpha, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfAlpha(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsAF, Commands.RR, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfRr(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsAF, Commands.RF, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfRf(commands, head, end, device)
                 );
             // K1, K2 and K3 map to the open, short and load gain results in that order. The RF
             // block further down uses the same mapping, so any reordering has to be done in both
             // places.
             AddCommand(calibratorImpedanceResultsAF, Commands.K1, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfGainOpen(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsAF, Commands.K2, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfGainShort(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsAF, Commands.K3, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsAfGainLoad(commands, head, end, device)
                 );
 
@@ -169,40 +166,40 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             string[] calibratorImpedanceResultsRF = AddSubSystem(calibratorImpedanceResults, Commands.RF);
 
             AddCommand(calibratorImpedanceResultsRF, Commands.Frequencies, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfFrequencies(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsRF, Commands.Alpha, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfAlpha(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsRF, Commands.RR, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfRr(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsRF, Commands.RF, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfRf(commands, head, end, device)
                 );
             // This keeps the K1/K2/K3 to open/short/load mapping used in the AF block, so a client
             // can read either band with the same keyword set.
             AddCommand(calibratorImpedanceResultsRF, Commands.K1, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfGainOpen(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsRF, Commands.K2, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfGainShort(commands, head, end, device)
                 );
             AddCommand(calibratorImpedanceResultsRF, Commands.K3, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateImpedanceResultsRfGainLoad(commands, head, end, device)
                 );
         }
@@ -221,9 +218,9 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // This handler carries no External in its name, unlike the Internal branch, but it is
             // the only Execute registered under External.
             AddCommand(calibratorGainPhaseExternal, Commands.Execute, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateGainPhaseExecute(commands, head, end, device),
-                Query: null
+                queryMethod: null
                 );
 
             string[] calibratorGainPhaseExternalCorrection = AddSubSystem(calibratorGainPhaseExternal, Commands.Correction);
@@ -231,26 +228,26 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // The correction values under External and Internal can be both set and queried, while
             // the matching Values under Results is query-only.
             AddCommand(calibratorGainPhaseExternalCorrection, Commands.Values, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateGainPhaseExternalValues(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseExternalCorrectionValues(commands, head, end, device)
                 );
 
             string[] calibratorGainPhaseInternal = AddSubSystem(calibratorGainPhase, Commands.Internal);
 
             AddCommand(calibratorGainPhaseInternal, Commands.Execute, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateGainPhaseInternalExecute(commands, head, end, device),
-                Query: null
+                queryMethod: null
                 );
 
             string[] calibratorGainPhaseInternalCorrection = AddSubSystem(calibratorGainPhaseInternal, Commands.Correction);
 
             AddCommand(calibratorGainPhaseInternalCorrection, Commands.Values, true,
-                Action:
+                writeMethod:
                     (commands, head, end, device) => CommandMethods.CalibrateGainPhaseInternalValues(commands, head, end, device),
-                Query:
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseInternalCorrectionValues(commands, head, end, device)
                 );
 
@@ -261,20 +258,20 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // Frequencies sits directly under Results:Internal, next to the Correction subsystem
             // and not inside it, so the query path is one level shorter than for Values and Delay.
             AddCommand(calibratorGainPhaseResultsInternal, Commands.Frequencies, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseInternalCorrectionFrequencies(commands, head, end, device)
                 );
             string[] calibratorGainPhaseResultsInternalCorrection = AddSubSystem(calibratorGainPhaseResultsInternal, Commands.Correction);
 
             AddCommand(calibratorGainPhaseResultsInternalCorrection, Commands.Values, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseResultsInternalCorrectionValues(commands, head, end, device)
                 );
             AddCommand(calibratorGainPhaseResultsInternalCorrection, Commands.Delay, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseResultsInternalCorrectionDelay(commands, head, end, device)
                 );
 
@@ -283,8 +280,8 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // As on the internal side, Frequencies is a sibling of Correction under
             // Results:External.
             AddCommand(calibratorGainPhaseResultsExternal, Commands.Frequencies, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseCorrectionFrequencies(commands, head, end, device)
                 );
             // This node hangs from the External results path and is used only for the two queries
@@ -292,13 +289,13 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             string[] calibratorGainPhaseResultsInternalExternal = AddSubSystem(calibratorGainPhaseResultsExternal, Commands.Correction);
 
             AddCommand(calibratorGainPhaseResultsInternalExternal, Commands.Values, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseResultsCorrectionValues(commands, head, end, device)
                 );
             AddCommand(calibratorGainPhaseResultsInternalExternal, Commands.Delay, true,
-                Action: null,
-                Query:
+                writeMethod: null,
+                queryMethod:
                     (commands, head, end, device) => QueryMethods.CalibrateGainPhaseResultsCorrectionDelay(commands, head, end, device)
                 );
         }

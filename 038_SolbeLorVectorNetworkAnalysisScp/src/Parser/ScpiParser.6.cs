@@ -1,18 +1,10 @@
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Communication;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Tools;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using System.Net.Sockets;
-using System.Windows;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Validator;
 using SolbeLor.VectorNetworkAnalysis.Communication;
 using System.Collections.Concurrent;
 using SolbeLor.Tools.ResourceLibrary;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 using System.Linq.Expressions;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Pipeline;
-using static SolbeLor.VectorNetworkAnalysis.ScpiServer.Communication.OmicronClientResultDataBlocks;
-using SolbeLor.VectorNetworkAnalysis.MeasurementProcessor.TraceCalculation.HalfCalibration;
-using SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser.Attributes;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
@@ -31,13 +23,13 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             string[] calibrateAttenuationChannel = AddSubSystem(calibrateAttenuation, Commands.Channel);
             // Each execute leaf is registered with an execute handler only and no query handler,
             // so it starts a calibration run and cannot be read back.
-            AddCommand(calibrateAttenuationChannel, Commands.Execute, true, executeMethod: CommandMethods.CalibrateChannelAttenuationExecute);
+            AddCommand(calibrateAttenuationChannel, Commands.Execute, true, writeMethod: CommandMethods.CalibrateChannelAttenuationExecute);
 
             string[] calibrateAttenuationInput = AddSubSystem(calibrateAttenuation, Commands.Input);
-            AddCommand(calibrateAttenuationInput, Commands.Execute, true, executeMethod: CommandMethods.CalibrateInputAttenuationExecute);
+            AddCommand(calibrateAttenuationInput, Commands.Execute, true, writeMethod: CommandMethods.CalibrateInputAttenuationExecute);
 
             string[] calibrateAttenuationLinear = AddSubSystem(calibrateAttenuation, Commands.Linear);
-            AddCommand(calibrateAttenuationLinear, Commands.Execute, true, executeMethod: CommandMethods.CalibrateLinearAttenuationExecute);
+            AddCommand(calibrateAttenuationLinear, Commands.Execute, true, writeMethod: CommandMethods.CalibrateLinearAttenuationExecute);
 
             // Results only groups the stored outcomes. No execute command is registered at this
             // level.
@@ -83,10 +75,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // The Adc subsystem is created before any results paths so that each mirrored results
             // path can be derived from it alongside its plain twin.
             string[] calibrateOffsetAdc = AddSubSystem(calibrateOffset, Commands.Adc);
-            AddCommand(calibrateOffset, Commands.Execute, true, executeMethod: CommandMethods.CalibrateOffsetExecute);
+            AddCommand(calibrateOffset, Commands.Execute, true, writeMethod: CommandMethods.CalibrateOffsetExecute);
             // Executing under the Adc path runs the same calibration as executing directly under
             // Offset.
-            AddCommand(calibrateOffsetAdc, Commands.Execute, true, executeMethod: CommandMethods.CalibrateOffsetExecute);
+            AddCommand(calibrateOffsetAdc, Commands.Execute, true, writeMethod: CommandMethods.CalibrateOffsetExecute);
             string[] calibrateOffsetResults = AddSubSystem(calibrateOffset, Commands.Results);
             string[] calibrateOffsetAdcResults = AddSubSystem(calibrateOffsetAdc, Commands.Results);
             // CH1 here is a query-only leaf, and the same name is also created as a subsystem just
@@ -122,7 +114,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // Detector offset is a separate subsystem with its own execute and results. Unlike the
             // rest of the offset branch, it is registered only under Offset and has no Adc mirror.
             string[] calibrateOffsetDetector = AddSubSystem(calibrateOffset, Commands.Detector);
-            AddCommand(calibrateOffsetDetector, Commands.Execute, true, executeMethod: CommandMethods.CalibrateDetectorOffsetExecute);
+            AddCommand(calibrateOffsetDetector, Commands.Execute, true, writeMethod: CommandMethods.CalibrateDetectorOffsetExecute);
 
             string[] calibrateOffsetDetectorResults = AddSubSystem(calibrateOffsetDetector, Commands.Results);
             AddCommand(calibrateOffsetDetectorResults, Commands.CH1, true, queryMethod: QueryMethods.CalibrateDetectorResultsOffsetChannel1);

@@ -11,11 +11,6 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
 public partial class ScpiParser
 {
     /// <summary>
-    ///     SCPI command tree
-    /// </summary>
-    private CommandTree commandTree;
-
-    /// <summary>
     ///     Add commands for single board test
     /// </summary>
     private void AddSingleBoardTests()
@@ -45,7 +40,7 @@ public partial class ScpiParser
             level,
             Commands.Measure,
             true,
-            queryHandler: QueryMethods.GetEngineLevels
+            queryMethod: QueryMethods.GetEngineLevels
             );
 
         // Frequency
@@ -65,7 +60,7 @@ public partial class ScpiParser
             frequencyReferenceInput,
             Commands.Measure,
             true,
-            queryHandler: QueryMethods.GetEngineFrequencyReferenceInputState
+            queryMethod: QueryMethods.GetEngineFrequencyReferenceInputState
             );
 
         // Serial
@@ -73,7 +68,7 @@ public partial class ScpiParser
             new[] { engine },
             Commands.Serial,
             true,
-            queryHandler: QueryMethods.GetEngineSerial
+            queryMethod: QueryMethods.GetEngineSerial
             );
 
         // LocalOscillatorFrequency

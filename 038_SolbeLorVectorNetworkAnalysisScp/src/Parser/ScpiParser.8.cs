@@ -8,8 +8,6 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
 
 public partial class ScpiParser
 {
-    private CommandTree commandTree;
-
     private void AddCommand(string[] subsystem, string newCommandName, bool requiresLock, Action<string[], uint?, uint?, ScpiDevice>? writeMethod = null, Func<string[], uint?, uint?, ScpiDevice, byte[]>? queryMethod = null)
     {
         // Takes only the first short and long form when the name yields several.

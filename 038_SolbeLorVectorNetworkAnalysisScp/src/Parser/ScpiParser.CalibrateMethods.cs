@@ -11,7 +11,7 @@ public partial class ScpiParser
     private void AddGeneralCalibratorTasks(string[] calibrate)
     {
 
-        AddCommand(calibrate, Commands.Activation, true, query: QueryMethods.GetCalibrateStatus);
+        AddCommand(calibrate, Commands.Activation, true, queryMethod: QueryMethods.GetCalibrateStatus);
 
 
         // Activation is registered as a command on the calibrate path above and is also used as a
@@ -19,9 +19,9 @@ public partial class ScpiParser
         // through AddSubSystem, so child commands are addressed by the short form.
         var calibrateAct = calibrate.Append(Commands.Activation.ToShortName(true).First()).ToArray();
         // Status under activation answers with the same query as the bare activation query above.
-        AddCommand(calibrateAct, Commands.Status, true, query: QueryMethods.GetCalibrateStatus);
+        AddCommand(calibrateAct, Commands.Status, true, queryMethod: QueryMethods.GetCalibrateStatus);
         // Request is registered as a query only, so asking for activation is done by querying.
-        AddCommand(calibrateAct, Commands.Request, true, query: QueryMethods.RequestActivationForCalibration);
+        AddCommand(calibrateAct, Commands.Request, true, queryMethod: QueryMethods.RequestActivationForCalibration);
         // Release, by contrast, has only a command handler and gives no query response.
         AddCommand(calibrateAct, Commands.Release, true, CommandMethods.ReleaseActivationForCalibration);
 
@@ -37,21 +37,21 @@ public partial class ScpiParser
 
         var calibrateDevCheck = AddSubSystem(calibrateDev, Commands.Check);
         AddCommand(calibrateDevCheck, Commands.WriteProtection, true,
-            query: QueryMethods.CalibrateCheckWriteProtection);
+            queryMethod: QueryMethods.CalibrateCheckWriteProtection);
 
         var calibrateDevRes = AddSubSystem(calibrateDev, Commands.Results);
         // Nodes with both a handler and a query can be set and read back. Those with only a
         // handler are write-only.
         AddCommand(calibrateDevRes, Commands.Serials, true, CommandMethods.CalibrateResultsSerials,
-            query: QueryMethods.CalibrateResultsSerials);
+            queryMethod: QueryMethods.CalibrateResultsSerials);
         AddCommand(calibrateDevRes, Commands.Option, true, CommandMethods.CalibrateResultsDeviceOption,
-            query: QueryMethods.CalibrateResultsDeviceOption);
+            queryMethod: QueryMethods.CalibrateResultsDeviceOption);
         AddCommand(calibrateDevRes, Commands.Frequencies, true, CommandMethods.CalibrateResultsFrequencies);
         AddCommand(calibrateDevRes, Commands.Powers, true, CommandMethods.CalibrateResultsPowers);
         AddCommand(calibrateDevRes, Commands.Voltages, true, CommandMethods.CalibrateResultsVoltages);
 
         AddCommand(calibrateDevRes, Commands.DeviceRevision, true,
-            query: QueryMethods.CalibrateResultsDeviceRevision);
+            queryMethod: QueryMethods.CalibrateResultsDeviceRevision);
         AddCommand(calibrateDevRes, Commands.QuartzOscillatorFrequency, true,
             CommandMethods.CalibrateResultsQuartzOscillatorFrequency);
 
@@ -59,12 +59,12 @@ public partial class ScpiParser
         var calibrateGenRes = AddSubSystem(calibrateGen, Commands.Results);
 
         AddCommand(calibrateGenRes, Commands.Operator, true, CommandMethods.CalibrateResultsCalibrationOperatorName,
-            query: QueryMethods.CalibrateResultsCalibrationOperatorName);
+            queryMethod: QueryMethods.CalibrateResultsCalibrationOperatorName);
         AddCommand(calibrateGenRes, Commands.Company, true, CommandMethods.CalibrateResultsCalibrationCompanyName,
-            query: QueryMethods.CalibrateResultsCalibrationCompanyName);
+            queryMethod: QueryMethods.CalibrateResultsCalibrationCompanyName);
         // The calibration date and time can only be queried and has no setter here.
         AddCommand(calibrateGenRes, Commands.CalibrationDateTime, true,
-            query: QueryMethods.CalibrateResultsCalibrationDateTime);
+            queryMethod: QueryMethods.CalibrateResultsCalibrationDateTime);
     }
 
     /// <summary>
@@ -76,9 +76,9 @@ public partial class ScpiParser
         var calibrateClock = AddSubSystem(calibrate, Commands.Clock);
 
         AddCommand(calibrateClock, Commands.Voltage, true, CommandMethods.CalibrateClockVoltage,
-            query: QueryMethods.CalibrateClockVoltage);
+            queryMethod: QueryMethods.CalibrateClockVoltage);
         AddCommand(calibrateClock, Commands.Set, true, CommandMethods.CalibrateClockSet);
-        AddCommand(calibrateClock, Commands.DdsFrequency, true, query: QueryMethods.CalibrateClockDdsFrequency);
+        AddCommand(calibrateClock, Commands.DdsFrequency, true, queryMethod: QueryMethods.CalibrateClockDdsFrequency);
         AddCommand(calibrateClock, Commands.Execute, true, CommandMethods.CalibrateClockExecute);
 
         var calibrateClockRes = AddSubSystem(calibrateClock, Commands.Results);
@@ -86,17 +86,17 @@ public partial class ScpiParser
         // The deviation query is reachable both here and under the DDS node, and both call the
         // same QueryMethods.CalibrateClockDeviation. Change them together if the two paths must
         // stay equivalent.
-        AddCommand(calibrateClockRes, Commands.Deviation, true, query: QueryMethods.CalibrateClockDeviation);
+        AddCommand(calibrateClockRes, Commands.Deviation, true, queryMethod: QueryMethods.CalibrateClockDeviation);
 
         var calibrateClockResDDS = AddSubSystem(calibrateClockRes, Commands.DDS);
 
-        AddCommand(calibrateClockResDDS, Commands.Deviation, true, query: QueryMethods.CalibrateClockDeviation);
+        AddCommand(calibrateClockResDDS, Commands.Deviation, true, queryMethod: QueryMethods.CalibrateClockDeviation);
 
         var calibrateClockResADC = AddSubSystem(calibrateClockRes, Commands.Adc);
 
         // The ADC branch has the same command name as its siblings but uses its own query,
         // CalibrateAdcClockDeviation.
-        AddCommand(calibrateClockResADC, Commands.Deviation, true, query: QueryMethods.CalibrateAdcClockDeviation);
+        AddCommand(calibrateClockResADC, Commands.Deviation, true, queryMethod: QueryMethods.CalibrateAdcClockDeviation);
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public partial class ScpiParser
         var calibrateSour = AddSubSystem(calibrate, Commands.Source);
 
         AddCommand(calibrateSour, Commands.Frequency, true, CommandMethods.CalibrateSourceFrequency,
-            query: QueryMethods.CalibrateSourceFrequency);
+            queryMethod: QueryMethods.CalibrateSourceFrequency);
 
         var calibrateSourAtt = AddSubSystem(calibrateSour, Commands.Attenuation);
 
@@ -117,27 +117,27 @@ public partial class ScpiParser
         // under Results:Attenuation further down maps to a different, write-only handler,
         // CalibrateOutputAttenuators.
         AddCommand(calibrateSourAtt, Commands.Values, true, CommandMethods.CalibrateSourceAttenuators,
-            query: QueryMethods.CalibrateSourceAttenuators);
+            queryMethod: QueryMethods.CalibrateSourceAttenuators);
 
 
         var calibrateSourRes = AddSubSystem(calibrateSour, Commands.Results);
         AddCommand(calibrateSourRes, Commands.DdsDeviation, true,
-            query: QueryMethods.CalibrateSourceDdsDeviation);
-        AddCommand(calibrateSourRes, Commands.PowerDeviation, true, query: QueryMethods.CalibrateSourcePowerDeviation);
+            queryMethod: QueryMethods.CalibrateSourceDdsDeviation);
+        AddCommand(calibrateSourRes, Commands.PowerDeviation, true, queryMethod: QueryMethods.CalibrateSourcePowerDeviation);
 
 
         var calibrateSourResAtt = AddSubSystem(calibrateSourRes, Commands.Attenuation);
         AddCommand(calibrateSourResAtt, Commands.Attn5DB, true,
-            query: QueryMethods.CalibrateSource5DecibelDeviation);
+            queryMethod: QueryMethods.CalibrateSource5DecibelDeviation);
         AddCommand(calibrateSourResAtt, Commands.Attn10DB, true,
-            query: QueryMethods.CalibrateSource10DecibelDeviation);
+            queryMethod: QueryMethods.CalibrateSource10DecibelDeviation);
         AddCommand(calibrateSourResAtt, Commands.Attn20DB, true,
-            query: QueryMethods.CalibrateSource20DecibelDeviation);
+            queryMethod: QueryMethods.CalibrateSource20DecibelDeviation);
         AddCommand(calibrateSourResAtt, Commands.Values, true, CommandMethods.CalibrateOutputAttenuators);
 
         AddCommand(calibrateSourRes, Commands.PNominal, true, CommandMethods.CalibrateOutputNominalPower);
         AddCommand(calibrateSourRes, Commands.Frequencies, true,
-            query: QueryMethods.CalibrateOutputPowerFrequencyResponseFrequencies);
+            queryMethod: QueryMethods.CalibrateOutputPowerFrequencyResponseFrequencies);
         // Values directly under source results sets the power frequency response values. Its
         // frequencies are only queried, on the line above.
         AddCommand(calibrateSourRes, Commands.Values, true,
@@ -153,7 +153,7 @@ public partial class ScpiParser
 
         AddCommand(calibrateSourDcCompensation, Commands.Frequency, true,
             CommandMethods.CalibrateSourceDcCompensationFrequency,
-            query: QueryMethods.CalibrateSourceDcCompensationFrequency);
+            queryMethod: QueryMethods.CalibrateSourceDcCompensationFrequency);
         AddCommand(calibrateSourDcCompensation, Commands.Execute, true,
             CommandMethods.CalibrateSourceDcCompensationExecute);
 
@@ -171,7 +171,7 @@ public partial class ScpiParser
         AddCommand(calibrateSourDcCompensationAdc, Commands.Set, true,
             CommandMethods.CalibrateSourceDcCompensationOffsetSet);
         AddCommand(calibrateSourDcCompensationAdc, Commands.Nout, true,
-            query: QueryMethods.CalibrateSourceDcCompensationOffsetNout);
+            queryMethod: QueryMethods.CalibrateSourceDcCompensationOffsetNout);
 
 
         var calibrateSourDcCompensationResults =
@@ -180,21 +180,21 @@ public partial class ScpiParser
         // AdcOffset appears both as a subsystem of DC compensation and as a query leaf under its
         // results. The two paths reach different methods.
         AddCommand(calibrateSourDcCompensationResults, Commands.AdcOffset, true,
-            query: QueryMethods.CalibrateSourceDcCompensationResultsAdcOffset);
+            queryMethod: QueryMethods.CalibrateSourceDcCompensationResultsAdcOffset);
 
         var calibrateSourDcCompensationResultsDc =
             AddSubSystem(calibrateSourDcCompensationResults, Commands.Offset);
 
         AddCommand(calibrateSourDcCompensationResultsDc, Commands.Values, true,
-            query: QueryMethods.CalibrateSourceDcCompensationResultsDcCalibrationOffset);
+            queryMethod: QueryMethods.CalibrateSourceDcCompensationResultsDcCalibrationOffset);
 
         // Nested under the Offset results node, not under the FineAdjust node above. A client path
         // must therefore include Results and Offset before FineAdjust.
         var calibrateSourDcCompensationResultsFine =
             AddSubSystem(calibrateSourDcCompensationResultsDc, Commands.FineAdjust);
         AddCommand(calibrateSourDcCompensationResultsFine, Commands.Levels, true,
-            query: QueryMethods.CalibrateSourceDcCompensationResultsDcCalibrationOffset3FineAdjustmentLevels);
+            queryMethod: QueryMethods.CalibrateSourceDcCompensationResultsDcCalibrationOffset3FineAdjustmentLevels);
         AddCommand(calibrateSourDcCompensationResultsFine, Commands.Values, true,
-            query: QueryMethods.CalibrateSourceDcCompensationResultsDcCalibrationOffset3FineAdjustmentValues);
+            queryMethod: QueryMethods.CalibrateSourceDcCompensationResultsDcCalibrationOffset3FineAdjustmentValues);
     }
 }

@@ -348,10 +348,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Manufacturer: {0}
-        ///Model: {1}
-        ///SerialNumber: {2}
-        ///FirmwareVersion: {3}.
+        ///   Looks up a localized string similar to {0},{1},{2},{3} (manufacturer, model, serial number, firmware version).
         /// </summary>
         internal static string Identification {
             get {

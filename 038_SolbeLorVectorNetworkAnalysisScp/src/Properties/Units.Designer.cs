@@ -48,7 +48,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to a.
+        ///   Looks up a localized string similar to A.
         /// </summary>
         internal static string Atto {
             get {
@@ -57,7 +57,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Ki.
+        ///   Looks up a localized string similar to #B.
         /// </summary>
         internal static string BinaryPrefix {
             get {
@@ -66,7 +66,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to dB.
+        ///   Looks up a localized string similar to DB.
         /// </summary>
         internal static string dB {
             get {
@@ -75,7 +75,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to dBm.
+        ///   Looks up a localized string similar to DBM.
         /// </summary>
         internal static string dBm {
             get {
@@ -84,7 +84,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to E.
+        ///   Looks up a localized string similar to EX.
         /// </summary>
         internal static string Exa {
             get {
@@ -93,7 +93,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to f.
+        ///   Looks up a localized string similar to F.
         /// </summary>
         internal static string Femto {
             get {
@@ -111,7 +111,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Hz.
+        ///   Looks up a localized string similar to HZ.
         /// </summary>
         internal static string Hertz {
             get {
@@ -120,7 +120,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 0x.
+        ///   Looks up a localized string similar to #H.
         /// </summary>
         internal static string HexadecimalPrefix {
             get {
@@ -129,7 +129,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to k.
+        ///   Looks up a localized string similar to K.
         /// </summary>
         internal static string Kilo {
             get {
@@ -138,7 +138,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to M.
+        ///   Looks up a localized string similar to MA.
         /// </summary>
         internal static string Mega {
             get {
@@ -147,7 +147,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to µ.
+        ///   Looks up a localized string similar to U.
         /// </summary>
         internal static string Micro {
             get {
@@ -156,7 +156,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to m.
+        ///   Looks up a localized string similar to M.
         /// </summary>
         internal static string Milli {
             get {
@@ -165,7 +165,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to n.
+        ///   Looks up a localized string similar to N.
         /// </summary>
         internal static string Nano {
             get {
@@ -174,7 +174,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to #.
+        ///   Looks up a localized string similar to #Q.
         /// </summary>
         internal static string OctalPrefix {
             get {
@@ -183,7 +183,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Ohm.
+        ///   Looks up a localized string similar to OHM.
         /// </summary>
         internal static string Ohm {
             get {
@@ -192,7 +192,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pe.
+        ///   Looks up a localized string similar to PE.
         /// </summary>
         internal static string Peta {
             get {
@@ -201,7 +201,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to p.
+        ///   Looks up a localized string similar to P.
         /// </summary>
         internal static string Pico {
             get {
@@ -210,7 +210,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to s.
+        ///   Looks up a localized string similar to S.
         /// </summary>
         internal static string Seconds {
             get {

@@ -4,7 +4,7 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiErrors;
 
 /// <summary>
-/// Reports error number -213 with the init ignored title, in the command error category, plus
+/// Reports error number -213 with the init ignored title, in the execution error category, plus
 /// optional detail.
 /// </summary>
 public class InitIgnoredError : DeviceErrorOrEvent 
@@ -12,7 +12,7 @@ public class InitIgnoredError : DeviceErrorOrEvent
     public InitIgnoredError(string deviceDependentInfo = "") : base(deviceDependentInfo)
     { }
     
-    public override ErrorOrEvents ErrorType => ErrorOrEvents.CommandError;
+    public override ErrorOrEvents ErrorType => ErrorOrEvents.ExecutionError;
 
     public override int ErrorNumber => -213;
 

@@ -4,7 +4,7 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiErrors;
 
 /// <summary>
-/// Reports error number -224 with the illegal parameter title, in the command error category, plus
+/// Reports error number -224 with the illegal parameter title, in the execution error category, plus
 /// optional detail.
 /// </summary>
 public class ParameterIllegalError : DeviceErrorOrEvent
@@ -12,7 +12,7 @@ public class ParameterIllegalError : DeviceErrorOrEvent
     public ParameterIllegalError(string deviceDependentInfo = "") : base(deviceDependentInfo)
     { }
     
-    public override ErrorOrEvents ErrorType => ErrorOrEvents.CommandError;
+    public override ErrorOrEvents ErrorType => ErrorOrEvents.ExecutionError;
 
     public override int ErrorNumber => -224;
 

@@ -26,7 +26,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
             this.executionState = ExecutionState.Error;
             this.OverloadDetected += (_, _) => { this.executionState = ExecutionState.Overload; };
             this.CalibrationLoadingFailed += (_, args) => {
-                Log.Write(() => $"Calibration Loading State: {args.Value}", "ScpiCalibration",logLevel: LogLevel.Exception);
+                Log.Write(() => $"Calibration Loading State: {args.Value}", "ScpiCalibration", LogLevel.Error);
                 this.loadCalibrationFaileHandler?.Invoke(args.Value);
             };
         }
@@ -111,7 +111,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
         public bool IsCalibrationExtrapolated {
             get {
                 if (!this.Suite.IsConfigured) return false;
-                var sweepPoints = this.Suite.MeasurementPoints.Sort();
+                var sweepPoints = this.Suite.MeasurementPoints.OrderBy(x => x).ToList();
                 return this.FullRangeCalibration != null && this.FullRangeCalibration.IsCalibrationExtrapolated(sweepPoints.First(), sweepPoints.Last());
             }
         }
@@ -121,7 +121,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
                 if (!this.Suite.IsConfigured) return null;
                 if (this.FullRangeCalibration == null) return null;
 
-                var sweepPoints = this.Suite.MeasurementPoints.Sort();
+                var sweepPoints = this.Suite.MeasurementPoints.OrderBy(x => x).ToList();
 
                 if (!this.FullRangeCalibration.IsCalibrationExtrapolated(sweepPoints.First(), sweepPoints.Last(), out var firstExtrapolatedFrequency, out _)) {
                     return null;
@@ -193,7 +193,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
         private async Task<bool> SaveFile(string path) {         
             
             if (!String.IsNullOrEmpty(path)) {
-                Log.Write(() => $"{nameof(SaveCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}",logLevel : LogLevel.Info);
+                Log.Write(() => $"{nameof(SaveCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", level: LogLevel.Info);
             }
 
             if (!this.IsFullRangeCalibrationAvailable && !this.IsUserRangeCalibrationAvailable) {
@@ -218,7 +218,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
         private async Task<bool> LoadFile(string path, CalibrationMode? calibrationModeToLoad = null) {
             if (!String.IsNullOrEmpty(path))
             {
-                Log.Write(() => $"{nameof(LoadCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", logLevel: LogLevel.Info);
+                Log.Write(() => $"{nameof(LoadCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", level: LogLevel.Info);
             }
 
             var returnValue = false;

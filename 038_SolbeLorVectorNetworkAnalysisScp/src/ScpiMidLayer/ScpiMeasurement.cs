@@ -112,8 +112,8 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 					// The first setter creates the processor with the other channel at 1 and
 					// registers it once. Later sets only change this channel's value.
 					probeProcessor = new ProbePreProcessor(
-						channel1: value,
-						channel2: 1);
+						attenuationChannel1: value,
+						attenuationChannel2: 1);
 					MeasurementSuite.AddPreProcessor(probeProcessor);
 				}
 				else
@@ -131,8 +131,8 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 				if (probeProcessor == null)
 				{
 					probeProcessor = new ProbePreProcessor(
-						channel1: 1,
-						channel2: value);
+						attenuationChannel1: 1,
+						attenuationChannel2: value);
 					MeasurementSuite.AddPreProcessor(probeProcessor);
 				}
 				else
@@ -422,7 +422,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 					DeviceConfiguration = MeasurementSuite.DeviceConfiguration.AsReadOnly(maximumFrequency)
 				};
 				return bode500MeasurementTask.UpdateCommandDefinition(
-					MeasurementSuite.MeasurementTaskHandler.HardwareRevision);
+					MeasurementSuite.MeasurementTaskHandler.HardwareRevision, false);
 			}
 
 			// Devices other than Bode500 return true with their current values, so ConfigureSweep

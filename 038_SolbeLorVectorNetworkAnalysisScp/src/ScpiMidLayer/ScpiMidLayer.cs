@@ -6,10 +6,10 @@ using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.VectorNetworkAnalysis.MidLayer;
 using SolbeLor.Tools.Common.Manager;
 
-using Enumerations = SolbeLor.BaseCommon.Enumerations;
-
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 {
+    using Enumerations = SolbeLor.BaseCommon.Enumerations;
+
     internal partial class ScpiMidLayer : MidLayerDeviceHandlingBase
     {
         private bool disposedValue;

@@ -645,7 +645,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
         /// <summary>
         /// Gets the connected clients.
         /// </summary>
-        internal List<TcpClient> ConnectedClients { get; private set; }
+        internal List<TcpClient> ConnectedClients { get; private set; } = new();
 
         /// <summary>
         /// Applies <paramref name="clients"/> information.
@@ -807,7 +807,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             }
             catch (Exception e)
             {
-                Log.Write(() => SolbeLor.BaseCommon.ResourceLibrary.Exceptions.UnhandledException, LogLevel.Error, exception: e);
+                Log.Write(() => SolbeLor.BaseCommon.ResourceLibrary.Exceptions.UnhandledException, level: LogLevel.Error, exception: e);
                 return false;
             }
         }
@@ -848,8 +848,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             List<string> clients = new List<string>();
 
             // With an active handler, the owner is listed with the remote IP addresses of the
-            // connected TCP clients; this needs ApplyClientsInformation to have been called,
-            // otherwise ConnectedClients is null.
+            // connected TCP clients that ApplyClientsInformation gave last.
             if (MeasurementTaskHandler != null)
             {
                 clients = ConnectedClients.Select(c => (c.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString()).ToList();
