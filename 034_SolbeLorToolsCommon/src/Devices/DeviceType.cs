@@ -9,6 +9,7 @@ namespace SolbeLor.Tools.Common.Devices
     {
         Unknown = 0,
         None = Unknown,
+        NotSpecified = Unknown,
 
         /// <summary>A device that was found but cannot be used.</summary>
         NotSupported = -1,
@@ -16,6 +17,7 @@ namespace SolbeLor.Tools.Common.Devices
         /// <summary>Frequency response analyzer (FTDI).</summary>
         FRAnalyzer = 15,
         FrAnalyzer = FRAnalyzer,
+        FraNeo = FRAnalyzer,
 
         /// <summary>Bode 100 revision 2 (FTDI).</summary>
         Bode100R2 = 16,
@@ -38,11 +40,13 @@ namespace SolbeLor.Tools.Common.Devices
         Bode500TestDevice = Bode500,
         Bode503 = Bode500,
         Embedded = Bode500,
+        Bode500Embedded = Bode500,
 
         /// <summary>The simulated Bode 100 of the demo devices.</summary>
         Bode100 = 53264,
         Demo = Bode100,
         DemoDevice = Bode100,
+        Bode100Demo = Bode100,
 
         // Platforms and instruments that are no USB device of this family.
         Bode100I7200 = 1001,

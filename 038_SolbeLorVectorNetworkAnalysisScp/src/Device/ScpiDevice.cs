@@ -15,12 +15,9 @@ using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.Bode500.MidLayer.Communication.Microcontroller.Engine;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
-using SolbeLor.Embedded.Helper.Constants;
-using SolbeLor.Embedded.Helper.DeviceAccess;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.VectorNetworkAnalysis.MidLayer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Helper;
@@ -34,6 +31,7 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer.Results;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Settings;
 using System.Net.Sockets;
 using HardwareType = SolbeLor.Tools.Common.Devices.DeviceType;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 
@@ -66,7 +64,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public bool IsSettingUpHandler => registers.OperationStatusCondition.HasFlag(OperationStatusBits.RequestingDeviceLock);
 
-   public bool IsBode500 => DeviceType == nameof(HardwareType.Bode500);
+   public bool IsBode500 => ConnectedDevice!.Hardware.Type == HardwareType.Bode500;
 
    public static DeviceType BoardDeviceType => File.Exists(CommonBodeDefinitions.DeviceTypeFile)
       ? DeviceInformation.GetBoardDeviceType()
@@ -74,11 +72,11 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public bool IsBode500Embedded => IsBode500 && BoardDeviceType == HardwareType.Bode500Embedded;
 
-   public bool IsBode100 => DeviceType is nameof(HardwareType.Bode100R1) or nameof(HardwareType.Bode100Demo) or nameof(HardwareType.Bode100R2);
+   public bool IsBode100 => ConnectedDevice!.Hardware.Type is HardwareType.Bode100R1 or HardwareType.Bode100Demo or HardwareType.Bode100R2;
 
-   public bool IsBode100R1 => DeviceType == nameof(HardwareType.Bode100R1);
+   public bool IsBode100R1 => ConnectedDevice!.Hardware.Type == HardwareType.Bode100R1;
 
-   public bool IsFraneo => DeviceType == HardwareType.FraNeo.ToString();
+   public bool IsFraneo => ConnectedDevice!.Hardware.Type == HardwareType.FraNeo;
 
    public IVnaDevice? ConnectedDevice { get; private set; }
 
@@ -1323,7 +1321,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       return result;
    }
 
-   public bool SupportsDirectLinearPathCalibration => DeviceType == HardwareType.Bode500Embedded.ToString();
+   public bool SupportsDirectLinearPathCalibration => ConnectedDevice!.Hardware.Type == HardwareType.Bode500Embedded;
 
    public void ExecuteCalibration(CalibrationMode calibrationMode, CalibrationOptions calibrationOption)
    {
