@@ -77,6 +77,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [Display(Name = "40 dB")] a40dB = dB40,
         [Display(Name = "40 dB")] A40 = dB40,
         [Display(Name = "10 dB")] A11 = dB11,
-        [Display(Name = "20 dB")] A20Alternative = dB20Alternative
+        [Display(Name = "20 dB")] A20Alternative = dB20Alternative,
+        [Display(Name = "0 dB")] Attenuation0 = dB0,
+        [Display(Name = "10 dB")] Attenuation10 = dB10,
+        [Display(Name = "20 dB")] Attenuation20 = dB20,
+        [Display(Name = "30 dB")] Attenuation30 = dB30,
+        [Display(Name = "40 dB")] Attenuation40 = dB40
     }
 }

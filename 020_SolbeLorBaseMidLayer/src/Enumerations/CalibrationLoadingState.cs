@@ -35,5 +35,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations
 
         [Display(Name = "FrequenciesMustMatchCalibrationFrequencies", ResourceType = typeof(Resources))]
         FrequenciesMustMatchCalibrationFrequencies,
+
+        [Display(Name = "NoFailure", ResourceType = typeof(Resources))]
+        None = NoFailure,
+
+        [Display(Name = "PathNotFound", ResourceType = typeof(Resources))]
+        FileNotFound = PathNotFound,
     }
 }

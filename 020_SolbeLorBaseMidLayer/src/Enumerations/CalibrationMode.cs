@@ -10,6 +10,8 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// </summary>
         FullRange = 0,
         UserRange,
-        FullBand = FullRange
+        FullBand = FullRange,
+        Full = FullRange,
+        User = UserRange
     }
 }

@@ -23,6 +23,8 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         Channel2 = CH2,
         B = CH2,
         Output = CH2,
-        Two = CH2
+        Two = CH2,
+        Ch1Rf = CH1,
+        Ch2Rf = CH2
     }
 }

@@ -33,6 +33,12 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] TwoLO = RadioFrequencyMode,
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] IQ = RadioFrequencyMode,
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] SingleFrequencyConversion = RadioFrequencyMode,
-        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] DualAccuracy = RadioFrequencyMode
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] DualAccuracy = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] AF = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Audio = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] AudioFrequency = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RF = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Radio = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RadioFrequency = RadioFrequencyMode
     }
 }

@@ -43,6 +43,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Other name of <see cref="ReflectionWithExternalCoupler"/>
         /// </summary>
-        S11WithExternalCoupler = ReflectionWithExternalCoupler
+        S11WithExternalCoupler = ReflectionWithExternalCoupler,
+
+        /// <summary>
+        /// Other name of <see cref="ReflectionWithExternalCoupler"/>
+        /// </summary>
+        OnePortCoupler = ReflectionWithExternalCoupler
     }
 }

@@ -46,6 +46,9 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         MinPower = OutputLevelMin,
         Pmin = OutputLevelMin,
         PowerMin = OutputLevelMin,
-        PhaseU1U2Min = OutputLevelMin
+        PhaseU1U2Min = OutputLevelMin,
+        MinFrequencySpan = FrequencySpanMin,
+        MaxOutputLevel = OutputLevelMax,
+        MinOutputLevel = OutputLevelMin
     }
 }

@@ -81,6 +81,15 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         [Display(Name = "5 kHz")] UpTo5MHz = kHz5,
         [Display(Name = "30 kHz")] UpTo30MHz = kHz30,
         [Display(Name = "30 kHz")] Hz30000000 = kHz30,
+        [Display(Name = "1 Hz")] BW1000 = Hz1,
+        [Display(Name = "3 Hz")] BW3000 = Hz3,
+        [Display(Name = "10 Hz")] BW10000 = Hz10,
+        [Display(Name = "30 Hz")] BW30000 = Hz30,
+        [Display(Name = "100 Hz")] BW100000 = Hz100,
+        [Display(Name = "300 Hz")] BW300000 = Hz300,
+        [Display(Name = "1 kHz")] BW1000000 = kHz1,
+        [Display(Name = "3 kHz")] BW3000000 = kHz3,
+        [Display(Name = "5 kHz")] BW5000000 = kHz5,
     }
 
 }

@@ -29,6 +29,14 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
         Channel1 = StaysOn,
         [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
-        Default = AutoOff
+        Default = AutoOff,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        Constant = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        GeneratorContinous = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        Switchable = AutoOff,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        GeneratorSingleSweepStops = AutoOff
     }
 }

@@ -18,6 +18,8 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         [Display(Name = "50 Ω")] T50Ohm = Ohm50,
         [Display(Name = "1 MΩ")] OneMegOhm = Ohm1M,
         [Display(Name = "1 MΩ")] Open = Ohm1M,
-        [Display(Name = "1 MΩ")] Ten = Ohm1M
+        [Display(Name = "1 MΩ")] Ten = Ohm1M,
+        [Display(Name = "50 Ω")] T50 = Ohm50,
+        [Display(Name = "1 MΩ")] T1M = Ohm1M
     }
 }
