@@ -1,5 +1,4 @@
 using SolbeLor.BaseMidLayer.Enumerations;
-using SolbeLor.BaseMidLayer.Exceptions;
 using SolbeLor.BaseMidLayer.Interfaces;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {

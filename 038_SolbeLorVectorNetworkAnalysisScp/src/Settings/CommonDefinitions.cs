@@ -1,5 +1,3 @@
-using SolbeLor.BaseMidLayer.Definitions;
-
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Settings
 {
     /// <summary>
