@@ -9,6 +9,9 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// FullRange is fixed at 0, so a default value selects full range.
         /// </summary>
         FullRange = 0,
-        UserRange
+        UserRange,
+        FullBand = FullRange,
+        Full = FullRange,
+        User = UserRange
     }
 }

@@ -15,12 +15,9 @@ using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.Bode500.MidLayer.Communication.Microcontroller.Engine;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
-using SolbeLor.Embedded.Helper.Constants;
-using SolbeLor.Embedded.Helper.DeviceAccess;
 using SolbeLor.Tools.Common.Devices;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.VectorNetworkAnalysis.MidLayer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Helper;
@@ -34,6 +31,7 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer.Results;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Settings;
 using System.Net.Sockets;
 using HardwareType = SolbeLor.Tools.Common.Devices.DeviceType;
+using DeviceInformation = SolbeLor.Embedded.Helper.DeviceInformation;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 
@@ -66,7 +64,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public bool IsSettingUpHandler => registers.OperationStatusCondition.HasFlag(OperationStatusBits.RequestingDeviceLock);
 
-   public bool IsBode500 => DeviceType == nameof(HardwareType.Bode500);
+   public bool IsBode500 => ConnectedDevice!.Hardware.Type == HardwareType.Bode500;
 
    public static DeviceType BoardDeviceType => File.Exists(CommonBodeDefinitions.DeviceTypeFile)
       ? DeviceInformation.GetBoardDeviceType()
@@ -74,11 +72,11 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public bool IsBode500Embedded => IsBode500 && BoardDeviceType == HardwareType.Bode500Embedded;
 
-   public bool IsBode100 => DeviceType is nameof(HardwareType.Bode100R1) or nameof(HardwareType.Bode100Demo) or nameof(HardwareType.Bode100R2);
+   public bool IsBode100 => ConnectedDevice!.Hardware.Type is HardwareType.Bode100R1 or HardwareType.Bode100Demo or HardwareType.Bode100R2;
 
-   public bool IsBode100R1 => DeviceType == nameof(HardwareType.Bode100R1);
+   public bool IsBode100R1 => ConnectedDevice!.Hardware.Type == HardwareType.Bode100R1;
 
-   public bool IsFraneo => DeviceType == HardwareType.FraNeo.ToString();
+   public bool IsFraneo => ConnectedDevice!.Hardware.Type == HardwareType.FraNeo;
 
    public IVnaDevice? ConnectedDevice { get; private set; }
 
@@ -144,6 +142,8 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       }
    }
 
+   public double SweepTime => Task.Run(() => Measurement!.MeasurementSuite.CalculateMeasurementTimeAsync()).Result;
+
    public double PathSwitchSettlingTime
    {
       get => Measurement!.PathSwitchSettlingTime;
@@ -180,7 +180,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
          }
 
          trigger!.TriggerSource = value;
-         if (trigger.TriggerState == TriggerState.WaitForTrigger && trigger.TriggerSource == TriggerSourceOptions.Immediate) GenerateTrigger(TriggerType.Immediate);
+         if (trigger.TriggerState == TriggerState.WaitForTrigger && trigger.TriggerSource == TriggerSourceOptions.Internal) GenerateTrigger(TriggerType.Immediate);
       }
    }
 
@@ -398,7 +398,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public string Id()
    {
-      return string.Format(Resources.Identification, ConnectedDevice!.Hardware.Type.ToString(), device!.SerialNumber, ConnectedDevice.Hardware.FirmwareVersion);
+      return string.Format(Resources.Identification, Resources.Manufacturer, ConnectedDevice!.Hardware.Type.ToString(), device!.SerialNumber, ConnectedDevice.Hardware.FirmwareVersion);
    }
 
    public string? SerialNumber => device?.SerialNumber;
@@ -925,10 +925,10 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
          registers.ResetOperationConditionBit(OperationStatusBits.WaitingForTriggerSummary);
 
       if (trigger.TriggerState == TriggerState.WaitForTrigger)
-         if (trigger.TriggerSource == TriggerSourceOptions.Immediate || trigger.IsOneShot)
-            GenerateTrigger(trigger.TriggerSource == TriggerSourceOptions.Immediate
+         if (trigger.TriggerSource == TriggerSourceOptions.Internal || trigger.IsOneShot)
+            GenerateTrigger(trigger.TriggerSource == TriggerSourceOptions.Internal
                ? TriggerType.Immediate
-               : TriggerType.Interface);
+               : TriggerType.Ieee);
    }
 
    private void PerformSetMeasurementParameter(MeasurementParameters parameter, bool keepSettings)
@@ -1193,6 +1193,21 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       });
    }
 
+   public void EngineHardwareReset()
+   {
+      Calibrator!.SingleBoardTest.SendEngineHardwareReset();
+   }
+
+   public void CalibrateReadCalibrationFromDevice()
+   {
+      AsOpc(() => { Calibrator!.ReadFlash(); });
+   }
+
+   public void CalibrateWriteCalibrationToDevice()
+   {
+      AsOpc(() => { Calibrator!.WriteFlash(); });
+   }
+
    public void CalibrateWriteSerialNumbers(string deviceSerial, string boardSerial)
    {
       if (IsBode500)
@@ -1306,7 +1321,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       return result;
    }
 
-   public bool SupportsDirectLinearPathCalibration => DeviceType == HardwareType.Bode500Embedded.ToString();
+   public bool SupportsDirectLinearPathCalibration => ConnectedDevice!.Hardware.Type == HardwareType.Bode500Embedded;
 
    public void ExecuteCalibration(CalibrationMode calibrationMode, CalibrationOptions calibrationOption)
    {
