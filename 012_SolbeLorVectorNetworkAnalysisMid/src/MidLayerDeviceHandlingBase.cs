@@ -74,7 +74,8 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer
         /// takes the devices found so far.</param>
         public IEnumerable<KeyValuePair<string, IVnaDevice>> ScanForVnaDevices(bool performSearchReconnect)
         {
-            var devices = performSearchReconnect || DeviceManager.ConnectedDevices is null
+            // The manager starts with an empty list, so nothing found yet means: search.
+            var devices = performSearchReconnect || DeviceManager.ConnectedDevices is not { Count: > 0 }
                 ? Task.Run(DeviceManager.SearchConnectedDevicesAsync).Result
                 : DeviceManager.ConnectedDevices;
 
@@ -97,7 +98,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer
         /// <exception cref="ArgumentException">When no such device is connected.</exception>
         protected IMeasurementTaskHandler CreateHandler(string user, string serialNumber)
         {
-            var device = ScanForVnaDevices(DeviceManager.ConnectedDevices is null)
+            var device = ScanForVnaDevices(false)
                              .Select(d => d.Value)
                              .FirstOrDefault(d => d.SerialNumber == serialNumber)
                          ?? throw new ArgumentException(serialNumber, nameof(serialNumber));

@@ -2,7 +2,6 @@ using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseMidLayer.Configuration;
-using SolbeLor.BaseMidLayer.Exceptions;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
 using System;

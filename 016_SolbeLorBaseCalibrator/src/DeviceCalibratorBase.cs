@@ -1,7 +1,6 @@
 using SolbeLor.BaseCalibrator.Collections;
 using SolbeLor.BaseCalibrator.MemoryMapping;
 using SolbeLor.BaseCommon;
-using SolbeLor.BaseEngine.Device.Interfaces;
 using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
@@ -10,7 +9,6 @@ using SolbeLor.BaseMidLayer.Measurement;
 using SolbeLor.BaseMidLayer.SamplesProcessors;
 using SolbeLor.Tools.Common;
 using SolbeLor.Tools.Common.Collections;
-using SolbeLor.Tools.Common.CompilerSupport;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
 using System;
@@ -35,7 +33,7 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
 
   protected const string LogSource = "DeviceCalibrator";
 
-  private Dictionary<MeasurementAlgorithm, ((double Amplitude, double Phase) External, (double Amplitude, double Phase) Internal)> referenceConversionFactors;
+  private Dictionary<MeasurementAlgorithm, ((double Channel1, double Channel2) External, (double Channel1, double Channel2) Internal)> referenceConversionFactors;
 
   private List<ISamplesProcessor> backupFilters;
 
@@ -398,9 +396,20 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     throw new NotSupportedException();
   }
 
+  /// <summary>
+  /// Switches the source on at <paramref name="frequency"/> with <paramref name="sourceLevel"/> in
+  /// dBm; the source stays on after the run.
+  /// </summary>
   public virtual void PerformSourcePowerMeasurement(double sourceLevel, double frequency = 1000)
   {
-    throw new NotSupportedException();
+    RunStep(nameof(PerformSourcePowerMeasurement), () =>
+    {
+      SetDefaultSuiteSettings();
+      Suite.SourceMode = SourceMode.ContinuousWaveMode;
+      Suite.DeviceConfiguration.SourceLevel = sourceLevel.ToVpp();
+      Suite.ConfigureSweep(new FrequencySweepSettings(frequency));
+      ExecuteForTask(nameof(PerformSourcePowerMeasurement));
+    });
   }
 
   public void PerformSourcePowerCalibration(double minPower, double maxPower)
@@ -464,14 +473,14 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
   {
     try
     {
-      MeasureAttenuator(Attenuator.ReceiverAttenuator1Channel1, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator1Channel2, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator2Channel1, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator2Channel2, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator3Channel1, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator3Channel2, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator4Channel1, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
-      MeasureAttenuator(Attenuator.ReceiverAttenuator4Channel2, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel1AFAttenuator1, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel2AFAttenuator1, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel1AFAttenuator2, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel2AFAttenuator2, MemoryMapping.AfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel1RFAttenuator1, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel2RFAttenuator1, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel1RFAttenuator2, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
+      MeasureAttenuator(Attenuator.Channel2RFAttenuator2, MemoryMapping.RfAttenuatorCalibrationFrequencies, internalPath);
       AttenuatorCalibrationPerformed?.Invoke(
         this,
         new FlashCalibrationPerformedEventArgs<GainPhaseMemoryCollection<Attenuator>>(
@@ -523,11 +532,11 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     catch (InvalidOperationException e)
     {
       Log.Write(() => $"{e.Message}", nameof(DeviceCalibratorBase<TDeviceConfiguration, TMemoryMapping, TMeasurementTask, TMeasurementTaskHandler, TMeasurementSuite, TResult>), LogLevel.Error, this, e);
-      CalibrationPerformed?.Invoke(this, new FlashCalibrationDoneEventArgs(false, null, null));
+      CalibrationPerformed?.Invoke(this, new FlashCalibrationDoneEventArgs(false, null, e));
     }
   }
 
-  protected virtual (double amplitude, double phase) CalculateConversionFactor(
+  protected virtual (double channel1, double channel2) CalculateConversionFactor(
     MeasurementMode mode,
     MeasurementAlgorithm alg,
     double levelSource,
@@ -581,12 +590,15 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     IList<double> frequencies,
     bool internalPath = false)
   {
-    // The level is chosen by the enum member's name. Names containing "Attenuator1" use the
-    // receiver attenuator 1 setting, and every other attenuator (2, 3 and 4) uses the receiver
-    // attenuator 2 setting. Renaming an Attenuator member changes this choice.
-    var highAttenuation = attenuator.ToString("G").Contains("Attenuator1") ? Attenuation.Minus20DecibelsReceiverAttenuator1 : Attenuation.Minus20DecibelsReceiverAttenuator2;
-    // Any name without "Channel1" is treated as channel 2.
-    var channel = attenuator.ToString("G").Contains("Channel1") ? Channel.Channel1 : Channel.Channel2;
+    // Receiver attenuator 1 of either range uses the receiver attenuator 1 setting, attenuator 2
+    // the receiver attenuator 2 setting. The values are compared, not the names: an aliased value
+    // prints any of its names.
+    var highAttenuation = attenuator is Attenuator.Channel1AFAttenuator1 or Attenuator.Channel2AFAttenuator1 or Attenuator.Channel1RFAttenuator1 or Attenuator.Channel2RFAttenuator1
+      ? Attenuation.Minus20DecibelsReceiverAttenuator1
+      : Attenuation.Minus20DecibelsReceiverAttenuator2;
+    var channel = attenuator is Attenuator.Channel1AFAttenuator1 or Attenuator.Channel1AFAttenuator2 or Attenuator.Channel1RFAttenuator1 or Attenuator.Channel1RFAttenuator2
+      ? Channel.Channel1
+      : Channel.Channel2;
     // This flag is set here and is not reset in this method. It stays set for later suite runs
     // until something else clears it.
     MeasurementTaskHandler.DeviceCalibratorSettings.SkipDeviceCalibration = true;
@@ -697,6 +709,196 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     }
   }
 
+  /// <summary>
+  /// Measures the offsets of both channels with the source off, for the detector, the mixer (RF)
+  /// and the audio (AF) path: the mean of the raw samples of one run each, in the steps of 2^16 in
+  /// which the device keeps them. The audio offsets are stored as the channel offsets.
+  /// </summary>
+  /// <returns>The offsets (channel 1, channel 2) of the detector, the mixer and the audio path.</returns>
+  public virtual List<Tuple<double, double>> PerformOffsetCalibration()
+  {
+    try
+    {
+      var detector = MeasureOffset(nameof(PerformOffsetCalibration) + " detector", definition =>
+      {
+        if (definition is IUsbChipCommandDefinition usbDefinition)
+          usbDefinition.MeasureDetectorSignals = true;
+      });
+      var mixer = MeasureOffset(nameof(PerformOffsetCalibration) + " mixer", definition => definition.MeasureRFSignals = true);
+      var audio = MeasureOffset(nameof(PerformOffsetCalibration) + " audio", definition => definition.MeasureRFSignals = false);
+      MemoryMapping.OffsetChannel1 = audio.Item1;
+      MemoryMapping.OffsetChannel2 = audio.Item2;
+      OffsetCalibrationPerformed?.Invoke(
+        this,
+        new FlashCalibrationPerformedEventArgs<double>(
+          MemoryMapping.ChangedFlashAddresses,
+          MemoryMapping.OffsetChannel1,
+          MemoryMapping.OffsetChannel2));
+      CalibrationPerformed?.Invoke(
+        this,
+        new FlashCalibrationDoneEventArgs(true, MemoryMapping.ChangedFlashAddresses));
+      return [detector, mixer, audio];
+    }
+    catch (InvalidOperationException e)
+    {
+      Log.Write(() => $"{e.Message}", nameof(DeviceCalibratorBase<TDeviceConfiguration, TMemoryMapping, TMeasurementTask, TMeasurementTaskHandler, TMeasurementSuite, TResult>), LogLevel.Error, this, e);
+      CalibrationPerformed?.Invoke(this, new FlashCalibrationDoneEventArgs(false, null, e));
+      return [Tuple.Create(double.NaN, double.NaN), Tuple.Create(double.NaN, double.NaN), Tuple.Create(double.NaN, double.NaN)];
+    }
+  }
+
+  /// <summary>
+  /// One run at 1 kHz with the source DAC at 0 and <paramref name="selectPath"/> applied to the
+  /// command definition; the mean of the raw samples of each channel divided by 2^16.
+  /// </summary>
+  private Tuple<double, double> MeasureOffset(string prefix, Action<ICommandDefinition> selectPath)
+  {
+    Suite.ConfigureSweep(new FrequencySweepSettings(1000));
+    MeasurementTaskHandler.DeviceCalibratorSettings.SettingsOverruling = definition =>
+    {
+      if (definition is null) return;
+      definition.SourceDdsDacSignalLevel = 0;
+      selectPath(definition);
+      LogCommandDefinition(prefix + "!", definition);
+    };
+    var task = ExecuteForTask(prefix);
+    var samples = ToSamples(task, task.RequestedSamplesCount);
+    return Tuple.Create(samples.Average(s => s.amplitude) / TwoPow16, samples.Average(s => s.phase) / TwoPow16);
+  }
+
+  /// <summary>
+  /// Measures both channels uncorrected at <paramref name="frequency"/>, DC coupled and then AC
+  /// coupled (<paramref name="setDirectCoupling"/> switches the coupling). The AC coupling is a
+  /// high-pass jωτ/(1 + jωτ), so the ratio r of AC to DC gives its time constant
+  /// τ = −1/(ω·Im(1/r)) for each channel.
+  /// </summary>
+  /// <exception cref="InvalidOperationException">No positive, finite time constant was found.</exception>
+  protected Dictionary<Channel, double> MeasureAcInputTime(double frequency, Action<bool> setDirectCoupling)
+  {
+    MeasurementTaskHandler.DeviceCalibratorSettings.SkipDeviceCalibration = true;
+    InitializeFiltersCalculateConversionFactor();
+    try
+    {
+      Suite.ConfigureSweep(new FrequencySweepSettings(frequency));
+      setDirectCoupling(true);
+      var dc = ExecuteForTask(nameof(MeasureAcInputTime) + " DC");
+      var (dcChannel1, dcChannel2) = (dc.ValueChannel1, dc.ValueChannel2);
+      setDirectCoupling(false);
+      var ac = ExecuteForTask(nameof(MeasureAcInputTime) + " AC");
+
+      var omega = 2 * Math.PI * ac.Definition.SourceDeviceFrequency;
+      var timeConstants = new Dictionary<Channel, double>
+      {
+        [Channel.Channel1] = -1 / (omega * (dcChannel1 / ac.ValueChannel1).Imaginary),
+        [Channel.Channel2] = -1 / (omega * (dcChannel2 / ac.ValueChannel2).Imaginary)
+      };
+      if (timeConstants.Values.Any(t => !double.IsFinite(t) || t <= 0))
+        throw new InvalidOperationException($"No AC coupling found at {frequency} Hz.");
+      return timeConstants;
+    }
+    finally
+    {
+      CleanUpFiltersForCalculateConversionFactor();
+    }
+  }
+
+  /// <summary>
+  /// Runs a step and reports its end through CalibrationPerformed; a step that fails is logged and
+  /// reported with its exception.
+  /// </summary>
+  protected void RunStep(string step, Action action)
+  {
+    try
+    {
+      action();
+      CalibrationPerformed?.Invoke(this, new FlashCalibrationDoneEventArgs(true, MemoryMapping.ChangedFlashAddresses));
+    }
+    catch (Exception e) when (e is InvalidOperationException or ArgumentException or ArithmeticException or KeyNotFoundException or NotSupportedException)
+    {
+      Log.Write(() => $"{step}: {e.Message}", LogSource, LogLevel.Error, this, e);
+      CalibrationPerformed?.Invoke(this, new FlashCalibrationDoneEventArgs(false, null, e));
+    }
+  }
+
+  /// <summary>
+  /// Gain/phase against the internal or external reference, divided by the values of the
+  /// calibration adapter and kept in <paramref name="target"/>; with <paramref name="optimizeDelay"/>
+  /// the delay is taken out of the values and returned.
+  /// </summary>
+  protected double? MeasureCorrectedGainPhase(bool internalRef, bool optimizeDelay, Func<double, Complex> calibrationAdapterCorrection, GainPhaseMemoryCollection<double> target)
+  {
+    var results = MeasureGainPhaseCalibration(internalRef);
+    if (calibrationAdapterCorrection != null)
+      results = results.ToDictionary(kv => kv.Key, kv => kv.Value / calibrationAdapterCorrection(kv.Key));
+
+    double? delay = optimizeDelay ? CorrectAndRotateGainPhaseDelay(ref results) : null;
+    foreach (var entry in target)
+      entry.ComplexValue = results[entry.Parameter];
+    return delay;
+  }
+
+  /// <summary> Runs the suite once; the last task measured </summary>
+  protected MeasurementTask ExecuteForTask(string prefix)
+  {
+    MeasurementTask task = null;
+    EventHandler<EventArgs<BaseMidLayer.Measurement.MeasurementTask>> onNewResultAvailable = (_, e) => task = e.Value;
+    Suite.NewResultAvailable += onNewResultAvailable;
+    try
+    {
+      LogSuiteConfiguration(prefix);
+      if (!Suite.Execute(ExecutionMode.Synchronous) || task is null)
+        throw new InvalidOperationException($"Execute Suite returned false!");
+      return task;
+    }
+    finally
+    {
+      Suite.NewResultAvailable -= onNewResultAvailable;
+    }
+  }
+
+  /// <summary>
+  /// Sweeps <paramref name="frequencies"/> (by default the input attenuator frequencies) once
+  /// without and once with the attenuator that <paramref name="applyAttenuator"/> switches in on
+  /// <paramref name="channel"/>. Channel 1 keeps attenuated / unattenuated, channel 2 the inverse
+  /// ratio (the device corrects channel 2 with the reciprocal), each divided by the nominal
+  /// attenuation.
+  /// </summary>
+  protected Dictionary<double, Complex> MeasureInputAttenuator(Channel channel, Action<Channel> applyAttenuator, bool internalPath, IList<double> frequencies = null)
+  {
+    MeasurementTaskHandler.DeviceCalibratorSettings.SkipDeviceCalibration = true;
+    // The internal path measures against the internal reference (channel 1 on the bridge).
+    var internalSuite = internalPath ? Suite as IInternalMeasurementSuite : null;
+    internalSuite?.ChangeMeasurementMode(MeasurementMode.GainPhaseInternal, true);
+    Dictionary<double, Complex> unattenuated, attenuated;
+    try
+    {
+      Suite.ConfigureCustomSweep(frequencies ?? MemoryMapping.InputAttenuatorCalibrationFrequencies);
+      Suite.DeviceConfiguration.Attenuation[Channel.Channel1] = Attenuation.None;
+      Suite.DeviceConfiguration.Attenuation[Channel.Channel2] = Attenuation.None;
+
+      LogSuiteConfiguration(nameof(MeasureInputAttenuator) + $"-{channel} (#1)");
+      if (!Suite.Execute(ExecutionMode.Synchronous))
+        throw new InvalidOperationException($"Execute Suite returned false!");
+      unattenuated = Suite.GetComplexResults();
+
+      applyAttenuator(channel);
+
+      LogSuiteConfiguration(nameof(MeasureInputAttenuator) + $"-{channel} (#2)");
+      if (!Suite.Execute(ExecutionMode.Synchronous))
+        throw new InvalidOperationException($"Execute Suite returned false!");
+      attenuated = Suite.GetComplexResults();
+    }
+    finally
+    {
+      internalSuite?.ChangeMeasurementMode(MeasurementMode.GainPhase, true);
+    }
+
+    var nominal = InputAttenuatorNominalAttenuation.ToMagnitude();
+    return unattenuated.ToDictionary(
+      kv => kv.Key,
+      kv => (channel == Channel.Channel1 ? attenuated[kv.Key] / kv.Value : kv.Value / attenuated[kv.Key]) / nominal);
+  }
+
   protected virtual double ZeroFrequencyCorrection => 70.0;
 
   protected virtual void Apply20DecibelInputAttenuator(Channel channel)
@@ -764,7 +966,7 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     throw new NotSupportedException();
   }
 
-  public virtual ((double External, double Internal) amplitude, (double External, double Internal) phase)
+  public virtual ((double Channel1, double Channel2) External, (double Channel1, double Channel2) Internal)
     PerformCalculateConversionFactor(
       MeasurementAlgorithm algorithm,
       double levelSource,
@@ -773,7 +975,7 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
       double frequency,
       params double[] sourceOptions)
   {
-    double externalAmplitudeCorrection = 0, externalPhaseCorrection = 0, internalAmplitudeCorrection = 0, internalPhaseCorrection = 0;
+    double externalChannel1Correction = 0, externalChannel2Correction = 0, internalChannel1Correction = 0, internalChannel2Correction = 0;
     // Any mode other than External is stored as the internal factor. If a mode appears twice, the
     // later result overwrites the earlier one.
     ConversionFactorModes.ForEach(
@@ -781,20 +983,20 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
           {
             var correctionFactor = CalculateConversionFactor(mode, algorithm, levelSource, levelCh1, levelCh2, frequency, sourceOptions);
             if (mode == MeasurementMode.External)
-              (externalAmplitudeCorrection, externalPhaseCorrection) = correctionFactor;
+              (externalChannel1Correction, externalChannel2Correction) = correctionFactor;
             else
-              (internalAmplitudeCorrection, internalPhaseCorrection) = correctionFactor;
+              (internalChannel1Correction, internalChannel2Correction) = correctionFactor;
           });
     // The reference table is created on first use. Each algorithm keeps only the most recent
     // reference.
     referenceConversionFactors ??= [];
     referenceConversionFactors[algorithm] = (
-      (externalAmplitudeCorrection, externalPhaseCorrection),
-      (internalAmplitudeCorrection, internalPhaseCorrection));
+      (externalChannel1Correction, externalChannel2Correction),
+      (internalChannel1Correction, internalChannel2Correction));
     return referenceConversionFactors[algorithm];
   }
 
-  public virtual ((double External, double Internal) amplitude, (double External, double Internal) phase)
+  public virtual ((double Channel1, double Channel2) External, (double Channel1, double Channel2) Internal)
     PerformCalculateFrequencyResponseValue(
       double levelSource,
       double levelCh1,
@@ -805,7 +1007,7 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     const MeasurementMode External = MeasurementMode.External;
     const MeasurementMode Internal = MeasurementMode.Internal;
     var modes = ConversionFactorModes;
-    var corrections = new Dictionary<MeasurementMode, (double amplitude, double phase)>
+    var corrections = new Dictionary<MeasurementMode, (double channel1, double channel2)>
     {
       // Modes missing from ConversionFactorModes are returned as (0, 0).
       [External] = default,
@@ -820,26 +1022,26 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
         var algorithm = frequency <= SwitchoverFrequency
           ? MeasurementAlgorithm.UseSMax
           : MeasurementAlgorithm.UseMMax;
-        var (amplitude, phase) = CalculateConversionFactor(mode, algorithm, levelSource,
+        var (channel1, channel2) = CalculateConversionFactor(mode, algorithm, levelSource,
           levelCh1, levelCh2, frequency, sourceOptions);
         if (mode == External)
         {
           // Requires an earlier PerformCalculateConversionFactor call for the same algorithm,
           // because the reference table is read without a check. The result is reference/current
           // in dB, so matching the reference gives 0.
-          var deltaExternalAmplitude = referenceConversionFactors![algorithm].External.Amplitude / amplitude;
-          var deltaExternalPhase = referenceConversionFactors[algorithm].External.Phase / phase;
+          var deltaExternalChannel1 = referenceConversionFactors![algorithm].External.Channel1 / channel1;
+          var deltaExternalChannel2 = referenceConversionFactors[algorithm].External.Channel2 / channel2;
           corrections[mode] = (
-            deltaExternalAmplitude.ToDB(),
-            deltaExternalPhase.ToDB());
+            deltaExternalChannel1.ToDB(),
+            deltaExternalChannel2.ToDB());
         }
         else
         {
-          var deltaInternalAmplitude = referenceConversionFactors![algorithm].Internal.Amplitude / amplitude;
-          var deltaInternalPhase = referenceConversionFactors[algorithm].Internal.Phase / phase;
+          var deltaInternalChannel1 = referenceConversionFactors![algorithm].Internal.Channel1 / channel1;
+          var deltaInternalChannel2 = referenceConversionFactors[algorithm].Internal.Channel2 / channel2;
           corrections[mode] = (
-            deltaInternalAmplitude.ToDB(),
-            deltaInternalPhase.ToDB());
+            deltaInternalChannel1.ToDB(),
+            deltaInternalChannel2.ToDB());
         }
       });
 
@@ -867,7 +1069,7 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     Suite.MeasurementTaskHandler.SamplesProcessors.AddRange(BackupFilters);
   }
 
-  public virtual (uint triggerOutputFrequency, uint triggerOutputDutyCycle) GetTriggerInputState()
+  public virtual (uint Frequency, uint DutyCycle) GetTriggerInputState()
   {
     throw new NotSupportedException();
   }

@@ -67,6 +67,12 @@ namespace SolbeLor.BaseCommon
         /// </summary>
         public static readonly double UpperTempSensor2Limit = 85;
 
+        /// <summary>
+        /// free space in bytes that must remain on the drive of the user calibration files for
+        /// another file to be saved
+        /// </summary>
+        public static readonly long FreeSpaceLimit = 10 * 1024 * 1024;
+
         #endregion
 
         #region FLAG FILES

@@ -24,7 +24,7 @@ internal class CalibratorMixerFilter : ISamplesProcessor
         preCalculatedExponentFactor = 2 * Math.PI / adcSamplingFrequency;
     }
 
-    public (bool? success, IProcessingState state) Execute(MeasurementTask task, IProcessingState previousState)
+    public (bool? processorFinished, IProcessingState processingState) Execute(MeasurementTask task, IProcessingState previousState)
     {
         var internalFrequency = calculateInternalFrequency(task);
 

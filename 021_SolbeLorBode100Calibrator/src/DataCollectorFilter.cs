@@ -25,12 +25,12 @@ internal class DataCollectorFilter : ISamplesProcessor
         return channel == Channel.A ? samples.Select(i => new Complex(i.Channel1Real, i.Channel1Imag)).ToList() : samples.Select(i => new Complex(i.Channel2Real, i.Channel2Imag)).ToList();
     }
 
-    public (bool? success, IProcessingState state) Execute(MeasurementTask task, IProcessingState previousState)
+    public (bool? processorFinished, IProcessingState processingState) Execute(MeasurementTask task, IProcessingState previousState)
     {
         // Copied so later changes to the task's samples do not affect the stored data.
         samples = task.ComplexSamples.ToArray();
 
-        return (success: true, previousState);
+        return (true, previousState);
     }
 
     public int GetRequiredSamplesCount(IFrequencyConfiguration frequencyConfiguration)

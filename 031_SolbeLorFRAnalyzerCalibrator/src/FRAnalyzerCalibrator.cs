@@ -15,7 +15,6 @@ using SolbeLor.FRAnalyzer.MidLayer;
 using SolbeLor.BaseMidLayer.Configuration;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Measurement;
-using SolbeLor.BaseEngine.Engine.Exceptions;
 using SolbeLor.Tools.Common.Collections;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Logging;
@@ -315,8 +314,8 @@ internal sealed class FRAnalyzerCalibrator
     }
 
     public override (
-        (double saFrequency, double saPower) saFrequencyAndPower,
-        (double sbFrequency, double sbPower) sbFrequencyAndPower
+        (double Channel1, double Channel2) External,
+        (double Channel1, double Channel2) Internal
         ) PerformCalculateConversionFactor(
             MeasurementAlgorithm algorithm,
             double levelSource, double levelCh1, double levelCh2,
@@ -408,8 +407,8 @@ internal sealed class FRAnalyzerCalibrator
     }
 
     public override (
-        (double saFrequency, double saPower) saFrequencyAndPower,
-        (double sbFrequency, double sbPower) sbFrequencyAndPower
+        (double Channel1, double Channel2) External,
+        (double Channel1, double Channel2) Internal
         ) PerformCalculateFrequencyResponseValue(
         double levelSource, double levelCh1, double levelCh2, double frequency, params double[] sourceOptions)
     {

@@ -37,7 +37,7 @@ internal class FRAnalyzerCalibratorSettings : CalibratorSettingsBase
         try
         {
             // Built from the default memory, not from the device flash.
-            var flash = FRAnalyzerDefaultMemory.DefaultMemory(engine);
+            var flash = FRAnalyzerDefaultMemory.DefaultMemory(engine, null);
             var deviceCalibration = new FRAnalyzerCalibratorDeviceCalibration(flash);
             // Stored before returning, so the property and the return value are the same instance.
             DeviceCalibration = deviceCalibration;

@@ -52,7 +52,7 @@ namespace SolbeLor.FRAnalyzer.Calibrator
                 }
                 else
                 {
-                    var defaultMemory = FRAnalyzerDefaultMemory.DefaultMemory(engine);
+                    var defaultMemory = FRAnalyzerDefaultMemory.DefaultMemory(engine, null);
                     return new FRAnalyzerCalibratorDeviceCalibration(defaultMemory);
                 }
             }

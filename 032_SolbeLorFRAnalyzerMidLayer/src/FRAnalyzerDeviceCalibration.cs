@@ -218,8 +218,9 @@ namespace SolbeLor.FRAnalyzer.MidLayer {
       // MHz steps.
       MinMaxValues[MinMaxValue.MaxSpan] = 0.1 * flash[17];
       MinMaxValues[MinMaxValue.MaxFrequency] = flash[18] * 1.MHz();
-      MinMaxValues[MinMaxValue.Pmax] = (flash[19] * 1.mV()).ToDBm();
-      MinMaxValues[MinMaxValue.Pmin] = (flash[20] * 0.1).ToDBm();
+      // Byte 19 is the minimum voltage in 1 mV steps, byte 20 the maximum voltage in 0.1 V steps.
+      MinMaxValues[MinMaxValue.Pmin] = (flash[19] * 1.mV()).ToDBm();
+      MinMaxValues[MinMaxValue.Pmax] = (flash[20] * 0.1).ToDBm();
       MinMaxValues[MinMaxValue.MinSpan] = CommonDefinitions.MinSpan;
     }
 

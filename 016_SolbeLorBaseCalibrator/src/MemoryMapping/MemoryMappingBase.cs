@@ -328,11 +328,11 @@ internal abstract class MemoryMappingBase : IMemoryMapping, INotifyPropertyChang
         }
     }
 
-    public virtual double DetectorOffsetCh1 => throw new NotSupportedException();
+    public virtual double DetectorOffsetCh1 { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
-    public virtual double DetectorOffsetCh2 => throw new NotSupportedException();
+    public virtual double DetectorOffsetCh2 { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
-    public virtual uint DcCalibrationOffset => throw new NotSupportedException();
+    public virtual uint DcCalibrationOffset { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
     public GainPhaseMemoryCollection<DcCalibrationValue> DcCorrectionValues
     {
@@ -409,12 +409,12 @@ internal abstract class MemoryMappingBase : IMemoryMapping, INotifyPropertyChang
     /// <summary>
     /// Minimum supported voltage in V.
     /// </summary>
-    public virtual double VoltageMin => throw new NotSupportedException();
+    public virtual double VoltageMin { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
     /// <summary>
     /// Maximum supported voltage in V.
     /// </summary>
-    public virtual double VoltageMax => throw new NotSupportedException();
+    public virtual double VoltageMax { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
     /// <summary> Saves all memory values to a binary file </summary>
     /// <param name="path"></param>

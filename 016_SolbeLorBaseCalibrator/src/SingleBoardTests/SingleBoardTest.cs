@@ -7,7 +7,6 @@ using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseMidLayer.Calibration;
-using SolbeLor.BaseMidLayer.Exceptions;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
 using SolbeLor.Tools.Common.Helper;
@@ -504,7 +503,7 @@ internal abstract class SingleBoardTest<TDeviceConfiguration, TDeviceCalibration
         var task = this.CreateMeasurementTask();
         task.DeviceConfiguration = this.DeviceConfiguration.AsReadOnly();
         // No sweep points here; the arrays are sized for the full commandTime samples.
-        task.PrepareSamplesArrays(sweepPointsCount: 0, commandTime);
+        task.PrepareSamplesArrays(0, commandTime);
 
         return task;
     }

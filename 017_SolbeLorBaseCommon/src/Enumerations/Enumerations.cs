@@ -61,6 +61,10 @@ public enum DeviceConnectionType
     Lan                  = EthernetViaUsb,
     Emulator             = Virtual,
     NotSupported         = Unknown,
+    // Other names, as the SCPI server ranks the devices it may take: the board's own device and a
+    // device reached over the network.
+    OpenSslPipeline      = Internal,
+    CreonPipeline        = Ethernet,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.

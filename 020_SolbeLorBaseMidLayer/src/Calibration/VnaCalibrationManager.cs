@@ -19,7 +19,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
     /// standards that were measured into it; both are saved to and loaded from one calibration
     /// file.
     /// </summary>
-    public class VnaCalibrationManager
+    public class VnaCalibrationManager : IDisposable
     {
         #region Constructor
 
@@ -51,6 +51,11 @@ namespace SolbeLor.BaseMidLayer.Calibration
         public bool IsFullRangeCalibrationAvailable => FullRangeCalibration?.CorrectionValues.Count > 0;
 
         public bool IsUserRangeCalibrationAvailable => UserRangeCalibration?.CorrectionValues.Count > 0;
+
+        /// <summary>
+        /// Whether a standard is being measured.
+        /// </summary>
+        public bool IsCalibrating => measuringSuite != null;
 
         public CalibrationMultiMode FullCalibrationMultiMode
         {
@@ -87,6 +92,11 @@ namespace SolbeLor.BaseMidLayer.Calibration
         /// </summary>
         public event EventHandler<EventArgs<(CalibrationLoadingState, string)>>? CalibrationLoadingFailed;
 
+        /// <summary>
+        /// Raised with the new state when the state of the suite that measures a standard changes.
+        /// </summary>
+        public event EventHandler<EventArgs<MeasurementSuiteState>>? SuiteStateChanged;
+
         #endregion
 
         #region Measuring
@@ -108,6 +118,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
             foreach (var processor in suite.PostProcessors.ToList())
                 suite.RemovePostProcessor(processor);
             measuringSuite = suite;
+            suite.StateChanged += OnMeasuringSuiteStateChanged;
             try
             {
                 if (mode == CalibrationMode.FullRange)
@@ -147,6 +158,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
             }
             finally
             {
+                suite.StateChanged -= OnMeasuringSuiteStateChanged;
                 measuringSuite = null;
             }
         }
@@ -155,6 +167,18 @@ namespace SolbeLor.BaseMidLayer.Calibration
         /// Stops a standard being measured.
         /// </summary>
         public virtual bool Stop() => measuringSuite?.Stop() ?? true;
+
+        /// <summary>
+        /// Stops a standard being measured; the calibrations stay with the suite.
+        /// </summary>
+        public void Dispose()
+        {
+            Stop();
+            GC.SuppressFinalize(this);
+        }
+
+        private void OnMeasuringSuiteStateChanged(object? sender, ValueChangedEventArgs<MeasurementSuiteState> args) =>
+            SuiteStateChanged?.Invoke(this, new EventArgs<MeasurementSuiteState>(args.NewValue));
 
         #endregion
 

@@ -82,6 +82,10 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [Display(Name = "10 dB")] Attenuation10 = dB10,
         [Display(Name = "20 dB")] Attenuation20 = dB20,
         [Display(Name = "30 dB")] Attenuation30 = dB30,
-        [Display(Name = "40 dB")] Attenuation40 = dB40
+        [Display(Name = "40 dB")] Attenuation40 = dB40,
+        [Display(Name = "0 dB")] None = dB0,
+        [Display(Name = "20 dB")] Minus20Decibels = dB20,
+        [Display(Name = "10 dB")] Minus20DecibelsReceiverAttenuator1 = dB11,
+        [Display(Name = "10 dB")] Minus20DecibelsReceiverAttenuator2 = dB10
     }
 }

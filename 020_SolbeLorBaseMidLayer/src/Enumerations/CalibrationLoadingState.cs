@@ -41,5 +41,7 @@ namespace SolbeLor.BaseMidLayer.Enumerations
 
         [Display(Name = "PathNotFound", ResourceType = typeof(Resources))]
         FileNotFound = PathNotFound,
+        [Display(Name = "PathNotFound", ResourceType = typeof(Resources))]
+        AccessViolation = PathNotFound,
     }
 }

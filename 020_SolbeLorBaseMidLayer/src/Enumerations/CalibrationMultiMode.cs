@@ -18,6 +18,13 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Gain
         /// </summary>
-        Gain = 2
+        Gain = 2,
+
+        // Other names of the same modes, as the SCPI server reads them: no chosen mode, the gain
+        // correction (gain/phase, magnitude), the impedance correction (admittance).
+        None = Auto,
+        GainPhase = Gain,
+        MagnitudeVs = Gain,
+        Admittance = Impedance
     }
 }

@@ -13,6 +13,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         /// <summary>
         /// Run the measurement continuously
         /// </summary>
-        Continuous
+        Continuous,
+
+        /// <summary>
+        /// Run the measurement once and return when it is done
+        /// </summary>
+        Synchronous = Once
     }
 }

@@ -39,6 +39,15 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] AudioFrequency = AudioFrequencyMode,
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RF = RadioFrequencyMode,
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Radio = RadioFrequencyMode,
-        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RadioFrequency = RadioFrequencyMode
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RadioFrequency = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] UseSMax = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] UseMMax = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Bode500MultiHarmonicAlgorithm = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] PllBasedCorrelationAlgorithm = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] SlowSweep = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] FastSweep = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Normal = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Extended = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] ClassicI0 = AudioFrequencyMode
     }
 }

@@ -110,5 +110,25 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [CalibrationConfiguration(-1, 1, -1, 0, -1, 1)]
         [GainPhaseMeasurementMode]
         VectorMode = GainPhase,
+
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        External = GainPhase,
+
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        S21 = GainPhase,
+
+        [ChannelConfiguration(false, false)]
+        [CalibrationConfiguration(-1, 1, -1, -1, 1, 1)]
+        [ImpedanceMeasurementMode(false, false, false, false)]
+        Impedance = ImpedanceExternalCoupler,
+
+        [ChannelConfiguration(true, false)]
+        [CalibrationConfiguration(1, -1, -1, 0, -1, 1)]
+        [GainPhaseMeasurementMode]
+        Internal = GainPhaseInternal,
     }
 }

@@ -42,6 +42,24 @@ namespace SolbeLor.BaseMidLayer.Enumerations
 
         // Other names of the same states, as the measurement hub sets them on its suites.
         Init = Active,
-        ShuttingDown = Stopping
+        ShuttingDown = Stopping,
+
+        /// <summary> State of a new suite, which is stopped </summary>
+        Initial = Stopped,
+
+        /// <summary> The suite can be executed </summary>
+        Executable = Stopped,
+
+        /// <summary> The suite is ready for the next sweep </summary>
+        ReadyToSweep = Stopped,
+
+        /// <summary> The suite does not measure </summary>
+        Off = Stopped,
+
+        /// <summary> The suite is measuring </summary>
+        Busy = Active,
+
+        /// <summary> The suite completes the tasks being processed </summary>
+        Checking = Pausing
     }
 }

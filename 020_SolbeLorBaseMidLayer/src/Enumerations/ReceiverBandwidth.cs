@@ -90,6 +90,7 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         [Display(Name = "1 kHz")] BW1000000 = kHz1,
         [Display(Name = "3 kHz")] BW3000000 = kHz3,
         [Display(Name = "5 kHz")] BW5000000 = kHz5,
+        [Display(Name = "10 Hz")] BandwidthFactor10 = Hz10,
     }
 
 }

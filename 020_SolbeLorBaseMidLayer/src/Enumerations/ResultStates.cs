@@ -25,6 +25,7 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         // Other names of the same state: a result that is post-processed again is already valid
         // and must be recalculated, not added once more.
         Valid = RePostProcessed,
-        RecalculationRequired = RePostProcessed
+        RecalculationRequired = RePostProcessed,
+        Dirty = RePostProcessed
     }
 }

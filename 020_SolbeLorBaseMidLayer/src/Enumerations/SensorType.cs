@@ -22,6 +22,10 @@ namespace SolbeLor.BaseMidLayer.Enumerations
 
         // Other names of the same sensors, as the Bode 500 reads them.
         ADC = Source,
-        Chassis = LocalOscillator
+        Chassis = LocalOscillator,
+        // Other names, as the SCPI server reads them.
+        OcxoTemp = CPU,
+        SourceTemp = Source,
+        ReceiverTemp = LocalOscillator
     }
 }

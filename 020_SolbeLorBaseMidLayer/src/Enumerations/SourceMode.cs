@@ -37,6 +37,10 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
         Switchable = AutoOff,
         [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
-        GeneratorSingleSweepStops = AutoOff
+        GeneratorSingleSweepStops = AutoOff,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        ContinuousWaveMode = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        SquarewaveMode = AutoOff
     }
 }

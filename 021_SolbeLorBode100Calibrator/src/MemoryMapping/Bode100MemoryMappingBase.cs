@@ -56,18 +56,13 @@ internal class Bode100MemoryMappingBase : MemoryMappingBase
         // fewer than the frequency list.
         GainPhaseCorrectionValues.Fill(GainPhaseCalibrationFrequencies.Skip(1));
         GainPhaseInternalCorrectionValues.Fill(GainPhaseCalibrationFrequencies.Skip(1));
-        // The order of this list fixes which attenuator each memory slot belongs to; reordering it
-        // would pair stored deviations with the wrong attenuator.
+        // The order of this list fixes which receiver attenuator each memory slot belongs to; it
+        // is the order in which the device calibration reads them.
         var attenuators = new List<Attenuator>
         {
-            Attenuator.Attenuator5dB,
-            Attenuator.Attenuator10dB,
-            Attenuator.Attenuator20dB,
-            Attenuator.Attenuator25dBOrFresnel,
-            Attenuator.Attenuator15dB,
-            Attenuator.Attenuator20dBOrFresnel,
-            Attenuator.Attenuator30dB,
-            Attenuator.Attenuator35dB
+            Attenuator.Channel1RFAttenuator1, Attenuator.Channel1RFAttenuator2, Attenuator.Channel2RFAttenuator1,
+            Attenuator.Channel2RFAttenuator2, Attenuator.Channel1AFAttenuator1, Attenuator.Channel1AFAttenuator2,
+            Attenuator.Channel2AFAttenuator1, Attenuator.Channel2AFAttenuator2
         };
 
         AttenuatorDeviations.Fill(attenuators);
@@ -220,51 +215,230 @@ internal class Bode100MemoryMappingBase : MemoryMappingBase
     /// <summary>
     /// Read-only here; the R1 mapping overrides this to add a setter.
     /// </summary>
-    public override uint DeviceRevision => ReadByte(10);
+    public override uint DeviceRevision
+    {
+        get => ReadByte(10);
+        set
+        {
+            if (DeviceRevision == value)
+            {
+                return;
+            }
 
-    public override uint DeviceOption => ReadByte(11);
+            WriteByte(10, value, false);
+            OnPropertyChanged();
+        }
+    }
 
-    public override string DeviceSerialNumber => ReadSerialNumber(13);
+    public override uint DeviceOption
+    {
+        get => ReadByte(11);
+        set
+        {
+            if (DeviceOption == value)
+            {
+                return;
+            }
 
-    public override string BoardSerialNumber => ReadSerialNumber(20);
+            WriteByte(11, value, false);
+            OnPropertyChanged();
+        }
+    }
+
+    public override string DeviceSerialNumber
+    {
+        get => ReadSerialNumber(13);
+        set
+        {
+            if (DeviceSerialNumber == value)
+            {
+                return;
+            }
+
+            WriteSerialNumber(value, 13);
+            OnPropertyChanged();
+        }
+    }
+
+    public override string BoardSerialNumber
+    {
+        get => ReadSerialNumber(20);
+        set
+        {
+            if (BoardSerialNumber == value)
+            {
+                return;
+            }
+
+            WriteSerialNumber(value, 20);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// One raw unit is 0.1, so a stored 5 reads as 0.5. The literal matches FrequencyMinLsb.
     /// </summary>
-    public override double FrequencyMin => ReadByte(27) * 0.1;
+    public override double FrequencyMin
+    {
+        get => ReadByte(27) * 0.1;
+        set
+        {
+            if (FrequencyMin == value)
+            {
+                return;
+            }
+
+            WriteByte(27, value / FrequencyMinLsb, false);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// One raw unit is 1e6, so a stored 40 reads as 40,000,000.
     /// </summary>
-    public override double FrequencyMax => ReadByte(28) * FrequencyMaxLsb;
+    public override double FrequencyMax
+    {
+        get => ReadByte(28) * FrequencyMaxLsb;
+        set
+        {
+            if (FrequencyMax == value)
+            {
+                return;
+            }
 
-    public override double QuartzFrequency => ReadByte(31);
+            WriteByte(28, value / FrequencyMaxLsb, false);
+            OnPropertyChanged();
+        }
+    }
+
+    public override double QuartzFrequency
+    {
+        get => ReadByte(31);
+        set
+        {
+            if (QuartzFrequency == value)
+            {
+                return;
+            }
+
+            WriteByte(31, value, false);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// Signed byte, so the value ranges from -128 to 127 with no scaling.
     /// </summary>
-    public override double ClockDeviation => ReadSByte(32);
+    public override double ClockDeviation
+    {
+        get => ReadSByte(32);
+        set
+        {
+            if (ClockDeviation == value)
+            {
+                return;
+            }
+
+            WriteByte(32, value, true);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// Signed byte in steps of 0.01, so a stored -12 reads as -0.12.
     /// </summary>
-    public override double SourceAttenuatorDeviation5dB =>
-        ReadSByte(35) * SourceAttenuatorDeviationLsb;
+    public override double SourceAttenuatorDeviation5dB
+    {
+        get => ReadSByte(35) * SourceAttenuatorDeviationLsb;
+        set
+        {
+            if (SourceAttenuatorDeviation5dB == value)
+            {
+                return;
+            }
 
-    public override double SourceAttenuatorDeviation10dB =>
-        ReadSByte(36) * SourceAttenuatorDeviationLsb;
+            WriteByte(35, value / SourceAttenuatorDeviationLsb, true);
+            OnPropertyChanged();
+        }
+    }
 
-    public override double SourceAttenuatorDeviation20dB =>
-        ReadSByte(37) * SourceAttenuatorDeviationLsb;
+    public override double SourceAttenuatorDeviation10dB
+    {
+        get => ReadSByte(36) * SourceAttenuatorDeviationLsb;
+        set
+        {
+            if (SourceAttenuatorDeviation10dB == value)
+            {
+                return;
+            }
+
+            WriteByte(36, value / SourceAttenuatorDeviationLsb, true);
+            OnPropertyChanged();
+        }
+    }
+
+    public override double SourceAttenuatorDeviation20dB
+    {
+        get => ReadSByte(37) * SourceAttenuatorDeviationLsb;
+        set
+        {
+            if (SourceAttenuatorDeviation20dB == value)
+            {
+                return;
+            }
+
+            WriteByte(37, value / SourceAttenuatorDeviationLsb, true);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// Steps of 0.02, so a stored 25 reads as 0.5.
     /// </summary>
-    public override double SourcePowerDeviation => ReadSByte(40) * PowerDeviationLsb;
+    public override double SourcePowerDeviation
+    {
+        get => ReadSByte(40) * PowerDeviationLsb;
+        set
+        {
+            if (SourcePowerDeviation == value)
+            {
+                return;
+            }
 
-    public override double PowerMin => ReadSByte(29);
+            WriteByte(40, value / PowerDeviationLsb, true);
+            OnPropertyChanged();
+        }
+    }
 
-    public override double PowerMax => ReadSByte(30);
+    public override double PowerMin
+    {
+        get => ReadSByte(29);
+        set
+        {
+            if (PowerMin == value)
+            {
+                return;
+            }
+
+            WriteByte(29, value, true);
+            OnPropertyChanged();
+        }
+    }
+
+    public override double PowerMax
+    {
+        get => ReadSByte(30);
+        set
+        {
+            if (PowerMax == value)
+            {
+                return;
+            }
+
+            WriteByte(30, value, true);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// Steps of 0.001, so a stored -7 reads as -0.007. The setter divides by the LSB before writing
@@ -285,12 +459,29 @@ internal class Bode100MemoryMappingBase : MemoryMappingBase
         }
     }
 
-    public override double DdsReferenceDeviation => ReadSByte(38) * DdsRefVoltageDeviationLsb;
+    public override double DdsReferenceDeviation
+    {
+        get => ReadSByte(38) * DdsRefVoltageDeviationLsb;
+        set
+        {
+            if (DdsReferenceDeviation == value)
+            {
+                return;
+            }
+
+            WriteByte(38, value / DdsRefVoltageDeviationLsb, true);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// Only the R1 mapping stores an ADC clock deviation; on this base class the property throws.
     /// </summary>
-    public override double AdcClockDeviation => throw new NotSupportedException();
+    public override double AdcClockDeviation
+    {
+        get => throw new NotSupportedException();
+        set => throw new NotSupportedException();
+    }
     public double ACInputTimeDeviationCh1
     {
         get => ReadSByte(42) * ACInputTimeDeviationLsb;
@@ -330,17 +521,95 @@ internal class Bode100MemoryMappingBase : MemoryMappingBase
     /// <summary>
     /// These are read as unsigned and cast to uint, while the offsets below are read as signed.
     /// </summary>
-    public override uint OverloadChannel1Adc => (uint)ReadDouble(48, false);
+    public override uint OverloadChannel1Adc
+    {
+        get => (uint)ReadDouble(48, false);
+        set
+        {
+            if (OverloadChannel1Adc == value)
+            {
+                return;
+            }
 
-    public override uint OverloadChannel1AnalogueMultiplier => (uint)ReadDouble(50, false);
+            WriteDouble(48, value, false);
+            OnPropertyChanged();
+        }
+    }
 
-    public override double OffsetChannel1 => ReadDouble(52, true);
+    public override uint OverloadChannel1AnalogueMultiplier
+    {
+        get => (uint)ReadDouble(50, false);
+        set
+        {
+            if (OverloadChannel1AnalogueMultiplier == value)
+            {
+                return;
+            }
 
-    public override uint OverloadChannel2Adc => (uint)ReadDouble(54, false);
+            WriteDouble(50, value, false);
+            OnPropertyChanged();
+        }
+    }
 
-    public override uint OverloadChannel2AnalogueMultiplier => (uint)ReadDouble(56, false);
+    public override double OffsetChannel1
+    {
+        get => ReadDouble(52, true);
+        set
+        {
+            if (OffsetChannel1 == value)
+            {
+                return;
+            }
 
-    public override double OffsetChannel2 => ReadDouble(58, true);
+            WriteDouble(52, value, true);
+            OnPropertyChanged();
+        }
+    }
+
+    public override uint OverloadChannel2Adc
+    {
+        get => (uint)ReadDouble(54, false);
+        set
+        {
+            if (OverloadChannel2Adc == value)
+            {
+                return;
+            }
+
+            WriteDouble(54, value, false);
+            OnPropertyChanged();
+        }
+    }
+
+    public override uint OverloadChannel2AnalogueMultiplier
+    {
+        get => (uint)ReadDouble(56, false);
+        set
+        {
+            if (OverloadChannel2AnalogueMultiplier == value)
+            {
+                return;
+            }
+
+            WriteDouble(56, value, false);
+            OnPropertyChanged();
+        }
+    }
+
+    public override double OffsetChannel2
+    {
+        get => ReadDouble(58, true);
+        set
+        {
+            if (OffsetChannel2 == value)
+            {
+                return;
+            }
+
+            WriteDouble(58, value, true);
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>
     /// Stored in picosecond units, so a raw 150 reads as 150e-12.

@@ -43,12 +43,13 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
         InputAttenuatorDeviationsCh1.Fill(InputAttenuatorCalibrationFrequencies);
         InputAttenuatorDeviationsCh2.Fill(InputAttenuatorCalibrationFrequencies);
         GainPhaseCorrectionValues.Fill(GainPhaseCalibrationFrequencies);
-        // The order of this list fixes the flash slot of each attenuator setting, so reordering
-        // moves values to different slots.
+        // The order of this list fixes the flash slot of each receiver attenuator; it is the
+        // order in which the device calibration reads them.
         var lAttenuatorValues = new List<Attenuator>
         {
-            Attenuator.dbNoAttenuation, Attenuator.db5, Attenuator.db20, Attenuator.db25, Attenuator.db10,
-            Attenuator.db15, Attenuator.db30, Attenuator.db35
+            Attenuator.Channel1RFAttenuator1, Attenuator.Channel1RFAttenuator2, Attenuator.Channel2RFAttenuator1,
+            Attenuator.Channel2RFAttenuator2, Attenuator.Channel1AFAttenuator1, Attenuator.Channel1AFAttenuator2,
+            Attenuator.Channel2AFAttenuator1, Attenuator.Channel2AFAttenuator2
         };
         AttenuatorDeviations.Fill(lAttenuatorValues);
     }
@@ -64,7 +65,7 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
             // Each setter skips the write and the change notification when the value is unchanged,
             // so only real changes touch flash.
             if (DeviceRevision == value) return;
-            WriteByte(1, value);
+            WriteByte(1, value, false);
             OnPropertyChanged(nameof(DeviceRevision));
         }
     }
@@ -76,7 +77,7 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
         set
         {
             if (DeviceOption == value) return;
-            WriteByte(2, value);
+            WriteByte(2, value, false);
             OnPropertyChanged(nameof(DeviceOption));
         }
     }
@@ -118,7 +119,7 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
         set
         {
             if (FrequencyMin == value) return;
-            WriteByte(17, value / FrequencyMinLsb);
+            WriteByte(17, value / FrequencyMinLsb, false);
             OnPropertyChanged(nameof(FrequencyMin));
         }
     }
@@ -132,7 +133,7 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
         set
         {
             if (FrequencyMax == value) return;
-            WriteByte(18, value / FrequencyMaxLsb);
+            WriteByte(18, value / FrequencyMaxLsb, false);
             OnPropertyChanged(nameof(FrequencyMax));
         }
     }
@@ -245,7 +246,7 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
         set
         {
             if (VoltageMin == value) return;
-            WriteByte(19, value / VoltageMinLsb);
+            WriteByte(19, value / VoltageMinLsb, false);
             OnPropertyChanged(nameof(VoltageMin));
         }
     }
@@ -257,7 +258,7 @@ internal sealed class FRAnalyzerMemoryMapping : MemoryMappingBase
         set
         {
             if (VoltageMax == value) return;
-            WriteByte(20, value / VoltageMaxLsb);
+            WriteByte(20, value / VoltageMaxLsb, false);
             OnPropertyChanged(nameof(VoltageMax));
         }
     }

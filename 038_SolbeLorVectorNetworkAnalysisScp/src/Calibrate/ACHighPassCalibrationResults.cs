@@ -7,7 +7,6 @@ using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.Tools.Common;
 using System;
 using SolbeLor.Tools.Common.Logging;
-using SolbeLor.Bode500.MidLayer.Calibration.MemoryCollections;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
 {

@@ -10,7 +10,6 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 using SolbeLor.Bode500.Calibrator;
 using SolbeLor.Tools.Common.Logging;
 using SolbeLor.Bode500.MidLayer;
-using SolbeLor.Bode500.MidLayer.Calibration.MemoryCollections;
 using SolbeLor.BaseMidLayer.Calibration.Serialization;
 
 namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate

@@ -1,4 +1,5 @@
 using SolbeLor.BaseCalibrator;
+using SolbeLor.BaseCalibrator.Collections;
 using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.Bode100.Calibrator.MemoryMapping;
@@ -302,7 +303,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
             });
         }
 
-        private static void ApplyDeviations(IList<double> values, Collections.GainMemoryCollection<double> deviationCollection, IEnumerable<double> frequencies)
+        private static void ApplyDeviations(IList<double> values, GainMemoryCollection<double> deviationCollection, IEnumerable<double> frequencies)
         {
             // The first frequency has no deviation entry, so it is skipped. Values map by index to
             // the remaining frequencies. For example, frequencies {f0, f1, f2} with values {a, b}
@@ -327,7 +328,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
             return values.Where(predicate).ToList();
         }
 
-        private static IList<double> OrderValues(Collections.GainMemoryCollection<double> memoryObject)
+        private static IList<double> OrderValues(GainMemoryCollection<double> memoryObject)
         {
             // Results are sorted by Parameter, not by storage order, so getter output lines up
             // with the frequency list.

@@ -1,5 +1,4 @@
 using SolbeLor.Bode500.Calibrator;
-using SolbeLor.Bode500.Calibrator.Enumerations;
 using SolbeLor.Bode500.Calibrator.MemoryMapping;
 using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.BaseCalibrator.Interfaces;

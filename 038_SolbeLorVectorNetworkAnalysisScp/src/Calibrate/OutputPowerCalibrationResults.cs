@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SolbeLor.Tools.Common.Logging;
-using static SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.ValidationExtensions;
 using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.Bode500.MidLayer.Calibration;
 using SolbeLor.Bode500.Engine;

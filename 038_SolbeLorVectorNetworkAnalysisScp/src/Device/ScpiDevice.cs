@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.ComponentModel;
 using System.Security;
+using SolbeLor.BaseCalibrator;
 using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseCommon.Enumerations;
@@ -9,10 +10,8 @@ using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Helper;
 using SolbeLor.BaseMidLayer.Interfaces;
 using SolbeLor.BaseMidLayer.Measurement;
-using SolbeLor.Bode100.MidLayer.Calibration;
 using SolbeLor.Bode500.Calibrator;
 using SolbeLor.Bode500.MidLayer.Calibration;
-using SolbeLor.Bode500.MidLayer.Communication.Microcontroller.Engine;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
 using SolbeLor.Tools.Common.Devices;
@@ -398,7 +397,9 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
 
    public string Id()
    {
-      return string.Format(Resources.Identification, Resources.Manufacturer, ConnectedDevice!.Hardware.Type.ToString(), device!.SerialNumber, ConnectedDevice.Hardware.FirmwareVersion);
+      // The model is the name the device reports (e.g. "Bode 500"); the device type may carry
+      // several names for one value and prints any of them.
+      return string.Format(Resources.Identification, Resources.Manufacturer, ConnectedDevice!.Hardware.Name, device!.SerialNumber, ConnectedDevice.Hardware.FirmwareVersion);
    }
 
    public string? SerialNumber => device?.SerialNumber;
@@ -666,7 +667,12 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       var taskIdentification = identifier ?? Guid.NewGuid();
       var task = Task.Run(action);
       longRunningTasks.Add(task, taskIdentification);
-      task.ContinueWith(_ => { StopLongRunningTask(task); });
+      task.ContinueWith(_ =>
+      {
+         // An operation that throws is reported like one that fails, before it counts as complete.
+         if (task.Exception?.GetBaseException() is { } exception) AddError(new ExecutionError(exception.Message));
+         StopLongRunningTask(task);
+      });
 
       return this;
    }
@@ -1598,6 +1604,14 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       if ((MeasurementSuiteState)state is MeasurementSuiteState.Busy or MeasurementSuiteState.Checking) registers.SetOperationConditionBit(OperationStatusBits.Calibrating);
    }
 
+   /// <summary>
+   /// A calibration step that failed is reported as a calibration error with the reason.
+   /// </summary>
+   private void OnCalibrationPerformed(object? sender, FlashCalibrationDoneEventArgs args)
+   {
+      if (!args.Succeeded) AddError(new CalibrationError(args.Exception?.Message ?? string.Empty));
+   }
+
    private void CalibrationLoadingFailedHandler((CalibrationLoadingState state, string path) args)
    {
       if (args.state == CalibrationLoadingState.None)
@@ -1715,6 +1729,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       Measurement?.Dispose();
       Measurement = null;
       Calibrator = device!.CreateCalibrator(this);
+      Calibrator.CalibrationPerformed += OnCalibrationPerformed;
       ApplicableCalibrators.Clear();
 
       var sourceCalibration = new SourceCalibration();

@@ -7,6 +7,7 @@ using MathNet.Numerics;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.Bode500.Calibrator;
 using SolbeLor.Bode500.Engine;
+using SolbeLor.Bode.Engine.Interfaces;
 using SolbeLor.EmbeddedDevice;
 using SolbeLor.Embedded.Helper;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Attributes;
@@ -858,14 +859,14 @@ public static class CommandMethods
         scpiDevice.SetEngineSourceOffset(values);
     }
 
-    internal static void SetEngine50Ohms(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(LdaCommandDefinition.Calibration50Ohm),
+    internal static void SetEngine50Ohms(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(IBode100CommandDefinition.Calibration50Ohm),
         ParameterChecker.TryCheckForBoolean);
 
-    internal static void SetEngineShort(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(LdaCommandDefinition.CalibrationShort), ParameterChecker.TryCheckForBoolean);
+    internal static void SetEngineShort(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(IBode100CommandDefinition.CalibrationShort), ParameterChecker.TryCheckForBoolean);
 
-    internal static void SetEngineOpen(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(LdaCommandDefinition.CalibrationOpen), ParameterChecker.TryCheckForBoolean);
+    internal static void SetEngineOpen(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(IBode100CommandDefinition.CalibrationOpen), ParameterChecker.TryCheckForBoolean);
 
-    internal static void SetEngineDirectCurrent(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(LdaCommandDefinition.CalibrationDC), ParameterChecker.TryCheckForBoolean);
+    internal static void SetEngineDirectCurrent(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(IBode100CommandDefinition.CalibrationDC), ParameterChecker.TryCheckForBoolean);
 
     internal static void SetEngineSourceAttenuation(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
@@ -895,7 +896,7 @@ public static class CommandMethods
             try
             {
                 var deviceAttenuationSettingValue = ParameterChecker.ConvertToDeviceSourceAttenuation(valuesInDb[0], valuesInDb[1]);
-                scpiDevice.ApplySingleBoardCommandDefinition(nameof(LdaCommandDefinition.SourceAttenuator), deviceAttenuationSettingValue);
+                scpiDevice.ApplySingleBoardCommandDefinition(nameof(IBode100CommandDefinition.SourceAttenuator), deviceAttenuationSettingValue);
             }
             catch (NotSupportedException ex)
             {
@@ -912,7 +913,7 @@ public static class CommandMethods
             try
             {
                 var deviceAttenuationSettingValue = ParameterChecker.ConvertToDeviceSourceAttenuation(valueInDb);
-                scpiDevice.ApplySingleBoardCommandDefinition(nameof(LdaCommandDefinition.SourceAttenuator), deviceAttenuationSettingValue);
+                scpiDevice.ApplySingleBoardCommandDefinition(nameof(IBode100CommandDefinition.SourceAttenuator), deviceAttenuationSettingValue);
             }
             catch (NotSupportedException ex)
             {
@@ -921,13 +922,13 @@ public static class CommandMethods
         }
     }
 
-    internal static void SetEngineDacSignalLevel(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<ushort>(arguments, scpiDevice, nameof(LdaCommandDefinition.SourceDdsDacSignalLevel), ParameterChecker.TryCheckForUnsignedShortNumber);
+    internal static void SetEngineDacSignalLevel(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<ushort>(arguments, scpiDevice, nameof(IBode100CommandDefinition.SourceDdsDacSignalLevel), ParameterChecker.TryCheckForUnsignedShortNumber);
 
-    internal static void SetEngineSourceDdsFrequency(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<ulong>(arguments, scpiDevice, nameof(LdaCommandDefinition.SourceDdsFrequency), ParameterChecker.TryCheckForUnsignedLongNumber);
+    internal static void SetEngineSourceDdsFrequency(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<ulong>(arguments, scpiDevice, nameof(IBode100CommandDefinition.SourceDdsFrequency), ParameterChecker.TryCheckForUnsignedLongNumber);
 
-    internal static void SetEngineSourceDdsMultiplier(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(LdaCommandDefinition.SourceDdsMultiplier), ParameterChecker.TryCheckForBoolean);
+    internal static void SetEngineSourceDdsMultiplier(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<bool>(arguments, scpiDevice, nameof(IBode100CommandDefinition.SourceDdsMultiplier), ParameterChecker.TryCheckForBoolean);
 
-    internal static void SetEngineSourceDeviceFrequency(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<double>(arguments, scpiDevice, nameof(LdaCommandDefinition.SourceDeviceFrequency), false, MeasurementUnits.Hertz, ParameterChecker.TryCheckForValueWithUnits);
+    internal static void SetEngineSourceDeviceFrequency(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<double>(arguments, scpiDevice, nameof(IBode100CommandDefinition.SourceDeviceFrequency), false, MeasurementUnits.Hertz, ParameterChecker.TryCheckForValueWithUnits);
     #endregion
 
     #region Engine switch nodes
@@ -968,15 +969,15 @@ public static class CommandMethods
 
     internal static void SetEngineMeasureRFSignals(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineSwitches(arguments, scpiDevice);
 
-    internal static void SetEngineCommandIndex(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<ushort>(arguments, scpiDevice, nameof(LdaCommandDefinition.CommandIndex), ParameterChecker.TryCheckForUnsignedShortNumber);
+    internal static void SetEngineCommandIndex(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<ushort>(arguments, scpiDevice, nameof(IBode100CommandDefinition.CommandIndex), ParameterChecker.TryCheckForUnsignedShortNumber);
 
     internal static void SetEngineCommonIn(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineSwitches(arguments, scpiDevice);
 
     internal static void SetEngineDdsPowerOn(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineSwitches(arguments, scpiDevice);
 
-    internal static void SetEngineCommandTime(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<uint>(arguments, scpiDevice, nameof(LdaCommandDefinition.CommandTime), ParameterChecker.TryCheckForUnsignedInteger);
+    internal static void SetEngineCommandTime(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<uint>(arguments, scpiDevice, nameof(IBode100CommandDefinition.CommandTime), ParameterChecker.TryCheckForUnsignedInteger);
 
-    internal static void SetEngineIntermediateFrequency(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<double>(arguments, scpiDevice, nameof(LdaCommandDefinition.IntermediateFrequency), false, MeasurementUnits.Hertz, ParameterChecker.TryCheckForValueWithUnits);
+    internal static void SetEngineIntermediateFrequency(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice) => SetEngineCommandDefinition<double>(arguments, scpiDevice, nameof(IBode100CommandDefinition.IntermediateFrequency), false, MeasurementUnits.Hertz, ParameterChecker.TryCheckForValueWithUnits);
 
     internal static void SetEngineResetToDefault(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
@@ -1210,7 +1211,7 @@ public static class CommandMethods
         if (arguments == null || arguments.Length != 0) return arguments;
         // With no argument given, the command time currently stored on the single board is reused.
         // A bare send command then repeats the last configured time.
-        var commandTime = scpiDevice.ReadSingleBoardCommandDefinition<uint>(nameof(LdaCommandDefinition.CommandTime));
+        var commandTime = scpiDevice.ReadSingleBoardCommandDefinition<uint>(nameof(IBode100CommandDefinition.CommandTime));
         arguments = new[] {commandTime.ToString()};
 
         return arguments;

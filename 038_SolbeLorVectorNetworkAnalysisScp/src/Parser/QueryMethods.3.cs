@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using SolbeLor.BaseMidLayer;
 using SolbeLor.BaseMidLayer.Enumerations;
+using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.Tools.Common;
 using SolbeLor.VectorNetworkAnalysis.Communication.Client;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
@@ -49,7 +50,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
                 return new byte[0];
             }
 
-            var frequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ISingleBoardCommandDefinition.SourceDeviceFrequency));
+            var frequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ICommandDefinition.SourceDeviceFrequency));
             return FormatAscii(frequency);
         }
 
@@ -162,14 +163,14 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
         /// </summary>
         internal static byte[] GetEngineCommandIndex(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
         {
-            var value = scpiDevice.ReadSingleBoardCommandDefinition<ushort>(nameof(ISingleBoardCommandDefinition.CommandIndex));
+            var value = scpiDevice.ReadSingleBoardCommandDefinition<ushort>(nameof(ICommandDefinition.CommandIndex));
             // The ushort is widened to int so the int formatter is chosen.
             return FormatAscii((int)value);
         }
 
         internal static byte[] GetEngineCommandTime(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
         {
-            var value = scpiDevice.ReadSingleBoardCommandDefinition<uint>(nameof(ISingleBoardCommandDefinition.CommandTime));
+            var value = scpiDevice.ReadSingleBoardCommandDefinition<uint>(nameof(ICommandDefinition.CommandTime));
             // The uint is widened to ulong so the integer formatter is chosen instead of the
             // double one.
             return FormatAscii((ulong)value);
@@ -183,7 +184,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
                 return new byte[0];
             }
 
-            var intermediateFrequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ISingleBoardCommandDefinition.IntermediateFrequency));
+            var intermediateFrequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ICommandDefinition.IntermediateFrequency));
             return FormatAscii(intermediateFrequency);
         }
 

@@ -1,9 +1,5 @@
 using MathNet.Numerics;
-using SolbeLor.BaseCalibrator.Numerics.Units;
 using SolbeLor.BaseMidLayer.Enumerations;
-using SolbeLor.BaseMidLayer.ExtendedCalibratorMidLayer;
-using SolbeLor.BaseMidLayer.ExtendedCalibratorMidLayer.ValueContainers;
-using SolbeLor.Bode500.MidLayer.Networks;
 using SolbeLor.Tools.Common;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;

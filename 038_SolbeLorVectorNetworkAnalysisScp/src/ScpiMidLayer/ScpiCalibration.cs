@@ -193,7 +193,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
         private async Task<bool> SaveFile(string path) {         
             
             if (!String.IsNullOrEmpty(path)) {
-                Log.Write(() => $"{nameof(SaveCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", level: LogLevel.Info);
+                Log.Write(() => $"{nameof(SaveCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", LogLevel.Info);
             }
 
             if (!this.IsFullRangeCalibrationAvailable && !this.IsUserRangeCalibrationAvailable) {
@@ -218,7 +218,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
         private async Task<bool> LoadFile(string path, CalibrationMode? calibrationModeToLoad = null) {
             if (!String.IsNullOrEmpty(path))
             {
-                Log.Write(() => $"{nameof(LoadCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", level: LogLevel.Info);
+                Log.Write(() => $"{nameof(LoadCalibration)}: {nameof(path)} = {path} / workingDirectory = {Directory.GetCurrentDirectory()}", LogLevel.Info);
             }
 
             var returnValue = false;

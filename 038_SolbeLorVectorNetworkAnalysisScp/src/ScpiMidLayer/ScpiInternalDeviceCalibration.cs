@@ -30,7 +30,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
 
             try {
                 internalCalibration.Reset();
-                internalCalibration.RunCalibration(taskHandler, (progress) => Log.Write(() => $"{nameof(Execute)}: {progress}%", level: LogLevel.Info));
+                internalCalibration.RunCalibration(taskHandler, (progress) => Log.Write(() => $"{nameof(Execute)}: {progress}%", LogLevel.Info));
 
                 return ExecutionState.Ok;
             }

@@ -807,7 +807,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             }
             catch (Exception e)
             {
-                Log.Write(() => SolbeLor.BaseCommon.ResourceLibrary.Exceptions.UnhandledException, level: LogLevel.Error, exception: e);
+                Log.Write(() => SolbeLor.BaseCommon.ResourceLibrary.Exceptions.UnhandledException, LogLevel.Error, e);
                 return false;
             }
         }

@@ -97,17 +97,19 @@ public sealed class RawSocketServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public void SweepGivesOneFormattedValuePerPoint()
+    public void SingleSweepGivesTwoFormattedValuesPerPoint()
     {
         using var client = new Client(server.Port);
         Assert.Equal("1", client.Query("SYST:LOCK:REQ?"));
 
+        // A single trigger is the sweep that *OPC? waits for.
         client.Write("CALC:PAR:DEF S21;:SENS:FREQ:STAR 1E3;STOP 1E6;:SENS:SWE:POIN 11");
-        client.Write("INIT");
+        client.Write("TRIG:SOUR BUS;:INIT");
+        client.Write("TRIG:SING");
         Assert.Equal("1", client.Query("*OPC?"));
 
         var values = client.Query("CALC:DATA:FDAT?").Split(',');
-        Assert.Equal(11, values.Length);
+        Assert.Equal(2 * 11, values.Length);
         Assert.All(values, value => double.Parse(value, CultureInfo.InvariantCulture));
         Assert.Equal("0,\"No error\"", client.Query("SYST:ERR?"));
     }
@@ -116,6 +118,8 @@ public sealed class RawSocketServerTests : IAsyncLifetime
     public void CommandErrorShowsInTheEventStatusRegister()
     {
         using var client = new Client(server.Port);
+        // Errors reach the queue when their event is enabled.
+        client.Write("*ESE 255");
         client.Query("*ESR?");
 
         client.Write("SENS:FREQ:STRT 1E3");
@@ -137,8 +141,9 @@ public sealed class RawSocketServerTests : IAsyncLifetime
         var otherRunning = otherServer.RunAsync(otherCancellation.Token);
         using (var otherClient = new Client(otherServer.Port))
         {
+            otherClient.Write("*ESE 255");
             otherClient.Write("SENS:FREQ:STAR 2E3");
-            Assert.StartsWith("-", otherClient.Query("SYST:ERR?"));
+            Assert.StartsWith("514,", otherClient.Query("SYST:ERR?"));
         }
 
         otherCancellation.Cancel();

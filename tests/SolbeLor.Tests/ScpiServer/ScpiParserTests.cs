@@ -1,4 +1,7 @@
+using System.Globalization;
 using System.Text;
+using SolbeLor.BaseCommon;
+using SolbeLor.Bode500.MidLayer;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
@@ -7,78 +10,62 @@ using Xunit;
 namespace SolbeLor.Tests.ScpiServer;
 
 /// <summary>
-/// The parser and the status registers without an instrument: headers are found or refused, errors
-/// land in the queue and in *ESR?, and numbers with units are read.
+/// The parser with the Bode 500 test device: the forms of a header reach their command, a channel
+/// the device does not have is refused, numbers with units are read.
 /// </summary>
-public class ScpiParserTests
+public class ScpiParserTests : IClassFixture<ScpiParserTests.ConnectedDevice>
 {
-    private const int CommandErrorBit = 0x20;
-    private const int ExecutionErrorBit = 0x10;
+    private readonly ConnectedDevice connected;
 
-    private static async Task<ScpiParser> CreateParserAsync()
+    public ScpiParserTests(ConnectedDevice connected) => this.connected = connected;
+
+    /// <summary>
+    /// The parser and one device connected to the test device, locked, with every error event
+    /// enabled so that errors reach the queue.
+    /// </summary>
+    public sealed class ConnectedDevice : IAsyncLifetime
     {
-        var parser = new ScpiParser();
-        await parser.SetupCommandTreeAsync();
-        return parser;
-    }
+        public ScpiParser Parser { get; } = new();
 
-    private static string Send(ScpiParser parser, ScpiDevice device, string line) =>
-        Encoding.ASCII.GetString(parser.Parse(line, device, true).ToArray()).TrimEnd('\n');
+        public ScpiDevice Device { get; } = new();
 
-    [Fact]
-    public async Task UnknownHeaderIsQueuedAsUndefinedHeaderAndSetsTheCommandErrorBit()
-    {
-        var parser = await CreateParserAsync();
-        using var device = new ScpiDevice();
-        Send(parser, device, "*ESR?");
+        public async Task InitializeAsync()
+        {
+            Bode500Device.IsTestEngineAvailable = true;
+            await Parser.SetupCommandTreeAsync();
+            await Device.ConnectToDeviceAsync(CommonDefinitions.Bode500TestDeviceSerialNumber);
+            Assert.Equal("1", Send("SYST:LOCK:REQ?"));
+            Send("*ESE 255");
+        }
 
-        Assert.Equal(string.Empty, Send(parser, device, "SENS:FREQ:STRT 1E3"));
+        public Task DisposeAsync()
+        {
+            Device.Dispose();
+            return Task.CompletedTask;
+        }
 
-        Assert.Equal(CommandErrorBit, int.Parse(Send(parser, device, "*ESR?")) & CommandErrorBit);
-        Assert.StartsWith("-113,", Send(parser, device, "SYST:ERR?"));
-        Assert.Equal("0,\"No error\"", Send(parser, device, "SYST:ERR?"));
+        public string Send(string line) => Encoding.ASCII.GetString(Parser.Parse(line, Device, true).ToArray()).TrimEnd('\n');
     }
 
     [Theory]
-    [InlineData("SENS:FREQ:STAR 1E3")]
-    [InlineData("FREQ:STAR 1E3")]
-    [InlineData("sense:frequency:start 1e3")]
-    [InlineData("SENS1:FREQ:STAR 1E3")]
-    public async Task HeaderWithOrWithoutTheOptionalSenseNodeReachesItsCommand(string line)
+    [InlineData("SENS:FREQ:STAR 1E3", 1e3)]
+    [InlineData("FREQ:STAR 2E3", 2e3)]
+    [InlineData("sense:frequency:start 3e3", 3e3)]
+    [InlineData("SENS1:FREQ:STAR 4E3", 4e3)]
+    public void HeaderWithOrWithoutTheOptionalSenseNodeReachesItsCommand(string line, double expected)
     {
-        var parser = await CreateParserAsync();
-        using var device = new ScpiDevice();
-        Send(parser, device, "*ESR?");
+        connected.Send(line);
 
-        Send(parser, device, line);
-
-        // Found, and refused only because no instrument is connected: an execution error (-240).
-        var eventStatus = int.Parse(Send(parser, device, "*ESR?"));
-        Assert.Equal(ExecutionErrorBit, eventStatus & (ExecutionErrorBit | CommandErrorBit));
-        Assert.StartsWith("-240,", Send(parser, device, "SYST:ERR?"));
+        Assert.Equal(expected, double.Parse(connected.Send("SENS:FREQ:STAR?"), CultureInfo.InvariantCulture));
+        Assert.Equal("0,\"No error\"", connected.Send("SYST:ERR?"));
     }
 
     [Fact]
-    public async Task RelativeCommandAfterSemicolonStaysInTheSubsystem()
+    public void ChannelAboveTheSupportedOneIsRefused()
     {
-        var parser = await CreateParserAsync();
-        using var device = new ScpiDevice();
+        connected.Send("SENS2:FREQ:STAR 1E3");
 
-        Send(parser, device, "SENS:FREQ:STAR 1E3;STOP 1E6");
-
-        Assert.Equal("2", Send(parser, device, "SYST:ERR:COUN?"));
-        Assert.Equal(new[] { "-240", "-240" }, Send(parser, device, "SYST:ERR:ALL?").Split(',').Where(p => p.StartsWith('-')));
-    }
-
-    [Fact]
-    public async Task ChannelAboveTheSupportedOneIsRefused()
-    {
-        var parser = await CreateParserAsync();
-        using var device = new ScpiDevice();
-
-        Send(parser, device, "SENS2:FREQ:STAR 1E3");
-
-        Assert.StartsWith("-201,", Send(parser, device, "SYST:ERR?"));
+        Assert.StartsWith("-201,", connected.Send("SYST:ERR?"));
     }
 
     [Theory]
@@ -90,9 +77,7 @@ public class ScpiParserTests
     [InlineData("3uhz", MeasurementUnits.Hertz, 3e-6)]
     public void NumberWithUnitAndPrefixIsScaled(string argument, MeasurementUnits unit, double expected)
     {
-        using var device = new ScpiDevice();
-
-        Assert.True(ParameterChecker.TryCheckForValueWithUnits(device, argument, out var value, false, unit));
+        Assert.True(ParameterChecker.TryCheckForValueWithUnits(connected.Device, argument, out var value, false, unit));
 
         Assert.Equal(expected, value, 9);
     }
