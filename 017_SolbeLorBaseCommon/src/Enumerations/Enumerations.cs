@@ -15,10 +15,12 @@ public enum DeviceStatus
     Booted      = 0x0010,
     Ready       = 0x0100,
     InUse       = 0x1000,
+    SoftwareUpdate       = 0x10000,
+    SystemConfiguration  = 0x100000,
     /// <summary>
     /// The device's host did not answer.
     /// </summary>
-    OfflineOrUnavailable = 0x10000,
+    OfflineOrUnavailable = 0x1000000,
     // Other names of the same states, as the devices of the measurement layer set them.
     LockedForLocal = InUse,
     Free = Ready,

@@ -17,13 +17,14 @@ public static class SecondProcess
 
     /// <summary>
     /// Runs before any test: the system-wide events and locks of the tests, and of the processes
-    /// they start (which inherit the variable), live in a temp directory instead of /run.
+    /// they start (which inherit the variable), live in a temp directory of this test run instead of
+    /// /run, so that test runs side by side do not receive each other's events.
     /// </summary>
     [ModuleInitializer]
     internal static void UseTestRunDirectory()
     {
         if (Environment.GetEnvironmentVariable("SOLBELOR_RUN_DIRECTORY") == null)
-            Environment.SetEnvironmentVariable("SOLBELOR_RUN_DIRECTORY", Path.Combine(Path.GetTempPath(), "solbelor-tests"));
+            Environment.SetEnvironmentVariable("SOLBELOR_RUN_DIRECTORY", Directory.CreateTempSubdirectory("solbelor-tests-").FullName);
     }
 
     public static int Main(string[] args)
@@ -45,7 +46,13 @@ public static class SecondProcess
     /// <summary>
     /// Runs this assembly in a new process with the given arguments.
     /// </summary>
-    public static Process Start(params string[] args)
+    public static Process Start(params string[] args) => StartAssembly(typeof(SecondProcess).Assembly.Location, args);
+
+    /// <summary>
+    /// Runs an assembly with a Main (this one, or a program the tests reference, such as
+    /// "logBackup.dll" of this output folder) in a new process with the given arguments.
+    /// </summary>
+    public static Process StartAssembly(string path, params string[] args)
     {
         var startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
@@ -53,7 +60,7 @@ public static class SecondProcess
             RedirectStandardOutput = true,
         };
         startInfo.ArgumentList.Add("exec");
-        startInfo.ArgumentList.Add(typeof(SecondProcess).Assembly.Location);
+        startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, path));
         foreach (var arg in args)
             startInfo.ArgumentList.Add(arg);
         return Process.Start(startInfo)!;
