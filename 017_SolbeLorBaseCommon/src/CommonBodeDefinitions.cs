@@ -519,7 +519,7 @@ namespace SolbeLor.BaseCommon
                         .CommonApplicationDataFolder,
                     CommonPathDefinitions.CommonAppDataFolder,
                     "DeviceCommunicationHost")
-                : "/usr/solbelor/hosts";
+                : BoardRoot + "/usr/solbelor/hosts";
 
         /// <summary>
         /// path to upload file system
