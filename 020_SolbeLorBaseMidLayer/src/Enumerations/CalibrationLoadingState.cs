@@ -35,5 +35,13 @@ namespace SolbeLor.BaseMidLayer.Enumerations
 
         [Display(Name = "FrequenciesMustMatchCalibrationFrequencies", ResourceType = typeof(Resources))]
         FrequenciesMustMatchCalibrationFrequencies,
+
+        [Display(Name = "NoFailure", ResourceType = typeof(Resources))]
+        None = NoFailure,
+
+        [Display(Name = "PathNotFound", ResourceType = typeof(Resources))]
+        FileNotFound = PathNotFound,
+        [Display(Name = "PathNotFound", ResourceType = typeof(Resources))]
+        AccessViolation = PathNotFound,
     }
 }

@@ -33,6 +33,21 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] TwoLO = RadioFrequencyMode,
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] IQ = RadioFrequencyMode,
         [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] SingleFrequencyConversion = RadioFrequencyMode,
-        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] DualAccuracy = RadioFrequencyMode
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] DualAccuracy = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] AF = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Audio = AudioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] AudioFrequency = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RF = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Radio = RadioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] RadioFrequency = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] UseSMax = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] UseMMax = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Bode500MultiHarmonicAlgorithm = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] PllBasedCorrelationAlgorithm = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] SlowSweep = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] FastSweep = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] Normal = AudioFrequencyMode,
+        [Display(Name = "RadioFrequencyMode", ResourceType = typeof(Resources))] Extended = RadioFrequencyMode,
+        [Display(Name = "AudioFrequencyMode", ResourceType = typeof(Resources))] ClassicI0 = AudioFrequencyMode
     }
 }

@@ -29,6 +29,18 @@ namespace SolbeLor.BaseMidLayer.Enumerations {
         [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
         Channel1 = StaysOn,
         [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
-        Default = AutoOff
+        Default = AutoOff,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        Constant = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        GeneratorContinous = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        Switchable = AutoOff,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        GeneratorSingleSweepStops = AutoOff,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceStaysOn), ResourceType = typeof(ResourceLibrary.Common))]
+        ContinuousWaveMode = StaysOn,
+        [Display(Name = nameof(ResourceLibrary.Common.SourceAutoOff), ResourceType = typeof(ResourceLibrary.Common))]
+        SquarewaveMode = AutoOff
     }
 }

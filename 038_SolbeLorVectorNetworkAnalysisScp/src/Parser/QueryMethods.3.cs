@@ -3,15 +3,9 @@ using System.Linq;
 using System.Text;
 using SolbeLor.BaseMidLayer;
 using SolbeLor.BaseMidLayer.Enumerations;
-using SolbeLor.Base100.Helpers;
+using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.Tools.Common;
-using SolbeLor.VectorNetworkAnalysis.Calibration;
-using SolbeLor.VectorNetworkAnalysis.Calibration.Calibrators;
 using SolbeLor.VectorNetworkAnalysis.Communication.Client;
-using SolbeLor.VectorNetworkAnalysis.Communication.Disk;
-using SolbeLor.VectorNetworkAnalysis.Communication.TraceDataStorage;
-using SolbeLor.VectorNetworkAnalysis.Events;
-using SolbeLor.VectorNetworkAnalysis.Parsers.DataTransformations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Enumerations;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Interfaces;
@@ -19,7 +13,6 @@ using SolbeLor.VectorNetworkAnalysis.ScpiServer.Properties;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiErrors;
 
 using System.Runtime.CompilerServices;
-using Version = SolbeLor.BaseCommon.Version;
 using System;
 using System.Globalization;
 using System.Numerics;
@@ -57,7 +50,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
                 return new byte[0];
             }
 
-            var frequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ISingleBoardCommandDefinition.SourceDeviceFrequency));
+            var frequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ICommandDefinition.SourceDeviceFrequency));
             return FormatAscii(frequency);
         }
 
@@ -170,14 +163,14 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
         /// </summary>
         internal static byte[] GetEngineCommandIndex(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
         {
-            var value = scpiDevice.ReadSingleBoardCommandDefinition<ushort>(nameof(ISingleBoardCommandDefinition.CommandIndex));
+            var value = scpiDevice.ReadSingleBoardCommandDefinition<ushort>(nameof(ICommandDefinition.CommandIndex));
             // The ushort is widened to int so the int formatter is chosen.
             return FormatAscii((int)value);
         }
 
         internal static byte[] GetEngineCommandTime(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
         {
-            var value = scpiDevice.ReadSingleBoardCommandDefinition<uint>(nameof(ISingleBoardCommandDefinition.CommandTime));
+            var value = scpiDevice.ReadSingleBoardCommandDefinition<uint>(nameof(ICommandDefinition.CommandTime));
             // The uint is widened to ulong so the integer formatter is chosen instead of the
             // double one.
             return FormatAscii((ulong)value);
@@ -191,7 +184,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
                 return new byte[0];
             }
 
-            var intermediateFrequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ISingleBoardCommandDefinition.IntermediateFrequency));
+            var intermediateFrequency = scpiDevice.ReadSingleBoardCommandDefinition<double>(nameof(ICommandDefinition.IntermediateFrequency));
             return FormatAscii(intermediateFrequency);
         }
 
@@ -518,7 +511,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             return Encoding.ASCII.GetBytes(returnValue.ToString());
         }
 
-        private static byte[] FormatAscii(int[] valuesToTransmit)
+        private static byte[] FormatAscii(params int[] valuesToTransmit)
         {
             var returnValue = new StringBuilder();
             foreach (var value in valuesToTransmit)
