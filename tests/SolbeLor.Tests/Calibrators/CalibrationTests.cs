@@ -41,8 +41,18 @@ public sealed class CalibrationTests : IAsyncLifetime
         Bode500Device.IsTestEngineAvailable = true;
         await parser.SetupCommandTreeAsync();
         await device.ConnectToDeviceAsync(CommonDefinitions.Bode500TestDeviceSerialNumber);
+        // The previous test's device releases the instrument asynchronously.
         foreach (var line in new[] { "SYST:LOCK:REQ?", "CAL:ACT:REQ?" })
-            Assert.Equal("1", Send(line));
+        {
+            var answer = Send(line);
+            for (var i = 0; i < 50 && answer != "1"; i++)
+            {
+                await Task.Delay(100);
+                answer = Send(line);
+            }
+
+            Assert.Equal("1", answer);
+        }
         Send("*ESE 255");
         Send("CALC:PAR:DEF CAL");
         Assert.Equal("1", Send("*OPC?"));
