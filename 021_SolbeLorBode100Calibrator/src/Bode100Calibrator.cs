@@ -39,6 +39,7 @@ internal sealed class Bode100Calibrator
             ? new Bode100R1SingleBoardTest(Engine, this)
             : new Bode100R2SingleBoardTest(Engine, this);
 
+        // The offsets and DC levels are taken from the raw samples, which the tasks keep meanwhile.
         MeasurementTask.ClearSamplesData = false;
 
         Suite = new VnaMeasurementSuite<Bode100DeviceConfiguration>(MeasurementTaskHandler, MeasurementMode.GainPhase) { CheckIsInitialized = false };
@@ -326,6 +327,12 @@ internal sealed class Bode100Calibrator
     }
 
     #endregion
+
+    protected override void Dispose(bool disposing)
+    {
+        MeasurementTask.ClearSamplesData = true;
+        base.Dispose(disposing);
+    }
 
     #region ICalibrator Explicit
 

@@ -68,8 +68,6 @@ internal sealed class Bode500Calibrator
 
         SingleBoardTest = new Bode500SingleBoardTest(MeasurementTaskHandler.Engine, this, () => (Bode500DeviceCalibration)MeasurementTaskHandler.DeviceCalibration);
 
-        MeasurementTask.ClearSamplesData = false;
-
         Suite = new VnaMeasurementSuite<Bode500DeviceConfiguration>(MeasurementTaskHandler, MeasurementMode.GainPhase) { CheckIsInitialized = false };
 
         // The frequency lists are the keys of the XML tables, so every value of the tables has its

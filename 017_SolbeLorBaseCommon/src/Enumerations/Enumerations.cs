@@ -63,10 +63,10 @@ public enum DeviceConnectionType
     Lan                  = EthernetViaUsb,
     Emulator             = Virtual,
     NotSupported         = Unknown,
-    // Other names, as the SCPI server ranks the devices it may take: the board's own device and a
-    // device reached over the network.
+    // Other names, as the SCPI server ranks the devices it may take after a USB device: the board's
+    // own device, then a simulated one.
     OpenSslPipeline      = Internal,
-    CreonPipeline        = Ethernet,
+    CreonPipeline        = Virtual,
     /// <summary>
     /// Ethernet belongs to RealDeviceConnection but not to LocalConnection; Virtual belongs to
     /// neither. Test membership with a bitwise AND against the composite.
