@@ -1479,9 +1479,9 @@ public static class CommandMethods
 
     internal static void CalibrateOutputAttenuators(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
-        // One argument is required per member of the attenuator enum. Adding a member to the enum
-        // changes how many values this command needs.
-        if (ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, Enum.GetNames(typeof(Bode500SourceAttenuator)).Length)
+        // One argument is required per attenuator value of the enum (its other names add none).
+        // Adding a value to the enum changes how many values this command needs.
+        if (ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, Enum.GetValues<Bode500SourceAttenuator>().Distinct().Count())
             && AccessChecker.CanAccessCalibrator(scpiDevice)
             && ParameterChecker.TryCheckForValuesWithUnits(scpiDevice, arguments, out var attenuatorValues, false, MeasurementUnits.dB, null, 0)
             && AccessChecker.TryCheckIsBode500Device(scpiDevice, true, nameof(CalibrateOutputAttenuators)))
@@ -1492,7 +1492,7 @@ public static class CommandMethods
             // Attenuators are sorted by enum value, and the i-th argument goes to the i-th
             // attenuator. Argument order therefore follows the numeric order of the enum members,
             // not their declaration order.
-            var availableOutputAttenuators = ((Bode500SourceAttenuator[])Enum.GetValues(typeof(Bode500SourceAttenuator))).OrderBy(x => x).ToList();
+            var availableOutputAttenuators = Enum.GetValues<Bode500SourceAttenuator>().Distinct().OrderBy(x => x).ToList();
             for (var i = 0; i < availableOutputAttenuators.Count; i++)
             {
                 scpiDevice.OutputPowerCalibration.Results.OutputAttenuator.Add(availableOutputAttenuators[i], attenuatorValues[i]);
