@@ -548,6 +548,13 @@ internal sealed class Bode500Calibrator
     private static Bode500SourceAttenuator ToSourceAttenuator(double attenuator1, double attenuator2) =>
         (Bode500SourceAttenuator)((ushort)Math.Round(attenuator1 / SourceAttenuatorStep) | ((ushort)Math.Round(attenuator2 / SourceAttenuatorStep) << 6));
 
+    /// <summary>
+    /// Stands for the 0 Hz key of a table: the lowest frequency of the calibrator's list is the table's
+    /// first key when synchronizing, and the Bode 500 tables go down to 10 Hz; 5 Hz is the lowest
+    /// frequency the calibrator measures (the AC high-pass).
+    /// </summary>
+    protected override double ZeroFrequencyCorrection => 5.0;
+
     /// <summary> The frequencies once each, a first one of 0 Hz replaced by the lowest measurable one </summary>
     private List<double> Measurable(IEnumerable<double> frequencies)
     {
