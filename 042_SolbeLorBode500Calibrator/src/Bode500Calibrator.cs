@@ -357,6 +357,9 @@ internal sealed class Bode500Calibrator
         var rf = new Dictionary<double, Complex>();
         RunStep(nameof(PerformImpedanceExternalCalculation), () =>
         {
+            // Nothing to solve until open, short and load are all measured (the SCPI step calculates after each standard).
+            if (new[] { ExternalElementsImpedanceCalibrationOpen, ExternalElementsImpedanceCalibrationShort, ExternalElementsImpedanceCalibrationLoad }.Any(measured => measured.Count == 0))
+                return;
             var standard = ImpedanceReferenceStandard ?? ReferenceStandardFactory.CreateStandard(1);
             foreach (var frequency in MemoryMapping.ImpedanceCalibrationFrequencies)
             {
