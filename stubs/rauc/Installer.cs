@@ -12,6 +12,8 @@ public interface IInstaller : IDBusObject
 
     Task<(string, IDictionary<string, object>)[]> GetSlotStatusAsync();
 
+    Task<(string, string)> MarkAsync(string state, string slotIdentifier);
+
     Task<IDisposable> WatchCompletedAsync(Action<int> handler, Action<Exception>? onError = null);
 
     Task<object> GetAsync(string prop);
@@ -80,6 +82,28 @@ public class Installer(Dictionary<string, Dictionary<string, string>> system) : 
                 values[pair.Key] = pair.Value;
             return (slot.Name, values);
         }).ToArray());
+    }
+
+    /// <summary>
+    /// Marks a slot ("booted", "other" or its name) good, bad or active; the mark is kept in the status file.
+    /// </summary>
+    public Task<(string, string)> MarkAsync(string state, string slotIdentifier)
+    {
+        if (state is not ("good" or "bad" or "active"))
+            throw new DBusException("org.freedesktop.DBus.Error.Failed", $"Unknown state '{state}'");
+        var slot = Slots.Select(s => s.Name).FirstOrDefault(name => slotIdentifier switch
+        {
+            "booted" => name.EndsWith(".0"),
+            "other" => !name.EndsWith(".0"),
+            _ => name == slotIdentifier,
+        }) ?? throw new DBusException("org.freedesktop.DBus.Error.Failed", $"No slot '{slotIdentifier}'");
+        var status = File.Exists(StatusFile) ? KeyFile.Read(StatusFile) : [];
+        if (!status.TryGetValue("slot." + slot, out var keys))
+            status["slot." + slot] = keys = [];
+        keys["mark"] = state;
+        KeyFile.Write(StatusFile, status);
+        Console.WriteLine($"rauc: Mark {slot} {state}");
+        return Task.FromResult((slot, $"marked slot {slot} as {state}"));
     }
 
     public Task<IDisposable> WatchCompletedAsync(Action<int> handler, Action<Exception>? onError = null) =>

@@ -1,5 +1,5 @@
 // Stand-in for the RAUC update service (de.pengutronix.rauc on the system bus), which this machine does
-// not run: the Installer object at "/" with only what RaucDBus calls (InstallBundle, GetSlotStatus, the
+// not run: the Installer object at "/" with only what RaucDBus calls (InstallBundle, GetSlotStatus, Mark, the
 // properties with Progress, the Completed signal). Its slots are files named by a RAUC system.conf, a
 // bundle is a squashfs image with manifest.raucm and the slot images (as RAUC's, the signature is not
 // checked), read with unsquashfs; what was installed is kept in the status file that system.conf names.

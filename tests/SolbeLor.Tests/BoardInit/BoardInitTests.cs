@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Xml.Linq;
 using SolbeLor.BaseCommon;
+using SolbeLor.BaseCommon.Enumerations;
 using SolbeLor.Embedded.BoardInit;
 using SolbeLor.Tests.EmbeddedHelper;
 using Xunit;
@@ -52,5 +54,46 @@ public class BoardInitTests
         }
 
         Assert.Contains("Read serial number: 654321", output.ToString());
+    }
+
+    /// <summary>
+    /// Boot initialisation (-i) on a board whose TPM holds no serial: it runs in the board stand-in, which
+    /// holds the SOM EEPROM on its I2C stand-in and whose network the program may change.
+    /// </summary>
+    [BoardUsersFact]
+    public async Task BootWithoutTpmSerialServesTheProductionEndpoints()
+    {
+        // The board image's network folder and software version, which the boot copies into the variables.
+        Directory.CreateDirectory(Path.Combine(BoardFolders.Root, "etc/network"));
+        File.WriteAllText(Path.Combine(BoardFolders.Root, "etc/swversion"), "1.0.0");
+        var start = new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, "-i"])
+        {
+            Environment = { ["TPM_STANDIN_DIR"] = Directory.CreateTempSubdirectory("tpm-empty-").FullName },
+        };
+        using var boardInit = Process.Start(start)!;
+        using var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080") };
+        try
+        {
+            string date = string.Empty;
+            for (var tries = 0; tries < 120 && date.Length == 0; tries++)
+            {
+                try
+                {
+                    date = await client.GetStringAsync("/getdate");
+                }
+                catch (HttpRequestException)
+                {
+                    await Task.Delay(500);
+                }
+            }
+
+            Assert.InRange(DateTime.Parse(date.Trim('"')), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+            var serial = SolbeLor.Embedded.Helper.FileAccess.ReadSerial();
+            Assert.Equal(((int)DeviceStatus.Ready).ToString(), await client.GetStringAsync($"/device/{serial}/status"));
+        }
+        finally
+        {
+            boardInit.Kill(true);
+        }
     }
 }
