@@ -71,15 +71,18 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         ReferenceOpen,
 
         /// <summary>
+        /// Measured on the device; the client processes the samples (remote processing pipeline)
+        /// </summary>
+        RemoteProcessing,
+
+        /// <summary>
         /// Other name of <see cref="Failed"/>
         /// </summary>
         GeneralTaskError = Failed,
 
-        // Other names of the same states, as the remote measurement handler and the remote
-        // processing pipeline set them.
+        // Other names of the same states, as the remote measurement handler sets them.
         Initialized = New,
         Queued = InMeasurementQueue,
-        Measuring = HardwareSampling,
-        RemoteProcessing = PostProcessed
+        Measuring = HardwareSampling
     }
 }

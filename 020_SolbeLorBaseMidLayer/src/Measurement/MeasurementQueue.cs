@@ -103,6 +103,7 @@ internal class MeasurementQueue
             case MeasurementTaskState.PreProcessed:
             case MeasurementTaskState.Corrected:
             case MeasurementTaskState.PostProcessed:
+            case MeasurementTaskState.RemoteProcessing:
             case MeasurementTaskState.Done:
                var tasksRemoved = 0;
                // A task split into several chunks occupies several consecutive entries at the head

@@ -860,9 +860,10 @@ namespace SolbeLor.BaseMidLayer.Measurement
                 }
             }
 
-            // Drains every consecutive task at the head that was already Done when its own
-            // completion was skipped for being out of order.
-            if (this.TasksProcessing.TryPeek(out queueTask) && queueTask.State == MeasurementTaskState.Done)
+            // Drains every consecutive task at the head that was already Done (on a device with the
+            // remote processing pipeline: RemoteProcessing) when its own completion was skipped for
+            // being out of order.
+            if (this.TasksProcessing.TryPeek(out queueTask) && queueTask.State is MeasurementTaskState.Done or MeasurementTaskState.RemoteProcessing)
             {
                 this.CompleteTask(queueTask);
             }

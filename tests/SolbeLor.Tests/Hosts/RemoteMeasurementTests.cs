@@ -134,7 +134,7 @@ public class RemoteMeasurementTests(ManagementHostFixture host) : IClassFixture<
     /// binary signer), opens the device through OpenDevice, authenticates it, sweeps and gets what
     /// the test device gives locally; meanwhile the device is locked for a second client.
     /// </summary>
-    [Fact(Skip = "hangs here: the device host's session does not end (issue [hosts] open)")]
+    [Fact]
     public async Task RemoteSweepThroughOpenDeviceMatchesTheLocalSweep()
     {
         var local = Sweep(Bode500Device.Open(host.Device.Hardware, (h, m) => new VnaMeasurementSuite<Bode500DeviceConfiguration>(h, m))!);
