@@ -350,8 +350,9 @@ public static class BodeDiscovery
             // answers after it are not processed.
             if (answer is PTRRecord record && record.DomainName.Labels[0].Contains(Services.ServiceBase.DomainName))
             {
-                var tmpSerialNumber = record.DomainName.Labels[0];
-                // The serial number is whatever follows the domain name prefix in the first label.
+                // The serial number is whatever follows the domain name prefix, up to the service
+                // name: the serial of a test device (BODE500.TESTENGINE.1) spans several labels.
+                var tmpSerialNumber = string.Join('.', record.DomainName.Labels.TakeWhile(l => !l.StartsWith('_')));
                 serialNumber = tmpSerialNumber[Services.ServiceBase.DomainName.Length..];
             }
             else

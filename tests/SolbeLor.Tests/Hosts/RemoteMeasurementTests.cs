@@ -170,7 +170,7 @@ public class RemoteMeasurementTests(ManagementHostFixture host) : IClassFixture<
         await Assert.ThrowsAsync<HubException>(() => UploadAsync(package, key: "ca.key.pem"));
     }
 
-    private static Dictionary<double, System.Numerics.Complex> Sweep(IMeasurementTaskHandler handler)
+    internal static Dictionary<double, System.Numerics.Complex> Sweep(IMeasurementTaskHandler handler)
     {
         using (var suite = handler.CreateSuite(MeasurementMode.GainPhase))
         {
