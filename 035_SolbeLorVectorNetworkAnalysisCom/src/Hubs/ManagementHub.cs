@@ -30,6 +30,12 @@ public class ManagementHub : Hub
     /// </summary>
     public static ConcurrentDictionary<string, IVnaDevice> ConnectedDevices { get; } = new();
 
+    /// <summary>
+    /// The uploads being received and unpacked, by hash. A client asks for its package while the hub
+    /// still unpacks the stream it has completed.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, Task> Uploads = new(StringComparer.OrdinalIgnoreCase);
+
     private readonly ManagementHubConfiguration configuration;
 
     public ManagementHub(ManagementHubConfiguration configuration)
@@ -43,10 +49,12 @@ public class ManagementHub : Hub
     public string HostRuntimeIdentifier() => RuntimeInformation.RuntimeIdentifier;
 
     /// <summary>
-    /// True when the package with this hash was uploaded and unpacked before.
+    /// True when the package with this hash was uploaded and unpacked before; an upload of it that is
+    /// still running is waited for.
     /// </summary>
-    public bool IsHostPackageAvailable(string hash)
+    public async Task<bool> IsHostPackageAvailable(string hash)
     {
+        await (Uploads.GetValueOrDefault(hash) ?? Task.CompletedTask).ContinueWith(_ => { }).ConfigureAwait(false);
         var folder = GetPackageFolder(hash);
         return Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder).Any();
     }
@@ -56,7 +64,14 @@ public class ManagementHub : Hub
     /// give the hash and the signature over the hash verifies with the binary signer certificate,
     /// which must chain to the product root.
     /// </summary>
-    public async Task UploadHostPackage(string hash, string signature, ChannelReader<byte[]> package)
+    public Task UploadHostPackage(string hash, string signature, ChannelReader<byte[]> package)
+    {
+        var upload = ReceiveHostPackageAsync(hash, signature, package);
+        Uploads[hash] = upload;
+        return upload;
+    }
+
+    private async Task ReceiveHostPackageAsync(string hash, string signature, ChannelReader<byte[]> package)
     {
         using var stream = new MemoryStream();
         await foreach (var chunk in package.ReadAllAsync().ConfigureAwait(false))
