@@ -139,25 +139,6 @@ public class DeviceHost : IHostRunner
             SerialNumber = this.parameter.SerialNumber,
         };
         PosixSignalRegistration? closeSignal = null;
-        if (this.parameter.KeepAlive)
-        {
-            closeSignal = PosixSignalRegistration.Create(
-                PosixSignal.SIGTERM,
-                c =>
-                {
-                    Log.Write(() => $"SIGTERM -> exit", LogLevel.Debug);
-                    // Cancelling the default termination lets shutdown go through StopAsync and
-                    // the exit event below.
-                    c.Cancel = true;
-                    this.parameter.KeepAlive = false;
-                    // While a client is connected, only KeepAlive is cleared, so the host exits
-                    // after that client closes the device.
-                    if (string.IsNullOrWhiteSpace(configuration.MeasurementClientId))
-                    {
-                        appRunning.Set();
-                    }
-                });
-        }
 
         Process? parentProcess = null;
         if (this.parameter.ParentProcessId.HasValue)
@@ -192,6 +173,27 @@ public class DeviceHost : IHostRunner
         {
             Log.Write(() => $"{nameof(DeviceCommunicationHost)} @ {this.parameter.SerialNumber}-{this.parameter.InstanceKey} -> {nameof(measurementHost.StartAsync)}...", LogLevel.Debug);
             await measurementHost.StartAsync().ConfigureAwait(false);
+            // Registered after the host's own signal handling, so that it runs first and keeps the host up
+            // while a client is connected.
+            if (this.parameter.KeepAlive)
+            {
+                closeSignal = PosixSignalRegistration.Create(
+                    PosixSignal.SIGTERM,
+                    c =>
+                    {
+                        Log.Write(() => $"SIGTERM -> exit", LogLevel.Debug);
+                        // Cancelling the default termination lets shutdown go through StopAsync and
+                        // the exit event below.
+                        c.Cancel = true;
+                        this.parameter.KeepAlive = false;
+                        // While a client is connected, only KeepAlive is cleared, so the host exits
+                        // after that client closes the device.
+                        if (string.IsNullOrWhiteSpace(configuration.MeasurementClientId))
+                        {
+                            appRunning.Set();
+                        }
+                    });
+            }
             // Raised only after StartAsync completes; a failed start goes to the catch and skips
             // it.
             var exitEvent = new GlobalSystemEvent($"{nameof(MeasurementHub)}-{this.parameter.SerialNumber}-{this.parameter.InstanceKey}");

@@ -51,6 +51,12 @@ namespace SolbeLor.VectorNetworkAnalysis.Communication.Hosting
 
             void HandlePosixSignal(PosixSignalContext context)
             {
+                // A handler registered later (the device host's keep-alive) has taken the signal.
+                if (context.Cancel)
+                {
+                    return;
+                }
+
                 Logger.LogInformation("POSIX signal received...");
                 // Cancelling suppresses the runtime's default termination so the host can stop
                 // through Shutdown.
