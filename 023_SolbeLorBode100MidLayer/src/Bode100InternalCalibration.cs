@@ -69,7 +69,7 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
     ///     <see cref="Dictionary{TKey,TValue}" /> holding calculated vRms correction values for
     ///     each <see cref="MeasurementSuiteBase{TConfiguration,TTask}" /> and each measurement point.
     /// </summary>
-    private readonly Dictionary<Guid, Dictionary<double, Dictionary<Attenuation, Tuple<double, double>>>>
+    private readonly ConcurrentDictionary<Guid, Dictionary<double, Dictionary<Attenuation, Tuple<double, double>>>>
         interpolatedVRmsValues = new();
 
     /// <summary>
@@ -489,7 +489,7 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
     public override void RemoveSuite(Guid suiteId)
     {
         base.RemoveSuite(suiteId);
-        interpolatedVRmsValues.Remove(suiteId);
+        interpolatedVRmsValues.TryRemove(suiteId, out _);
     }
 
     /// <summary>

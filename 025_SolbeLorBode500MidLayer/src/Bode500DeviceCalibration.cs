@@ -302,7 +302,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
     protected internal readonly ushort Offset2;
     protected internal readonly ushort Offset3;
     private Dictionary<double, double> _offset3FineAdjustment;
-    private readonly Dictionary<Guid, Dictionary<double, Dictionary<Attenuation, PreCalculatedVRmsValue>>> interpolatedVRmsValues;
+    private readonly ConcurrentDictionary<Guid, Dictionary<double, Dictionary<Attenuation, PreCalculatedVRmsValue>>> interpolatedVRmsValues;
 
     public IEngine<IEmbeddedDevice> Engine { get; }
     public override double fQ { get => _fQ; protected set { if (_fQ == value) return; _fQ = value; OnPropertyChanged(); } }
@@ -360,7 +360,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
 
     internal Bode500DeviceCalibration(IEngine<IEmbeddedDevice> engine, Func<Bode500CalibrationData> calibrationDataFactory)
     {
-        interpolatedVRmsValues = new Dictionary<Guid, Dictionary<double, Dictionary<Attenuation, PreCalculatedVRmsValue>>>();
+        interpolatedVRmsValues = new ConcurrentDictionary<Guid, Dictionary<double, Dictionary<Attenuation, PreCalculatedVRmsValue>>>();
         Engine = engine;
 
         // Data must be loaded first, because every following assignment reads from it.
@@ -629,7 +629,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         base.RemoveSuite(suiteId);
         // Drops the suite's VRms table together with the base tables, so a removed suite cannot be
         // looked up afterwards.
-        interpolatedVRmsValues.Remove(suiteId);
+        interpolatedVRmsValues.TryRemove(suiteId, out _);
     }
 
     /// <summary>
