@@ -74,7 +74,11 @@ namespace SolbeLor.Tools.Common.Manager
             foreach (var device in await QueryConnectedDevicesAsync().ConfigureAwait(false))
             {
                 device.IsInUse = IsDeviceInUse(device);
-                ConnectedDevices[device.Key] = device;
+                // Under the lock of the added and removed events, which discovery raises meanwhile.
+                lock (AddRemoveLock)
+                {
+                    ConnectedDevices[device.Key] = device;
+                }
             }
             
             Log.Write(()=>$"SearchConnectedDevicesAsync ({ConnectedDevices.Count}) DONE!", "Generic", LogLevel.Warning);
@@ -238,7 +242,10 @@ namespace SolbeLor.Tools.Common.Manager
             {
                 await connectedDevice.Value.DisposeAsync().ConfigureAwait(false);
             }
-            ConnectedDevices.Clear();
+            lock (AddRemoveLock)
+            {
+                ConnectedDevices.Clear();
+            }
         }
 
         /// <summary>
