@@ -114,15 +114,6 @@ int open(const char *path, int flags, ...)
     return fd;
 }
 
-int open64(const char *path, int flags, ...)
-{
-    va_list arguments;
-    va_start(arguments, flags);
-    mode_t mode = (flags & (O_CREAT | O_TMPFILE)) ? va_arg(arguments, mode_t) : 0;
-    va_end(arguments);
-    return open(path, flags, mode);
-}
-
 int close(int fd)
 {
     if (fd >= 0 && fd < MAX_FDS) taken[fd].kind = NONE;
