@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using SolbeLor.BaseCommon;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
@@ -7,6 +8,7 @@ using SolbeLor.Embedded.WebInterface.Helper;
 using SolbeLor.Embedded.WebInterface.Pages;
 using SolbeLor.Embedded.WebInterface.Shared;
 using SolbeLor.Tools.Common.Events;
+using SolbeLor.Tools.Common.Logging;
 using Xunit;
 
 namespace SolbeLor.Tests.WebInterface;
@@ -59,6 +61,30 @@ public sealed class SaveAllTests : IDisposable
         Assert.True(blocks.HasFlag(ConfigurationBlocks.System), blocks.ToString());
         Assert.True(blocks.HasFlag(ConfigurationBlocks.Led), blocks.ToString());
         Assert.True(blocks.HasFlag(ConfigurationBlocks.Ethernet | ConfigurationBlocks.Usb | ConfigurationBlocks.Log | ConfigurationBlocks.ScpiRunner), blocks.ToString());
+    }
+
+    [Fact]
+    public void SecondSaveAllAfterTheReloadWritesTheEditsOfTheNewSettings()
+    {
+        var page = context.Render<SettingsConfiguration>();
+        page.Find("#logSettingsSection-systemConfiguration-LogSection select").Change("Debug");
+        Assert.DoesNotContain("d-none", page.Find("nav.navbar-save-all").ParentElement!.ClassName);
+        page.Find("button.btn-save-all").Click();
+        // The reload on WEBINTERFACE_LOAD_SETTINGS that follows every save (Program).
+        new SettingsService().LoadSettingsFromFile();
+        LoadSettingsHelper.Init(context.Services.GetRequiredService<IUpdateService>());
+        LoadSettingsHelper.HandleSettingsChanged();
+
+        page.Find("#eth0-ipv4-ModeSelectId").Change("Static");
+        page.Find("#eth0-ipv4-AddressInputId").Change("192.168.10.20");
+        page.Find("#eth0-ipv4-SubnetMaskInputId").Change("255.255.255.0");
+        page.Find("#eth0-ipv4-DefaultGatewayInputId").Change("192.168.10.1");
+        page.Find("button.btn-save-all").Click();
+
+        var saved = SettingsContainer.Deserialize();
+        Assert.Equal(LogLevel.Debug, saved.LogConfiguration[CommonBodeDefinitions.SystemConfigurationLogName].LogLevel);
+        Assert.Equal(InterfaceModeIpv4.Static, saved.EthernetConfiguration.Ipv4Settings.Mode);
+        Assert.Equal("192.168.10.20", saved.EthernetConfiguration.Ipv4Settings.Ip);
     }
 
     [Fact]

@@ -49,6 +49,12 @@ public class LogSettingsDictionary : ObservableDictionary<string, LogSettings>, 
     public override void ReadXml(XmlReader reader)
     {
         reader.Deserialize(this, DeserializeValue, DeserializeKey, null);
+        // The read loggers replace the defaults; their changes are forwarded like those of the defaults.
+        foreach (var logSettings in Values)
+        {
+            logSettings.PropertyChanged -= Logger_PropertyChanged;
+            logSettings.PropertyChanged += Logger_PropertyChanged;
+        }
     }
     
     /// <summary>
@@ -56,8 +62,8 @@ public class LogSettingsDictionary : ObservableDictionary<string, LogSettings>, 
     /// </summary>
     public void Dispose()
     {
-        // Only the defaults are subscribed; instances made with the copying constructor never
-        // subscribed.
+        // The defaults and the read loggers are subscribed; instances made with the copying
+        // constructor never subscribed.
         foreach (var logSettings in Values)
             logSettings.PropertyChanged -= Logger_PropertyChanged;
     }

@@ -15,8 +15,17 @@ public partial class LogSettingsSection : IDisposable
 	[Inject]
 	private SettingsService SettingsService { get; set; } = null!;
 
+	[Inject]
+	private IUpdateService UpdateService { get; set; } = null!;
+
+	// The reload after every save replaces the settings; the cards are built again on the new ones.
+	protected override void OnInitialized() => UpdateService.OnStateChange += StateChangedHandler;
+
+	private void StateChangedHandler() => InvokeAsync(StateHasChanged);
+
 	public void Dispose()
 	{
+		UpdateService.OnStateChange -= StateChangedHandler;
 		// No finalizer is declared here, so this call only stops finalization that a derived type
 		// might add.
 		GC.SuppressFinalize(this);

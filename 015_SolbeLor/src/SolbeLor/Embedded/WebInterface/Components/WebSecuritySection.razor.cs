@@ -190,9 +190,9 @@ namespace SolbeLor.Embedded.WebInterface.Components;
                     (Expression<Func<TransportSecurity>>)(() => this.SettingsService.CurrentSettings.WebInterfaceSettings.TransportSecurity));
                 builder.AddAttribute(35, "ChildContent", (RenderFragment)(selectBuilder =>
                 {
-                    // Options are built from every TransportSecurity member. Each member is
+                    // Options are built from every TransportSecurity value, once. Each value is
                     // expected to carry a DisplayAttribute whose name is the label shown.
-                    foreach (TransportSecurity enumValue in Enum.GetValues(typeof(TransportSecurity)))
+                    foreach (TransportSecurity enumValue in Enum.GetValues<TransportSecurity>().Distinct())
                     {
                         selectBuilder.OpenComponent<SelectItem<TransportSecurity>>(36);
                         selectBuilder.AddComponentParameter(37, "Value", enumValue);
