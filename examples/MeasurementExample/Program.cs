@@ -36,6 +36,7 @@ public static class Program
         // The caller's switch for the simulated instruments (test engines).
         Bode100Device.IsTestEngineAvailable = true;
         Bode500Device.IsTestEngineAvailable = true;
+        FRAnalyzerDevice.IsTestEngineAvailable = true;
         AddDemoDevice();
 
         VnaDeviceManager.EnableDemoDevices = true;
