@@ -282,7 +282,7 @@ namespace SolbeLor.Embedded.BoardInit
                 }
                 var bytes = bodeIpAddress.GetAddressBytes();
                 // compute a matching class C network address
-                if (bytes[3] % 2 != 0)
+                if (bytes[3] % 4 != 2)
                 {
                     throw new ArgumentException("The Bode 500 during production is expected to be the second client IP in a /30 subnet!");
                 }

@@ -78,14 +78,40 @@ public class ReflectionResult : ResultBase
             return Value.ToSmith(Z0);
         });
 
-        ResetDerivedValues(t => t.Reflection);
+        magnitudeDB = new Lazy<double>(() =>
+        {
+            return Magnitude.ToDB();
+        });
+
+        phaseDegree = new Lazy<double>(() =>
+        {
+            return PhaseRadian.ToDegree();
+        });
+
+        ResetNeighborDependentValues(true);
 
         // VSWR = (1+|Γ|)/(1-|Γ|); |Γ| = 0.333 gives 2.0. |Γ| = 1 divides by zero and yields
         // infinity.
         vswr = new Lazy<double>(() => (1 + Magnitude) / (1 - Magnitude));
     }
 
-    internal bool ResetNeighborDependentValues(bool force = false) => ResetNeighborDependentValues(t => t.Reflection, force);
+    /// <summary>
+    /// Recreates neighbour-based values only when forced or when one of them was already computed;
+    /// returns whether anything was reset.
+    /// </summary>
+    internal bool ResetNeighborDependentValues(bool force = false)
+    {
+        // Group delay and unwrapped phase not yet read need no reset, since they will be computed
+        // fresh with current neighbours.
+        if (!force && !tg.IsValueCreated && !unwrappedPhase.IsValueCreated)
+            return false;
+
+        tg = new Lazy<double?>(() => CalculateTg(t => t.Reflection));
+        qTg = new Lazy<double?>(CalculateQTg);
+        unwrappedPhase = new Lazy<double>(() => CalculateUnwrappedPhase(t => t.Reflection));
+
+        return true;
+    }
 
     #endregion
 }

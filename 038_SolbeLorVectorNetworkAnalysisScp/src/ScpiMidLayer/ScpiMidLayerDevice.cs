@@ -645,7 +645,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
         /// <summary>
         /// Gets the connected clients.
         /// </summary>
-        internal List<TcpClient> ConnectedClients { get; private set; } = new();
+        internal List<TcpClient> ConnectedClients { get; private set; }
 
         /// <summary>
         /// Applies <paramref name="clients"/> information.
@@ -848,7 +848,8 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             List<string> clients = new List<string>();
 
             // With an active handler, the owner is listed with the remote IP addresses of the
-            // connected TCP clients that ApplyClientsInformation gave last.
+            // connected TCP clients; this needs ApplyClientsInformation to have been called,
+            // otherwise ConnectedClients is null.
             if (MeasurementTaskHandler != null)
             {
                 clients = ConnectedClients.Select(c => (c.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString()).ToList();

@@ -15,7 +15,7 @@ namespace SolbeLor.Tests.BoardInit;
 public class BoardInitTests
 {
     [Fact]
-    public async Task UsbIpAddressMakesASlash30NetworkWithThePcOneBelowAndRefusesAnOddAddress()
+    public async Task UsbIpAddressMakesASlash30NetworkWithThePcOneBelowAndRefusesAnAddressThatIsNotTheSecondHostOfOne()
     {
         // Without a settings file only the USB settings are written, no network configuration.
         File.Delete(CommonBodeDefinitions.DeviceSettingsFile);
@@ -27,7 +27,7 @@ public class BoardInitTests
             Assert.Equal(("192.168.7.6", "192.168.7.5", "255.255.255.252", ""),
                 ((string)usb.Element("Ip")!, (string)usb.Element("DefaultGateway")!, (string)usb.Element("SubnetMask")!,
                     (string)usb.Element("DnsAddress1")!));
-            await Assert.ThrowsAsync<ArgumentException>(() => Program.Main(["--setUsbIpAddress", "192.168.7.7"]));
+            await Assert.ThrowsAsync<ArgumentException>(() => Program.Main(["--setUsbIpAddress", "192.168.7.8"]));
         }
         finally
         {

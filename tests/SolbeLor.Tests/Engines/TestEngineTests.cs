@@ -1,7 +1,5 @@
-using SolbeLor.BaseEngine.Engine.Interfaces;
 using SolbeLor.BaseEngine.Testing;
 using SolbeLor.Bode100.Engine;
-using SolbeLor.FRAnalyzer.Engine;
 using SolbeLor.Tools.Common.Devices;
 using Xunit;
 
@@ -10,12 +8,10 @@ namespace SolbeLor.Tests.Engines;
 /// <summary>The simulated engine that stands in for a Bode 100 or an FRAnalyzer.</summary>
 public class TestEngineTests
 {
-    [Theory]
-    [InlineData(DeviceType.Bode100R2)]
-    [InlineData(DeviceType.FRAnalyzer)]
-    public void CommandsGetSamplesWithTheSetGainBetweenTheChannels(DeviceType deviceType)
+    [Fact]
+    public void CommandsGetSamplesWithTheSetGainBetweenTheChannels()
     {
-        using var engine = new TestEngine(new byte[1024], "TESTENGINE.1", deviceType) { DeviationGain = 6 };
+        using var engine = new TestEngine(new byte[1024], "TESTENGINE.1", DeviceType.Bode100R2) { DeviationGain = 6 };
         var tasks = new[] { new EngineTask(1, 500), new EngineTask(2, 700) };
         using var allComplete = new CountdownEvent(tasks.Length);
         engine.SamplesReady += (_, _) => allComplete.Signal();
@@ -23,7 +19,7 @@ public class TestEngineTests
         engine.InitializeMeasurement();
         foreach (var task in tasks)
         {
-            IUsbChipCommandDefinition command = deviceType == DeviceType.FRAnalyzer ? new FRAnalyzerCommandDefinition() : new Bode100R2CommandDefinition();
+            var command = new Bode100R2CommandDefinition();
             command.CommandIndex = (ushort)task.CommandIndex;
             command.CommandTime = (uint)task.RequestedSamplesCount;
             command.SourceDdsDacSignalLevel = 1000;

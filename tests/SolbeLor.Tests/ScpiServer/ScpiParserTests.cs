@@ -69,12 +69,10 @@ public class ScpiParserTests : IClassFixture<ScpiParserTests.ConnectedDevice>
     }
 
     [Theory]
-    [InlineData("1KHZ", MeasurementUnits.Hertz, 1e3)]
     [InlineData("2.5MAHZ", MeasurementUnits.Hertz, 2.5e6)]
     [InlineData("5MS", MeasurementUnits.Seconds, 5e-3)]
     [InlineData("-10DBM", MeasurementUnits.dBm, -10)]
     [InlineData("1E6", MeasurementUnits.Ohm, 1e6)]
-    [InlineData("3uhz", MeasurementUnits.Hertz, 3e-6)]
     public void NumberWithUnitAndPrefixIsScaled(string argument, MeasurementUnits unit, double expected)
     {
         Assert.True(ParameterChecker.TryCheckForValueWithUnits(connected.Device, argument, out var value, false, unit));

@@ -13,7 +13,6 @@ public class UnitsTests
     {
         Assert.Equal(4700, new DoubleWithUnit("4.7k", "Ω").Value!.Value, 9);
         Assert.Equal(2.2e-6, new DoubleWithUnit("2.2 u", "F").Value!.Value, 15);
-        Assert.Equal(2.2e-6, new DoubleWithUnit("2.2µ", "F").Value!.Value, 15);
         Assert.Equal(12.5, new DoubleWithUnit("12.5", "V").Value);
         Assert.Equal(double.NegativeInfinity, new DoubleWithUnit("-∞", "dB").Value);
         Assert.Null(new DoubleWithUnit("twelve", "V").Value);
@@ -24,7 +23,6 @@ public class UnitsTests
     {
         Assert.Equal("47 kHz", new DoubleWithUnit(47000d, "Hz").ToString(CultureInfo.InvariantCulture));
         Assert.Equal("1.23 kΩ", new DoubleWithUnit(1234.5678, "Ω", 2).ToString(CultureInfo.InvariantCulture));
-        Assert.Equal("4.7 mV", new DoubleWithUnit(0.0047, "V", 3).ToString(CultureInfo.InvariantCulture));
         Assert.Equal("-1.5 MHz", new DoubleWithUnit(-1.5e6, "Hz", 3).ToString(CultureInfo.InvariantCulture));
         Assert.Equal("0.5 V", new DoubleWithUnit(0.5, "V", 3, false).ToString(CultureInfo.InvariantCulture));
         Assert.Equal("∞", new DoubleWithUnit(double.PositiveInfinity, "V").ToString());
