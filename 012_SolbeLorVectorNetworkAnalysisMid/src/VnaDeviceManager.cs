@@ -155,7 +155,7 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
                 {
                     // For networked units, in-use state comes from the device info. For local
                     // units it is copied from the incoming event.
-                    if (existingDevice.Connection is DeviceConnectionType.ServerClient or DeviceConnectionType.Lan)
+                    if (existingDevice.Connection is DeviceConnectionType.Ethernet or DeviceConnectionType.Lan)
                     {
                         UpdateIpAddress(existingDevice);
                     }
@@ -189,7 +189,7 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
             // the object carried by the event.
             var vnaDevice = device.Clone(this);
 
-            if (vnaDevice.Connection is DeviceConnectionType.ServerClient or DeviceConnectionType.Lan)
+            if (vnaDevice.Connection is DeviceConnectionType.Ethernet or DeviceConnectionType.Lan)
             {
                 UpdateIpAddress(vnaDevice);
             }
@@ -200,7 +200,7 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
 
             // HOTPATCH
             // Post-signalr device update merge to update device in use
-            if (vnaDevice.Connection is DeviceConnectionType.ServerClient or DeviceConnectionType.Lan)
+            if (vnaDevice.Connection is DeviceConnectionType.Ethernet or DeviceConnectionType.Lan)
             {
                 // Fire and forget, so the add path under the lock never waits for a network
                 // connection. Failures are handled by the watcher's own retries.
@@ -376,7 +376,7 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
             // connection is fully closed.
             managementHub.Reconnecting += (a) =>
                                           {
-                                              Log.Write(() => $"{logPrefix}: Reconnecting", "RemoteDeviceManagement", LogLevel.Warn, this);
+                                              Log.Write(() => $"{logPrefix}: Reconnecting", "RemoteDeviceManagement", LogLevel.Warning, this);
                                               return Task.CompletedTask;
                                           };
             managementHub.Reconnected += (a) =>
@@ -437,7 +437,7 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
             Log.Write(() =>
                       {
                           return $"{logPrefix}: {exp.Message} [{retriesLeft}]";
-                      }, "RemoteDeviceManagement", retriesLeft > 0 ? LogLevel.Warn : LogLevel.Error, this, exp);
+                      }, "RemoteDeviceManagement", retriesLeft > 0 ? LogLevel.Warning : LogLevel.Error, this, exp);
 
             // Retries run immediately with no delay between them. Once they are used up, the error
             // is logged and the unit stays tracked without a watcher.

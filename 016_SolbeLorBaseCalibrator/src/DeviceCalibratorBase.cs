@@ -594,7 +594,7 @@ internal abstract class DeviceCalibratorBase<TDeviceConfiguration, TMemoryMappin
     // the receiver attenuator 2 setting. The values are compared, not the names: an aliased value
     // prints any of its names.
     var highAttenuation = attenuator is Attenuator.Channel1AFAttenuator1 or Attenuator.Channel2AFAttenuator1 or Attenuator.Channel1RFAttenuator1 or Attenuator.Channel2RFAttenuator1
-      ? Attenuation.Minus20DecibelsReceiverAttenuator1
+      ? Attenuation.dB11
       : Attenuation.Minus20DecibelsReceiverAttenuator2;
     var channel = attenuator is Attenuator.Channel1AFAttenuator1 or Attenuator.Channel1AFAttenuator2 or Attenuator.Channel1RFAttenuator1 or Attenuator.Channel1RFAttenuator2
       ? Channel.Channel1

@@ -139,7 +139,7 @@ namespace SolbeLor.Bode100.MidLayer
                 result.Add(CommonDefinitions.Bode100TestDeviceSerialNumber.TestEngineTicked(1),
                     new DeviceInformation(CommonDefinitions.Bode100TestDeviceSerialNumber.TestEngineTicked(1),
                         Common.Bode100 + ' ' + Common.TestDeviceName,
-                        Bode100DeviceType.R2, DeviceConnectionType.Simulation,
+                        Bode100DeviceType.Bode100R2, DeviceConnectionType.Simulation,
                         CommonDefinitions.Bode100VendorId, CommonDefinitions.Bode100R2ProductId,
                         typeof(Bode100Device).Assembly.GetName().Version, null, "-"));
             return result;
@@ -397,7 +397,7 @@ namespace SolbeLor.Bode100.MidLayer
             if (IsTestEngineAvailable &&
                 serialNumber.StartsWith(CommonDefinitions.Bode100TestDeviceSerialNumber))
             {
-                return new TestEngine(deviceType == Bode100DeviceType.R2
+                return new TestEngine(deviceType == Bode100DeviceType.Bode100R2
                     ? Files.CalibrationR2
                     : Files.CalibrationR1, serialNumber, deviceType.GetValueOrDefault());
             }
@@ -427,7 +427,7 @@ namespace SolbeLor.Bode100.MidLayer
         /// </summary>
         private static IInternalEngine<ICommandDefinition>? TryCreateBode100R1Engine(string serialNumber, Bode100DeviceType? deviceType = null) => deviceType switch
         {
-            Bode100DeviceType.R1 => new Bode100R1Engine<Bode100R1Device>(serialNumber),
+            Bode100DeviceType.Bode100R1 => new Bode100R1Engine<Bode100R1Device>(serialNumber),
             not null => null,    // explicitly given as non-R1
             null => QueryConnectedDevices().TryGetValue(serialNumber, out var deviceInformation)
                 ? TryCreateBode100R1Engine(serialNumber, deviceInformation.Type)

@@ -315,8 +315,8 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         base.ReadAttenuatorDeviations(flash, offset);
         // Channel 1 and 2 attenuator tables start at 96 and 240, after the block at 64 read by the
         // base class.
-        SetCorrectionValues(CalibrationType.Bode100InAtt1, GetAttenuatorValues(flash, 96, true));
-        SetCorrectionValues(CalibrationType.Bode100InAtt2, GetAttenuatorValues(flash, 240, false));
+        SetCorrectionValues(CalibrationType.Channel1InputAttenuator, GetAttenuatorValues(flash, 96, true));
+        SetCorrectionValues(CalibrationType.Channel2InputAttenuator, GetAttenuatorValues(flash, 240, false));
     }
 
     internal void ReadDelays(ReadOnlySpan<byte> flash)
@@ -333,19 +333,19 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
     {
         // Base values 1, -1 and 0 are added to each decoded complex value before the delay
         // rotation.
-        SetCorrectionValues(CalibrationType.Bode100InZ1, GetImpedanceCalibrationValues(
+        SetCorrectionValues(CalibrationType.Open, GetImpedanceCalibrationValues(
             flash,
             480,
             1,
             Delays[DelayType.Channel1PhaseDelay])
         );
-        SetCorrectionValues(CalibrationType.Bode100InZ2, GetImpedanceCalibrationValues(
+        SetCorrectionValues(CalibrationType.Short, GetImpedanceCalibrationValues(
         flash,
             544,
             -1,
             Delays[DelayType.Channel2PhaseDelay]
         ));
-        SetCorrectionValues(CalibrationType.Bode100InZ3, GetImpedanceCalibrationValues(
+        SetCorrectionValues(CalibrationType.Load, GetImpedanceCalibrationValues(
             flash,
             608,
             0,
@@ -355,7 +355,7 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
 
     internal void ReadGain(ReadOnlySpan<byte> flash)
     {
-        SetCorrectionValues(CalibrationType.Bode100Ch1Gain, GetGainPhaseValues(
+        SetCorrectionValues(CalibrationType.GainPhaseInternalReference, GetGainPhaseValues(
             flash,
             386,
             Delays[DelayType.DdsDelay]
@@ -375,8 +375,8 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         AFGainDeviationFrequencies[Deviation.AFGainLow2] = AFGainLowDeviationFrequency;
         DeviationValues[Deviation.AFGainHigh2] = (flash.GetShort(678) * 1e-3).ToMagnitude();
         AFGainDeviationFrequencies[Deviation.AFGainHigh2] = AFGainHighDeviationFrequency;
-        SetCorrectionValues(CalibrationType.Bode100RFAmplitude1, GetRFDeviationValues(flash, 688));
-        SetCorrectionValues(CalibrationType.Bode100RFAmplitude2, GetRFDeviationValues(flash, 768));
+        SetCorrectionValues(CalibrationType.RFGainChannel1, GetRFDeviationValues(flash, 688));
+        SetCorrectionValues(CalibrationType.RFGainChannel2, GetRFDeviationValues(flash, 768));
     }
 
     internal void CalculateBodeCalibrationFrequencies()
@@ -488,7 +488,7 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         if (config.Channel1Attenuator10dB1)
         {
             task.Result /= CorrectAttenuationPhase(
-                config.MeasureRFSignals ? Attenuator.Ch1InAtt10DB1 : Attenuator.Ch1AtAtt10DB1,
+                config.MeasureRFSignals ? Attenuator.Channel1RFAttenuator1 : Attenuator.Channel1AFAttenuator1,
                 task.DeviceConfiguration.Frequency
             );
         }
@@ -496,7 +496,7 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         if (config.Channel1Attenuator10dB2)
         {
             task.Result /= CorrectAttenuationPhase(
-                config.MeasureRFSignals ? Attenuator.Ch1InAtt10DB2 : Attenuator.Ch1AtAtt10DB2,
+                config.MeasureRFSignals ? Attenuator.Channel1RFAttenuator2 : Attenuator.Channel1AFAttenuator2,
                 task.DeviceConfiguration.Frequency
             );
         }
@@ -504,7 +504,7 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         if (config.Channel2Attenuator10dB1)
         {
             task.Result *= CorrectAttenuationPhase(
-                config.MeasureRFSignals ? Attenuator.Ch2InAtt10DB1 : Attenuator.Ch2AtAtt10DB1,
+                config.MeasureRFSignals ? Attenuator.Channel2RFAttenuator1 : Attenuator.Channel2AFAttenuator1,
                 task.DeviceConfiguration.Frequency
             );
         }
@@ -512,7 +512,7 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
         if (config.Channel2Attenuator10dB2)
         {
             task.Result *= CorrectAttenuationPhase(
-                config.MeasureRFSignals ? Attenuator.Ch2InAtt10DB2 : Attenuator.Ch2AtAtt10DB2,
+                config.MeasureRFSignals ? Attenuator.Channel2RFAttenuator2 : Attenuator.Channel2AFAttenuator2,
                 task.DeviceConfiguration.Frequency
             );
         }
@@ -523,12 +523,12 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
     {
         // The 20 dB attenuator tables apply only when that attenuator is switched on for the
         // channel.
-        if (calibrationType == CalibrationType.Bode100InAtt1 && !config.Channel1Attenuator20dB)
+        if (calibrationType == CalibrationType.Channel1InputAttenuator && !config.Channel1Attenuator20dB)
         {
             return;
         }
 
-        if (calibrationType == CalibrationType.Bode100InAtt2 && !config.Channel2Attenuator20dB)
+        if (calibrationType == CalibrationType.Channel2InputAttenuator && !config.Channel2Attenuator20dB)
         {
             return;
         }
@@ -544,7 +544,7 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
             return;
         }
 
-        if (calibrationType == CalibrationType.Bode100Ch1Gain && calibration.DeviceGainInternal == false)
+        if (calibrationType == CalibrationType.GainPhaseInternalReference && calibration.DeviceGainInternal == false)
         {
             return;
         }

@@ -529,11 +529,11 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
             var isAF = frequency <= switchoverFrequency;
             var gpCh1 = isAF
                 ? GetAFGainChannel1(frequency)
-                : DeviceCalibration.InterpolatedCalibrationValues[suiteId][CalibrationType.GainPathCH1][frequency]
+                : DeviceCalibration.InterpolatedCalibrationValues[suiteId][CalibrationType.RFGainChannel1][frequency]
                     .Magnitude;
             var gpCh2 = isAF
                 ? GetAFGainChannel2(frequency)
-                : DeviceCalibration.InterpolatedCalibrationValues[suiteId][CalibrationType.GainPathCH2][frequency]
+                : DeviceCalibration.InterpolatedCalibrationValues[suiteId][CalibrationType.RFGainChannel2][frequency]
                     .Magnitude;
 
             //lets caclulate the gain factor for each available attenuation
@@ -633,8 +633,8 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
         var vRmsCh2 = 0.0;
 
         //channel 1
-        var deviation = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.CH1AF : Attenuator.CH1RF].Magnitude.ToDB();
-        var deviationOpen = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.CH1AFOpenOffset : Attenuator.CH1RFOpenOffset]
+        var deviation = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.Channel1AFAttenuator1 : Attenuator.Channel1RFAttenuator1].Magnitude.ToDB();
+        var deviationOpen = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.Channel1AFAttenuator2 : Attenuator.Channel1RFAttenuator2]
             .Magnitude.ToDB();
         var gainOpen = DeviceCalibration.CorrectionValues[CalibrationType.GainCH1][MeasurementAlgorithm.FFT][0].Magnitude.ToDB();
         var interpolatedGainOpen =
@@ -651,7 +651,7 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
                 //only general offset is needed
                 vRmsCh1 = InputVoltage[InputVoltageCalibration.DC0dB] * Math.Pow(10.0, (deviation + deviationOpen) / 20.0);
                 break;
-            case Attenuation.a10dB:
+            case Attenuation.dB10:
                 vRmsCh1 = InputVoltage[InputVoltageCalibration.DC0dB] *
                           Math.Pow(10.0, deviation / 20.0);
                 break;
@@ -670,8 +670,8 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
         }
 
         //channel 2
-        deviation = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.CH2AF : Attenuator.CH2RF].Magnitude.ToDB();
-        deviationOpen = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.CH2AFOpenOffset : Attenuator.CH2RFOpenOffset]
+        deviation = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.Channel2AFAttenuator1 : Attenuator.Channel2RFAttenuator1].Magnitude.ToDB();
+        deviationOpen = DeviceCalibration.AttenuatorDeviation[isAF ? Attenuator.Channel2AFAttenuator2 : Attenuator.Channel2RFAttenuator2]
             .Magnitude.ToDB();
         gainOpen = DeviceCalibration.CorrectionValues[CalibrationType.GainCH2][MeasurementAlgorithm.FFT][0].Magnitude.ToDB();
         interpolatedGainOpen = DeviceCalibration.InterpolatedCalibrationValues[suiteId][CalibrationType.GainCH2][frequency]
@@ -687,7 +687,7 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
                 //only general offset is needed
                 vRmsCh2 = InputVoltage[InputVoltageCalibration.DC20dB] * Math.Pow(10.0, (deviation + deviationOpen) / 20.0);
                 break;
-            case Attenuation.a10dB:
+            case Attenuation.dB10:
                 vRmsCh2 = InputVoltage[InputVoltageCalibration.DC20dB] *
                           Math.Pow(10.0, deviation / 20.0);
                 break;

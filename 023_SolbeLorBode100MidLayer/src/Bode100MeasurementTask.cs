@@ -70,15 +70,15 @@ namespace SolbeLor.Bode100.MidLayer
             BaseMidLayer.Enumerations.Attenuation Value;
 
             Value = attenuation[BaseMidLayer.Enumerations.Channel.Channel1];
-            definition.Channel1Attenuator10dB1 = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.A20Alternative || Value == BaseMidLayer.Enumerations.Attenuation.A11;
-            definition.Channel1Attenuator10dB2 = Value != BaseMidLayer.Enumerations.Attenuation.A0 && Value != BaseMidLayer.Enumerations.Attenuation.A11 && Value != BaseMidLayer.Enumerations.Attenuation.A20;
-            definition.Channel1Attenuator20dB = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.A30 || Value == BaseMidLayer.Enumerations.Attenuation.A20;
+            definition.Channel1Attenuator10dB1 = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.A20Alternative || Value == BaseMidLayer.Enumerations.Attenuation.dB11;
+            definition.Channel1Attenuator10dB2 = Value != BaseMidLayer.Enumerations.Attenuation.A0 && Value != BaseMidLayer.Enumerations.Attenuation.dB11 && Value != BaseMidLayer.Enumerations.Attenuation.A20;
+            definition.Channel1Attenuator20dB = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.dB30 || Value == BaseMidLayer.Enumerations.Attenuation.A20;
             definition.Channel1Resistor50Ohm = DeviceConfiguration.Termination[BaseMidLayer.Enumerations.Channel.Channel1] == BaseMidLayer.Enumerations.Termination.FiftyOhm;
 
             Value = attenuation[BaseMidLayer.Enumerations.Channel.Channel2];
-            definition.Channel2Attenuator10dB1 = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.A20Alternative || Value == BaseMidLayer.Enumerations.Attenuation.A11;
-            definition.Channel2Attenuator10dB2 = Value != BaseMidLayer.Enumerations.Attenuation.A0 && Value != BaseMidLayer.Enumerations.Attenuation.A11 && Value != BaseMidLayer.Enumerations.Attenuation.A20;
-            definition.Channel2Attenuator20dB = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.A30 || Value == BaseMidLayer.Enumerations.Attenuation.A20;
+            definition.Channel2Attenuator10dB1 = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.A20Alternative || Value == BaseMidLayer.Enumerations.Attenuation.dB11;
+            definition.Channel2Attenuator10dB2 = Value != BaseMidLayer.Enumerations.Attenuation.A0 && Value != BaseMidLayer.Enumerations.Attenuation.dB11 && Value != BaseMidLayer.Enumerations.Attenuation.A20;
+            definition.Channel2Attenuator20dB = Value == BaseMidLayer.Enumerations.Attenuation.A40 || Value == BaseMidLayer.Enumerations.Attenuation.dB30 || Value == BaseMidLayer.Enumerations.Attenuation.A20;
             definition.Channel2Resistor50Ohm = DeviceConfiguration.Termination[BaseMidLayer.Enumerations.Channel.Channel2] == BaseMidLayer.Enumerations.Termination.FiftyOhm;
 
             definition.DdsPowerOn = configuration.DdsPowerOn;

@@ -60,7 +60,7 @@ public static class Bode500Device
     {
         Dictionary<string, DeviceInformation> deviceInfos = new();
 
-        if (CommonBodeDefinitions.IsDeviceType(DeviceType.Bode500Device) == true)
+        if (CommonBodeDefinitions.IsDeviceType(DeviceType.Bode500) == true)
         {
             foreach (var (device, info) in EngineBase<Bode500R1Device, Bode500CommandDefinition>.StaticDevice.EnumerateDevices())
             {

@@ -470,18 +470,18 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         };
         // Channel 2 is stored inverted (1 / value), unlike channel 1. PrecalculateCorrectionValues
         // relies on this by dividing for channel 2 where it multiplies for channel 1.
-        CorrectionValues[CalibrationType.InputAttenuatorCh2] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.Channel2InputAttenuator] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.InputAttenuatorCH2.ToDictionary(i => i.Key, i => 1 / i.Value.ToComplex())},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.InputAttenuatorCH2.ToDictionary(i => i.Key, i => 1 / i.Value.ToComplex())}
         };
-        CorrectionValues[CalibrationType.LinearPathCh1] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.Channel1LinearPath] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.LinearPathCH1.ToDictionary(i => i.Key, i => i.Value.ToComplex())},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.LinearPathCH1.ToDictionary(i => i.Key, i => i.Value.ToComplex())}
         };
         // Inverted like the channel 2 attenuator table above.
-        CorrectionValues[CalibrationType.LinearPathCh2] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.Channel2LinearPath] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.LinearPathCH2.ToDictionary(i => i.Key, i => 1 / i.Value.ToComplex())},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.LinearPathCH2.ToDictionary(i => i.Key, i => 1 / i.Value.ToComplex())}
@@ -498,22 +498,22 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.GainPhaseExternal[MeasurementAlgorithm.Algorithm3D].ToDictionary(i => i.Key, i => i.Value.ToComplex(i.Key, Delays[DelayType.ExternalChannels]))},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.GainPhaseExternal[MeasurementAlgorithm.SingleFrequencyConversion].ToDictionary(i => i.Key, i => i.Value.ToComplex(i.Key, Delays[DelayType.ExternalChannels]))}
         };
-        CorrectionValues[CalibrationType.InternalChannelCh1] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.GainPhaseInternalReference] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.GainPhaseInternal[MeasurementAlgorithm.Algorithm3D].ToDictionary(i => i.Key, i => i.Value.ToComplex(i.Key, Delays[DelayType.InternalChannels]))},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.GainPhaseInternal[MeasurementAlgorithm.SingleFrequencyConversion].ToDictionary(i => i.Key, i => i.Value.ToComplex(i.Key, Delays[DelayType.InternalChannels]))}
         };
-        CorrectionValues[CalibrationType.Impedance] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.ReflectionRatioAlpha] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.ImpedanceCalibrationAlpha[MeasurementAlgorithm.Algorithm3D].ToDictionary(i => i.Key, i => i.Value.Value)},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.ImpedanceCalibrationAlpha[MeasurementAlgorithm.SingleFrequencyConversion].ToDictionary(i => i.Key, i => i.Value.Value)}
         };
-        CorrectionValues[CalibrationType.ReflectionRf] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.ReflectionFactorOfZF] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.ImpedanceCalibrationRF[MeasurementAlgorithm.Algorithm3D].ToDictionary(i => i.Key, i => i.Value.Value)},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.ImpedanceCalibrationRF[MeasurementAlgorithm.SingleFrequencyConversion].ToDictionary(i => i.Key, i => i.Value.Value)}
         };
-        CorrectionValues[CalibrationType.ReflectionRr] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.ReflectionFactorOfZR] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.ImpedanceCalibrationRR[MeasurementAlgorithm.Algorithm3D].ToDictionary(i => i.Key, i => i.Value.Value)},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.ImpedanceCalibrationRR[MeasurementAlgorithm.SingleFrequencyConversion].ToDictionary(i => i.Key, i => i.Value.Value)}
@@ -527,7 +527,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         Offset3FineAdjustment = Data.DeviceCalibration.DcCalibrationOffset3FineAdjustment.ToDictionary(i => i.Key, i => i.Value.Value);
         // Only the magnitude derived from the stored value is kept, as a real number with zero
         // imaginary part. PrecalculateCorrectionValues reads these through .Real.
-        CorrectionValues[CalibrationType.UrefFixCh1] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
+        CorrectionValues[CalibrationType.FrequencyResponseChannel1External] = new Dictionary<MeasurementAlgorithm, Dictionary<double, Complex>>
         {
             {MeasurementAlgorithm.Algorithm3D, Data.DeviceCalibration.FrequencyResponseCH1External[MeasurementAlgorithm.Algorithm3D].ToDictionary(i => i.Key, i => new Complex(i.Value.Value.ToMagnitude(), 0))},
             {MeasurementAlgorithm.SingleFrequencyConversion, Data.DeviceCalibration.FrequencyResponseCH1External[MeasurementAlgorithm.SingleFrequencyConversion].ToDictionary(i => i.Key, i => new Complex(i.Value.Value.ToMagnitude(), 0))}
@@ -653,15 +653,15 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
             // A zero magnitude entry in a Uref table gives an infinite factor, because this is a
             // double division.
             var ch1Internal = Data.DeviceCalibration.ConversionFactorCH1Internal[algorithm].Value / correctionFactorsForSuite[CalibrationType.UrefLoCh1][measurementPoint].Real;
-            var ch1External = Data.DeviceCalibration.ConversionFactorCH1External[algorithm].Value / correctionFactorsForSuite[CalibrationType.UrefFixCh1][measurementPoint].Real;
+            var ch1External = Data.DeviceCalibration.ConversionFactorCH1External[algorithm].Value / correctionFactorsForSuite[CalibrationType.FrequencyResponseChannel1External][measurementPoint].Real;
             // The channel 1 table is stored as read, so it multiplies here. Channel 2 is stored as
             // a reciprocal, so it divides below.
-            var ch1Linear = ch1External * correctionFactorsForSuite[CalibrationType.LinearPathCh1][measurementPoint].Magnitude;
+            var ch1Linear = ch1External * correctionFactorsForSuite[CalibrationType.Channel1LinearPath][measurementPoint].Magnitude;
             var ch2Internal = Data.DeviceCalibration.ConversionFactorCH2Internal[algorithm].Value / correctionFactorsForSuite[CalibrationType.UrefLoCh2][measurementPoint].Real;
             var ch2External = Data.DeviceCalibration.ConversionFactorCH2External[algorithm].Value / correctionFactorsForSuite[CalibrationType.UrefFixCh2][measurementPoint].Real;
-            var ch2Linear = ch2External / correctionFactorsForSuite[CalibrationType.LinearPathCh2][measurementPoint].Magnitude;
+            var ch2Linear = ch2External / correctionFactorsForSuite[CalibrationType.Channel2LinearPath][measurementPoint].Magnitude;
             var sourceMag = correctionFactorsForSuite[CalibrationType.InputAttenuatorCh1][measurementPoint].Magnitude;
-            var inputMag = correctionFactorsForSuite[CalibrationType.InputAttenuatorCh2][measurementPoint].Magnitude;
+            var inputMag = correctionFactorsForSuite[CalibrationType.Channel2InputAttenuator][measurementPoint].Magnitude;
             
             // With attenuation off, the factors are used as computed. With +20 dB, only the
             // external factors include the attenuator magnitude; the internal and linear factors
@@ -669,7 +669,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
             vrmsValues[measurementPoint] = new Dictionary<Attenuation, PreCalculatedVRmsValue>
             {
                 { Attenuation.Off, new PreCalculatedVRmsValue(ch1Internal, ch1External, ch1Linear, ch2Internal, ch2External, ch2Linear) },
-                { Attenuation.Plus20Db, new PreCalculatedVRmsValue(ch1Internal, ch1External * sourceMag, ch1Linear, ch2Internal, ch2External / inputMag, ch2Linear) }
+                { Attenuation.dB20, new PreCalculatedVRmsValue(ch1Internal, ch1External * sourceMag, ch1Linear, ch2Internal, ch2External / inputMag, ch2Linear) }
             };
             
         }
@@ -733,7 +733,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         {
             if (config.Channel1Linear)
             {
-                ApplyGainPhaseCalibration(task, CalibrationType.LinearPathCh1);
+                ApplyGainPhaseCalibration(task, CalibrationType.Channel1LinearPath);
             }
             else if (config.Channel1Attenuator20dB)
             {
@@ -745,11 +745,11 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         {
             if (config.Channel2Linear)
             {
-                ApplyGainPhaseCalibration(task, CalibrationType.LinearPathCh2);
+                ApplyGainPhaseCalibration(task, CalibrationType.Channel2LinearPath);
             }
             else if (config.Channel2Attenuator20dB)
             {
-                ApplyGainPhaseCalibration(task, CalibrationType.InputAttenuatorCh2);
+                ApplyGainPhaseCalibration(task, CalibrationType.Channel2InputAttenuator);
             }
         }
 
@@ -764,7 +764,7 @@ internal class Bode500DeviceCalibration : DeviceCalibrationBase, IVRmsCalibratio
         }
         else if (calibrationConfiguration.DeviceGainInternal == true)
         {
-            ApplyGainPhaseCalibration(task, CalibrationType.InternalChannelCh1);
+            ApplyGainPhaseCalibration(task, CalibrationType.GainPhaseInternalReference);
         }
 
     }

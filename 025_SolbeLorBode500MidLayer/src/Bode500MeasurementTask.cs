@@ -120,14 +120,14 @@ namespace SolbeLor.Bode500.MidLayer
             var atten = attenuation;
             switch (attenuation)
             {
-                case Attenuation.TendB:
-                case Attenuation.FourtydB:
-                case Attenuation.ThirtydB:
+                case Attenuation.dB10:
+                case Attenuation.dB40:
+                case Attenuation.dB30:
                     if (throwOnError)
                     {
                         throw new NotSupportedException($"{Exceptions.NotSupportedByDevice} | {atten} @ {nameof(Attenuation)}[{channel}]");
                     }
-                    atten = atten == Attenuation.TendB ? Attenuation.OdB : impedanceBridge || channelLinear ? Attenuation.OdB : Attenuation.TwentydB;
+                    atten = atten == Attenuation.dB10 ? Attenuation.OdB : impedanceBridge || channelLinear ? Attenuation.OdB : Attenuation.TwentydB;
                     break;
                 case Attenuation.TwentydB:
                     if (impedanceBridge)

@@ -70,7 +70,7 @@ namespace SolbeLor.EmbeddedDevice
 
         public bool IsProgrammed => true;
 
-        public DeviceType DeviceType => DeviceType.Bode500TestDevice;
+        public DeviceType DeviceType => DeviceType.Bode500;
 
         public uint VendorId => 0x156D;
 
@@ -109,8 +109,8 @@ namespace SolbeLor.EmbeddedDevice
                     CommonDefinitions.Bode500TestDeviceSerialNumber.TestEngineTicked(1), new DeviceInformation(
                         CommonDefinitions.Bode500TestDeviceSerialNumber.TestEngineTicked(1),
                         "Bode 500 Test Device",
-                        DeviceType.Bode500TestDevice,
-                        DeviceConnectionType.Offline,
+                        DeviceType.Bode500,
+                        DeviceConnectionType.Virtual,
                         0x156D,
                         0x0017,
                         typeof(Bode500TestDevice).Assembly.GetName().Version,

@@ -337,7 +337,7 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                 suite.ConfigureSweep(new FrequencySweepSettings(100.kHz()), null, false);
                 if (suite.Execute() == false)
                 {
-                    Log.Write(() => $"{nameof(InitializeFraneo)} => {false}", LogCategory.Hardware, LogLevel.Warn);
+                    Log.Write(() => $"{nameof(InitializeFraneo)} => {false}", LogCategory.Hardware, LogLevel.Warning);
                 }
 
                 if (UseSourceSettling)

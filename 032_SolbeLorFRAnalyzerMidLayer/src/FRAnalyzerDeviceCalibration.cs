@@ -200,10 +200,10 @@ namespace SolbeLor.FRAnalyzer.MidLayer {
 
       // Attenuator tables start at byte 80 (AF) and byte 208 (RF), and the source gain and phase
       // table starts at byte 336.
-      SetCorrectionValues(CalibrationType.AFAttenuator,
+      SetCorrectionValues(CalibrationType.Channel1InputAttenuator,
                           GetAttenuatorValues(flash, 80, true));
 
-      SetCorrectionValues(CalibrationType.RFAttenuator,
+      SetCorrectionValues(CalibrationType.Channel2InputAttenuator,
                           GetAttenuatorValues(flash, 208, false));
 
       SetCorrectionValues(CalibrationType.Source,
@@ -345,19 +345,19 @@ namespace SolbeLor.FRAnalyzer.MidLayer {
       // Channel 1 attenuator phase is divided out and channel 2 phase is multiplied in, because
       // the result is a ratio of the two channels.
       if (config.Channel1Attenuator10dB1) {
-        task.Result = task.Result / CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.RFCh10dB1 : Attenuator.AFCh110dB, task.DeviceConfiguration.Frequency);
+        task.Result = task.Result / CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.Channel1RFAttenuator1 : Attenuator.Channel1AFAttenuator1, task.DeviceConfiguration.Frequency);
       }
 
       if (config.Channel1Attenuator10dB2) {
-        task.Result = task.Result / CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.RFCh10dB2 : Attenuator.AFCh120dB, task.DeviceConfiguration.Frequency);
+        task.Result = task.Result / CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.Channel1RFAttenuator2 : Attenuator.Channel1AFAttenuator2, task.DeviceConfiguration.Frequency);
       }
 
       if (config.Channel2Attenuator10dB1) {
-        task.Result = task.Result * CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.RFCh20dB1 : Attenuator.AFCh210dB, task.DeviceConfiguration.Frequency);
+        task.Result = task.Result * CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.Channel2RFAttenuator1 : Attenuator.Channel2AFAttenuator1, task.DeviceConfiguration.Frequency);
       }
 
       if (config.Channel2Attenuator10dB2) {
-        task.Result = task.Result * CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.RFCh20dB2 : Attenuator.AFCh220dB, task.DeviceConfiguration.Frequency);
+        task.Result = task.Result * CorrectAttenuationPhase(config.MeasureRFSignals ? Attenuator.Channel2RFAttenuator2 : Attenuator.Channel2AFAttenuator2, task.DeviceConfiguration.Frequency);
       }
     }
 
@@ -367,10 +367,10 @@ namespace SolbeLor.FRAnalyzer.MidLayer {
 
       // AF corrections depend on the channel 1 20 dB attenuator and RF corrections on the channel
       // 2 one; all other types always apply.
-      if (calibrationType == CalibrationType.AFAttenuator && !config.Channel1Attenuator20dB)
+      if (calibrationType == CalibrationType.Channel1InputAttenuator && !config.Channel1Attenuator20dB)
         return; // skip
 
-      if (calibrationType == CalibrationType.RFAttenuator && !config.Channel2Attenuator20dB)
+      if (calibrationType == CalibrationType.Channel2InputAttenuator && !config.Channel2Attenuator20dB)
         return;
 
       ApplyGainPhaseCalibration(task, calibrationType);

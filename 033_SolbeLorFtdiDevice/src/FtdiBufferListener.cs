@@ -135,7 +135,7 @@ internal class FtdiBufferListener<TDevice> : IBufferListener<TDevice>
         Log.Write(
             () => "AbortTokenSource.Cancel",
             this.logSource,
-            LogLevel.Warn,
+            LogLevel.Warning,
             this);
 
         this.AbortTokenSource.Cancel();

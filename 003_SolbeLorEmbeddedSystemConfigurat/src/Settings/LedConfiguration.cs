@@ -14,7 +14,7 @@ internal static class LedConfiguration
     {
         // Device access is guarded per serial number; the method throws when that guard cannot be
         // created.
-        var deviceItem = new DeviceItem(DeviceType.Embedded, DeviceInformation.GetSerialNumber());
+        var deviceItem = new DeviceItem(DeviceType.Bode500, DeviceInformation.GetSerialNumber());
         if (!SingleGlobalInstance.TryCreate(out var singleInstance, deviceItem))
             throw new InvalidOperationException(nameof(SingleGlobalInstance));
 

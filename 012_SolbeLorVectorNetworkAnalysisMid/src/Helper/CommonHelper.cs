@@ -27,7 +27,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
             {
                 case DeviceType.Bode100:
                     return new VnaMeasurementSuite<Bode100DeviceConfiguration>(measurementTaskHandler, mode);
-                case DeviceType.Bode100D:
+                case DeviceType.Bode100R2:
                     return new VnaMeasurementSuite<Bode100DeviceConfiguration>(measurementTaskHandler, mode);
                 case DeviceType.Bode100R:
                     return new VnaMeasurementSuite<Bode100DeviceConfiguration>(measurementTaskHandler, mode);
@@ -410,7 +410,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MidLayer.Helper
         {
             if (deviceType != DeviceType.Bode500)
             {
-                return deviceType == DeviceType.Bode500R;
+                return deviceType == DeviceType.Bode500;
             }
             return true;
         }

@@ -48,17 +48,15 @@ public enum DeviceConnectionType
     EthernetViaUsb       = 8,
     Virtual              = 128,
     // Other names of the same connections, as the device layer calls them.
+    // ToString gives each value's first name; a name added here can take its place: check every value.
     UsbWcid              = Usb,
     LibUsbDotNet         = Usb,
     Embedded             = Internal,
-    Offline              = Virtual,
     Simulation           = Virtual,
     Nic                  = Ethernet,
-    NicUsbFallback       = EthernetViaUsb,
     // Other names, as the discovery of remote devices calls them: found by mDNS or reached over the
     // network (server and client), or through the network adapter of the device's USB port.
     MdnsService          = Ethernet,
-    ServerClient         = Ethernet,
     SerialPort           = EthernetViaUsb,
     Lan                  = EthernetViaUsb,
     Emulator             = Virtual,

@@ -620,7 +620,7 @@ namespace SolbeLor.BaseEngine.Engine
                     {
                         Log.Write(
                             () => "[SendMeasureCommand] " + Exceptions.NotRegisteredForMeasurement, this.logSource,
-                            LogLevel.Warn,
+                            LogLevel.Warning,
                             this);
                     }
 
@@ -818,7 +818,7 @@ namespace SolbeLor.BaseEngine.Engine
 
             Log.Write(
                 logAction, this.logSource,
-                this.ForceDeviceReset ? LogLevel.Info : LogLevel.Warn,
+                this.ForceDeviceReset ? LogLevel.Info : LogLevel.Warning,
                 this);
 
             // This returns false without resetting when EnableDeviceReset is off, but the reset is
@@ -963,7 +963,7 @@ namespace SolbeLor.BaseEngine.Engine
             Log.Write(
                 () => string.Format(
                     LogMessages.ProgrammingAndReadingFlashStarted, this.numberOfTries, this.IsReprogrammingRequired),
-                this.logSource, LogLevel.Warn, this);
+                this.logSource, LogLevel.Warning, this);
             var result = EngineCommands.ProgramEngine(fileName, enforceProgramming || this.IsReprogrammingRequired);
 
             if (result == FirmwareErrorCode.Success)

@@ -57,35 +57,24 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         AutoAttenuation = 1,
 
         // Other names of the same settings, as the device families call them.
+        // ToString gives each value's first name; a name added here can take its place: check every value.
         [Display(Name = "0 dB")] Attenuation0dB = dB0,
         [Display(Name = "0 dB")] OdB = dB0,
         [Display(Name = "0 dB")] Off = dB0,
         [Display(Name = "0 dB")] a0dB = dB0,
         [Display(Name = "0 dB")] A0 = dB0,
-        [Display(Name = "10 dB")] TendB = dB10,
-        [Display(Name = "10 dB")] a10dB = dB10,
         [Display(Name = "20 dB")] TwentydB = dB20,
         [Display(Name = "20 dB")] Minus20dB = dB20,
-        [Display(Name = "20 dB")] Plus20Db = dB20,
         [Display(Name = "20 dB")] A_20dB = dB20,
         [Display(Name = "20 dB")] a20dB = dB20,
         [Display(Name = "20 dB")] A20 = dB20,
-        [Display(Name = "30 dB")] ThirtydB = dB30,
         [Display(Name = "30 dB")] a30dB = dB30,
-        [Display(Name = "30 dB")] A30 = dB30,
-        [Display(Name = "40 dB")] FourtydB = dB40,
         [Display(Name = "40 dB")] a40dB = dB40,
         [Display(Name = "40 dB")] A40 = dB40,
-        [Display(Name = "10 dB")] A11 = dB11,
         [Display(Name = "20 dB")] A20Alternative = dB20Alternative,
         [Display(Name = "0 dB")] Attenuation0 = dB0,
-        [Display(Name = "10 dB")] Attenuation10 = dB10,
-        [Display(Name = "20 dB")] Attenuation20 = dB20,
-        [Display(Name = "30 dB")] Attenuation30 = dB30,
-        [Display(Name = "40 dB")] Attenuation40 = dB40,
         [Display(Name = "0 dB")] None = dB0,
         [Display(Name = "20 dB")] Minus20Decibels = dB20,
-        [Display(Name = "10 dB")] Minus20DecibelsReceiverAttenuator1 = dB11,
         [Display(Name = "10 dB")] Minus20DecibelsReceiverAttenuator2 = dB10
     }
 }

@@ -109,6 +109,7 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         // Other names of the same correction tables, as each device calibration and the internal
         // calibration store them. Each carries the attributes of the table it names, because the
         // attributes are looked up by name.
+        // ToString gives each value's first name; a name added here can take its place: check every value.
         [InternalCalibration]
         [GainPhaseCalibration] Gain = GainPhase,
         [InternalCalibration]
@@ -121,34 +122,11 @@ namespace SolbeLor.BaseMidLayer.Enumerations
         [GainPhaseCalibration] Source = GainPhase,
         [InternalCalibration]
         [GainPhaseCalibration] Thru = GainPhase,
-        [GainPhaseCalibration] Bode100Ch1Gain = GainPhaseInternalReference,
         [GainPhaseCalibration] GainCH1 = GainPhaseInternalReference,
-        [GainPhaseCalibration] InternalChannelCh1 = GainPhaseInternalReference,
-        [GainPhaseCalibration] Bode100InAtt1 = Channel1InputAttenuator,
         [GainPhaseCalibration] InputAttenuatorCh1 = Channel1InputAttenuator,
-        [GainPhaseCalibration] AFAttenuator = Channel1InputAttenuator,
-        [GainPhaseCalibration] Bode100InAtt2 = Channel2InputAttenuator,
-        [GainPhaseCalibration] InputAttenuatorCh2 = Channel2InputAttenuator,
-        [GainPhaseCalibration] RFAttenuator = Channel2InputAttenuator,
-        [GainPhaseCalibration] LinearPathCh1 = Channel1LinearPath,
-        [GainPhaseCalibration] LinearPathCh2 = Channel2LinearPath,
-        [InternalCalibration]
-        Bode100InZ1 = Open,
-        [InternalCalibration]
-        Bode100InZ2 = Short,
-        [InternalCalibration]
-        Bode100InZ3 = Load,
         [InternalCalibration]
         Load50 = Load,
-        Bode100RFAmplitude1 = RFGainChannel1,
-        GainPathCH1 = RFGainChannel1,
-        Bode100RFAmplitude2 = RFGainChannel2,
-        GainPathCH2 = RFGainChannel2,
-        Impedance = ReflectionRatioAlpha,
-        ReflectionRr = ReflectionFactorOfZR,
-        ReflectionRf = ReflectionFactorOfZF,
         SourceLevel = RelativePowerOutput,
-        UrefFixCh1 = FrequencyResponseChannel1External,
         UrefFixCh2 = FrequencyResponseChannel2External,
         UrefLoCh1 = FrequencyResponseChannel1Internal,
         UrefLoCh2 = FrequencyResponseChannel2Internal

@@ -33,7 +33,7 @@ namespace SolbeLor.EmbeddedDevice.Helper
                 return OpenPin(gpioBank, ioPin, mode);
             }
             EmbeddedGpioPin pin = OpenPin(gpioBank, ioPin, mode);
-            Log.Write(() => $"GPIO{gpioBank}.{ioPin} - {name}: {pin.Value}", "Hardware", LogLevel.DEBUG);
+            Log.Write(() => $"GPIO{gpioBank}.{ioPin} - {name}: {pin.Value}", "Hardware", LogLevel.Debug);
             return pin;
         }
 

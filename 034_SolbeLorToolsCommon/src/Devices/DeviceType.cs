@@ -3,7 +3,8 @@ namespace SolbeLor.Tools.Common.Devices
     /// <summary>
     /// Type of a device. The values of the instruments are their USB product ids (engines cast the
     /// product id of an arriving device to this type). Names that mean the same device share one value;
-    /// the name is written to calibration files and parsed back, so every alias stays readable.
+    /// ToString gives the first one (calibration files, announcements, SCPI), while every name is
+    /// parsed back. A name added to a value can take over ToString's choice: check every value.
     /// </summary>
     public enum DeviceType
     {
@@ -21,26 +22,17 @@ namespace SolbeLor.Tools.Common.Devices
 
         /// <summary>Bode 100 revision 2 (FTDI).</summary>
         Bode100R2 = 16,
-        R2 = Bode100R2,
-        Bode100D = Bode100R2,
         Bode101 = Bode100R2,
         Vna = Bode100R2,
 
         /// <summary>Bode 100 revision 1 (libusb).</summary>
         Bode100R1 = 19,
-        R1 = Bode100R1,
         Bode100R = Bode100R1,
         Receiver = Bode100R1,
 
         /// <summary>Bode 500, the board's own instrument.</summary>
         Bode500 = 23,
         Bode500R1 = Bode500,
-        Bode500R = Bode500,
-        Bode500Device = Bode500,
-        Bode500TestDevice = Bode500,
-        Bode503 = Bode500,
-        Embedded = Bode500,
-        Bode500Embedded = Bode500,
 
         /// <summary>The simulated Bode 100 of the demo devices.</summary>
         Bode100 = 53264,

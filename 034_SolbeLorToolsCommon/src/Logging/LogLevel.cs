@@ -14,19 +14,16 @@ namespace SolbeLor.Tools.Common.Logging
         Critical,
 
         // Other names of the same levels, as the parts call them.
+        // ToString gives each value's first name; a name added here can take its place: check every value.
         Trace = Verbose,
         Extended = Verbose,
         None = Verbose,
-        DEBUG = Debug,
         Information = Info,
         InfoLogs = Info,
-        Warn = Warning,
-        WRN = Warning,
         WarningLogs = Warning,
         NotifyUser = Warning,
         ERR = Error,
         ErrorLogs = Error,
-        Exception = Error,
         Fatal = Critical
     }
 }

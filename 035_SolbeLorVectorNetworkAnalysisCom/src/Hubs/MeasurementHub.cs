@@ -84,7 +84,7 @@ public class MeasurementHub
             source: LogSource,
             level: configuration.MeasurementTaskHandler != null &&
                    Context.ConnectionId == configuration.MeasurementClientId
-                ? LogLevel.Warn
+                ? LogLevel.Warning
                 : LogLevel.Debug,
             sender: this,
             exception: exception
@@ -328,7 +328,7 @@ public class MeasurementHub
                         return;
                     }
                     
-                    Log.Write(() => t.Exception.Message, source: LogSource, level: LogLevel.Warn, sender: this, exception: t.Exception);
+                    Log.Write(() => t.Exception.Message, source: LogSource, level: LogLevel.Warning, sender: this, exception: t.Exception);
                 });
             };
 

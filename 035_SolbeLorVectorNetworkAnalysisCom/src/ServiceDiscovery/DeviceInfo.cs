@@ -271,7 +271,7 @@ public class DeviceInfo
             var regex = new Regex(regexPattern, RegexOptions.IgnoreCase);
 
             if (regex.IsMatch(properties.DnsSuffix))
-                return DeviceConnectionType.NicUsbFallback;
+                return DeviceConnectionType.EthernetViaUsb;
         }
 
         // The second check uses WMI, so it needs Windows and System.Management. The IDs format as
@@ -294,7 +294,7 @@ public class DeviceInfo
 
             var regex = new Regex(regexPattern, RegexOptions.IgnoreCase);
             if (regex.IsMatch(id))
-                return DeviceConnectionType.NicUsbFallback;
+                return DeviceConnectionType.EthernetViaUsb;
         }
 
         return DeviceConnectionType.Nic;

@@ -69,7 +69,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       ? DeviceInformation.GetBoardDeviceType()
       : HardwareType.NotSpecified;
 
-   public bool IsBode500Embedded => IsBode500 && BoardDeviceType == HardwareType.Bode500Embedded;
+   public bool IsBode500Embedded => IsBode500 && BoardDeviceType == HardwareType.Bode500;
 
    public bool IsBode100 => ConnectedDevice!.Hardware.Type is HardwareType.Bode100R1 or HardwareType.Bode100Demo or HardwareType.Bode100R2;
 
@@ -1327,7 +1327,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       return result;
    }
 
-   public bool SupportsDirectLinearPathCalibration => ConnectedDevice!.Hardware.Type == HardwareType.Bode500Embedded;
+   public bool SupportsDirectLinearPathCalibration => ConnectedDevice!.Hardware.Type == HardwareType.Bode500;
 
    public void ExecuteCalibration(CalibrationMode calibrationMode, CalibrationOptions calibrationOption)
    {

@@ -323,10 +323,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             new Dictionary<int, Attenuation>
             {
                 { 0, Attenuation.Attenuation0 },
-                { 10, Attenuation.Attenuation10 },
-                { 20, Attenuation.Attenuation20 },
-                { 30, Attenuation.Attenuation30 },
-                {40, Attenuation.Attenuation40 }
+                { 10, Attenuation.dB10 },
+                { 20, Attenuation.dB20 },
+                { 30, Attenuation.dB30 },
+                {40, Attenuation.dB40 }
             }.ToImmutableDictionary();
         #endregion
 

@@ -549,7 +549,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 			if (this.MeasurementSuite.MeasurementModeCalibrationConfiguration.Impedance == true &&
 				!((this.Calibration.FullRangeCalibration?.IsActive ?? false) || (this.Calibration.UserRangeCalibration?.IsActive ?? false)))
 			{
-				Log.Write(() => Resources.CalibrationMustBeActive, Log.GenericLog, LogLevel.WRN);
+				Log.Write(() => Resources.CalibrationMustBeActive, Log.GenericLog, LogLevel.Warning);
 				return ExecutionState.CalibrationMandatory;
 			}
 

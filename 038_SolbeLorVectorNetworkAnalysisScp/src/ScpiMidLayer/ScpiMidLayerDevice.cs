@@ -780,7 +780,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 
                 // note: this is only a very small workaround which will fix the never ending resource occupation in
                 //       the service mode e.g. after a reboot without busy engine
-                if (OperatingSystem.IsLinux() && ScpiDevice.BoardDeviceType == DeviceType.Bode503)
+                if (OperatingSystem.IsLinux() && ScpiDevice.BoardDeviceType == DeviceType.Bode500)
                 {
                     // On Linux with a Bode503 board, the stale entry for this serial number is
                     // removed so the factory can claim the device again.
@@ -938,7 +938,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
                     break;
 
                 // BODE500 calibrator
-                case DeviceType.Bode503:
+                case DeviceType.Bode500:
                     // Only the Bode500 calibrator receives the forwarded scpiDevice, which may be
                     // null.
                     var bode500MeasurementTaskHandler = (this.MeasurementTaskHandler as Bode500MeasurementTaskHandler);

@@ -1,6 +1,9 @@
 using System.Numerics;
+using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
+using SolbeLor.BaseCalibrator.Interfaces;
+using SolbeLor.BaseCalibrator.MemoryMapping;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseEngine.Testing;
 using SolbeLor.Bode100.Calibrator.MemoryMapping;
@@ -8,6 +11,7 @@ using SolbeLor.Bode500.MidLayer;
 using SolbeLor.EmbeddedDevice;
 using SolbeLor.Tests.EmbeddedHelper;
 using SolbeLor.Tools.Common.Devices;
+using SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
 using Xunit;
@@ -95,13 +99,30 @@ public sealed class CalibrationTests : IAsyncLifetime
     }
 
     [Fact]
-    public void ValuesOfABode100AreWrittenToItsImageAtTheirAddresses()
+    public void AttenuatorResultsOfBothChannelsAnswerOnABode100()
     {
-        // The flash image of a Bode 100 (the test engine keeps it; only a USB engine writes it to
-        // the device), as the calibrator writes it to a file.
+        // The SCPI attenuator results of a Bode 100 calibrator, whose mapping holds the attenuator
+        // table (the Bode 500's has none); its test engine may not calibrate, so the calibrator
+        // stands for one that gives the mapping as its results.
         var engine = new TestEngine(Bode100Files.CalibrationR1, CommonDefinitions.Bode100TestDeviceSerialNumber, DeviceType.Bode100R1);
-        var image = Path.Combine(profile, "bode100.bin");
-        File.WriteAllBytes(image, Bode100Files.CalibrationR1);
+        var calibrator = DispatchProxy.Create<ICalibrator, CalibratorResults>();
+        ((CalibratorResults)(object)calibrator).Results = Bode100Mapping(engine, null);
+        var results = new ChannelAttenuatorCalibrationResults(calibrator);
+
+        Assert.NotNull(results.AudioFrequencyDeviation(1, 1));
+        Assert.NotNull(results.AudioFrequencyDeviation(2, 1));
+    }
+
+    public class CalibratorResults : DispatchProxy
+    {
+        internal MemoryMappingBase? Results { get; set; }
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            targetMethod!.Name == "get_Results" ? Results : throw new NotSupportedException(targetMethod.Name);
+    }
+
+    private static Bode100R1MemoryMapping Bode100Mapping(TestEngine engine, string? image)
+    {
         var mapping = new Bode100R1MemoryMapping(engine)
         {
             InputAttenuatorCalibrationFrequencies = [70, 1e3],
@@ -110,8 +131,24 @@ public sealed class CalibrationTests : IAsyncLifetime
             RfChannelCalibrationFrequencies = [],
             ImpedanceCalibrationFrequencies = []
         };
-        mapping.ReadFromFile(image);
+        if (image != null)
+        {
+            mapping.ReadFromFile(image);
+        }
+
         mapping.Initialize();
+        return mapping;
+    }
+
+    [Fact]
+    public void ValuesOfABode100AreWrittenToItsImageAtTheirAddresses()
+    {
+        // The flash image of a Bode 100 (the test engine keeps it; only a USB engine writes it to
+        // the device), as the calibrator writes it to a file.
+        var engine = new TestEngine(Bode100Files.CalibrationR1, CommonDefinitions.Bode100TestDeviceSerialNumber, DeviceType.Bode100R1);
+        var image = Path.Combine(profile, "bode100.bin");
+        File.WriteAllBytes(image, Bode100Files.CalibrationR1);
+        var mapping = Bode100Mapping(engine, image);
 
         mapping.ClockDeviation = -5;
         mapping.SourceAttenuatorDeviation5dB = 0.12;

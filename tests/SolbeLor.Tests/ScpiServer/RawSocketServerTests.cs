@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using System.Text;
 using SolbeLor.BaseCommon;
 using SolbeLor.Bode500.MidLayer;
+using SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery;
+using SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery.Services;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Communication;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
@@ -81,6 +83,16 @@ public sealed class RawSocketServerTests : IAsyncLifetime
 
         Assert.Equal(4, fields.Length);
         Assert.Equal(device.SerialNumber, fields[2]);
+    }
+
+    [Fact]
+    public void AdvertisedAddressIsTheHostNameOfTheBoard()
+    {
+        var service = new ScpiService(RawSocketServer.DefaultPort, device.ConnectedDevice!);
+
+        // The board's host name is "Bode500-<serial>" (DeviceInformation.ResetHostname).
+        Assert.Equal($"TCPIP::{CommonBode500Definitions.Bode500DeviceType}-{device.SerialNumber}.local::5025::socket",
+            service.ServiceProperties![DiscoveryConstants.Address]);
     }
 
     [Fact]

@@ -88,6 +88,15 @@ public sealed class SaveAllTests : IDisposable
     }
 
     [Fact]
+    public void LogLevelDropDownListsEachLevelByItsName()
+    {
+        var page = context.Render<SettingsConfiguration>();
+
+        var options = page.FindAll("#logSettingsSection-systemConfiguration-LogSection option").Select(option => option.TextContent);
+        Assert.Equal(["Verbose", "Debug", "Info", "Warning", "Error", "Critical"], options);
+    }
+
+    [Fact]
     public void SaveAllWritesNothingWhileAFieldIsNotValid()
     {
         var page = context.Render<SettingsConfiguration>();

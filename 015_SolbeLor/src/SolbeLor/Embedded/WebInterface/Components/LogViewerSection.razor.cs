@@ -360,7 +360,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 		{
 			// Requires at least one active log; First throws on an empty group.
 			text = logFilesDictionaryActive.First().Key;
-			Log.Write(() => "ActiveLogFile = " + ActiveLogFile, "WebInterface", LogLevel.Warn, this);
+			Log.Write(() => "ActiveLogFile = " + ActiveLogFile, "WebInterface", LogLevel.Warning, this);
 		}
 
 		LogFileSelectionChanged(text);
@@ -481,7 +481,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 				}
 				catch (Exception ex2)
 				{
-					Log.Write(() => ex2.Message, "WebInterface", LogLevel.Warn, this);
+					Log.Write(() => ex2.Message, "WebInterface", LogLevel.Warning, this);
 				}
 
 				Log.Write(() => string.Format(Configuration.ActionSuccess, "ExportLogFilesAsZipAsync"), "WebInterface", LogLevel.Debug, this);

@@ -127,7 +127,7 @@ public class SystemStatusSection : ComponentBase, IDisposable
     protected virtual void Dispose(bool disposing)
     {
         Log.Write(() => string.Format(Configuration._ComponentDisposed, nameof(SystemStatusSection)), "WebInterface",
-            LogLevel.DEBUG, this, null, nameof(Dispose));
+            LogLevel.Debug, this, null, nameof(Dispose));
 
         if (disposing)
         {

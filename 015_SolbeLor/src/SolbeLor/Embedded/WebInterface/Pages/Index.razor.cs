@@ -48,7 +48,7 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 			SettingsService.CurrentSettings.PropertyChanged += CurrentSettings_PropertyChanged;
 			SetColors();
 
-			Log.Write(() => string.Format(Configuration._ComponentInitialized, nameof(Index)), "WebInterface", LogLevel.DEBUG, this, method: nameof(OnInitializedAsync));
+			Log.Write(() => string.Format(Configuration._ComponentInitialized, nameof(Index)), "WebInterface", LogLevel.Debug, this, method: nameof(OnInitializedAsync));
 		}
 
 		#endregion Public Methods
@@ -58,7 +58,7 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 		/// <inheritdoc cref="ComponentBase"/>
 		protected virtual void Dispose(bool disposing)
 		{
-			Log.Write(() => string.Format(Configuration._ComponentDisposed, nameof(Index)), "WebInterface", LogLevel.DEBUG, this, method: nameof(Dispose));
+			Log.Write(() => string.Format(Configuration._ComponentDisposed, nameof(Index)), "WebInterface", LogLevel.Debug, this, method: nameof(Dispose));
 
 			if (disposing)
 			{
@@ -94,7 +94,7 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 		/// </summary>
 		private void HandleLoginRequest()
 		{
-			Log.Write(()=>$"{nameof(HandleLoginRequest)}", "WebInterface", LogLevel.DEBUG, this, method: nameof(HandleLoginRequest));
+			Log.Write(()=>$"{nameof(HandleLoginRequest)}", "WebInterface", LogLevel.Debug, this, method: nameof(HandleLoginRequest));
 
 			NavigationManager.NavigateTo($"/login?paramUsername={Encode("admin")}&paramPassword={Encode(Password)}&rememberMe={this.RememberMe}", forceLoad: true);
 		}
@@ -123,7 +123,7 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 				OverlayService.Overlay = "none";
 			}
 
-			Log.Write(() => $"IsAuthenticated = {user.Identity is { IsAuthenticated: true }}", "WebInterface", LogLevel.DEBUG, this, method: nameof(GetClaimsPrincipalDataAsync));
+			Log.Write(() => $"IsAuthenticated = {user.Identity is { IsAuthenticated: true }}", "WebInterface", LogLevel.Debug, this, method: nameof(GetClaimsPrincipalDataAsync));
 		}
 
 		/// <summary>
