@@ -105,9 +105,12 @@ public static class Program
                 // bytes read.
                 content.SetLength(file.Length);
                 file.ReadExactly(content.GetBuffer(), 0, (int)file.Length);
-                // Entries use the bare file name, so equal names in different subfolders clash and
-                // the backup ends in the catch.
-                zip.AddEntry(Path.GetFileName(filePath), content);
+                // Entries use the bare file name; a name already taken keeps its path relative to
+                // the log folder, so equal names in different subfolders do not clash.
+                var entryName = Path.GetFileName(filePath);
+                if (zip.ContainsEntry(entryName))
+                    entryName = Path.GetRelativePath(CommonBodeDefinitions.PathToLog, filePath);
+                zip.AddEntry(entryName, content);
             }
 
             // The name has second precision, so two backups in the same second make File.Copy

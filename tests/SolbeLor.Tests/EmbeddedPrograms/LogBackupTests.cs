@@ -19,6 +19,7 @@ public class LogBackupTests
         Directory.CreateDirectory(Path.Combine(logFolder, "device"));
         File.WriteAllText(Path.Combine(logFolder, "system.log"), "system started");
         File.WriteAllText(Path.Combine(logFolder, "device", "device.log"), "device ready");
+        File.WriteAllText(Path.Combine(logFolder, "device", "system.log"), "device system");
         using var done = new BlockingCollection<int>();
         using var doneEvent = new GlobalSystemEvent(CommonBodeDefinitions.LogFilesBackupDoneEventId);
         doneEvent.Raised += (_, _) => done.Add(0);
@@ -40,6 +41,7 @@ public class LogBackupTests
             {
                 Assert.Contains("system.log", zip.EntryFileNames);
                 Assert.Contains("device.log", zip.EntryFileNames);
+                Assert.Contains("device/system.log", zip.EntryFileNames);
                 using var entry = new StreamReader(zip["device.log"].OpenReader());
                 Assert.Equal("device ready", entry.ReadToEnd());
             }
