@@ -226,6 +226,7 @@ namespace SolbeLor.Tools.FileManagement.Container
 			if (!File.Exists(path))
 				throw new FileNotFoundException();
 
+			filename = filename ?? System.IO.Path.GetFileName(path);
 			filename.ValidateFilename();
 
 			// An existing item with this name is dropped first. If the store refuses, nothing is
@@ -525,6 +526,8 @@ namespace SolbeLor.Tools.FileManagement.Container
 		protected virtual void DeserializeFileContent<TFileContent>(ContainerItem item) where TFileContent : class, IFileContent
 		{
 			var itemType = typeof(TFileContent);
+			if (item.StreamContent.CanSeek)
+				item.StreamContent.Seek(0, SeekOrigin.Begin);
 
 			// Lookup uses the requested type, not the type that was stored.
 			if (FileManager.FileContentSerializers.TryGetValue(itemType, out var serializer))
@@ -557,6 +560,7 @@ namespace SolbeLor.Tools.FileManagement.Container
 			if (item.FileContent != null)
 				item.FileContent.PropertyChanged -= FileContent_PropertyChanged;
 			Items.TryRemove(fileName, out _);
+			item.Dispose();
 		}
 	}
 }

@@ -1,3 +1,4 @@
+using System.Xml.Serialization;
 using SolbeLor.Tools.FileManagement;
 using SolbeLor.Tools.FileManagement.FileContent;
 using Xunit;
@@ -54,6 +55,18 @@ public class FileManagerTests : IDisposable
         var copy = await manager.OpenFileAsync(Path.Combine(folder, "copy.mcalx"));
         Assert.DoesNotContain("raw.bin", copy.GetFiles());
         await manager.CloseFileAsync(copy);
+    }
+
+    [Fact]
+    public async Task FileContentIsReadFromAStreamAddedAsACopy()
+    {
+        var manager = new FileManager();
+        var container = await manager.OpenFileAsync(Path.Combine(folder, "copy.mcalx"));
+        var xml = new MemoryStream();
+        new XmlSerializer(typeof(Points)).Serialize(xml, new Points { Frequency = 50.0 });
+        Assert.True(container.AddOrUpdate(xml, "Points.xml", true));
+        Assert.Equal(50.0, container.GetFile<Points>()!.Frequency);
+        await manager.CloseFileAsync(container);
     }
 
     [Fact]
