@@ -373,12 +373,19 @@ public class FileManager
             }
         }
 
-        Log.Write(() => string.Format(LogMessages.CreatingBackupFile, this.openFiles[file]), "FileManagement", LogLevel.Info, this);
+        Log.Write(() => string.Format(LogMessages.CreatingBackupFile, backupFile), "FileManagement", LogLevel.Info, this);
 
         await file.SaveCopyAsAsync(backupFile).ConfigureAwait(false);
 
-        // Keep the file handle to not allow anyone to change the file
-        this.openFileLocks[backupFile] = new FileStream(backupFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using (await lockObj.LockAsync().ConfigureAwait(false))
+        {
+            // Keep the file handle to not allow anyone to change the file, but only while the
+            // file is still open and still mapped to this backup.
+            if (this.openFiles.TryGetValue(file, out var currentBackup) && currentBackup == backupFile)
+            {
+                this.openFileLocks[backupFile] = new FileStream(backupFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            }
+        }
     }
 
     #endregion
