@@ -99,8 +99,9 @@ namespace SolbeLor.LibUsbDevice
             int length, 
             ReaderWriterLockSlim usbOpenLock, int timeout = 1000)
         {
-            // Uses the same lock and error scheme as Write. The returned buffer always has the
-            // requested length, and a read shorter than that is an error.
+            // Uses the same lock and error scheme as Write. On success the returned buffer has the
+            // requested length, and a read shorter than that is an error. When the device is
+            // treated as gone, an empty buffer is returned.
             var readData = new byte[length];
 
             try
@@ -146,6 +147,7 @@ namespace SolbeLor.LibUsbDevice
                     ode);
 
                 reader.Device.Close();
+                return ReadOnlySpan<byte>.Empty;
             }
             catch (Exception exp)
             {
@@ -165,6 +167,7 @@ namespace SolbeLor.LibUsbDevice
                 }
 
                 reader.Device.Close();
+                return ReadOnlySpan<byte>.Empty;
             }
 
             return readData;
