@@ -575,8 +575,15 @@ namespace SolbeLor.LibUsbDevice
                                 Log.Write(() => exp.Message, LogTags.Hardware, LogLevel.Warning, exception: exp);
                                 return FirmwareErrorCode.EngineErrorFirmwareCopyFailed;
                             }
+                            finally
+                            {
+                                usbDevice.Close();
+                            }
                         });
                         tasks?.Add(programmer);
+                        break;
+                    default:
+                        usbDevice.Close();
                         break;
                 }
             }
