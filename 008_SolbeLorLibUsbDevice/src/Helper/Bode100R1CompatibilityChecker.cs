@@ -38,7 +38,7 @@ namespace SolbeLor.LibUsbDevice.Helper
 
 
                 { (0x1912,0x0014), "VEN_1912&DEV_0014" }, //USB eXtensible Host Controller - 1.20 (Microsoft) - 1912-0014 - Renesas Electronics - uPD720202
-                { (0X1B6F,0x7023), "VID1B6F&PID7023" }, //USB eXtensible Host Controller - 1.20 (Microsoft) -1B6F-7023 - Etron Technology, Inc. - EJ168 USB 3.0 Host Controller
+                { (0X1B6F,0x7023), "VEN_1B6F&DEV_7023" }, //USB eXtensible Host Controller - 1.20 (Microsoft) -1B6F-7023 - Etron Technology, Inc. - EJ168 USB 3.0 Host Controller
 
                 { (0X1B21,0x2142), "VEN_1B21&DEV_2142" },//USB eXtensible Host Controller - 1.10 (Microsoft) - 1B21-2142 - ASMedia Technology - ASM1142 USB 3.1 Host Controller
         };
