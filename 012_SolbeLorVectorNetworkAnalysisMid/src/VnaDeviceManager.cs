@@ -301,10 +301,12 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
     private async Task CreateDeviceStatusWatcherAsync(VnaDevice device, int retriesLeft = 10)
     {
         var logPrefix = $"DeviceStatusWatcher @ {device.Key}";
+        HubConnection? managementHub = null;
+        var watcherAbandoned = false;
         try
         {
             var info = device.Hardware;
-            var managementHub = Host<Communication.Hubs.ManagementHub, ManagementHubConfiguration>.GetHubConnection(info.GetDeviceIpAddress(),
+            managementHub = Host<Communication.Hubs.ManagementHub, ManagementHubConfiguration>.GetHubConnection(info.GetDeviceIpAddress(),
                                                                    (int)info.GetDeviceManagementHubPort(),
                                                                    info.GetDeviceProtocolSchema(),
                                                                    true);
@@ -386,6 +388,11 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
                                          };
             managementHub.Closed += async (a) =>
                                     {
+                                        if (watcherAbandoned)
+                                        {
+                                            return;
+                                        }
+
                                         Log.Write(() => $"{logPrefix}: Closed", "RemoteDeviceManagement", LogLevel.Info, this);
 
                                         // A LAN unit counts as gone when no local interface's DNS
@@ -434,6 +441,12 @@ public class VnaDeviceManager : DeviceManagerBase<IVnaDevice>
         }
         catch (Exception exp)
         {
+            if (managementHub is not null)
+            {
+                watcherAbandoned = true;
+                await managementHub.DisposeAsync().ConfigureAwait(false);
+            }
+
             Log.Write(() =>
                       {
                           return $"{logPrefix}: {exp.Message} [{retriesLeft}]";
