@@ -246,7 +246,7 @@ internal static class ClockCheck
                     {
                         // Year is appended without a trailing space, and any trailing newline from
                         // the shell ends up in the last part.
-                        _ = rtcDate.Append(part[i]);
+                        _ = rtcDate.Append(part[i].Trim());
                     }
                     else
                     {
