@@ -145,9 +145,9 @@ internal class Program
         }
 
         Log.Write(() => $"Web Interface Transport Security is: {currentSettings.WebInterfaceSettings.TransportSecurity}", "WebInterface", LogLevel.Debug, null, null, null, null);
-        // Only SecureOnly redirects, so with SecurePreferHttps plain HTTP is still answered
-        // directly.
-        if (currentSettings.WebInterfaceSettings.TransportSecurity == TransportSecurity.SecureOnly)
+        // SecurePreferHttps redirects plain HTTP to HTTPS; SecureOnly opens no HTTP port to
+        // redirect.
+        if (currentSettings.WebInterfaceSettings.TransportSecurity == TransportSecurity.SecurePreferHttps)
         {
             app.UseHttpsRedirection();
         }
@@ -176,7 +176,8 @@ internal class Program
         // notified.
         loadSettingsEvent.Raised += (_, blocks) =>
         {
-            SettingsService? settingsService = app.Services.GetService<SettingsService>();
+            using var scope = app.Services.CreateScope();
+            SettingsService? settingsService = scope.ServiceProvider.GetService<SettingsService>();
             settingsService?.LoadSettingsFromFile();
             LoadSettingsHelper.HandleSettingsChanged();
         };
