@@ -87,7 +87,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 		var newHeight = await JsRuntimeService.InvokeAsync<int>("GetWindowHeight").ConfigureAwait(continueOnCapturedContext: false);
 		await JsRuntimeService.InvokeVoidAsync("ScrollToPosition", newHeight - scrollHeight).ConfigureAwait(continueOnCapturedContext: false);
 		Log.Write(() => "HandleOnScroll: isAtTop = " + isAtTop, "WebInterface", LogLevel.Debug, this);
-		watcher.EnableRaisingEvents = true;
+		watcher.EnableRaisingEvents = autoScrollEnabled;
 	}
 
 	[Inject]
@@ -367,8 +367,8 @@ public class LogViewerSection : ComponentBase, IDisposable
 	}
 
 	/// <summary>
-	/// Re-points the shared LogViewer reader at this file. Load, export and clear all use LogViewer
-	/// state, so after this call they act on the new file.
+	/// Re-points the shared LogViewer reader at this file. Loading uses LogViewer state, so after
+	/// this call it acts on the new file.
 	/// </summary>
 	private void LogFileSelectionChanged(string fileName)
 	{
@@ -385,7 +385,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 	private async Task ExportLogFileAsync()
 	{
 		// Reads the whole file as text and downloads it under the active file name.
-		var text = await File.ReadAllTextAsync(HelperConfiguration.LogViewer.LogFilePath).ConfigureAwait(continueOnCapturedContext: false);
+		var text = await File.ReadAllTextAsync(Path.Combine(CommonBodeDefinitions.PathToLog, ActiveLogFile)).ConfigureAwait(continueOnCapturedContext: false);
 		await JsRuntimeService.InvokeVoidAsync("FileSave", text, ActiveLogFile).ConfigureAwait(continueOnCapturedContext: false);
 		Log.Write(() => "ExportLogFileAsync = " + ActiveLogFile, "WebInterface", LogLevel.Debug, this);
 	}
@@ -504,14 +504,14 @@ public class LogViewerSection : ComponentBase, IDisposable
 			}
 		}
 
-		// Takes at most two zip files with the earliest LastWriteTime. An empty folder gives an
+		// Takes at most two zip files with the latest LastWriteTime. An empty folder gives an
 		// empty list, which still counts as a result and produces an empty zip.
 		void OnLogFilesBackupDone(object sender, EventArgs<object> args)
 		{
 			var backupDirectory = new DirectoryInfo(CommonBodeDefinitions.PathToLogFileBackup);
 			var backupFiles = backupDirectory.GetFiles("*.zip", SearchOption.TopDirectoryOnly);
-			// Ordered ascending by LastWriteTime, so Take(2) keeps the earliest two.
-			var selectedFiles = backupFiles.OrderBy(fi => fi.LastWriteTime).Take(2).ToList();
+			// Ordered descending by LastWriteTime, so Take(2) keeps the latest two.
+			var selectedFiles = backupFiles.OrderByDescending(fi => fi.LastWriteTime).Take(2).ToList();
 			var names = new List<string>();
 			if (selectedFiles.Count > 0)
 			{
@@ -576,7 +576,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 
 	private void ClearLogFile()
 	{
-		HelperConfiguration.Helper.SystemEventHelper.ClearLogFile(HelperConfiguration.LogViewer.LogFilePath);
+		HelperConfiguration.Helper.SystemEventHelper.ClearLogFile(Path.Combine(CommonBodeDefinitions.PathToLog, ActiveLogFile));
 		clearLogFileConfirm = false;
 		// The delay lets the clear finish before the file is read again. The continuation runs
 		// outside the render context and does not re-render; raising handleFileChange calls
@@ -1079,8 +1079,7 @@ public class LogViewerSection : ComponentBase, IDisposable
 			builder.OpenElement(299, "span");
 			builder.AddAttribute(300, "id", "logViewerSectionClearLogConfirmDesc");
 			builder.AddAttribute(301, "class", "panel-sub-head ");
-			// The confirmation shows the active file name, which is the file LogViewer is pointed
-			// at.
+			// The confirmation shows the active file name, which is the file that gets cleared.
 			builder.AddContent(302, string.Format(Configuration.ClearLogConfirmDesc, ActiveLogFile));
 			builder.CloseElement();
 		}
