@@ -46,6 +46,17 @@ public sealed class SaveAllTests : IDisposable
     }
 
     [Fact]
+    public void StaticIpv6ModeShowsTheEditableAddressInputs()
+    {
+        var page = context.Render<SettingsConfiguration>();
+
+        page.Find("#eth0-ipv6-ModeSelectId").Change("Static");
+
+        Assert.DoesNotContain("d-none", page.Find("#eth0-ipv6-AddressInputId").ParentElement!.ClassName);
+        Assert.Contains("d-none", page.Find("#eth0-ipv6-AddressWatchId").ParentElement!.ClassName);
+    }
+
+    [Fact]
     public void SaveAllWritesTheChangedSettingsAndSendsTheirBlocks()
     {
         var page = context.Render<SettingsConfiguration>();

@@ -256,8 +256,9 @@ public class NetworkCardFull : ComponentBase, IDisposable
 
 	private void SetIpv6Visibility()
 	{
-		// The auto-config column is shown for every IPv6 mode except Dhcp, including Disabled.
-		Ipv6AutoConfigVisible = !Settings.Ipv6Settings.Mode.Equals(InterfaceModeIpv6.Dhcp);
+		// The auto-config column is shown only for the AutoConfiguration and Disabled IPv6 modes.
+		Ipv6AutoConfigVisible = Settings.Ipv6Settings.Mode.Equals(InterfaceModeIpv6.AutoConfiguration) ||
+								Settings.Ipv6Settings.Mode.Equals(InterfaceModeIpv6.Disabled);
 	}
 	#endregion States
 
