@@ -152,7 +152,10 @@ public class UploadSection : ComponentBase, IDisposable, System.ComponentModel.I
         }
 
         // Runs for both outcomes. The path is reset so the next upload starts from an empty name.
-        File.Delete(this.FilenameOfBundleFile);
+        if (!string.IsNullOrEmpty(this.FilenameOfBundleFile))
+        {
+            File.Delete(this.FilenameOfBundleFile);
+        }
         this.FilenameOfBundleFile = string.Empty;
     }
 
@@ -184,12 +187,13 @@ public class UploadSection : ComponentBase, IDisposable, System.ComponentModel.I
                 await using (Stream bundleFileStream = e.File.OpenReadStream(MaxFileSize))
                 {
                     await bundleFileStream.CopyToAsync(fs);
-                    // The progress panel becomes visible only once the whole bundle has been
-                    // copied.
-                    this.UploadInformationVisible = true;
-                    this.installationStartEvent.Raise(this.FilenameOfBundleFile);
                 }
             }
+
+            // The progress panel becomes visible only once the whole bundle has been
+            // copied.
+            this.UploadInformationVisible = true;
+            this.installationStartEvent.Raise(this.FilenameOfBundleFile);
         }
         catch (Exception exc)
         {
@@ -199,6 +203,7 @@ public class UploadSection : ComponentBase, IDisposable, System.ComponentModel.I
         }
         finally
         {
+            this.UploadInProgress = false;
             // Re-render in every case so the picker and buttons reflect the final state.
             await this.InvokeAsync(this.StateHasChanged).ConfigureAwait(false);
         }
