@@ -61,7 +61,7 @@ public class DabController : ControllerBase
                 LogIds.WebInterface,
                 LogLevel.Error, this, exception);
 
-            return StatusCode(500, exception);
+            return StatusCode(500, new { message = "An error occurred" });
         }
         finally
         {
@@ -104,7 +104,7 @@ public class DabController : ControllerBase
                 LogIds.WebInterface,
                 LogLevel.Error, this, exception);
 
-            return StatusCode(500, exception);
+            return StatusCode(500, new { message = "An error occurred" });
         }
         finally
         {
