@@ -765,7 +765,7 @@ internal abstract class MemoryMappingBase : IMemoryMapping, INotifyPropertyChang
             // Text serials are right-padded with spaces to 6 characters. Characters outside ASCII
             // are encoded as '?'.
             var stringBuffer = System.Text.Encoding.ASCII.GetBytes(serialNumber.PadRight(6));
-            for (var i = 0; i < stringBuffer.Length; i++)
+            for (var i = 0; i < Math.Min(stringBuffer.Length, 6); i++)
             {
                 WriteByte(serialAddress + i, stringBuffer[i], false);
             }
