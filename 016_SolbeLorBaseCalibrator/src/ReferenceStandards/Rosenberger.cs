@@ -26,11 +26,11 @@ internal class Rosenberger : IReferenceStandard
     public (Complex S21Ref, Complex S11Ref, Complex SLoad11Ref) CalculateReferenceValues(double frequency)
     {
         // Applies the standard's delay as a phase shift, -2πfτ; at zero delay the open is exactly
-        // -1.
+        // +1.
         var phase = -2 * Math.PI * frequency * this.Delay;
 
         var s21Ideal = Complex.One;
-        var s11Open = new Complex(-1, 0) * new Complex(Math.Cos(phase), Math.Sin(phase));
+        var s11Open = new Complex(1, 0) * new Complex(Math.Cos(phase), Math.Sin(phase));
         // Reflection of a resistive load against 50 Ω; at the default 50 Ω it is 0, and at 75 Ω it
         // is 25/125 = 0.2.
         var sLoad11Jig = new Complex((this.Impedance - Z0) / (this.Impedance + Z0), 0);

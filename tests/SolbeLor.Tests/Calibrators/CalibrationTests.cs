@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml.Linq;
 using SolbeLor.BaseCalibrator.Interfaces;
 using SolbeLor.BaseCalibrator.MemoryMapping;
+using SolbeLor.BaseCalibrator.ReferenceStandards;
 using SolbeLor.BaseCommon;
 using SolbeLor.BaseEngine.Testing;
 using SolbeLor.Bode100.Calibrator.MemoryMapping;
@@ -96,6 +97,15 @@ public sealed class CalibrationTests : IAsyncLifetime
         Assert.Equal("1", Send("*OPC?"));
 
         Assert.StartsWith("-340,", Send("SYST:ERR?"));
+    }
+
+    [Fact]
+    public void RosenbergerOpenReflectsPlusOneAtZeroDelay()
+    {
+        var (_, open, load) = new Rosenberger().CalculateReferenceValues(1e6);
+
+        Assert.Equal(Complex.One, open);
+        Assert.Equal(Complex.Zero, load);
     }
 
     [Fact]
