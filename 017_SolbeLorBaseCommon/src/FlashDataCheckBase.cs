@@ -73,8 +73,8 @@ internal abstract class FlashDataCheckBase
         byte checkLeft = (byte)(crcCalculated >> 8);
         byte checkright = (byte)crcCalculated;
 
-        flash[^1].Content = checkLeft;
-        flash[^2].Content = checkright;
+        orderedFlash[^1].Content = checkLeft;
+        orderedFlash[^2].Content = checkright;
 
         return crcCalculated;
     }
