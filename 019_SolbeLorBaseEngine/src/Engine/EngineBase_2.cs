@@ -1049,7 +1049,7 @@ namespace SolbeLor.BaseEngine.Engine
 
             // A failed flash check throws, which also makes DownloadFirmware retry the whole
             // programming step.
-            if (!this.FlashDataChecker.CheckFlashData(this.Flash.Span))
+            if (this.FlashDataChecker != null && !this.FlashDataChecker.CheckFlashData(this.Flash.Span))
             {
                 Log.Write(
                     () => string.Format(
