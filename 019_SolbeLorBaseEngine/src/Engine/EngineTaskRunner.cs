@@ -26,7 +26,9 @@ namespace SolbeLor.BaseEngine.Engine
         public int OpenTasks { get => openTasks; }
 
         private readonly object taskLock = new();
+        private readonly object countLock = new();
         private int openTasks;
+        private int generation;
 
         public EngineTaskRunner(IEngine engine, Action preCheck)
         {
@@ -68,7 +70,7 @@ namespace SolbeLor.BaseEngine.Engine
             lock (taskLock)
             {
                 Interlocked.Increment(ref openTasks);
-                taskProcessor!.Post(new EngineTask<T>(name, task, parameter));
+                taskProcessor!.Post(new EngineTask<T>(name, task, parameter) { Generation = generation });
             }
         }
 
@@ -95,9 +97,13 @@ namespace SolbeLor.BaseEngine.Engine
             {
                 cancellationToken?.Cancel();
                 taskProcessor?.Complete();
-                // A task already running on the old block will still decrement after this, so the
-                // count can briefly go below zero.
-                openTasks = 0;
+                // A task already running on the old block belongs to the previous generation and
+                // does not decrement the new count.
+                lock (countLock)
+                {
+                    generation++;
+                    openTasks = 0;
+                }
 
                 cancellationToken = new();
                 // MaxDegreeOfParallelism 1 keeps engine tasks strictly sequential, in posting
@@ -163,8 +169,13 @@ namespace SolbeLor.BaseEngine.Engine
             #endregion
             finally
             {
-                // Decrements in every outcome; skipping it would leave Flush waiting forever.
-                Interlocked.Decrement(ref openTasks);
+                // Decrements in every outcome for the current generation; skipping it would leave
+                // Flush waiting forever.
+                lock (countLock)
+                {
+                    if (task.Generation == generation)
+                        Interlocked.Decrement(ref openTasks);
+                }
             }
         }
 
@@ -217,6 +228,7 @@ namespace SolbeLor.BaseEngine.Engine
     {
         public string Name { get; }
         protected Action Task { get; }
+        public int Generation { get; init; }
 
         public EngineTask(string name, Action task)
         {
