@@ -65,6 +65,8 @@ internal class MeasurementDataCollector<TDevice> : DataCollectorBase<TDevice>
         ReadOnlySpan<byte> data = samplesBlock.IsSingleSegment
                                 ? samplesBlock.First.Span
                                 : samplesBlock.CopyToAndReturn(samplesBuffer.AsSpan());
+        // detectorValues points into data after the fixed scope, so a pool segment stays pinned too.
+        using var segmentPin = samplesBlock.IsSingleSegment ? samplesBlock.First.Pin() : default;
 
         Span<double> currentCommandAdcValues;
         Span<double> previousCommandAdcValues;
@@ -276,7 +278,7 @@ internal class MeasurementDataCollector<TDevice> : DataCollectorBase<TDevice>
     }
 
     private readonly string logSource;
-    private readonly byte[] samplesBuffer = new byte[CommonBode500Definitions.MeasurementBlockSize];
+    private readonly byte[] samplesBuffer = GC.AllocateArray<byte>(CommonBode500Definitions.MeasurementBlockSize, pinned: true);
 
     private readonly IMeasurementSamplesMask measurementSamplesMask;
 
