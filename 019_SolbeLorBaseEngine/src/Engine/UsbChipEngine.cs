@@ -62,8 +62,14 @@ internal abstract class UsbChipEngine<TDevice> : EngineBase<TDevice, IUsbChipCom
 
             InitializeCommandStates();
             // Only the last command of the list is used; when nothing was queued before, the list
-            // is empty and Last throws.
-            IUsbChipCommandDefinition cmd = GetMeasurementCompletedConfig(performGroundLoopCheck).Last();
+            // is empty and no measurement is performed.
+            List<IUsbChipCommandDefinition> completedConfig = GetMeasurementCompletedConfig(performGroundLoopCheck);
+            if (completedConfig.Count == 0)
+            {
+                return false;
+            }
+
+            IUsbChipCommandDefinition cmd = completedConfig.Last();
             return EngineCommands.PerformAuxiliaryMeasurement(performGroundLoopCheck, cmd);
         }
         finally
