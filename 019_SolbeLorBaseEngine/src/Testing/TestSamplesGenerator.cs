@@ -16,6 +16,7 @@ internal class TestSamplesGenerator
     private static double lastGainDeviation, lastPhaseDeviation;
 
     private static ICommandDefinition lastCommand;
+    private static object lastCacheKey;
     private static Sample[] lastSamples;
 
     private static readonly Dictionary<int, double[]> SinusCache = new();
@@ -52,7 +53,11 @@ internal class TestSamplesGenerator
         // Only results from the MeasureRFSignals path are stored, so only that path can be served
         // from cache. All inputs that shape the output are compared. The stored array is returned
         // as is, so callers share it.
-        if (lastCommand != null && config.MeasureRFSignals &&
+        var cacheKey = (config.SourceDdsDacSignalLevel, config.SourceAttenuator, config.Channel1Attenuator10dB1,
+            config.Channel1Attenuator10dB2, config.Channel1Attenuator20dB, config.Channel2Attenuator10dB1,
+            config.Channel2Attenuator10dB2, config.Channel2Attenuator20dB, config.CommandTime,
+            config.IntermediateFrequency, samplingRate, gainDeviation, phaseDeviation);
+        if (lastCommand != null && config.MeasureRFSignals && cacheKey.Equals(lastCacheKey) &&
             lastGainDeviation.Equals(gainDeviation) && lastPhaseDeviation.Equals(phaseDeviation) &&
             config.SourceDdsDacSignalLevel == lastCommand.SourceDdsDacSignalLevel &&
             config.SourceAttenuator == lastCommand.SourceAttenuator &&
@@ -93,7 +98,7 @@ internal class TestSamplesGenerator
         var mag11 = ch1Magnitude;
         if (config.Channel1Attenuator10dB1)
         {
-            mag11 /= Db5Mag;
+            mag11 /= Db10Mag;
         }
 
         if (config.Channel1Attenuator10dB2)
@@ -112,7 +117,7 @@ internal class TestSamplesGenerator
 
         if (config.Channel2Attenuator10dB1)
         {
-            ch2Magnitude /= Db5Mag;
+            ch2Magnitude /= Db10Mag;
         }
 
         if (config.Channel2Attenuator10dB2)
@@ -183,6 +188,7 @@ internal class TestSamplesGenerator
             lastGainDeviation = gainDeviation;
             lastPhaseDeviation = phaseDeviation;
             lastCommand = config;
+            lastCacheKey = cacheKey;
         }
 
         return samples;
