@@ -580,6 +580,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
                 if (updatePrecalculatedValuesIfMissing == false)
                 {
                     MissingCalibrationValueException.ThrowIf((task.MeasurementSuite?.MeasurementTaskHandler as IMeasurementTaskHandlerInternal)?.IsConfiguredForCalibration != true, exception);
+                    return;
                 }
 
                 if (UpdatePrecalculatedValues(task, exception) && InterpolatedCalibrationValues.ContainsKey(task.MeasurementSuiteId))
@@ -1004,12 +1005,12 @@ namespace SolbeLor.BaseMidLayer.Calibration
                 IsEnabled = isEnabled;
             }
 
-            if (double.TryParse(reader.GetAttribute("ExtrapolatedLowerFrequency"), out var extrapolatedLowerFrequencyValue))
+            if (double.TryParse(reader.GetAttribute("ExtrapolatedLowerFrequency"), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var extrapolatedLowerFrequencyValue))
             {
                 ExtrapolatedLowerFrequency = extrapolatedLowerFrequencyValue;
             }
 
-            if (double.TryParse(reader.GetAttribute("ExtrapolatedUpperFrequency"), out var extrapolatedUpperFrequencyValue))
+            if (double.TryParse(reader.GetAttribute("ExtrapolatedUpperFrequency"), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var extrapolatedUpperFrequencyValue))
             {
                 ExtrapolatedUpperFrequency = extrapolatedUpperFrequencyValue;
             }
@@ -1033,12 +1034,12 @@ namespace SolbeLor.BaseMidLayer.Calibration
                     continue;
                 }
 
-                if (double.TryParse(reader.GetAttribute("ExtrapolatedLowerFrequency"), out var extrapolatedLowerFrequency))
+                if (double.TryParse(reader.GetAttribute("ExtrapolatedLowerFrequency"), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var extrapolatedLowerFrequency))
                 {
                     ExtrapolatedLowerFrequencies[calibrationType] = extrapolatedLowerFrequency;
                 }
 
-                if (double.TryParse(reader.GetAttribute("ExtrapolatedUpperFrequency"), out var extrapolatedUpperFrequency))
+                if (double.TryParse(reader.GetAttribute("ExtrapolatedUpperFrequency"), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var extrapolatedUpperFrequency))
                 {
                     ExtrapolatedUpperFrequencies[calibrationType] = extrapolatedUpperFrequency;
                 }
