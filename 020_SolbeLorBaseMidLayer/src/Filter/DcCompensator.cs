@@ -66,8 +66,8 @@ public class DcCompensator : ISamplesFilter
         // whole vectors are added by the scalar loop after it.
         if (CommonDefinitions.UseSIMD)
         {
-            var subarrayRealSpan = channel1RealValues.AsSpan().Slice(N - Ndc, N - 2 - (N - Ndc));
-            var subarrayImagSpan = channel1ImagValues.AsSpan().Slice(N - Ndc, N - 2 - (N - Ndc));
+            var subarrayRealSpan = channel1RealValues.AsSpan().Slice(N - Ndc, N - 1 - (N - Ndc));
+            var subarrayImagSpan = channel1ImagValues.AsSpan().Slice(N - Ndc, N - 1 - (N - Ndc));
 
             var subarrayReal = System.Runtime.InteropServices.MemoryMarshal
                 .Cast<double, System.Numerics.Vector<double>>(subarrayRealSpan);
@@ -136,7 +136,7 @@ public class DcCompensator : ISamplesFilter
         }
         else
         {
-            for (int i = N - Ndc; i < N - 2; i++)
+            for (int i = N - Ndc; i < N - 1; i++)
             {
                 realSum += channel1RealValues[i];
                 imagSum += channel1ImagValues[i];
