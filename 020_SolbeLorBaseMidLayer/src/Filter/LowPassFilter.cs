@@ -84,6 +84,11 @@ public sealed class LowPassFilter : ISamplesFilter
         // 2.648 s, which is 2649 samples at 1000 Hz. Convert.ToInt32 throws OverflowException if
         // the result exceeds the int range.
         double fSB = StopbandEdgeFrequency(frequencyConfiguration.Frequency, frequencyConfiguration.Bandwidth);
+        if (frequencyConfiguration.Algorithm == MeasurementAlgorithm.RadioFrequencyMode)
+        {
+            double f0 = frequencyConfiguration.IntermediateFrequency;
+            fSB = fSB > f0 ? f0 : fSB;
+        }
         double TfB = Tf0 / fSB;
         return Convert.ToInt32(Math.Ceiling(TfB * frequencyConfiguration.AdcSamplingFrequency));
     }
