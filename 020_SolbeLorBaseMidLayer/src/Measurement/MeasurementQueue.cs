@@ -228,7 +228,8 @@ internal class MeasurementQueue
       {
          // The first chunk is queued before the state change so that the HardwareSampling handler
          // finds the task in ActiveTasks and does not throw.
-         ActiveTasks.Enqueue((task, configuration));
+         configuration.CommandTime = (uint)Math.Min(configuration.MaxCommandTime, targetSampleCount - samplesDone);
+         ActiveTasks.Enqueue((task, targetSampleCount == configuration.CommandTime ? configuration : configuration.Clone(null, samplesDone + configuration.CommandTime)));
          // Removing the handler first prevents a double subscription if the task was already
          // subscribed when it was added.
          task.StateChanged -= Task_StateChanged;
