@@ -678,7 +678,7 @@ public abstract partial class MeasurementSuiteBase<TDeviceConfiguration, TResult
       bool isHardwareReady = measurementTaskHandler?.IsHardwareReady != HardwareReady.NotReady;
 
       if (!isHardwareReady)
-         state = MeasurementSuiteState.Stopped;
+         State = MeasurementSuiteState.Stopped;
    }
 
    private void TaskHandler_CalibrationFinished(object? sender, EventArgs e)
