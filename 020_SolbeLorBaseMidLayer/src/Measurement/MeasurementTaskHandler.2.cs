@@ -117,12 +117,15 @@ internal abstract class MeasurementTaskHandler<T> : MeasurementTaskHandler where
         {
             PrepareCalibrationsAndFilters();
         }
-        finally
+        catch
         {
-            // The flag is set even if preparation throws, so a failed preparation is not retried
+            // The flag stays cleared if preparation throws, so a failed preparation is retried
             // on the next call.
-            IsConfiguredForMeasurement = true;
+            IsConfiguredForMeasurement = false;
+            throw;
         }
+
+        IsConfiguredForMeasurement = true;
     }
 
     /// <summary>
