@@ -44,7 +44,8 @@ public partial class LowPassFilter
 				ref var sample = ref span[s];
 				// The pointer read assumes ComplexSample is four contiguous doubles in the order
 				// shown below; a different field layout would mix up the channels.
-				double* ptr = (double*)Unsafe.AsPointer(ref Unsafe.As<ComplexSample, double>(ref sample));
+				fixed (double* ptr = &Unsafe.As<ComplexSample, double>(ref sample))
+				{
 				// [Real1, Imag1, Real2, Imag2]
 				Vector256<double> y = Avx.LoadVector256(ptr);
 
@@ -78,6 +79,7 @@ public partial class LowPassFilter
 				// K is applied only once, after the last section, to set the overall gain.
 				y = Avx.Multiply(y, kVector);
 				Avx.Store(ptr, y);
+				}
 			}
 		}
 
@@ -126,7 +128,8 @@ public partial class LowPassFilter
 			for (int s = 0; s < span.Length; s++)
 			{
 				ref ComplexSample sample = ref span[s];
-				double* p = (double*)Unsafe.AsPointer(ref Unsafe.As<ComplexSample, double>(ref sample));
+				fixed (double* p = &Unsafe.As<ComplexSample, double>(ref sample))
+				{
 				// [Real1, Imag1, Real2, Imag2]
 				var yR1I1 = Sse2.LoadVector128(p + 0);  // (Real1, Imag1)
 				var yR2I2 = Sse2.LoadVector128(p + 2);  // (Real2, Imag2)
@@ -152,6 +155,7 @@ public partial class LowPassFilter
 				yR2I2 = Sse2.Multiply(yR2I2, kVector);
 				Sse2.Store(p + 0, yR1I1);
 				Sse2.Store(p + 2, yR2I2);
+				}
 			}
 		}
 
@@ -206,7 +210,8 @@ public partial class LowPassFilter
 			for (int s = 0; s < span.Length; s++)
 			{
 				ref ComplexSample sample = ref span[s];
-				double* p = (double*)Unsafe.AsPointer(ref Unsafe.As<ComplexSample, double>(ref sample));
+				fixed (double* p = &Unsafe.As<ComplexSample, double>(ref sample))
+				{
 				byte* offsetPtr= (byte*)p;
 				// [Real1, Imag1, Real2, Imag2]
 				var yR1I1 = Unsafe.ReadUnaligned<Vector128<double>>(offsetPtr);                // (Real1, Imag1)
@@ -234,6 +239,7 @@ public partial class LowPassFilter
 				yR2I2 = Vector128.Multiply(yR2I2, kVector);
 				Unsafe.WriteUnaligned(offsetPtr, yR1I1);
 				Unsafe.WriteUnaligned(offsetPtr + offset, yR2I2);
+				}
 			}
 		}
 
@@ -285,7 +291,8 @@ public partial class LowPassFilter
 			for (int s = 0; s < span.Length; s++)
 			{
 				ref ComplexSample sample = ref span[s];
-				double* ptr = (double*)Unsafe.AsPointer(ref Unsafe.As<ComplexSample, double>(ref sample));
+				fixed (double* ptr = &Unsafe.As<ComplexSample, double>(ref sample))
+				{
 				// 4 contiguous doubles: [Real1, Imag1, Real2, Imag2]
 				var y = Unsafe.ReadUnaligned<System.Numerics.Vector<double>>(ptr);
 
@@ -303,6 +310,7 @@ public partial class LowPassFilter
 
 				y *= kVector;
 				Unsafe.WriteUnaligned(ptr, y);
+				}
 			}
 		}
 
@@ -357,7 +365,8 @@ public partial class LowPassFilter
 			for (int s = 0; s < span.Length; s++)
 			{
 				ref ComplexSample sample = ref span[s];
-				double* p = (double*)Unsafe.AsPointer(ref Unsafe.As<ComplexSample, double>(ref sample));
+				fixed (double* p = &Unsafe.As<ComplexSample, double>(ref sample))
+				{
 				byte* offsetPtr = (byte*)p;
 				// [Real1, Imag1, Real2, Imag2]
 				var y1 = Unsafe.ReadUnaligned<System.Numerics.Vector<double>>(offsetPtr);          // (Real1, Imag1)
@@ -382,6 +391,7 @@ public partial class LowPassFilter
 				y2 *= kVector;
 				Unsafe.WriteUnaligned(offsetPtr, y1);
 				Unsafe.WriteUnaligned(offsetPtr + offset, y2);
+				}
 			}
 		}
 
