@@ -35,8 +35,8 @@ internal class Bode100R2CalibratorDeviceCalibration : Bode100R2DeviceCalibration
         set
         {
             if (Equals(OutputLevelOverrulingAction, value)) return;
-            // The stored override already includes the current pre-action in front of it.
-            outputLevelOverruling = value.AddPreActions(PreOutputLevelOverrulingAction);
+            // The override is stored alone; the current pre-action is put in front of it when it runs.
+            outputLevelOverruling = value;
             OnPropertyChanged();
         }
     }
@@ -48,8 +48,8 @@ internal class Bode100R2CalibratorDeviceCalibration : Bode100R2DeviceCalibration
         set
         {
             if (Equals(preOutputLevelOverrulingAction, value)) return;
-            // The new pre-action is chained onto the current override rather than stored alone.
-            preOutputLevelOverrulingAction = OutputLevelOverrulingAction.AddPreActions(value);
+            // The pre-action is stored alone and chained onto the override when it runs.
+            preOutputLevelOverrulingAction = value;
             OnPropertyChanged();
         }
     }
@@ -121,7 +121,7 @@ internal class Bode100R2CalibratorDeviceCalibration : Bode100R2DeviceCalibration
     {
         base.CalibrateSource(task);
         // After base source calibration, so the override's level wins.
-        OutputLevelOverrulingAction?.Invoke(task.Definition);
+        OutputLevelOverrulingAction?.AddPreActions(PreOutputLevelOverrulingAction)?.Invoke(task.Definition);
     }
 }
 
