@@ -59,7 +59,7 @@ namespace SolbeLor.Bode100.Engine
             {
                 throw new EngineNotAvailableException(SolbeLor.BaseCommon.ResourceLibrary.Exceptions.TestEngineNotActive);
             }
-            if (commandDefinition.SourceDeviceFrequency <= 0.0)
+            if (commandDefinition != null && commandDefinition.SourceDeviceFrequency <= 0.0)
             {
                 RaiseCorruptSamplesError(CorruptSampleBlockReason.InvalidTask, () => Exceptions.SourceFrequencyIsOutOfRange);
                 return;
