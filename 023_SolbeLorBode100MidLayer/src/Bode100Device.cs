@@ -239,6 +239,7 @@ namespace SolbeLor.Bode100.MidLayer
             lock (OpenLock)
             {
                 InternalCalibrationException? internalCalibrationException = null;
+                TaskCanceledException? canceledException = null;
 
                 // Every exception type counts as transient. An open is tried up to maxRetries
                 // times (or MaxErrorCount by default), with a fixed 100 ms wait between tries.
@@ -266,6 +267,8 @@ namespace SolbeLor.Bode100.MidLayer
                     // exception with its diagnostic data to the caller.
                     if (internalCalibrationException != null)
                         throw internalCalibrationException;
+                    if (canceledException != null)
+                        throw canceledException;
 
                     // If the engine already knows this serial number and it is marked invalid, the
                     // method returns null without opening anything. Only a missing entry or a
@@ -291,15 +294,21 @@ namespace SolbeLor.Bode100.MidLayer
                         var firmwareDownloadResult = engine.DownloadFirmware(firmwarePath, enforceProgramming);
 
                         // A user cancel of the firmware download is turned into
-                        // TaskCanceledException. Because the policy retries on any exception, the
-                        // open is attempted again until the retry count runs out.
+                        // TaskCanceledException. It is kept and thrown again on every retry, so
+                        // the open and download are not repeated.
                         if (firmwareDownloadResult == FirmwareErrorCode.CanceledByUser)
-                            throw new TaskCanceledException();
+                        {
+                            canceledException = new TaskCanceledException();
+                            throw canceledException;
+                        }
                         
                         // Any other firmware failure returns null without an exception, so it is
                         // never retried and no handler is registered.
                         if (firmwareDownloadResult != FirmwareErrorCode.Success)
+                        {
+                            (engine as EngineBase)?.ShutDown(false);
                             return null;
+                        }
 
                         CreateMeasurementTaskHandler(device, engine, suiteFactory, pipeline);
                         // The handler is read back from the dictionary by serialNumber. This works
