@@ -61,15 +61,15 @@ namespace SolbeLor.Bode500.MidLayer
             var attenA = CheckAttenuation(Channel.A, definition.Channel1ImpedanceBridge, definition.Channel1Linear, attenuations[Channel.A], throwOnError);
             var attenB = CheckAttenuation(Channel.B, definition.Channel2ImpedanceBridge, definition.Channel2Linear, attenuations[Channel.B], throwOnError);
 
-            definition.Channel1Attenuator20dB = attenA == Attenuation.TwentydB;
-            definition.Channel1Resistor50Ohm = terminations[Channel.A] == Termination.Fifty;
-            definition.Channel2Attenuator20dB = attenB == Attenuation.TwentydB;
-            definition.Channel2Resistor50Ohm = terminations[Channel.B] == Termination.Fifty;
-
             // The termination is checked after the linear-path decision, because only the linear
-            // path forbids 10 Ω. The 50 Ω resistor flag above still uses the requested value.
+            // path forbids 10 Ω. The 50 Ω resistor flag below uses the corrected value.
             var termA = CheckTermination(definition.Channel1Linear, terminations[Channel.A], throwOnError);
             var termB = CheckTermination(definition.Channel2Linear, terminations[Channel.B], throwOnError);
+
+            definition.Channel1Attenuator20dB = attenA == Attenuation.TwentydB;
+            definition.Channel1Resistor50Ohm = termA == Termination.Fifty;
+            definition.Channel2Attenuator20dB = attenB == Attenuation.TwentydB;
+            definition.Channel2Resistor50Ohm = termB == Termination.Fifty;
 
             definition.SourceOn = setup.SourceOn;
             definition.Channel1DC = setup.Channel1DC;
