@@ -221,7 +221,7 @@ namespace SolbeLor.Embedded.BoardHelper
                                Convert.ToBase64String(publicKeyAsAsn1, Base64FormattingOptions.InsertLineBreaks) + "\n" +
                                "-----END PUBLIC KEY-----";
 
-            File.WriteAllText("/etc/publicKey.pem", publicKeyPem);
+            File.WriteAllText(filename, publicKeyPem);
         }
 
         public string CreateKeyAndCertificateSigningRequest(string serialnumber, string okiUrl)
