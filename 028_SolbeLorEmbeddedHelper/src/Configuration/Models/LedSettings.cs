@@ -178,6 +178,7 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             Channel2 = channel2;
             BrightnessSourceOn = source;
             UseColoredButtons = useColoredButtons;
+            BrightnessPowerStatus = DefaultSettingsDefinition.LedSettingsBrightnessPowerStatus;
         }
 
         public void UpdateLedData(LedData data)
