@@ -87,7 +87,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
                 // Otherwise it defers to the part's own Equals.
                 if (Equals(_systemSettingsConfiguration, value))
                     return;
+                UnSubscribe(_systemSettingsConfiguration, Configuration_PropertyChanged);
                 _systemSettingsConfiguration = value;
+                Subscribe(_systemSettingsConfiguration, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(SystemSettingsConfiguration));
             }
         }
@@ -99,7 +101,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             {
                 if (Equals(_webInterfaceSettings, value))
                     return;
+                UnSubscribe(_webInterfaceSettings, Configuration_PropertyChanged);
                 _webInterfaceSettings = value;
+                Subscribe(_webInterfaceSettings, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(WebInterfaceSettings));
             }
         }
@@ -111,7 +115,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             {
                 if (Equals(_scpiRunnerSettings, value))
                     return;
+                UnSubscribe(_scpiRunnerSettings, Configuration_PropertyChanged);
                 _scpiRunnerSettings = value;
+                Subscribe(_scpiRunnerSettings, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(ScpiRunnerSettings));
             }
         }
@@ -123,7 +129,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             {
                 if (Equals(_ethernetConfiguration, value))
                     return;
+                UnSubscribe(_ethernetConfiguration, Configuration_PropertyChanged);
                 _ethernetConfiguration = value;
+                Subscribe(_ethernetConfiguration, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(EthernetConfiguration));
             }
         }
@@ -135,7 +143,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             {
                 if (Equals(_usbConfiguration, value))
                     return;
+                UnSubscribe(_usbConfiguration, Configuration_PropertyChanged);
                 _usbConfiguration = value;
+                Subscribe(_usbConfiguration, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(UsbConfiguration));
             }
         }
@@ -147,7 +157,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             {
                 if (Equals(_logConfiguration, value))
                     return;
+                UnSubscribe(_logConfiguration, Configuration_PropertyChanged);
                 _logConfiguration = value;
+                Subscribe(_logConfiguration, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(LogConfiguration));
             }
         }
@@ -159,7 +171,9 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
             {
                 if (Equals(_ledConfiguration, value))
                     return;
+                UnSubscribe(_ledConfiguration, Configuration_PropertyChanged);
                 _ledConfiguration = value;
+                Subscribe(_ledConfiguration, Configuration_PropertyChanged);
                 OnPropertyChanged(nameof(LedConfiguration));
             }
         }
@@ -305,6 +319,7 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
         private static void Subscribe(INotifyPropertyChanged sender, PropertyChangedEventHandler eventHandler)
         {
             if (sender is not null) {
+                sender.PropertyChanged -= eventHandler;
                 sender.PropertyChanged += eventHandler;
             }
         }
