@@ -175,9 +175,6 @@ public static class SettingsContainer
 
 				// File converted
 				Log.Write(() => LogMessages.SettingsFileConverted, "Configuration", LogLevel.Info, nameof(SettingsContainer));
-				// The converted content is written back so the next load starts from the current
-				// format.
-				Serialize(XmlConversionHelper.XmlStringToObject<Settings>(xmlContent));
 			}
 
 			// Validation runs on the converted text when there was a conversion, otherwise on the
@@ -195,6 +192,13 @@ public static class SettingsContainer
 				Settings fixSettings = new Settings();
 				Serialize(fixSettings);
 				return (fixSettings);
+			}
+
+			if (xmlConverted)
+			{
+				// The converted content is written back so the next load starts from the current
+				// format.
+				Serialize(XmlConversionHelper.XmlStringToObject<Settings>(xmlContent));
 			}
 		}
 
