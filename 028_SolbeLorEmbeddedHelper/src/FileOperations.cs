@@ -74,15 +74,15 @@ namespace SolbeLor.Embedded.Helper
                 var allDirectories = Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories);
                 foreach (var dirPath in allDirectories)
                 {
-                    // Replace swaps every occurrence of sourcePath, so a source path that repeats
-                    // inside a subpath is also rewritten there.
-                    string newDirPath = dirPath.Replace(sourcePath, targetPath);
+                    // Only the leading sourcePath prefix is swapped for targetPath; the rest of the
+                    // subpath is kept as is.
+                    string newDirPath = targetPath + dirPath.Substring(sourcePath.Length);
                     Directory.CreateDirectory(newDirPath);
                 }
 
                 foreach (var newPath in allFiles)
                 {
-                    string toPath = newPath.Replace(sourcePath, targetPath);
+                    string toPath = targetPath + newPath.Substring(sourcePath.Length);
                     // Existing target files are overwritten.
                     File.Copy(newPath, toPath, true);
                 }
