@@ -22,6 +22,9 @@ public class WatchdogHelper
     [DllImport("libc.so.6", EntryPoint = "ioctl", SetLastError = true)]
     private static extern int Ioctl(int fd, UInt32 request, int data);
 
+    [DllImport("libc.so.6", EntryPoint = "ioctl", SetLastError = true)]
+    private static extern int IoctlRef(int fd, UInt32 request, ref int data);
+
     /// <summary>
     /// Request code for the watchdog set-timeout ioctl; the kernel takes the value in seconds.
     /// </summary>
@@ -93,7 +96,7 @@ public class WatchdogHelper
         // Zero means the 60 s default, so a timeout of 0 can never be requested through this
         // method.
         int timeoutValue = (timeout == 0) ? DefaultTimeoutTime : timeout;
-        int ret = Ioctl(fd, WdiocSettimeout, timeoutValue);
+        int ret = IoctlRef(fd, WdiocSettimeout, ref timeoutValue);
         return ret;
     }
 
