@@ -189,6 +189,10 @@ public class HardwareConfiguration
                 // on the first byte of the span.
                 startByteIndex = --startByteIndex; // old firmware version.
             }
+            if (fixedPtr - ptr + HardwareConfigurationLength + startByteIndex >= data.Length)
+            {
+                throw new ArgumentOutOfRangeException(nameof(data));
+            }
             // Multi-byte fields are read through unaligned pointer casts, so the machine's byte
             // order applies.
             dataLow = *(ulong*)(fixedPtr + 1 + startByteIndex);
@@ -199,7 +203,7 @@ public class HardwareConfiguration
             Offset2Correction = (ushort)((dataLow >> 12) & 0x0FFF);
             Offset1Correction = (ushort)(dataLow & 0x0FFF);
             SourceDdsDacSignalLevel = (ushort)((dataLow >> 48) & 0x03FF);
-            SourceOn = (dataLow >> 58) != 0;
+            SourceOn = ((dataLow >> 58) & 0x1) != 0;
             EnableOffsetCorrectionController = (dataLow >> 59) != 0;
             // The 8-byte read also covers the next field, so only the lower 48 bits, 6 bytes,
             // belong to the frequency.

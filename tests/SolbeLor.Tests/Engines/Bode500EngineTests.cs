@@ -4,6 +4,7 @@ using SolbeLor.BaseEngine.Enumerations;
 using SolbeLor.Bode500.Engine;
 using SolbeLor.EmbeddedDevice;
 using SolbeLor.EmbeddedDevice.Commands;
+using SolbeLor.EmbeddedDevice.Data;
 using Xunit;
 
 namespace SolbeLor.Tests.Engines;
@@ -12,6 +13,29 @@ namespace SolbeLor.Tests.Engines;
 public class Bode500EngineTests
 {
     private static readonly string SerialNumber = CommonDefinitions.Bode500TestDeviceSerialNumber.TestEngineTicked(1);
+
+    [Fact]
+    public void SourceOffIsReadBackOffWithTheOffsetCorrectionControllerOn()
+    {
+        var bytes = new byte[30];
+        new HardwareConfiguration { SourceOn = false, EnableOffsetCorrectionController = true, SourceDdsDacSignalLevel = 1023 }
+            .PrepareHardwareBytes(bytes, 0);
+
+        var read = new HardwareConfiguration();
+        read.ParseBytes(bytes);
+
+        Assert.False(read.SourceOn);
+        Assert.True(read.EnableOffsetCorrectionController);
+        Assert.Equal(1023, read.SourceDdsDacSignalLevel);
+    }
+
+    [Fact]
+    public void TriggerDutyCycleReadsBackAsSet()
+    {
+        Assert.Equal(25u, new TriggerPinData(1_000_000, 25).DutyCycle);
+        Assert.Equal(0u, new TriggerPinData(1_000_000, 0).DutyCycle);
+        Assert.Equal(25u, new TriggerPinData(3, 25).DutyCycle);
+    }
 
     [Fact]
     public void EveryCommandOfABatchGetsItsSamples()
