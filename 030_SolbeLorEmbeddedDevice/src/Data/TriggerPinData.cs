@@ -83,9 +83,9 @@ namespace SolbeLor.EmbeddedDevice.Data
                 {
                     return 0;
                 }
-                // This adds 1 to CountOn before dividing. With 100 counts and CountOn 75 it
-                // returns 100 - 76 = 24.
-                return 100 - (uint)((((ulong)CountOn + 1) * 100) / CountPeriod);
+                // This rounds CountOn * 100 / CountPeriod to the nearest percent. With 100 counts
+                // and CountOn 75 it returns 100 - 75 = 25.
+                return 100 - (uint)((((ulong)CountOn * 100) + CountPeriod / 2) / CountPeriod);
             }
         }
 
