@@ -54,7 +54,7 @@ namespace SolbeLor.EmbeddedDevice
                 Task t1 = pipe.ReadPipeAsync(DataProcessor, CommonBode500Definitions.MeasurementBlockSize, cancellationTokenSource.Token);
 
                 await Task.WhenAll( new Task[] { t0, t1 } ).ConfigureAwait(false);
-            }, TaskCreationOptions.LongRunning );
+            }, TaskCreationOptions.LongRunning ).Unwrap();
 
         }
 
@@ -87,9 +87,10 @@ namespace SolbeLor.EmbeddedDevice
         {
             // Cancel before waiting, because the loops only end through the token.
             cancellationTokenSource?.Cancel();
-            cancellationTokenSource?.Dispose();
             //Wait for running thread to complete
-            runner?.Wait();
+            // The loops end cancelled once the token fires; that outcome is not rethrown here.
+            try { runner?.Wait(); } catch (AggregateException) { }
+            cancellationTokenSource?.Dispose();
             // The finalizer path stops after cancel and wait; references are cleared only on
             // explicit disposal.
             if (!disposing)
