@@ -58,9 +58,8 @@ internal class FRAnalyzerCalibratorDeviceCalibration
         set
         {
             if (object.Equals(preOutputLevelOverrulingAction, value)) return;
-            // Stores the result of AddPreActions on the current OutputLevelOverrulingAction, not
-            // the assigned value alone.
-            preOutputLevelOverrulingAction = this.OutputLevelOverrulingAction.AddPreActions(value);
+            // Stores the assigned value alone.
+            preOutputLevelOverrulingAction = value;
             OnPropertyChanged();
         }
     }
