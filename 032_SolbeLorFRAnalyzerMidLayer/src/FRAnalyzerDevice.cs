@@ -300,10 +300,13 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                 }
 
                 // IsActiveChanged event emitted on a disconnect, so let's remove the handler
-                var entry = CreatedMeasurementTaskHandlers.FirstOrDefault(kvp => kvp.Value.Engine == s);
-                if (entry.Value != null)
+                lock (OpenLock)
                 {
-                    CreatedMeasurementTaskHandlers.Remove(entry.Key);
+                    var entry = CreatedMeasurementTaskHandlers.FirstOrDefault(kvp => kvp.Value.Engine == s);
+                    if (entry.Value != null)
+                    {
+                        CreatedMeasurementTaskHandlers.Remove(entry.Key);
+                    }
                 }
             };
         }
