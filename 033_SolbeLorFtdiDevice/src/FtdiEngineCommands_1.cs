@@ -159,9 +159,10 @@ internal abstract partial class FtdiEngineCommands<TDevice> : IEngineCommands
                 Engine.CancellationTokenSource.CancelAfter(CommonFtdiDefinitions.HardwareResponseTimout);
 
                 var usbData = ReadCalibrationDataFromDevice();
+                var timedOut = Engine.CancellationToken.IsCancellationRequested;
                 Reset(false, false, false);
 
-                if (Engine.CancellationToken.IsCancellationRequested)
+                if (timedOut)
                 {
                     exceptionAppeared = true;
                     return null;
@@ -182,8 +183,8 @@ internal abstract partial class FtdiEngineCommands<TDevice> : IEngineCommands
         }
         finally
         {
-            // After a failure or timeout, the cancelled token is left in place, so later calls see
-            // the cancellation until someone resets it.
+            // After a failure the token is left as it is, so a cancelled one stays until someone
+            // resets it; after a timeout the Reset above has already replaced it.
             if (!exceptionAppeared)
             {
                 engine.ResetCancellationToken();
@@ -1198,6 +1199,7 @@ internal abstract partial class FtdiEngineCommands<TDevice> : IEngineCommands
     private void InitializeProgrammingProgress(long bufferLength)
     {
         programmingStopwatch = Stopwatch.StartNew();
+        currentProgrammingRun = 0;
         programmingRuns = System.Convert.ToInt64(Math.Ceiling((bufferLength / (double)CommonFtdiDefinitions.UsbTransferSizeProgramming)));
     }
 
@@ -1225,8 +1227,8 @@ internal abstract partial class FtdiEngineCommands<TDevice> : IEngineCommands
         // InitializeProgrammingProgress. If it is still zero, an integer division would throw.
         // Each tick sleeps delay / runs milliseconds, e.g. 3000 / 75 = 40.
         var sleepTime = (int)(CommonFtdiDefinitions.PostProgrammingDelay / delayProgrammingRuns);
-        // currentProgrammingRun is never reset between programming sessions, so a second download
-        // starts from the previous count. The Math.Min clamp keeps the percent at or below 100.
+        // currentProgrammingRun is reset in InitializeProgrammingProgress, so each download starts
+        // from zero. The Math.Min clamp keeps the percent at or below 100.
         var percent = Math.Min(++currentProgrammingRun * 100.0 / maxProgrammingRuns, 100);
 
         return new ValueTuple<double, double, double, int>(percent, currentProgrammingRun, maxProgrammingRuns,
@@ -1389,9 +1391,8 @@ internal abstract partial class FtdiEngineCommands<TDevice> : IEngineCommands
         try
         {
             // The engine token is linked to the watchdog, so an engine cancel also ends the sample
-            // wait below. The registration is not disposed, so it stays attached to the engine
-            // token.
-            ftdiEngine.CancellationToken.Register(watchDog.Cancel);
+            // wait below. The registration is disposed before the watchdog when this block ends.
+            using var registration = ftdiEngine.CancellationToken.Register(watchDog.Cancel);
             commandDefinition = commandDefinition.Clone();
             commandDefinition.CommandIndex = CommonDefinitions.GroundLoopCommandIndex;
 
