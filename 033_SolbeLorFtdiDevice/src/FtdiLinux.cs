@@ -434,7 +434,13 @@ internal class FtdiLinux : IFtdiDevice
 
     public FT_STATUS Close()
     {
-        return (FT_STATUS)FT_Close(ftdiHandle);
+        var ftdiStatus = (FT_STATUS)FT_Close(ftdiHandle);
+        if (ftdiStatus == FT_STATUS.FT_OK)
+        {
+            ftdiHandle = IntPtr.Zero;
+        }
+
+        return ftdiStatus;
     }
 
     public FT_STATUS GetDeviceInfo(ref ulong type, ref ulong id, out string serialNumber, out string description)
