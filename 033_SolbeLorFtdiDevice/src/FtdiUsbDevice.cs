@@ -170,7 +170,7 @@ internal abstract class FtdiUsbDevice<TDevice> : IDevice<TDevice>
             else
                 return (int)valueToRead;
         }
-        else if (valueToRead <= 0)
+        else if (ftdiStatus == FT_STATUS.FT_OK)
             return 0;
         else
             throw new EngineException(Engine.SerialNumber, (int)EngineCodes.USBReadFailed,
