@@ -129,8 +129,13 @@ internal static class LibFtdiMethods
     [DllImport("ftdi1.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern int ftdi_write_data_set_chunksize(ref LibFtdiContext ftdi, uint chunkSize);
 
+    public static int ftdi_deinit(ref nint ftdi)
+    {
+        return ftdi_deinit(ftdi);
+    }
+
     [DllImport("ftdi1.dll", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int ftdi_deinit(ref nint ftdi);
+    private static extern int ftdi_deinit(nint ftdi);
     
     //LibFtdi EEPROM
     public static int ftdi_get_eeprom_value(ref LibFtdiContext ftdi, FtdiEEPROMValue value, out int ret)
