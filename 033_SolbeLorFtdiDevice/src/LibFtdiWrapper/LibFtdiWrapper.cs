@@ -308,11 +308,11 @@ public class LibFtdiWrapper
     /// </summary>
     public void GetDeviceInfo(out FtdiChipType type, out ulong id, out string serialNumber, out string description)
     {
-        // These builders are created without a size, and their current Capacity is what is passed
-        // to the string query as the buffer length.
-        StringBuilder manufacturer = new StringBuilder();
-        StringBuilder productDescription = new StringBuilder();
-        StringBuilder serial = new StringBuilder();
+        // These builders are created with a 128-character capacity, which is what is passed to
+        // the string query as the buffer length.
+        StringBuilder manufacturer = new StringBuilder(128);
+        StringBuilder productDescription = new StringBuilder(128);
+        StringBuilder serial = new StringBuilder(128);
 
         var vendorId = GetEEPROMValue(FtdiEEPROMValue.VENDOR_ID);
         var productId = GetEEPROMValue(FtdiEEPROMValue.PRODUCT_ID);
@@ -330,8 +330,10 @@ public class LibFtdiWrapper
             LibFtdiMethods.ftdi_list_free(ref devList);
             CheckReturnValue(ret);
 
+            Close();
             ret = LibFtdiMethods.ftdi_usb_open_desc(ref ftdi, vendorId, productId, null, serial.ToString());
             CheckReturnValue(ret);
+            IsOpen = true;
         }
 
         serialNumber = serial.ToString();
