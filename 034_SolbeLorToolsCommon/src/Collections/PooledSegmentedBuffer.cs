@@ -254,8 +254,13 @@ public sealed partial class PooledSegmentedBuffer<T> : IDisposable
             return false;
         }
 
-        var seg = _segments[_headSegment];
-        int offset = _headOffset;
+        T[] seg;
+        int offset;
+        lock (_structureGate)
+        {
+            seg = _segments[_headSegment];
+            offset = _headOffset;
+        }
         // Example: segment size 8, head offset 6, 10 available gives a 2-element span; the rest
         // needs a later call after FreeFront.
         int contiguous = (int)Math.Min(available, _segmentSize - offset);
@@ -315,10 +320,10 @@ public sealed partial class PooledSegmentedBuffer<T> : IDisposable
         }
         else
         {
-            offset -= first;
+            int rest = offset - first;
 
-            segmentOffset = (first > 0 ? 1 : 0) + offset / _segmentSize;
-            int inSeg = offset % _segmentSize;
+            segmentOffset = (first > 0 ? 1 : 0) + rest / _segmentSize;
+            int inSeg = rest % _segmentSize;
 
             if (inSeg == 0)
             {
@@ -428,6 +433,7 @@ public sealed partial class PooledSegmentedBuffer<T> : IDisposable
             // later segments start at 0.
             int start = (!emittedHead && firstSegmentItems > 0 && emittedFullSegments == 0) ? firstSegmentOffset : 0;
 
+            remaining = Math.Min(remaining, owner._segmentSize - start);
             span = new Span<T>(tailSeg, start, remaining);
             yielded += remaining;
             return true;
@@ -619,6 +625,7 @@ public sealed partial class PooledSegmentedBuffer<T> : IDisposable
             if (s == null)
                 return;
             _segments[_headSegment] = null!;
+            _headOffset = _tailOffset = 0;
             _segmentsPool.Return(s, clearArray: NeedsClear);
         }
     }

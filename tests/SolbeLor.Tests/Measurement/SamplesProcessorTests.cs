@@ -1,6 +1,7 @@
 using System.Numerics;
 using SolbeLor.BaseEngine.Engine;
 using SolbeLor.BaseMidLayer.SamplesProcessors;
+using SolbeLor.Tools.Common.Collections;
 using Xunit;
 
 namespace SolbeLor.Tests.Measurement;
@@ -49,5 +50,32 @@ public class SamplesProcessorTests
         var ratio = task.ValueChannel2 / task.ValueChannel1;
         Assert.Equal(0.5, ratio.Magnitude, 1e-3);
         Assert.Equal(60, ratio.Phase * 180 / Math.PI, 0.05);
+    }
+
+    [Fact]
+    public void SampleBufferTakesNewSamplesAfterAllWereFreed()
+    {
+        var buffer = new PooledSegmentedBuffer<double>(8);
+        buffer.AppendRange(new double[] { 1, 2, 3 });
+        buffer.FreeFront(3);
+
+        buffer.Append(4);
+
+        Assert.Equal(1, buffer.Count);
+        Assert.Equal(4, buffer[0]);
+    }
+
+    [Fact]
+    public void LiveCursorPastTheHeadSegmentGivesOnlyPublishedSamples()
+    {
+        var buffer = new PooledSegmentedBuffer<double>(8);
+        buffer.AppendRange(Enumerable.Range(0, 14).Select(i => (double)i).ToArray());
+        buffer.FreeFront(3);
+
+        var cursor = buffer.GetLiveCursor(7);
+
+        Assert.False(cursor.TryMoveNext(out _));
+        Assert.True(cursor.TryGetTailPartial(out var tail));
+        Assert.Equal(new double[] { 10, 11, 12, 13 }, tail.ToArray());
     }
 }
