@@ -392,7 +392,17 @@ public static class CommonExtensions
 
 				break;
 			case NotifyCollectionChangedAction.Reset:
-				throw new NotSupportedException();
+				foreach (var item in e.OldItems.OrEmptyIfNull().OfType<T>())
+				{
+					item.PropertyChanged -= handler;
+				}
+
+				foreach (var item in e.NewItems.OrEmptyIfNull().OfType<T>())
+				{
+					item.PropertyChanged += handler;
+				}
+
+				break;
 			case NotifyCollectionChangedAction.Move:
 				break;
 			default:
