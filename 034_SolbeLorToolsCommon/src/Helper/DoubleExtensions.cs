@@ -62,13 +62,12 @@ public static partial class DoubleExtensions
             var merged = Avx512F.Add(vecSum0, vecSum1);
             var lower = merged.GetLower();
             var upper = merged.GetUpper();
-            // 512 bits fold to 256, then two horizontal adds leave the full total of the four
-            // lanes in element 0.
+            // 512 bits fold to 256, then to 128, and the last two lanes are added to give the full
+            // total of the four lanes.
             var sum512 = Avx.Add(lower, upper);
-            sum512 = Avx.HorizontalAdd(sum512, sum512);
-            sum512 = Avx.HorizontalAdd(sum512, sum512);
+            var sum128 = Sse2.Add(sum512.GetLower(), sum512.GetUpper());
 
-            var total = sum512.GetElement(0);
+            var total = sum128.GetElement(0) + sum128.GetElement(1);
             // Scalar tail covers the last 0 to 7 values; with length 37 that is indexes 32 to 36.
             for (; i < length; i++) total += pData[i];
 
@@ -99,13 +98,12 @@ public static partial class DoubleExtensions
             for (; i + 3 < length; i += 4) vecSum0 = Avx.Add(vecSum0, Avx.LoadVector256(pData + i));
 
             var vecSum = Avx.Add(vecSum0, vecSum1);
-            // Horizontal add works within each 128-bit half, so after two rounds element 0 holds
-            // only lanes 0 and 1; lanes 2 and 3 stay in the upper half and are not part of the
-            // value read below.
-            vecSum = Avx.HorizontalAdd(vecSum, vecSum);
-            vecSum = Avx.HorizontalAdd(vecSum, vecSum);
+            // Horizontal add works within each 128-bit half, so the two halves are folded to 128
+            // bits first and the remaining two lanes are then added, covering all four lanes in
+            // the value read below.
+            var vecHalf = Sse2.Add(vecSum.GetLower(), vecSum.GetUpper());
 
-            var total = vecSum.GetElement(0);
+            var total = vecHalf.GetElement(0) + vecHalf.GetElement(1);
             for (; i < length; i++) total += pData[i];
 
             return total;
@@ -144,7 +142,7 @@ public static partial class DoubleExtensions
             {
                 // Without SSE3 the two lanes are swapped and added as a scalar so lane 0 holds
                 // lane0 + lane1.
-                var swap = Sse2.Shuffle(merged, merged, 0b01001110);
+                var swap = Sse2.Shuffle(merged, merged, 0b01);
                 var sum = Sse2.AddScalar(merged, swap);
                 sum2 = sum.ToScalar();
             }
