@@ -11,7 +11,7 @@ public static class TimingHelper
     /// </summary>
     public static void ExecuteAfterTime(double time, Action action)
     {
-        var timer = new Timer(time);
+        var timer = new Timer(time) { AutoReset = false };
         timer.Elapsed += (_, _) =>
         {
             action();
