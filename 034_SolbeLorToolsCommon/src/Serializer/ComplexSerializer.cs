@@ -86,11 +86,10 @@ namespace SolbeLor.Tools.Common.Serializer
         public async Task<Complex> DeserializeAsync(XmlReader reader)
         {
             string data;
-            // Any attribute on the current element selects attribute mode. The value is then read
-            // from the attribute named Name, which is null if that attribute is absent.
-            if (reader.HasAttributes)
-                data = reader.GetAttribute(Name);
-            else
+            // The value is read from the attribute named Name when the current element carries it,
+            // otherwise from the element content.
+            data = reader.HasAttributes ? reader.GetAttribute(Name) : null;
+            if (data == null)
                 data = await reader.ReadElementContentAsStringAsync()
                                    .ConfigureAwait(false);
             return ParseComplex(data);
@@ -110,7 +109,7 @@ namespace SolbeLor.Tools.Common.Serializer
         public Complex Deserialize(XmlReader reader)
         {
             // Same attribute-or-content rule as the asynchronous overload.
-            return ParseComplex(reader.HasAttributes
+            return ParseComplex(reader.HasAttributes && reader.GetAttribute(Name) != null
                                     ? reader.GetAttribute(Name)
                                     : reader.ReadElementContentAsString());
         }
