@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Xml;
 using SolbeLor.Tools.Common.Interfaces;
@@ -83,10 +84,10 @@ namespace SolbeLor.Tools.Common.Serializer
             else
                 str = await reader.ReadElementContentAsStringAsync()
                                   .ConfigureAwait(false);
-            // Parse uses the current culture, and the trailing Z yields a local time that
+            // Parse uses the invariant culture, and the trailing Z yields a local time that
             // ToUniversalTime turns back to UTC. A round trip therefore matches only to whole
             // seconds.
-            return DateTime.Parse(str)
+            return DateTime.Parse(str, CultureInfo.InvariantCulture)
                            .ToUniversalTime();
         }
 
@@ -106,7 +107,7 @@ namespace SolbeLor.Tools.Common.Serializer
                              ? reader.GetAttribute(Name)
                              : reader.ReadElementContentAsString();
             // Same parsing and UTC conversion as the asynchronous overload.
-            return DateTime.Parse(str)
+            return DateTime.Parse(str, CultureInfo.InvariantCulture)
                            .ToUniversalTime();
         }
 
