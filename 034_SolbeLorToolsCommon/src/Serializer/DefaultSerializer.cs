@@ -20,6 +20,11 @@ namespace SolbeLor.Tools.Common.Serializer
         private static readonly Type SerializationType = typeof (T);
 
         /// <summary>
+        /// The root element name the system serializer uses for <typeparamref name="T"/>.
+        /// </summary>
+        private static readonly string RootElementName = new XmlReflectionImporter().ImportTypeMapping(SerializationType).ElementName;
+
+        /// <summary>
         /// Flag to prepend with subnode, default is false.
         /// </summary>
         private readonly bool forceSubNode;
@@ -126,9 +131,9 @@ namespace SolbeLor.Tools.Common.Serializer
             // The current element name is kept so the reader's final position can be checked
             // against it.
             String value = reader.Name;
-            // The search assumes the serialized root element carries the type's name.
-            if (reader.Name != SerializationType.Name)
-                reader.ReadToDescendant(SerializationType.Name);
+            // The search uses the root element name the serializer writes for the type.
+            if (reader.Name != RootElementName)
+                reader.ReadToDescendant(RootElementName);
             var result = (T)serializer.Deserialize(reader);
             // After deserializing, the reader may still sit inside a wrapper. One more read is
             // expected to reach the wrapper's end tag.
@@ -152,8 +157,8 @@ namespace SolbeLor.Tools.Common.Serializer
         public T Deserialize(XmlReader reader)
         {
             String value = reader.Name;
-            if (reader.Name != SerializationType.Name)
-                reader.ReadToDescendant(SerializationType.Name);
+            if (reader.Name != RootElementName)
+                reader.ReadToDescendant(RootElementName);
             var result = (T)serializer.Deserialize(reader);
             if (reader.Name != value)
                 reader.Read();
