@@ -56,8 +56,12 @@ namespace SolbeLor.Tools.Common.Serializer
 
         public async Task<T> DeserializeAsync(XmlReader reader)
         {
-            // This always advances one node, even on an empty element, unlike Deserialize.
-            await reader.ReadAsync().ConfigureAwait(false);
+            // An empty element has no content to step into, so ReadXml receives the reader still
+            // on it, as in Deserialize.
+            if (!reader.IsEmptyElement)
+            {
+                await reader.ReadAsync().ConfigureAwait(false);
+            }
             
             var result = DeserializeValue(reader);
 
