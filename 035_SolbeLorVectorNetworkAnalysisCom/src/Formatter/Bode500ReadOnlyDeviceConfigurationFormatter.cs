@@ -44,9 +44,18 @@ internal class Bode500ReadOnlyDeviceConfigurationFormatter : ReadOnlyDeviceConfi
     }
 
     /// <summary>
-    /// Expects the type tag to have been read already by the base dispatch.
+    /// Reads the type tag written by Serialize, then the fields.
     /// </summary>
     public override Bode500ReadOnlyDeviceConfiguration Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+    {
+        reader.ReadString();
+        return DeserializeFields(ref reader, options);
+    }
+
+    /// <summary>
+    /// Expects the type tag to have been read already.
+    /// </summary>
+    private Bode500ReadOnlyDeviceConfiguration DeserializeFields(ref MessagePackReader reader, MessagePackSerializerOptions options)
     {
         var doubleFormatter = options.Resolver.GetFormatterWithVerify<double>();
         var boolFormatter = options.Resolver.GetFormatterWithVerify<bool>();
@@ -78,6 +87,6 @@ internal class Bode500ReadOnlyDeviceConfigurationFormatter : ReadOnlyDeviceConfi
     protected override BaseMidLayer.Configuration.ReadOnlyDeviceConfiguration DeserializeValue(ref MessagePackReader reader,
         MessagePackSerializerOptions options)
     {
-        return Deserialize(ref reader, options);
+        return DeserializeFields(ref reader, options);
     }
 }
