@@ -26,10 +26,11 @@ public class MeasurementHubConfiguration
     private readonly SemaphoreSlim keepAliveLock = new(1, 1);
 
     /// <summary>
-    /// Static, so the cache is shared by every instance; any instance's ShutDownAsync disposes and
-    /// clears suites for all devices.
+    /// Per instance, so ShutDownAsync disposes and clears only this session's suites.
     /// </summary>
-    private static readonly ConcurrentDictionary<Guid, IInternalMeasurementSuite> MeasurementSuites = new();
+    private readonly ConcurrentDictionary<Guid, IInternalMeasurementSuite> MeasurementSuites = new();
+
+    private int shutDownStarted;
 
     private readonly System.Timers.Timer clientConnectionCheckerTimer;
 
@@ -67,6 +68,8 @@ public class MeasurementHubConfiguration
         [CallerLineNumber] int lineNumber = 0)
     {
         Log.Write(() => $"{nameof(ShutDownAsync)} [{MeasurementTaskHandler?.IsActive}]", LogSource, LogLevel.Debug, this);
+
+        if (Interlocked.Exchange(ref shutDownStarted, 1) == 1) return;
         
         TaskDoneChannel?.Writer.Complete();
         TaskDoneChannel = null;
@@ -115,6 +118,9 @@ public class MeasurementHubConfiguration
         }
         
         await CloseDeviceCallback(SerialNumber).ConfigureAwait(false);
+
+        // The configuration outlives a session (device host with KeepAlive), so a later session shuts down again.
+        shutDownStarted = 0;
     }
     
     /// <summary>
