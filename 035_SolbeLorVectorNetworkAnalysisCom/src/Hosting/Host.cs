@@ -16,8 +16,7 @@ using SolbeLor.Embedded.Helper.Enumerations;
 namespace SolbeLor.VectorNetworkAnalysis.Communication.Hosting;
 
 /// <summary>
-/// Owns one Kestrel web application that is built on first start and then reused across later stops
-/// and starts.
+/// Owns one Kestrel web application that is built afresh on each start after being stopped.
 /// </summary>
 public class Host : IDisposable, IAsyncDisposable
 {
@@ -51,9 +50,10 @@ public class Host : IDisposable, IAsyncDisposable
         if (isRunning)
             return;
 
-        // Built once and kept after StopAsync, so a restart reuses the same service provider and
-        // endpoints.
-        host ??= CreateHost();
+        // A host left from an earlier StopAsync cannot start its server again, so it is disposed and
+        // built anew.
+        (host as IDisposable)?.Dispose();
+        host = CreateHost();
         host.Start();
         isRunning = true;
     }
@@ -63,7 +63,8 @@ public class Host : IDisposable, IAsyncDisposable
         if (isRunning)
             return Task.CompletedTask;
 
-        host ??= CreateHost();
+        (host as IDisposable)?.Dispose();
+        host = CreateHost();
         var task = host.StartAsync();
         // Marked running as soon as startup is issued, so a second call returns at once instead of
         // starting again.
