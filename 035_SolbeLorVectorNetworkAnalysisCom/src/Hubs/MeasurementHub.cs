@@ -34,6 +34,7 @@ using System.Collections.Immutable;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
@@ -52,6 +53,8 @@ public class MeasurementHub
         new(CommonBodeDefinitions.LogFilesBackupTriggerEventId);
 
     public static Dictionary<string, string> LogFileCache { get; } = new();
+
+    private static int errorHandlersRegistered;
 
     private readonly MeasurementHubConfiguration configuration;
     private readonly IBodeTpm bodeTpm;
@@ -131,37 +134,40 @@ public class MeasurementHub
                 );
             }
 
-            VnaErrorHandler.EngineException += (_, exp) =>
+            if (Interlocked.Exchange(ref errorHandlersRegistered, 1) == 0)
             {
-                Log.Write(
-                    () => $"EngineException: {exp.Value.Message}",
-                    source: LogSource,
-                    level: LogLevel.Fatal,
-                    sender: this,
-                    exception: exp.Value
-                );
+                VnaErrorHandler.EngineException += (_, exp) =>
+                {
+                    Log.Write(
+                        () => $"EngineException: {exp.Value.Message}",
+                        source: LogSource,
+                        level: LogLevel.Fatal,
+                        sender: this,
+                        exception: exp.Value
+                    );
 
-                configuration.CurrentClient?.SendSafeAsync(Events.EngineException,
-                    exp.Value.GetType().FullName!,
-                    exp.Value.Message,
-                    exp.Value.StackTrace!);
-            };
+                    configuration.CurrentClient?.SendSafeAsync(Events.EngineException,
+                        exp.Value.GetType().FullName!,
+                        exp.Value.Message,
+                        exp.Value.StackTrace!);
+                };
 
-            VnaErrorHandler.MidLayerException += (_, exp) =>
-            {
-                Log.Write(
-                    () => $"MidLayerException: {exp.Value.Message}",
-                    source: LogSource,
-                    level: LogLevel.Fatal,
-                    sender: this,
-                    exception: exp.Value
-                );
+                VnaErrorHandler.MidLayerException += (_, exp) =>
+                {
+                    Log.Write(
+                        () => $"MidLayerException: {exp.Value.Message}",
+                        source: LogSource,
+                        level: LogLevel.Fatal,
+                        sender: this,
+                        exception: exp.Value
+                    );
 
-                configuration.CurrentClient?.SendSafeAsync(Events.MidLayerException,
-                    exp.Value.GetType().FullName!,
-                    exp.Value.Message,
-                    exp.Value.StackTrace!);
-            };
+                    configuration.CurrentClient?.SendSafeAsync(Events.MidLayerException,
+                        exp.Value.GetType().FullName!,
+                        exp.Value.Message,
+                        exp.Value.StackTrace!);
+                };
+            }
 
             ErrorHandler.UnhandledExceptionsHandler = (exp, _) =>
             {
