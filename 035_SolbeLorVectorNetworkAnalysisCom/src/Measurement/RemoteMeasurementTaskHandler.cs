@@ -376,7 +376,14 @@ public class RemoteMeasurementTaskHandler : IMeasurementTaskHandler, IDisposable
         await authenticationTask.ConfigureAwait(false);
 
         // The connection checker starts only after channels and authentication are done. Each
-        // successful check restarts it.
+        // successful check restarts it. A fresh timer replaces one disposed by an earlier shutdown.
+        serverConnectionCheckerTimer?.Dispose();
+        serverConnectionCheckerTimer = new Timer(1000)
+        {
+            Enabled = false,
+            AutoReset = false
+        };
+        serverConnectionCheckerTimer.Elapsed += (_, _) => { CheckServerConnectionAsync(); };
         serverConnectionCheckerTimer.Interval = 1000;
         serverConnectionCheckerTimer.Start();
 
