@@ -120,7 +120,7 @@ public static class BodeDiscovery
     /// <param name="syncTimeout">The wait time for query in milliseconds</param>
     public static async Task<Dictionary<string, DeviceInformation>> QueryConnectedBodeDevicesAsync(int syncTimeout = 100)
     {
-        Dictionary<string, DeviceInformation> devices = [];
+        ConcurrentDictionary<string, DeviceInformation> devices = [];
         // The local USB and blocked device scans run first, so their results are in the dictionary
         // before the known devices are merged in.
         CheckForLocalDevices(devices);
@@ -148,7 +148,7 @@ public static class BodeDiscovery
             devices[knownDevice.Key] = knownDevice.Value;
         }
 
-        return devices;
+        return new Dictionary<string, DeviceInformation>(devices);
     }
 
     /// <summary>
@@ -544,6 +544,7 @@ public static class BodeDiscovery
             if ((utcNow - deviceInformation.Created).TotalSeconds < 30) continue;
 
             var deviceKeyParts = deviceKey.Split('@');
+            if (deviceKeyParts.Length < 2) continue;
             var deviceInfos = await DeviceInfo.GetFromDeviceAsync(deviceKeyParts[1]).ConfigureAwait(false);
             if (deviceInfos is null || deviceInfos.Count == 0)
             {
