@@ -100,5 +100,19 @@ public class BodeService : ServiceBase
             properties.Add(information.Key, information.Value);
 
         ServiceProperties = properties.AsReadOnly();
+
+        var txtRecord = ServiceProfile?.Resources.OfType<TXTRecord>().FirstOrDefault();
+        if (txtRecord == null)
+            return;
+
+        foreach (var property in properties)
+        {
+            var entry = property.Key + "=" + property.Value;
+            var index = txtRecord.Strings.FindIndex(i => i.StartsWith(property.Key + "="));
+            if (index < 0)
+                txtRecord.Strings.Add(entry);
+            else
+                txtRecord.Strings[index] = entry;
+        }
     }
 }
