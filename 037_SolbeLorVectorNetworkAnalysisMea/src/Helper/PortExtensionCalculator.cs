@@ -105,8 +105,8 @@ public static class PortExtensionCalculator
             portExtensionPostProcessor?.CableLoss);
 
         // Convert the cable attenuation to a magnitude factor
-        var cableLossFactor = Math.Pow(10, cableAttenuation * cableLength / 1000);
-        // Example: 0.5 dB per unit at 2 m gives 10^(0.5*2/1000) ≈ 1.0023; a positive attenuation
+        var cableLossFactor = Math.Pow(10, cableAttenuation * cableLength / 20);
+        // Example: 0.5 dB per unit at 2 m gives 10^(0.5*2/20) ≈ 1.122; a positive attenuation
         // scales the magnitude up.
         return cableLossFactor;
     }
