@@ -219,11 +219,10 @@ namespace SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.Helper
                     continue;
                 }
 
-                // This branch also resets left rather than right, so both directions reuse the
-                // same bracket reset.
+                // This branch resets right, the bracket on the side being searched.
                 if (!searchLeftValue && (result <= resonanceFrequency))
                 {
-                    left = previousSmoothedValue;
+                    right = previousSmoothedValue;
                     continue;
                 }
 
