@@ -125,6 +125,7 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
   						if (isImpedance) this.ResetImpedanceAveraging(false); else this.ResetGainPhaseAveraging(false);
   						EventHandler<EventArgs<bool>> averagingReset = this.AveragingReset;
   						averagingReset?.Invoke(this, new EventArgs<bool>(isImpedance));
+  						return true;
   					}
 
   					System.Numerics.Complex avgResult = flag ? averagingState.PostAverageResult : averagingState.PreAverageResult;

@@ -44,6 +44,12 @@ public class PostProcessorTests(Instruments instruments)
         Assert.Equal(new Complex(1.25, 0), averages[1]);
         Assert.Equal(new Complex(3 / 4.0 + 1.25 * 3 / 4, 0.25), averages[2]);
         Assert.Equal(3, averaging.Settings.GainPhaseCycles);
+
+        // A re-read of the point whose value moved keeps its measured value; the average is dropped.
+        task.UsageState |= ResultStates.Valid;
+        task.Result = new Complex(9, 0);
+        Assert.True(averaging.Execute(task));
+        Assert.Equal(new Complex(9, 0), task.Result);
     }
 
     [Fact]
