@@ -55,7 +55,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.ResultsProcessors
         /// <summary>
         /// Calculates the resonance frequency and updates the cursor positions.
         /// </summary>
-        public (double? LeftFrequency, double? CenterFrequency, double? RightFrequency) FindPeak(
+        public (double? LeftFrequency, double? RightFrequency, double? CenterFrequency) FindPeak(
             IEnumerable<IMeasurementTask> values,
             FResQSettings settings)
         {
