@@ -1317,7 +1317,7 @@ public class ScpiDevice : IDisposable, IErrorHandler, IApplyCalibratorValues
       var correction = calibration?.CorrectionValues
          .OrderBy(c => c.Value[MeasurementAlgorithm.Normal].Keys.Count + c.Value[MeasurementAlgorithm.Extended].Keys.Count)
          .LastOrDefault();
-      if (correction == null) return [];
+      if (correction?.Value == null) return [];
 
       var normalFrequencies = correction.Value.Value[MeasurementAlgorithm.Normal].OrderBy(a => a.Key).Select(a => a.Key).ToArray();
       var extendedFrequencies = correction.Value.Value[MeasurementAlgorithm.Extended].OrderBy(a => a.Key).Select(a => a.Key).ToArray();
