@@ -214,6 +214,12 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device
 
       // The state goes to Idle before continuous mode is applied, so enabling continuous mode
       // re-arms to WaitForTrigger.
+      if (this.triggerState != TriggerState.Action)
+      {
+        System.Threading.Interlocked.Exchange(ref this.isOneShot, 0);
+        this.TriggerOneShotAction = null;
+        this.PreTriggerOneShotAction = null;
+      }
       this.TriggerState = TriggerState.Idle;
 
       if (presets != null)
