@@ -8,6 +8,7 @@ using SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery;
 using SolbeLor.VectorNetworkAnalysis.Communication.ServiceDiscovery.Services;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Communication;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Device;
+using SolbeLor.VectorNetworkAnalysis.ScpiServer.Helper;
 using SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser;
 using Xunit;
 
@@ -164,5 +165,21 @@ public sealed class RawSocketServerTests : IAsyncLifetime
         otherDevice.Dispose();
         Assert.Equal(1e3, double.Parse(client.Query("SENS:FREQ:STAR?"), CultureInfo.InvariantCulture));
         Assert.Equal("0,\"No error\"", client.Query("SYST:ERR?"));
+    }
+}
+
+public class ClientOrderTests
+{
+    [Fact]
+    public void TwoDisposedClientsAreOrderedOppositeWays()
+    {
+        var comparer = new TcpClientComparer();
+        var first = new TcpClient();
+        var second = new TcpClient();
+        first.Dispose();
+        second.Dispose();
+
+        Assert.NotEqual(0, comparer.Compare(first, second));
+        Assert.Equal(-comparer.Compare(first, second), comparer.Compare(second, first));
     }
 }
