@@ -584,7 +584,7 @@ public static class CommandMethods
         if (!AccessChecker.CanAccessStandardCommands(scpiDevice)) return;
         // The count is only validated from 1 to the supported trace maximum; the parsed value is
         // discarded.
-        ParameterChecker.TryCheckForUnsignedInteger(scpiDevice, arguments[0], out _, (uint)1, (uint)CommonDefinitions.MaximumSupportedTraces);
+        ParameterChecker.TryCheckForUnsignedInteger(scpiDevice, arguments[0], out _, (uint)CommonDefinitions.MaximumSupportedTraces, (uint)1);
     }
 
     internal static void SetNominalImpedance(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
