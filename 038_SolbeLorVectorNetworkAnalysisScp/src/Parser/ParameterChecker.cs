@@ -91,6 +91,12 @@ public static class ParameterChecker
             result = 0;
             return false;
         }
+        catch (OverflowException)
+        {
+            scpiDevice.AddError(new NumericDataError(string.Format(ErrorMessages.NotAUnsignedNumber, argument)));
+            result = 0;
+            return false;
+        }
     }
 
     /// <summary>
@@ -112,6 +118,12 @@ public static class ParameterChecker
         catch (FormatException)
         {
             scpiDevice.AddError(new NumericDataError(string.Format(ErrorMessages.NumericInterpretationError, argument)));
+            result = 0;
+            return false;
+        }
+        catch (OverflowException)
+        {
+            scpiDevice.AddError(new NumericDataError(string.Format(ErrorMessages.NotAUnsignedNumber, argument)));
             result = 0;
             return false;
         }
