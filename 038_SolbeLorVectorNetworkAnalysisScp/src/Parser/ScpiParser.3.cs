@@ -39,7 +39,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             foreach (string commands in commandsArr)
             {
 
-                string[] commandsSubArr = commands.Split(';');
+                string[] commandsSubArr = SplitOutsideQuotes(commands, ';');
                 // The path context lives for one line only. Commands joined by ';' share it, but
                 // each new line starts again from the root.
                 List<string> paths = new List<string>();
@@ -135,6 +135,33 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             return true;
         }
 
+        private static string[] SplitOutsideQuotes(string text, char separator)
+        {
+            List<string> parts = new List<string>();
+            int start = 0;
+            char quote = '\0';
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (quote != '\0')
+                {
+                    if (c == quote) { quote = '\0'; }
+                }
+                else if (c == '"' || c == '\'')
+                {
+                    quote = c;
+                }
+                else if (c == separator)
+                {
+                    parts.Add(text.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+
+            parts.Add(text.Substring(start));
+            return parts.ToArray();
+        }
+
         private void ParseMessage(ScpiDevice scpiDevice,
                                   string message,
                                   List<string> hierarchy,
@@ -166,7 +193,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             // If there are arguments split arguments
             if (msgArgs.Length > 1)
             {
-                args = msgArgs[1].Split(',');
+                args = SplitOutsideQuotes(msgArgs[1], ',');
 
                 for (int i = 0; i < args.Length; i++)
                 {
