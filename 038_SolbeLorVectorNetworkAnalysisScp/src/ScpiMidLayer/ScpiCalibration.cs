@@ -132,6 +132,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer {
         }
 
         internal ExecutionState Execute(CalibrationMode mode, CalibrationType type) {
+            this.executionState = ExecutionState.Error;
             return this.FinishCalibration(this.ExecuteCalibration(mode, type: type));
         }
 
