@@ -467,7 +467,8 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
                         ref var sample = ref span[offset];
                         // Sample is treated as two adjacent doubles. The load picks up Channel1
                         // and Channel2 together, and Store writes both back.
-                        var samplePointer = (double*)Unsafe.AsPointer(ref sample);
+                        fixed (double* samplePointer = &Unsafe.As<Sample, double>(ref sample))
+                        {
                         var filteredValue = Sse2.LoadVector128(samplePointer);
 
                         for (int degree = 0; degree < biQuadDegree; degree++)
@@ -486,6 +487,7 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
                         filteredValue = Sse2.Multiply(filteredValue, kVector);
 
                         Sse2.Store(samplePointer, filteredValue);
+                        }
                     }
                 }
             }
@@ -539,7 +541,8 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
                     {
                         // Load sample as raw memory since it's a struct of [I,Q] doubles
                         ref var sample = ref span[offset];
-                        var samplePointer = (byte*)Unsafe.AsPointer(ref sample);
+                        fixed (byte* samplePointer = &Unsafe.As<Sample, byte>(ref sample))
+                        {
                         var filteredValue = Unsafe.ReadUnaligned<Vector128<double>>(samplePointer);
                         for (int d = 0; d < biQuadDegree; d++)
                         {
@@ -556,6 +559,7 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
                         }
                         filteredValue = Vector128.Multiply(filteredValue, kVector);
                         Unsafe.WriteUnaligned(samplePointer, filteredValue);
+                        }
                     }
                 }
             }
@@ -606,7 +610,8 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
                         // Read as raw memory since Sample is a struct of two doubles
                         // Inside the loop, reinterpret them directly as Vector<double>.
                         ref var sample = ref span[offset];
-                        var samplePointer = (byte*)Unsafe.AsPointer(ref sample);
+                        fixed (byte* samplePointer = &Unsafe.As<Sample, byte>(ref sample))
+                        {
                         var filteredValue = Unsafe.ReadUnaligned<Vector<double>>(samplePointer);
                         for (int degree = 0; degree < biQuadDegree; degree++)
                         {
@@ -618,6 +623,7 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
                         filteredValue *= kVector;
                         // Write back
                         Unsafe.WriteUnaligned<Vector<double>>(samplePointer, filteredValue);
+                        }
                     }
                 }
             }
