@@ -61,7 +61,7 @@ namespace SolbeLor.BaseMidLayer.SamplesProcessors
             // Trapezoid integral over the last B samples: the half-weighted endpoints and the
             // interpolated fractional start, then the interior samples.
             Sample sum = ComputeLastSample(values, ref parameters);
-            for (int i = parameters.N - parameters.Ndc; i < parameters.N - 2; i++)
+            for (int i = parameters.N - parameters.Ndc; i < parameters.N - 1; i++)
             {
                 sum += values[i];
             }

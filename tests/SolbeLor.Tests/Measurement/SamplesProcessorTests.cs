@@ -53,6 +53,19 @@ public class SamplesProcessorTests
     }
 
     [Fact]
+    public void DcCompensatorRemovesAConstantLevelFromBothChannels()
+    {
+        var task = Points.At(1000);
+        Points.Sample(task, 500, _ => new Sample { Channel1 = 2, Channel2 = -3 });
+
+        var (done, _) = new DcCompensator(Points.SamplingRate).Execute(task, null);
+
+        Assert.True(done);
+        Assert.All(Enumerable.Range(0, 500), i => Assert.Equal(0, task.Samples![i].Channel1, 1e-9));
+        Assert.All(Enumerable.Range(0, 500), i => Assert.Equal(0, task.Samples![i].Channel2, 1e-9));
+    }
+
+    [Fact]
     public void SampleBufferTakesNewSamplesAfterAllWereFreed()
     {
         var buffer = new PooledSegmentedBuffer<double>(8);
