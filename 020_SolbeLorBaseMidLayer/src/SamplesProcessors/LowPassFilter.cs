@@ -118,6 +118,9 @@ public partial class LowPassFilter : ISamplesProcessor
 
 		var filterPeriods = frequencyConfiguration.DeviceConfiguration.FilterPeriods;
 		var stopbandEdgeFrequency = CalculateStopbandEdgeFrequency(frequencyConfiguration.Frequency, frequencyConfiguration.Bandwidth);
+		// In radio frequency mode the filter's edge is capped at the intermediate frequency, so the settling time is too.
+		if (frequencyConfiguration.Algorithm == MeasurementAlgorithm.RadioFrequencyMode)
+			stopbandEdgeFrequency = Math.Min(stopbandEdgeFrequency, frequencyConfiguration.IntermediateFrequency);
 
 		var result = filterPeriods / stopbandEdgeFrequency;
 
