@@ -51,10 +51,19 @@ internal class Bode100ReadOnlyDeviceConfigurationFormatter : ReadOnlyDeviceConfi
     }
 
     /// <summary>
-    /// Reads only what follows the type tag; the tag has already been consumed by the base
-    /// Deserialize or the dispatch.
+    /// Reads the type tag written by Serialize, then the fields.
     /// </summary>
     public override Bode100ReadOnlyDeviceConfiguration Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+    {
+        reader.ReadString();
+        return DeserializeFields(ref reader, options);
+    }
+
+    /// <summary>
+    /// Reads only what follows the type tag; the tag has already been consumed by the dispatch or by
+    /// Deserialize.
+    /// </summary>
+    private Bode100ReadOnlyDeviceConfiguration DeserializeFields(ref MessagePackReader reader, MessagePackSerializerOptions options)
     {
         var doubleFormatter = options.Resolver.GetFormatterWithVerify<double>();
         var boolFormatter = options.Resolver.GetFormatterWithVerify<bool>();
@@ -91,6 +100,6 @@ internal class Bode100ReadOnlyDeviceConfigurationFormatter : ReadOnlyDeviceConfi
     protected override BaseMidLayer.Configuration.ReadOnlyDeviceConfiguration DeserializeValue(ref MessagePackReader reader,
         MessagePackSerializerOptions options)
     {
-        return Deserialize(ref reader, options);
+        return DeserializeFields(ref reader, options);
     }
 }

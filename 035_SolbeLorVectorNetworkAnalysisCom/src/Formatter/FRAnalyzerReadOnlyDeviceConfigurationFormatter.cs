@@ -31,9 +31,18 @@ internal class FRAnalyzerReadOnlyDeviceConfigurationFormatter : ReadOnlyDeviceCo
     }
 
     /// <summary>
-    /// Reads the fields after the type tag, that is the shared block and then DdsPowerOn.
+    /// Reads the type tag written by Serialize, then the fields.
     /// </summary>
     public override FRAnalyzerReadOnlyDeviceConfiguration Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+    {
+        reader.ReadString();
+        return DeserializeFields(ref reader, options);
+    }
+
+    /// <summary>
+    /// Reads the fields after the type tag, that is the shared block and then DdsPowerOn.
+    /// </summary>
+    private FRAnalyzerReadOnlyDeviceConfiguration DeserializeFields(ref MessagePackReader reader, MessagePackSerializerOptions options)
     {
         var doubleFormatter = options.Resolver.GetFormatterWithVerify<double>();
         var boolFormatter = options.Resolver.GetFormatterWithVerify<bool>();
@@ -53,6 +62,6 @@ internal class FRAnalyzerReadOnlyDeviceConfigurationFormatter : ReadOnlyDeviceCo
     protected override BaseMidLayer.Configuration.ReadOnlyDeviceConfiguration DeserializeValue(ref MessagePackReader reader,
         MessagePackSerializerOptions options)
     {
-        return Deserialize(ref reader, options);
+        return DeserializeFields(ref reader, options);
     }
 }
