@@ -38,8 +38,8 @@ namespace SolbeLor.BaseCommon
         public static int
             ApplyCheckSum( ObservableCollection<MemoryValue> flash )
         {
-            // The checksum is computed over a copy sorted by Address, while the two writes below
-            // go to the last two positions of the collection as it stands.
+            // The checksum is computed over a copy sorted by Address, and the two writes below
+            // go to its last two entries, the two highest addresses.
             var ordered = flash.OrderBy( o => o.Address ).ToList();
 
             var values =
@@ -52,9 +52,9 @@ namespace SolbeLor.BaseCommon
 
             var highChk = ( byte )checksum;
 
-            flash[ flash.Count - 1 ].Content = lowerChk;
+            ordered[ ordered.Count - 1 ].Content = lowerChk;
 
-            flash[ flash.Count - 2 ].Content = highChk;
+            ordered[ ordered.Count - 2 ].Content = highChk;
 
             return checksum;
         }
