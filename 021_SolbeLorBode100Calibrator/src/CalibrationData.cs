@@ -37,9 +37,8 @@ internal class Bode100R1CalibratorDeviceCalibration : Bode100R1DeviceCalibration
         {
             // Setting the same delegate again is ignored, so it is not chained twice.
             if (Equals(preOutputLevelOverrulingAction, value)) return;
-            // The new pre-action is chained onto the current override, so the stored value already
-            // contains the override as well.
-            preOutputLevelOverrulingAction = outputLevelOverruling.AddPreActions(value);
+            // The pre-action is stored alone and chained onto the override when it runs.
+            preOutputLevelOverrulingAction = value;
             OnPropertyChanged();
         }
     }
@@ -52,9 +51,8 @@ internal class Bode100R1CalibratorDeviceCalibration : Bode100R1DeviceCalibration
         set
         {
             if (Equals(OutputLevelOverrulingAction, value)) return;
-            // The current pre-action is chained in front of the new override, so the stored
-            // delegate runs both.
-            outputLevelOverruling = value.AddPreActions(PreOutputLevelOverrulingAction);
+            // The override is stored alone; the current pre-action is put in front of it when it runs.
+            outputLevelOverruling = value;
             OnPropertyChanged();
         }
     }
@@ -127,7 +125,7 @@ internal class Bode100R1CalibratorDeviceCalibration : Bode100R1DeviceCalibration
     {
         base.CalibrateSource(task);
         // Runs after base source calibration so the override replaces the level the base just set.
-        OutputLevelOverrulingAction?.Invoke(task.Definition);
+        OutputLevelOverrulingAction?.AddPreActions(PreOutputLevelOverrulingAction)?.Invoke(task.Definition);
     }
 }
 
