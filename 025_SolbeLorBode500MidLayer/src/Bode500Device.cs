@@ -126,6 +126,7 @@ public static class Bode500Device
                 {
                     // A null result means the device stays out of the active set and no handler is
                     // created.
+                    (engine as EngineBase)?.ShutDown(false);
                     return null;
                 }
             }

@@ -227,6 +227,7 @@ namespace SolbeLor.FRAnalyzer.MidLayer
                     else if (ret != FirmwareErrorCode.SUCCESS_SKIPPED)
                     {
                         // for now return null only if the device is not available, but was removed
+                        (engine as EngineBase)?.ShutDown(false);
                         return null;
                     }
 
