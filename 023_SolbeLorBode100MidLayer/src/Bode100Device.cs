@@ -456,9 +456,12 @@ namespace SolbeLor.Bode100.MidLayer
                 if ((s as IEngine)?.IsActive == true)
                     return;
 
-                var kvp = CreatedMeasurementTaskHandlers.FirstOrDefault(kvp => kvp.Value.Engine == s);
-                if (kvp.Value != null)
-                    CreatedMeasurementTaskHandlers.Remove(kvp.Key);
+                lock (OpenLock)
+                {
+                    var kvp = CreatedMeasurementTaskHandlers.FirstOrDefault(kvp => kvp.Value.Engine == s);
+                    if (kvp.Value != null)
+                        CreatedMeasurementTaskHandlers.Remove(kvp.Key);
+                }
             };
         }
 
