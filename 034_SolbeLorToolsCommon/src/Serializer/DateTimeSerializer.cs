@@ -77,11 +77,10 @@ namespace SolbeLor.Tools.Common.Serializer
         public async Task<DateTime> DeserializeAsync(XmlReader reader)
         {
             string str;
-            // Any attribute on the current element selects attribute mode, even if the one named
-            // Name is absent.
-            if (reader.HasAttributes)
-                str = reader.GetAttribute(Name);
-            else
+            // The value is read from the attribute named Name when the current element carries it,
+            // otherwise from the element content.
+            str = reader.HasAttributes ? reader.GetAttribute(Name) : null;
+            if (str == null)
                 str = await reader.ReadElementContentAsStringAsync()
                                   .ConfigureAwait(false);
             // Parse uses the invariant culture, and the trailing Z yields a local time that
@@ -103,7 +102,7 @@ namespace SolbeLor.Tools.Common.Serializer
         /// <exception cref="FormatException">Unexpected string representation format.</exception>
         public DateTime Deserialize(XmlReader reader)
         {
-            string str = reader.HasAttributes
+            string str = reader.HasAttributes && reader.GetAttribute(Name) != null
                              ? reader.GetAttribute(Name)
                              : reader.ReadElementContentAsString();
             // Same parsing and UTC conversion as the asynchronous overload.

@@ -72,15 +72,12 @@ namespace SolbeLor.Tools.Common.Serializer
         public async Task<Guid> DeserializeAsync(XmlReader reader)
         {
             string str;
-            // Any attribute on the current element selects attribute mode, even if the one named
-            // Name is absent.
-            if (reader.HasAttributes)
-                str = reader.GetAttribute(Name);
-            else
+            // The value is read from the attribute named Name when the current element carries it,
+            // otherwise from the element content.
+            str = reader.HasAttributes ? reader.GetAttribute(Name) : null;
+            if (str == null)
                 str = await reader.ReadElementContentAsStringAsync()
                                   .ConfigureAwait(false);
-            // A missing attribute becomes an empty string, so the Guid constructor reports it as a
-            // FormatException.
             return new Guid(str ?? string.Empty);
         }
 
@@ -96,7 +93,7 @@ namespace SolbeLor.Tools.Common.Serializer
         /// <exception cref="FormatException">Unexpected string representation format.</exception>
         public Guid Deserialize(XmlReader reader)
         {
-            string str = reader.HasAttributes
+            string str = reader.HasAttributes && reader.GetAttribute(Name) != null
                              ? reader.GetAttribute(Name)
                              : reader.ReadElementContentAsString();
             return new Guid(str ?? string.Empty);
