@@ -383,7 +383,7 @@ internal class Bode100InternalCalibration : InternalCalibrationBase, IVRmsCalibr
 
                 // A missing Performed attribute leads to a parse of an empty string, which throws.
                 // The catch below then reports the error and returns false.
-                DatePerformed = DateTime.Parse(reader.GetAttribute("Performed") ?? string.Empty, null,
+                DatePerformed = DateTime.Parse(reader.GetAttribute("Performed") ?? string.Empty, CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind);
                 DeviceType = Enum.TryParse<DeviceType>(reader.GetAttribute("DeviceType"), out var type) ? type : default;
                 SerialNumber = reader.GetAttribute("SerialNumber") ?? string.Empty;

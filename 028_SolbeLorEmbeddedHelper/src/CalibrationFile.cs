@@ -1,6 +1,7 @@
 using SolbeLor.BaseCommon;
 using SolbeLor.Embedded.ResourceLibrary;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -29,15 +30,14 @@ namespace SolbeLor.Embedded.Helper
                                                    ?.Descendants("CalibrationDateTime")
                                                    ?.Attributes()
                                                    ?.FirstOrDefault(x => x.Name == "Value")?.Value;
-            // Parsing uses the current culture, so the same file text may read differently on
-            // other locales.
-            if (!DateTime.TryParse(calibrationDate, out DateTime calDate))
+            // The file holds invariant ISO 8601 text, so it is parsed with the invariant culture.
+            if (!DateTime.TryParse(calibrationDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime calDate))
             {
                 return ResourceLibrary.Configuration.NoDateString;
             }
 
             // Drops any offset and fractional seconds.
-            return calDate.ToString("yyyy-MM-ddTHH:mm:ss");
+            return calDate.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
         }
     }
 }

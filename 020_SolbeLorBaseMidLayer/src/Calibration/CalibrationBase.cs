@@ -990,7 +990,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
             Id = Mode == CalibrationMode.FullBand ? VnaCalibrationManager.FullRangeCalibrationId : VnaCalibrationManager.UserRangeCalibrationId;
 
             // RoundtripKind keeps the UTC marker written by the "u" format on save.
-            DatePerformed = DateTime.Parse(reader.GetAttribute("Performed"), null, DateTimeStyles.RoundtripKind);
+            DatePerformed = DateTime.Parse(reader.GetAttribute("Performed"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             var deviceTypeString = reader.GetAttribute("DeviceType");
 
             var deviceTypeResult = Enum.TryParse<DeviceType>(deviceTypeString, out var deviceTypeValue);
