@@ -1,44 +1,22 @@
-using System;
 using LibUsbDotNet.DeviceNotify;
 
-namespace SolbeLor.UsbNotifier
+namespace SolbeLor.UsbNotifier;
+
+/// <summary>
+/// Immutable snapshot of one event; FirmwareVersion is null when it comes from the LibUsbDotNet
+/// path.
+/// </summary>
+public class DeviceNotifyEventArgs(EventType eventType, int vendorId, int productId, string serialNumber, string name, Version? firmwareVersion) : EventArgs
 {
-    /// <summary>
-    /// Immutable event data shared by both notification sources.
-    /// </summary>
-    public class DeviceNotifyEventArgs : EventArgs
-    {
-        public EventType EventType { get; }
+    public EventType EventType { get; } = eventType;
 
-        public Int32 VendorId { get; }
+    public int VendorId { get; } = vendorId;
 
-        public Int32 ProductId { get; }
+    public int ProductId { get; } = productId;
 
-        public String SerialNumber { get; }
+    public string SerialNumber { get; } = serialNumber;
 
-        /// <summary>
-        /// This is empty for WMI removals, since the device can no longer be queried.
-        /// </summary>
-        public String Name { get; }
+    public string Name { get; } = name;
 
-        /// <summary>
-        /// This is null for removals and for non-Windows events.
-        /// </summary>
-        public Version FirmwareVersion { get; }
-
-        public DeviceNotifyEventArgs(EventType eventType,
-                                     Int32     vendorId,
-                                     Int32     productId,
-                                     String    serialNumber,
-                                     String    name,
-                                     Version   firmwareVersion)
-        {
-            EventType       = eventType;
-            VendorId        = vendorId;
-            ProductId       = productId;
-            SerialNumber    = serialNumber;
-            Name            = name;
-            FirmwareVersion = firmwareVersion;
-        }
-    }
+    public Version? FirmwareVersion { get; } = firmwareVersion;
 }

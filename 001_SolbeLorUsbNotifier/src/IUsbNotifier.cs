@@ -1,16 +1,12 @@
-using System;
-using LibUsbDotNet.DeviceNotify;
+namespace SolbeLor.UsbNotifier;
 
-namespace SolbeLor.UsbNotifier
+public interface IUsbNotifier : IDisposable
 {
     /// <summary>
-    /// Uses LibUsbDotNet's event args, not this library's DeviceNotifyEventArgs.
+    /// Raises LibUsbDotNet's own event args, not the DeviceNotifyEventArgs of this namespace.
     /// </summary>
-    public interface IUsbNotifier : IDisposable
-    {
-        event EventHandler<LibUsbDotNet.DeviceNotify.DeviceNotifyEventArgs> DeviceNotify;
+    event EventHandler<LibUsbDotNet.DeviceNotify.DeviceNotifyEventArgs> DeviceNotify;
 
-        void Start();
-        void Stop();
-    }
+    void Start();
+    void Stop();
 }

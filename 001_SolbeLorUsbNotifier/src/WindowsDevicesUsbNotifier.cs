@@ -5,7 +5,7 @@ namespace SolbeLor.UsbNotifier
 {
     /// <summary>
     /// Holds no resources; Dispose only suppresses finalization.
-    /// The Windows.Devices watcher (WindowsDevicesUsbNotifier.2.cs) needs the Windows SDK, which this
+    /// The Windows.Devices watcher (WindowsDevicesUsbNotifier.WindowsSdk.cs) needs the Windows SDK, which this
     /// build has not; its static entry points hand on to the WMI notifier, which reports the same
     /// arrivals and removals.
     /// </summary>
