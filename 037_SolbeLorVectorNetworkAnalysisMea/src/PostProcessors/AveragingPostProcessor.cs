@@ -21,7 +21,7 @@ namespace SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.PostProcessors;
 /// </summary>
 public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyPropertyChanged, INotifyPropertyChanged, IOnPropertyChanged
   {
-  	private bool bh = true;
+  	private bool isEnabled = true;
 
   	public int Position { get; } = 1000;
 
@@ -29,13 +29,13 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
   	{
   		get
   		{
-  			return this.bh;
+  			return this.isEnabled;
   		}
 
   		set
   		{
-  			if (this.bh == value) return;
-  			this.bh = value;
+  			if (this.isEnabled == value) return;
+  			this.isEnabled = value;
   			this.OnPropertyChanged(nameof (IsEnabled));
   		}
   	}
@@ -44,19 +44,19 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
 
   	public ImmutableList<string> CalibrationRelevantProperties { get; } = ImmutableList<string>.Empty;
 
-  	private AveragingSettings bi = new AveragingSettings();
+  	private AveragingSettings settings = new AveragingSettings();
 
   	public virtual AveragingSettings Settings
   	{
   		get
   		{
-  			return this.bi;
+  			return this.settings;
   		}
 
   		set
   		{
-  			if (object.Equals(this.bi, value)) return;
-  			this.bi = value;
+  			if (object.Equals(this.settings, value)) return;
+  			this.settings = value;
   			this.OnPropertyChanged(nameof (Settings));
   		}
   	}
@@ -79,7 +79,7 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
   	protected AveragingPostProcessor()
   	{
   		this.IsCalibrationRelevant = false;
-  		this.PropertyChangedWithPriority = new GlobalPropertyChangedEvent(this, "PropertyChangedWithPriority", (GlobalEventManager) null);
+  		this.PropertyChangedWithPriority = new GlobalPropertyChangedEvent(this, "PropertyChangedWithPriority");
   	}
 
   	public virtual bool Execute(IMeasurementTask task)
@@ -92,60 +92,44 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
   			return true;
   		}
 
-  		bool isImpedance = ((IMeasurementResult) task).IsImpedanceMeasurement;
+  		bool isImpedance = task.IsImpedanceMeasurement;
   		lock (this.ValuesLock)
   		{
-  			bool hasFlag = task.UsageState.HasFlag(ResultStates.Valid);
-  			bool flag = isImpedance ? this.Settings.IsImpedanceEnabled : this.Settings.IsGainPhaseEnabled;
+  			bool isValid = task.UsageState.HasFlag(ResultStates.Valid);
+  			bool isAveragingEnabled = isImpedance ? this.Settings.IsImpedanceEnabled : this.Settings.IsGainPhaseEnabled;
 
   			// A result that is not yet valid, with averaging off for its type, clears that type's
   			// state and removes this processor from the suite.
-  			if (!hasFlag && !flag) return this.ResetAveraging(task, isImpedance);
+  			if (!isValid && !isAveragingEnabled) return this.ResetAveraging(task, isImpedance);
 
-  			Dictionary<double, AveragingState> dictionary = isImpedance ? this.ImpedanceStates : this.GainPhaseStates;
-  			if (dictionary.ContainsKey(((IMeasurementResult) task).Frequency))
+  			Dictionary<double, AveragingState> states = isImpedance ? this.ImpedanceStates : this.GainPhaseStates;
+  			if (states.ContainsKey(task.Frequency))
   			{
-  				AveragingState averagingState = dictionary[((IMeasurementResult) task).Frequency];
-  				System.Numerics.Complex result = ((IMeasurementResult) task).Result;
+  				AveragingState averagingState = states[task.Frequency];
+  				System.Numerics.Complex result = task.Result;
   				// The change test is relative and per component: 0.01 % of the new value. Example:
   				// a real part of 50 allows 0.005. A zero component allows no change at all.
-  				double num = System.Math.Abs(result.Real - averagingState.PreAverageResult.Real);
-  				double num2 = System.Math.Abs(result.Imaginary - averagingState.PreAverageResult.Imaginary);
-  				double num3 = System.Math.Abs(result.Real * 0.0001);
-  				double num4 = System.Math.Abs(result.Imaginary * 0.0001);
+  				double realChange = System.Math.Abs(result.Real - averagingState.PreAverageResult.Real);
+  				double imaginaryChange = System.Math.Abs(result.Imaginary - averagingState.PreAverageResult.Imaginary);
+  				double realTolerance = System.Math.Abs(result.Real * 0.0001);
+  				double imaginaryTolerance = System.Math.Abs(result.Imaginary * 0.0001);
   				// Valid results are re-reads of a point already averaged. They are not added
   				// again, only replaced by the stored average, or by the raw value when averaging
   				// is off.
-  				if (hasFlag)
+  				if (isValid)
   				{
-  					if (num > num3 || num2 > num4)
+  					if (realChange > realTolerance || imaginaryChange > imaginaryTolerance)
   					{
   						// A value that moved no longer matches the stored averages. The states are
   						// dropped without recalculating, and listeners learn which kind was reset.
   						if (isImpedance) this.ResetImpedanceAveraging(false); else this.ResetGainPhaseAveraging(false);
-  						EventHandler<EventArgs<bool>> averagingReset = this.AveragingReset;
-  						averagingReset?.Invoke(this, new EventArgs<bool>(isImpedance));
+  						this.AveragingReset?.Invoke(this, new EventArgs<bool>(isImpedance));
   						return true;
   					}
 
-  					System.Numerics.Complex avgResult = flag ? averagingState.PostAverageResult : averagingState.PreAverageResult;
-  					Log.Write(delegate
-  					{
-  						string format = "{0}.{1} @ {2}: {3} => {4}";
-  						object[] array = new object[5]
-  						{
-  							"AveragingPostProcessor",
-  							"Execute",
-  							null,
-  							null,
-  							null,
-  						};
-  						array[2] = ((IMeasurementResult) task).Frequency;
-  						array[3] = ((IMeasurementResult) task).Result;
-  						array[4] = avgResult;
-  						return string.Format(format, array);
-  					}, "Generic", LogLevel.Debug, null, null, "Execute", "/builds/main/oel/bode/build/bode_codebase/BAS/VectorNetworkAnalysis.MeasurementProcessors/PostProcessors/AveragingPostProcessor.cs", 110);
-  					((IMeasurementResult) task).Result = avgResult;
+  					System.Numerics.Complex avgResult = isAveragingEnabled ? averagingState.PostAverageResult : averagingState.PreAverageResult;
+  					Log.Write(() => $"AveragingPostProcessor.Execute @ {task.Frequency}: {task.Result} => {avgResult}", "Generic", LogLevel.Debug);
+  					task.Result = avgResult;
 
   					return true;
   				}
@@ -153,38 +137,23 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
   				// Keeps the latest raw value so the next valid re-read is compared against it.
   				averagingState.PreAverageResult = result;
 
-  				int num5 = isImpedance ? this.Settings.ImpedanceDepth : this.Settings.GainPhaseDepth;
+  				int depth = isImpedance ? this.Settings.ImpedanceDepth : this.Settings.GainPhaseDepth;
   				// Running average with weight 1/depth. Example: depth 4, average 1.0 and new value
   				// 2.0 give 0.5 + 0.75 = 1.25.
-  				System.Numerics.Complex complex = result / num5 + averagingState.PostAverageResult * (num5 - 1) / num5;
-  				averagingState.PostAverageResult = complex;
+  				System.Numerics.Complex averagedResult = result / depth + averagingState.PostAverageResult * (depth - 1) / depth;
+  				averagingState.PostAverageResult = averagedResult;
 
-  				Log.Write(delegate
-  				{
-  					string format = "{0}.{1} @ {2}: {3} => {4}";
-  					object[] array = new object[5]
-  					{
-  						"AveragingPostProcessor",
-  						"Execute",
-  						null,
-  						null,
-  						null,
-  					};
-  					array[2] = ((IMeasurementResult) task).Frequency;
-  					array[3] = ((IMeasurementResult) task).Result;
-  					array[4] = complex;
-  					return string.Format(format, array);
-  				}, "Generic", LogLevel.Debug, null, null, "Execute", "/builds/main/oel/bode/build/bode_codebase/BAS/VectorNetworkAnalysis.MeasurementProcessors/PostProcessors/AveragingPostProcessor.cs", 121);
-  				((IMeasurementResult) task).Result = complex;
+  				Log.Write(() => $"AveragingPostProcessor.Execute @ {task.Frequency}: {task.Result} => {averagedResult}", "Generic", LogLevel.Debug);
+  				task.Result = averagedResult;
   			}
-  			else if (!hasFlag)
+  			else if (!isValid)
   			{
   				// The first sweep at a frequency seeds both values with the raw result, so the
   				// first average equals the measurement.
-  				dictionary[((IMeasurementResult) task).Frequency] = new AveragingState
+  				states[task.Frequency] = new AveragingState
   				{
-  					PreAverageResult = ((IMeasurementResult) task).Result,
-  					PostAverageResult = ((IMeasurementResult) task).Result,
+  					PreAverageResult = task.Result,
+  					PostAverageResult = task.Result,
   				};
   			} else { return true; }
 
@@ -268,19 +237,19 @@ public abstract class AveragingPostProcessor : ITaskProcessor, IGlobalNotifyProp
 
   	public GlobalPropertyChangedEvent PropertyChangedWithPriority { get; }
 
-  	private bool bj;
+  	private bool isCommandAdded;
 
   	protected bool IsCommandAdded
   	{
   		get
   		{
-  			return this.bj;
+  			return this.isCommandAdded;
   		}
 
   		set
   		{
-  			if (this.bj == value) return;
-  			this.bj = value;
+  			if (this.isCommandAdded == value) return;
+  			this.isCommandAdded = value;
   			this.OnPropertyChanged(nameof (IsCommandAdded));
   		}
   	}

@@ -19,19 +19,19 @@ namespace SolbeLor.VectorNetworkAnalysis.MeasurementProcessors.PostProcessors;
 /// </summary>
 public class PortExtensionPostProcessor : ITaskProcessor, IGlobalNotifyPropertyChanged, INotifyPropertyChanged, IOnPropertyChanged
   {
-  	private bool bw;
+  	private bool isEnabled;
 
   	public bool IsEnabled
   	{
   		get
   		{
-  			return this.bw;
+  			return this.isEnabled;
   		}
 
   		set
   		{
-  			if (this.bw == value) return;
-  			this.bw = value;
+  			if (this.isEnabled == value) return;
+  			this.isEnabled = value;
   			this.OnPropertyChanged(nameof (IsEnabled));
   		}
   	}
@@ -46,38 +46,38 @@ public class PortExtensionPostProcessor : ITaskProcessor, IGlobalNotifyPropertyC
 
   	public bool IsCalibrationRelevant { get; }
 
-  	private bool bx = true;
+  	private bool considerCableLossInCalculation = true;
 
   	public bool ConsiderCableLossInCalculation
   	{
   		get
   		{
-  			return this.bx;
+  			return this.considerCableLossInCalculation;
   		}
 
   		set
   		{
-  			if (this.bx == value) return;
-  			this.bx = value;
+  			if (this.considerCableLossInCalculation == value) return;
+  			this.considerCableLossInCalculation = value;
   			// IncludeCableLoss depends on this switch, so its change is announced too.
   			this.OnPropertyChanged(nameof (IncludeCableLoss));
   			this.OnPropertyChanged(nameof (ConsiderCableLossInCalculation));
   		}
   	}
 
-  	private double? bz;
+  	private double? velocityFactor;
 
   	public double? VelocityFactor
   	{
   		get
   		{
-  			return this.bz;
+  			return this.velocityFactor;
   		}
 
   		set
   		{
-  			if (Nullable.Equals(this.bz, value)) return;
-  			this.bz = value;
+  			if (Nullable.Equals(this.velocityFactor, value)) return;
+  			this.velocityFactor = value;
   			// TimeDelay is derived from velocity factor and length, so it is announced when either
   			// changes.
   			this.OnPropertyChanged(nameof (TimeDelay));
@@ -85,37 +85,37 @@ public class PortExtensionPostProcessor : ITaskProcessor, IGlobalNotifyPropertyC
   		}
   	}
 
-  	private double? ca;
+  	private double? physicalCableLength;
 
   	public double? PhysicalCableLength
   	{
   		get
   		{
-  			return this.ca;
+  			return this.physicalCableLength;
   		}
 
   		set
   		{
-  			if (Nullable.Equals(this.ca, value)) return;
-  			this.ca = value;
+  			if (Nullable.Equals(this.physicalCableLength, value)) return;
+  			this.physicalCableLength = value;
   			this.OnPropertyChanged(nameof (TimeDelay));
   			this.OnPropertyChanged(nameof (PhysicalCableLength));
   		}
   	}
 
-  	private IDictionary<double, double> cb;
+  	private IDictionary<double, double> cableLoss;
 
   	public IDictionary<double, double> CableLoss
   	{
   		get
   		{
-  			return this.cb;
+  			return this.cableLoss;
   		}
 
   		set
   		{
-  			if (object.Equals(this.cb, value)) return;
-  			this.cb = value;
+  			if (object.Equals(this.cableLoss, value)) return;
+  			this.cableLoss = value;
   			this.OnPropertyChanged(nameof (IncludeCableLoss));
   			this.OnPropertyChanged(nameof (CableLoss));
   		}
@@ -169,27 +169,12 @@ public class PortExtensionPostProcessor : ITaskProcessor, IGlobalNotifyPropertyC
   			return false;
   		}
 
-  		System.Numerics.Complex reflection = ImpedanceToReflection(((IMeasurementResult) task).Result);
-  		reflection = PortExtensionCalculator.CalculatePortShift(this, reflection, ((IMeasurementResult) task).Frequency, ((IMeasurementResult) task).MeasurementSuite.SweepMode);
+  		System.Numerics.Complex reflection = ImpedanceToReflection(task.Result);
+  		reflection = PortExtensionCalculator.CalculatePortShift(this, reflection, task.Frequency, task.MeasurementSuite.SweepMode);
   		System.Numerics.Complex impedance = ReflectionToImpedance(reflection);
 
-  		Log.Write(delegate
-  		{
-  			string format = "{0}.{1} @ {2}: {3} => {4}";
-  			object[] array = new object[5]
-  			{
-  				"PortExtensionPostProcessor",
-  				"Execute",
-  				null,
-  				null,
-  				null,
-  			};
-  			array[2] = ((IMeasurementResult) task).Frequency;
-  			array[3] = ((IMeasurementResult) task).Result;
-  			array[4] = impedance;
-  			return string.Format(format, array);
-  		}, "Generic", LogLevel.Debug, null, null, "Execute", "/builds/main/oel/bode/build/bode_codebase/BAS/VectorNetworkAnalysis.MeasurementProcessors/PostProcessors/PortExtensionPostProcessor.cs", 78);
-  		((IMeasurementResult) task).Result = impedance;
+  		Log.Write(() => $"PortExtensionPostProcessor.Execute @ {task.Frequency}: {task.Result} => {impedance}", "Generic", LogLevel.Debug);
+  		task.Result = impedance;
 
   		return true;
   	}
@@ -198,7 +183,7 @@ public class PortExtensionPostProcessor : ITaskProcessor, IGlobalNotifyPropertyC
   	{
   		this.IsCalibrationRelevant = false;
   		// Must exist before the setters below run, since each setter raises through it.
-  		this.PropertyChangedWithPriority = new GlobalPropertyChangedEvent(this, "PropertyChangedWithPriority", (GlobalEventManager) null);
+  		this.PropertyChangedWithPriority = new GlobalPropertyChangedEvent(this, "PropertyChangedWithPriority");
   		this.VelocityFactor = velocityFactor;
   		this.PhysicalCableLength = physicalCableLength;
   		this.CableLoss = cableLoss;
