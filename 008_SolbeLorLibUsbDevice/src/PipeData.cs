@@ -56,17 +56,17 @@ internal class PipeData: IDisposable
 		rxBufferListener = Task.Factory
 			.StartNew(async () =>
 			{
-				var t1 = Task.Factory.StartNew(async () =>
+				var fillTask = Task.Factory.StartNew(async () =>
 				{
 					await pipe.FillPipeAsync(bufferSize, ReadUsbPipeAsync, cancellationTokenSource.Token).ConfigureAwait(false);
 				}, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 
 
 				// The consumer receives data in blocks of MeasurementBlockSize.
-				var t2 = pipe.ReadPipeAsync(dataProcessor, (int)CommonDefinitions.MeasurementBlockSize, cancellationTokenSource.Token);
+				var readTask = pipe.ReadPipeAsync(dataProcessor, (int)CommonDefinitions.MeasurementBlockSize, cancellationTokenSource.Token);
 
 				// The listener completes only after both producer and consumer have finished.
-				await Task.WhenAll(t1, t2).ConfigureAwait(false);
+				await Task.WhenAll(fillTask, readTask).ConfigureAwait(false);
 
 			}, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 		

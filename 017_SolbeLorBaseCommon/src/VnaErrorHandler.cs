@@ -37,13 +37,13 @@ public static class VnaErrorHandler
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     private static void OnException(EventHandler<HandleableEventArgs<Exception>> theEvent, object sender, System.Runtime.ExceptionServices.ExceptionDispatchInfo expInfo)
     {
-        var e2 = new HandleableEventArgs<Exception>(expInfo.SourceException);
+        var args = new HandleableEventArgs<Exception>(expInfo.SourceException);
 
         // All subscribers share one args object, so any one of them setting IsHandled stops the
         // fallback.
-        theEvent?.Invoke(sender, e2);
+        theEvent?.Invoke(sender, args);
 
-        if (e2.IsHandled) { return; }
+        if (args.IsHandled) { return; }
 
         SolbeLor.Tools.Common.ErrorHandler.OnException(sender, expInfo);
     }

@@ -22,40 +22,40 @@ internal abstract class Bode100DeviceCalibrationBase : DeviceCalibrationBase
 {
     #region Properties for binding
 
-    private string sn;
+    private string serialNumber;
 
     /// <inheritdoc/>
     public override string SerialNumber
     {
-        get => sn;
+        get => serialNumber;
         set
         {
-            if (string.Equals(sn, value, StringComparison.Ordinal))
+            if (string.Equals(serialNumber, value, StringComparison.Ordinal))
             {
                 return;
             }
 
-            sn = value;
+            serialNumber = value;
             OnPropertyChanged();
         }
     }
 
-    private string bn;
+    private string boardNumber;
 
     /// <summary>
     /// The OB100 internal board-number.
     /// </summary>
     public string BoardNumber
     {
-        get => bn;
+        get => boardNumber;
         internal set
         {
-            if (string.Equals(bn, value, StringComparison.Ordinal))
+            if (string.Equals(boardNumber, value, StringComparison.Ordinal))
             {
                 return;
             }
 
-            bn = value;
+            boardNumber = value;
             OnPropertyChanged();
         }
     }

@@ -195,9 +195,9 @@ public static class RemoteDeviceManager
                         if (measurementTaskHandler?.DeviceHub?.State == HubConnectionState.Connected)
                             await measurementTaskHandler.DeviceHub.InvokeAsync("ShutDownAsync").ConfigureAwait(false);
                     }
-                    catch (Exception e2)
+                    catch (Exception shutdownException)
                     {
-                        Log.Write(() => e.Message, "RemoteDeviceManagement", LogLevel.Warning, exception: e2);
+                        Log.Write(() => e.Message, "RemoteDeviceManagement", LogLevel.Warning, exception: shutdownException);
                     }
 
                     // Without a hub, or with a disconnected one, the exception is rethrown without
@@ -268,7 +268,7 @@ public static class RemoteDeviceManager
             var name = "SolbeLor.VectorNetworkAnalysis.DeviceCommunicationHost";
             // The package hash identifies the package when checking availability, uploading and
             // opening the device.
-            var hostSignature = Files.DeviceCommunicationHostHash(hostTargetRuntime);
+            var hostPackageHash = Files.DeviceCommunicationHostHash(hostTargetRuntime);
 
             // The executable name gets ".exe" only for Windows runtimes.
             if(hostTargetRuntime.StartsWith("win", StringComparison.OrdinalIgnoreCase))
@@ -276,20 +276,20 @@ public static class RemoteDeviceManager
 
             // The signature is optional. If it cannot be read, an empty string is sent with the
             // upload.
-            var hostSignature2 = string.Empty;
+            var hostPackageSignature = string.Empty;
             try
             {
-                hostSignature2 = Files.DeviceCommunicationHostSignature(hostTargetRuntime);
-                Log.Write(() => $"hostSignature:{hostSignature2}", "RemoteDeviceManagement", LogLevel.Debug);
+                hostPackageSignature = Files.DeviceCommunicationHostSignature(hostTargetRuntime);
+                Log.Write(() => $"hostSignature:{hostPackageSignature}", "RemoteDeviceManagement", LogLevel.Debug);
             }
-            catch (Exception e3)
+            catch (Exception signatureException)
             {
-                Log.Write(() => "Host signature missing.", "RemoteDeviceManagement", LogLevel.Warning, e3);
+                Log.Write(() => "Host signature missing.", "RemoteDeviceManagement", LogLevel.Warning, signatureException);
             }
 
             // The package is uploaded when forced, or when the host lacks a package with this
             // hash.
-            if (forceUpload || !await deviceHub.InvokeAsync<bool>(nameof(ManagementHub.IsHostPackageAvailable), hostSignature).ConfigureAwait(false))
+            if (forceUpload || !await deviceHub.InvokeAsync<bool>(nameof(ManagementHub.IsHostPackageAvailable), hostPackageHash).ConfigureAwait(false))
             {
                 // Send the host executable to the host
                 var hostPackage = Files.DeviceCommunicationHost(hostTargetRuntime);
@@ -299,7 +299,7 @@ public static class RemoteDeviceManager
 
                 // The stream is handed to the hub before any chunk is written. Otherwise the
                 // writer would stall once four chunks fill the channel.
-                await deviceHub.SendAsync(nameof(ManagementHub.UploadHostPackage), hostSignature, hostSignature2, hostChannel.Reader).ConfigureAwait(false);
+                await deviceHub.SendAsync(nameof(ManagementHub.UploadHostPackage), hostPackageHash, hostPackageSignature, hostChannel.Reader).ConfigureAwait(false);
 
                 // The chunks are 256 KiB, and the last one may be shorter. For example, a 600 KiB
                 // package goes as 256, 256 and 88 KiB, with progress reported as 0, about 42.7 and
@@ -318,12 +318,12 @@ public static class RemoteDeviceManager
 
                 // After an upload the host must report the package by its hash, otherwise this
                 // counts as a failure.
-                if (!await deviceHub.InvokeAsync<bool>(nameof(ManagementHub.IsHostPackageAvailable), hostSignature)
+                if (!await deviceHub.InvokeAsync<bool>(nameof(ManagementHub.IsHostPackageAvailable), hostPackageHash)
                     .ConfigureAwait(false))
                     throw new InvalidOperationException(nameof(ManagementHub.IsHostPackageAvailable));
             }
 
-            port = await deviceHub.InvokeAsync<ushort>(nameof(ManagementHub.OpenDevice), device.SerialNumber, hostSignature, name, port).ConfigureAwait(false);
+            port = await deviceHub.InvokeAsync<ushort>(nameof(ManagementHub.OpenDevice), device.SerialNumber, hostPackageHash, name, port).ConfigureAwait(false);
             // The management connection is only needed to set up the device communication host.
             // Measurement uses the returned port.
             await deviceHub.StopAsync().ConfigureAwait(false);

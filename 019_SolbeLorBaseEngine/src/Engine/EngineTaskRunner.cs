@@ -206,11 +206,8 @@ namespace SolbeLor.BaseEngine.Engine
         public EngineTask(string name, Action<TParameter> task, TParameter parameter)
         : base(name, null)
         {
-            Action<TParameter> task_ = task;
-            TParameter parameter_ = parameter;
-
-            action = task_;
-            Parameter = parameter_;
+            action = task;
+            Parameter = parameter;
         }
 
         /// <summary>
@@ -232,11 +229,8 @@ namespace SolbeLor.BaseEngine.Engine
 
         public EngineTask(string name, Action task)
         {
-            string name_ = name;
-            Action task_ = task;
-
-            Name = name_;
-            Task = task_;
+            Name = name;
+            Task = task;
         }
 
         public virtual void Execute()

@@ -29,14 +29,10 @@ namespace SolbeLor.VectorNetworkAnalysis.Communication.Hosting
 
         public HostLifetime(IOptions<ConsoleLifetimeOptions> options, IHostEnvironment environment, IHostApplicationLifetime applicationLifetime, ILogger<HostLifetime> logger)
         {
-            var consoleLifetimeOptions = options.Value;
-            var hostEnvironment = environment;
-            var hostApplicationLifetime = applicationLifetime;
-            var logger1 = logger;
-            Options = consoleLifetimeOptions;
-            Environment = hostEnvironment;
-            ApplicationLifetime = hostApplicationLifetime;
-            Logger = logger1;
+            Options = options.Value;
+            Environment = environment;
+            ApplicationLifetime = applicationLifetime;
+            Logger = logger;
         }
 
         public Task WaitForStartAsync(CancellationToken cancellationToken)

@@ -46,8 +46,8 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
             var firstKeyCalibrator = convertTo.OrderBy(kv => kv.Parameter).First().Parameter;
             // Both sweep tables are written into one flat collection; a frequency present in both
             // tables takes the FastSweep value, because that table is copied last.
-            measurementAlgorithms.ForEach(a =>
-                convertFrom[a].ToList().ForEach(kv =>
+            measurementAlgorithms.ForEach(algorithm =>
+                convertFrom[algorithm].ToList().ForEach(kv =>
                 {
                     var key = kv.Key == firstKeyDevice ? firstKeyCalibrator : kv.Key;
                     // Every device key other than the first must already exist in the calibrator
@@ -66,7 +66,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
             {
                 // A point at exactly the switchover frequency goes to SlowSweep; only frequencies
                 // above it go to FastSweep.
-                var a = kv.Parameter <= switchoverFrequency
+                var algorithm = kv.Parameter <= switchoverFrequency
                     ? MeasurementAlgorithm.SlowSweep
                     : MeasurementAlgorithm.FastSweep;
                 var key = kv.Parameter;
@@ -76,12 +76,12 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
                     key = firstKeyDevice;
                 // Points with no matching key are logged and skipped rather than added, so the
                 // device table keeps its own frequency grid.
-                if (convertTo[a].ContainsKey(key))
+                if (convertTo[algorithm].ContainsKey(key))
                 {
                     // Stored as gain in dB and phase in degrees; the calibrator holds the same
                     // point as a complex value.
-                    convertTo[a][key].Gain = kv.ComplexValue.Magnitude.ToDB();
-                    convertTo[a][key].Phase = kv.ComplexValue.Phase.ToDegree();
+                    convertTo[algorithm][key].Gain = kv.ComplexValue.Magnitude.ToDB();
+                    convertTo[algorithm][key].Phase = kv.ComplexValue.Phase.ToDegree();
                 }
                 else
                 {
@@ -97,8 +97,8 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
         {
             var firstKeyDevice = convertFrom[MeasurementAlgorithm.SlowSweep].OrderBy(kv => kv.Key).First().Key;
             var firstKeyCalibrator = convertTo.OrderBy(kv => kv.Parameter).First().Parameter;
-            measurementAlgorithms.ForEach(a =>
-                convertFrom[a].ToList().ForEach(kv =>
+            measurementAlgorithms.ForEach(algorithm =>
+                convertFrom[algorithm].ToList().ForEach(kv =>
                 {
                     var key = kv.Key == firstKeyDevice ? firstKeyCalibrator : kv.Key;
                     convertTo[key].ComplexValue = kv.Value.Value;
@@ -116,14 +116,14 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Calibrate
             var firstKeyCalibrator = convertFrom.OrderBy(kv => kv.Parameter).First().Parameter;
             convertFrom.ToList().ForEach(kv =>
             {
-                var a = kv.Parameter <= switchoverFrequency
+                var algorithm = kv.Parameter <= switchoverFrequency
                     ? MeasurementAlgorithm.SlowSweep
                     : MeasurementAlgorithm.FastSweep;
                 var key = kv.Parameter;
                 if (key == firstKeyCalibrator)
                     key = firstKeyDevice;
-                if (convertTo[a].ContainsKey(key))
-                    convertTo[a][key].Value = kv.ComplexValue;
+                if (convertTo[algorithm].ContainsKey(key))
+                    convertTo[algorithm][key].Value = kv.ComplexValue;
                 else
                     Log.Write(() => string.Format(Resources.MissingKey, key), nameof(LogCategory.Generic),
                         LogLevel.Warning);

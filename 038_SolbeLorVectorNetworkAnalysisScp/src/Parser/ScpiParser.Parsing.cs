@@ -74,7 +74,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
             {
                 // First() is safe here because the Where filter above guarantees at least one
                 // ScpiBaseNodeAttribute.
-                ScpiBaseNodeAttribute a = mi.GetCustomAttributes<ScpiBaseNodeAttribute>().First();
+                ScpiBaseNodeAttribute nodeAttribute = mi.GetCustomAttributes<ScpiBaseNodeAttribute>().First();
                 ScpiCommandAttribute aCmd = mi.GetCustomAttributes<ScpiCommandAttribute>().FirstOrDefault();
                 ScpiQueryAttribute aQuery = mi.GetCustomAttributes<ScpiQueryAttribute>().FirstOrDefault();
 
@@ -94,33 +94,33 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Parser
                 // A null command or query name skips the method without registering it.
                 if (scpiAttrName != null)
                 {
-                    if (!DynamicScpiCommands.ContainsKey(a.Id))
+                    if (!DynamicScpiCommands.ContainsKey(nodeAttribute.Id))
                     {
                         // Add new entry
                         DynamicScpiCommands.Add(
-                            a.Id,
+                            nodeAttribute.Id,
                             new Dictionary<string, (ScpiBaseNodeAttribute, MethodInfo, MethodInfo)>
                             {
                                 {
-                                    scpiAttrName, (a, miCmd, miQry)
+                                    scpiAttrName, (nodeAttribute, miCmd, miQry)
                                 }
                             });
                     }
                     else
                     {
                         Dictionary<string, (ScpiBaseNodeAttribute, MethodInfo, MethodInfo)> subNode =
-                            DynamicScpiCommands[a.Id];
+                            DynamicScpiCommands[nodeAttribute.Id];
                         if (subNode.ContainsKey(scpiAttrName))
                         {
                             // Keep previous methods,
                             // fill missing ones with the current method
-                            subNode[scpiAttrName] = (a, subNode[scpiAttrName].Item2 ?? mi,
+                            subNode[scpiAttrName] = (nodeAttribute, subNode[scpiAttrName].Item2 ?? mi,
                                                     subNode[scpiAttrName].Item3 ?? mi);
                         }
                         else
                         {
                             // Add new sub node method
-                            DynamicScpiCommands[a.Id].Add(scpiAttrName, (a, miCmd, miQry));
+                            DynamicScpiCommands[nodeAttribute.Id].Add(scpiAttrName, (nodeAttribute, miCmd, miQry));
                         }
                     }
                 }

@@ -237,16 +237,13 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             ScpiDevice device)
         {
             // create impedance results
-            const MeasurementMode MeasurementMode = MeasurementMode.Impedance;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.Impedance;
             // Each mode pairs a MeasurementMode with the results wrapper that reads its values;
             // the wrapper is applied to both new and reused measurements.
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiImpedanceResults(m.MeasurementSuite);
 
             // create and return the measurement
-            return ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -276,15 +273,11 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             ScpiDevice device)
         {
             // create impedance results
-            const MeasurementMode MeasurementMode = MeasurementMode.Impedance;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.Impedance;
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiImpedanceResults(m.MeasurementSuite);
 
             // create and return the measurement
-            var result = ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
-            return result;
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -314,13 +307,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             ScpiDevice device)
         {
             // create gain measurement
-            const MeasurementMode MeasurementMode = MeasurementMode.GainPhase;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.GainPhase;
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiGainPhaseResults(m.MeasurementSuite);
 
-            return ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -350,12 +340,9 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             ScpiDevice device)
         {
             // create S21 measurement
-            const MeasurementMode MeasurementMode = MeasurementMode.S21;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.S21;
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiGainPhaseResults(m.MeasurementSuite);
-            return ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -385,13 +372,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             ScpiDevice device)
         {
             // create one port measurement
-            const MeasurementMode MeasurementMode = MeasurementMode.OnePort;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.OnePort;
             Func<ScpiMeasurement, ScpiResults> resultsFactory =
                 (m) => new ScpiImpedanceResults(m.MeasurementSuite);
-            return ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -421,15 +405,11 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             ScpiDevice device)
         {
             // create one port measurement
-            const MeasurementMode MeasurementMode = MeasurementMode.Impedance;
+            const MeasurementMode mode = MeasurementMode.Impedance;
             // Uses Impedance mode like the adapter and bridge variants but reports reflection
             // results instead of impedance results.
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiReflectionResults(m.MeasurementSuite);
-            var result = ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
-            return result;
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -491,13 +471,9 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             bool keepSettings,
             ScpiDevice device)
         {
-            const MeasurementMode MeasurementMode = MeasurementMode.SeriesThru;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.SeriesThru;
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiImpedanceResults(m.MeasurementSuite);
-            var result = ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
-            return result;
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -526,14 +502,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             bool keepSettings,
             ScpiDevice device)
         {
-            const MeasurementMode MeasurementMode = MeasurementMode.ShuntThru;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.ShuntThru;
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiImpedanceResults(m.MeasurementSuite);
 
-            var result = ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
-            return result;
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>
@@ -562,16 +534,12 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
             bool keepSettings,
             ScpiDevice device)
         {
-            const MeasurementMode MeasurementMode = MeasurementMode.VoltageCurrentGain;
-            var measurement1 = measurement;
-            var keepSettings1 = keepSettings;
-            var device1 = device;
+            const MeasurementMode mode = MeasurementMode.VoltageCurrentGain;
             // Voltage/current gain is shown through the impedance results wrapper, not the
             // gain-phase one.
             Func<ScpiMeasurement, ScpiResults> resultsFactory = (m) => new ScpiImpedanceResults(m.MeasurementSuite);
 
-            var result = ChangeOrCreateMeasurement(MeasurementMode, measurement1, keepSettings1, device1, resultsFactory);
-            return result;
+            return ChangeOrCreateMeasurement(mode, measurement, keepSettings, device, resultsFactory);
         }
 
         /// <summary>

@@ -40,8 +40,8 @@ public class GainPhaseLimits : IXmlSerializable
 
         // Splitting on brackets, colon, space and comma turns "(Gain: 1.500, Phase: -2.000)" into
         // Gain, 1.500, Phase, -2.000, so indexes 1 and 3 hold the numbers.
-        var tmp1 = value.Split(['(', ':', ' ', ',', ')'], StringSplitOptions.RemoveEmptyEntries);
-        return new GainPhaseLimits(double.Parse(tmp1[1], CultureInfo.InvariantCulture), double.Parse(tmp1[3], CultureInfo.InvariantCulture));
+        var parts = value.Split(['(', ':', ' ', ',', ')'], StringSplitOptions.RemoveEmptyEntries);
+        return new GainPhaseLimits(double.Parse(parts[1], CultureInfo.InvariantCulture), double.Parse(parts[3], CultureInfo.InvariantCulture));
     }
     
     public override string ToString()
