@@ -63,7 +63,7 @@ internal class PipeData: IDisposable
 
 
 				// The consumer receives data in blocks of MeasurementBlockSize.
-				var readTask = pipe.ReadPipeAsync(dataProcessor, (int)CommonDefinitions.MeasurementBlockSize, cancellationTokenSource.Token);
+				var readTask = pipe.ReadPipeAsync(dataProcessor, CommonDefinitions.MeasurementBlockSize, cancellationTokenSource.Token);
 
 				// The listener completes only after both producer and consumer have finished.
 				await Task.WhenAll(fillTask, readTask).ConfigureAwait(false);

@@ -88,28 +88,24 @@ internal class FpgaCheck : IDisposable
         }
 
         Log.Write(() => Resources.FpgaCheck_Command2Samples);
-        // ReSharper disable once RedundantCast
-        RunMeasurementCommand((int)2);
+        RunMeasurementCommand(2);
         data = await ReadMeasurementDataAsync(128).ConfigureAwait(false);
         // Each check compares data[positions[k]] with array[k], so the value and position lists
         // must stay the same length and in the same order.
         Log.Write(() => Resources.FpgaCheck_ByteCheck + " " + CheckByteArrayString(data, [0x00, 0x00, 0x00, 0x02, 0x00], [0, 1, 2, 7, 20]));
         Log.Write(() => Resources.FpgaCheck_Command100Samples);
-        // ReSharper disable once RedundantCast
-        RunMeasurementCommand((int)100);
+        RunMeasurementCommand(100);
         data = await ReadMeasurementDataAsync().ConfigureAwait(false);
         // The first byte rises 0x00, 0x02, 0x06, 0x08 across successive commands and is checked
         // only against these fixed values, so the commands must run in this exact order after the
         // Init above.
         Log.Write(() => Resources.FpgaCheck_ByteCheck + " " + CheckByteArrayString(data, [0x02, 0x00, 0x00, 0x54, 0x04, 0x00, 0x00, 0x10], [0, 1, 2, 7, 512, 513, 514, 519]));
         Log.Write(() => Resources.FpgaCheck_Command84Samples);
-        // ReSharper disable once RedundantCast
-        RunMeasurementCommand((int)84);
+        RunMeasurementCommand(84);
         data = await ReadMeasurementDataAsync().ConfigureAwait(false);
         Log.Write(() => Resources.FpgaCheck_ByteCheck + " " + CheckByteArrayString(data, [0x06, 0x00, 0x00, 0x54, 0x00], [0, 1, 2, 7, 512]));
         Log.Write(() => Resources.FpgaCheck_Command1041Samples);
-        // ReSharper disable once RedundantCast
-        RunMeasurementCommand((int)1041);
+        RunMeasurementCommand(1041);
         await Task.Delay(2).ConfigureAwait(false);
         data = await ReadMeasurementDataAsync().ConfigureAwait(false);
         // The second 1041-sample read needs the earlier 2 ms delay; without it the first buffer

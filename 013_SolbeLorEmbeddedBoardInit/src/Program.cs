@@ -22,6 +22,7 @@ using SolbeLor.EmbeddedDevice.Helper;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.Common.Events;
 using SolbeLor.Embedded.Helper.Common;
+using SolbeLor.Embedded.Helper.Configuration.Helper;
 using SolbeLor.Embedded.Helper.Configuration.Models.IpSettings;
 using SolbeLor.Embedded.Helper.Network;
 using SolbeLor.Embedded.Helper.Rauc;
@@ -52,7 +53,7 @@ namespace SolbeLor.Embedded.BoardInit
 
             AssemblyLoadContext.Default.Unloading += SigTermEventHandler;
             Console.CancelKeyPress += CancelKeyHandler;
-            Logging.SetupLogger(CommonBodeDefinitions.BoardInitLogFile, LogLevel.InfoLogs, 9991, parameter.LogUdpIp, false, true);
+            Logging.SetupLogger(CommonBodeDefinitions.BoardInitLogFile, LogLevel.InfoLogs, DefaultSettingsDefinition.LogSettingsUdpPort, parameter.LogUdpIp, false, true);
             Log.Write(() => string.Format(Resources.General_Start, nameof(BoardInit)));
 
             if (parameter.InitialInit)

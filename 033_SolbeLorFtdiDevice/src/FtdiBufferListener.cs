@@ -95,7 +95,7 @@ internal class FtdiBufferListener<TDevice> : IBufferListener<TDevice>
 
                     var dataReader = this.pipe.ReadPipeAsync(
                         this.DataProcessor,
-                        (int) CommonDefinitions.MeasurementBlockSize,
+                        CommonDefinitions.MeasurementBlockSize,
                         this.AbortTokenSource.Token);
 
                     // The listener task completes only after both the writer and the reader have

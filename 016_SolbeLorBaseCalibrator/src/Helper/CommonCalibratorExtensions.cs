@@ -33,10 +33,9 @@ namespace SolbeLor.BaseCalibrator.Helper
 
         public static (bool useMultiplier, ulong DDSCodeSource, double actualSourceFrequency) CalculateSourceFrequency(this double frequency, double ddsMultiplierSwitchoverFrequency, double fQ)
         {
-            var ddsMultiplierSwitchFrequency = ddsMultiplierSwitchoverFrequency;
             // Only strictly above the switchover frequency is the sixfold multiplier used; a
             // request equal to it stays at multiplier 1.
-            var useMultiplier = frequency > ddsMultiplierSwitchFrequency;
+            var useMultiplier = frequency > ddsMultiplierSwitchoverFrequency;
             var ddsMultiplier = useMultiplier ? 6 : 1;
             // With multipliert frequency raise to the sixfold.
             // 2^32 = 4294967296.0000000000000000

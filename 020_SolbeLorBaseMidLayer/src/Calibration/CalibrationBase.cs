@@ -7,6 +7,7 @@ using SolbeLor.BaseCommon.ResourceLibrary;
 using SolbeLor.BaseMidLayer.Attributes;
 using SolbeLor.BaseMidLayer.Enumerations;
 using SolbeLor.BaseMidLayer.Interfaces;
+using SolbeLor.BaseMidLayer.TaskProcessors;
 using SolbeLor.Tools.Common.Helper;
 using SolbeLor.Tools.FileManagement;
 using SolbeLor.Tools.FileManagement.Container;
@@ -716,14 +717,13 @@ namespace SolbeLor.BaseMidLayer.Calibration
         /// <param name="rLoad">Load resistance</param>
         internal virtual void PrecalculateCorrectionValues(Guid suiteId, ImmutableList<double> measurementPoints, double switchoverFrequency, double shortDelayTime, double rLoad)
         {
-            var fSO = switchoverFrequency;
             var interpolatedCorrectionValues = new Dictionary<CalibrationType, Dictionary<double, Complex>>();
 
             foreach (var calibMode in CorrectionValues)
             {
                 // Interpolations are cached per switchover frequency, so suites with different
                 // switchover points do not share merged curves.
-                var tempCalib = GetInterpolation(calibMode.Key, fSO);
+                var tempCalib = GetInterpolation(calibMode.Key, switchoverFrequency);
                 var interpolatedValues = new Dictionary<double, Complex>();
 
                 foreach (var frequency in measurementPoints)
@@ -778,7 +778,7 @@ namespace SolbeLor.BaseMidLayer.Calibration
                 var r2 = new Complex(-1, 0) * new Complex(Math.Cos(f), Math.Sin(f));
                 // Load reflection is (R−50)/(R+50). Example: 50 Ω gives 0, and 100 Ω gives 50/150
                 // ≈ 0.333.
-                var r3 = new Complex((rLoad.Value - 50) / (rLoad.Value + 50), 0);
+                var r3 = new Complex((rLoad.Value - ImpedancePostProcessor.ReferenceResistor) / (rLoad.Value + ImpedancePostProcessor.ReferenceResistor), 0);
 
                 SolveImpedanceCalibrationValue(interpolatedCorrectionValues, frequency, r1, r2, r3, alphaDict, resistRDict, resistFDict);
             }

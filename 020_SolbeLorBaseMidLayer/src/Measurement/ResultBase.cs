@@ -12,8 +12,6 @@ namespace SolbeLor.BaseMidLayer.Measurement;
 /// </summary>
 public abstract class ResultBase : IResult
 {
-    private const double PiTimes2 = 6.283185307179586;
-
     protected Lazy<double> magnitudeDB;
     protected Lazy<double> phaseDegree;
     protected Lazy<double> unwrappedPhase;
@@ -165,7 +163,7 @@ public abstract class ResultBase : IResult
 
         // Phase of left/right gives the wrapped phase difference in (-π, π]. Example: a 0.1 rad
         // difference across 1 kHz gives about 15.9 µs.
-        double tg = (valueLeft / valueRight).Phase / (PiTimes2 * (fRight - fLeft));
+        double tg = (valueLeft / valueRight).Phase / (Math.Tau * (fRight - fLeft));
 
         return tg;
     }

@@ -378,10 +378,10 @@ namespace SolbeLor.Bode500.MidLayer.Calibration
 
             // An out-of-range level is only logged and clamped to 0..1023, so the output power may
             // not be reached.
-            if (FSC is < 0 or > 1023)
+            if (FSC is < CommonDefinitions.MinFSC or > CommonDefinitions.MaxFSC)
             {
                 Log.Write(() => $"{nameof(pOut)}={pOut}; {nameof(FSC)}={FSC}", LogTags.Engine, LogLevel.Warning);
-                FSC = Math.Min(Math.Max(FSC, 0), 1023);
+                FSC = Math.Min(Math.Max(FSC, CommonDefinitions.MinFSC), CommonDefinitions.MaxFSC);
             }
 
             configuration.SourceDdsDacSignalLevel = (ushort)Math.Round(FSC, 0);

@@ -224,7 +224,7 @@ public class DeviceInfo
 
         // The pattern allows up to five digits, so 65536 to 99999 still match and are rejected
         // here.
-        if (int.TryParse(portStr, out var port) && port is >= 0 and <= 65535) return (host, port);
+        if (int.TryParse(portStr, out var port) && port is >= IPEndPoint.MinPort and <= IPEndPoint.MaxPort) return (host, port);
 
         return (host, null);
     }

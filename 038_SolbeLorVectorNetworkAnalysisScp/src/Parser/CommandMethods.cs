@@ -95,7 +95,7 @@ public static class CommandMethods
     {
         if (!ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, 1)) return;
         // The 16-bit registers accept 0 to 65535, which keeps the ushort cast lossless.
-        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, 65535)) return;
+        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, ushort.MaxValue)) return;
         scpiDevice.SetOperationNegativeTransitionFilter((ushort)value);
     }
 
@@ -105,7 +105,7 @@ public static class CommandMethods
     internal static void SetOperationPositiveTransitionFilter(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
         if (!ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, 1)) return;
-        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, 65535)) return;
+        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, ushort.MaxValue)) return;
         scpiDevice.SetOperationPositiveTransitionFilter((ushort)value);
     }
 
@@ -115,7 +115,7 @@ public static class CommandMethods
     internal static void SetOperationStatusEnable(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
         if (!ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, 1)) return;
-        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, 65535)) return;
+        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, ushort.MaxValue)) return;
         scpiDevice.SetOperationStatusEnable((ushort)value);
     }
 
@@ -125,7 +125,7 @@ public static class CommandMethods
     internal static void SetQuestionableNegativeTransitionFilter(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
         if (!ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, 1)) return;
-        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, 65535)) return;
+        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, ushort.MaxValue)) return;
         scpiDevice.SetQuestionableNegativeTransitionFilter((ushort)value);
     }
 
@@ -135,7 +135,7 @@ public static class CommandMethods
     internal static void SetQuestionablePositiveTransitionFilter(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
         if (!ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, 1)) return;
-        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, 65535)) return;
+        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, ushort.MaxValue)) return;
         scpiDevice.SetQuestionablePositiveTransitionFilter((ushort)value);
     }
 
@@ -145,7 +145,7 @@ public static class CommandMethods
     internal static void SetQuestionableStatusEnable(string[] arguments, uint? channel, uint? trace, ScpiDevice scpiDevice)
     {
         if (!ParameterChecker.CheckAmountOfArguments(scpiDevice, arguments, 1)) return;
-        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, 65535)) return;
+        if (!ParameterChecker.TryCheckForStatusRegisters(scpiDevice, arguments[0], out int value, ushort.MaxValue)) return;
         scpiDevice.SetQuestionableStatusEnable((ushort)value);
     }
 

@@ -448,9 +448,8 @@ public class LogViewerSection : ComponentBase, IDisposable
 		}
 		catch (Exception ex)
 		{
-			var e2 = ex;
 			Log.Write(() => string.Format(Configuration.ActionFailed, "ExportLogFilesAsZipAsync"), "WebInterface", LogLevel.Error, this);
-			Log.Write(() => e2.Message, "WebInterface", LogLevel.Error, this);
+			Log.Write(() => ex.Message, "WebInterface", LogLevel.Error, this);
 			await NotificationService.Error(string.Format(Configuration.ActionFailed, Configuration.ExportLogZip), Configuration.Error).ConfigureAwait(continueOnCapturedContext: false);
 			await SetZipButtonState(enabled: true).ConfigureAwait(continueOnCapturedContext: false);
 			return;

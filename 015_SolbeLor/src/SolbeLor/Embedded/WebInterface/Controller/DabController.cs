@@ -153,12 +153,10 @@ public class DabController : ControllerBase
                 // continues with the user data archive.
                 if (isValidSettings)
                 {
-                    var xmlContentTransmission = xmlContent;
-
                     // The settings are converted from the version found in the XML; an empty
                     // result is treated as an invalid file.
-                    var (convertedXml, wasConverted) = SettingsConverter.Convert(xmlContentTransmission,
-                        XmlConversionHelper.GetXmlSettingsVersion(xmlContentTransmission));
+                    var (convertedXml, wasConverted) = SettingsConverter.Convert(xmlContent,
+                        XmlConversionHelper.GetXmlSettingsVersion(xmlContent));
 
                     if (!string.IsNullOrEmpty(convertedXml))
                     {

@@ -108,37 +108,36 @@ namespace SolbeLor.Embedded.WebInterface.Pages
         /// <returns>Returns TRUE if password patterns are correct.</returns>
         private static bool ValidatePassword(string password, out string errorMessage)
         {
-            var input = password;
             Regex hasNumber = new("[0-9]+");
             Regex hasUpper = new("[A-Z]+");
             Regex passwordLength = new("^.{8,15}$");
             Regex hasLowerStr = new("[a-z]+");
             Regex hasSpecialChar = new("[!@#$%^&*()_+=\\[{\\]};:<>|./?,-]");
-            if (!hasLowerStr.IsMatch(input))
+            if (!hasLowerStr.IsMatch(password))
             {
                 errorMessage = Authentication.PasswordValidationLowerCase;
                 return false;
             }
 
-            if (!hasUpper.IsMatch(input))
+            if (!hasUpper.IsMatch(password))
             {
                 errorMessage = Authentication.PasswordValidationUpperCase;
                 return false;
             }
 
-            if (!passwordLength.IsMatch(input))
+            if (!passwordLength.IsMatch(password))
             {
                 errorMessage = string.Format(Authentication.PasswordValidationLength, 8, 15);
                 return false;
             }
 
-            if (!hasNumber.IsMatch(input))
+            if (!hasNumber.IsMatch(password))
             {
                 errorMessage = Authentication.PasswordValidationNumeric;
                 return false;
             }
 
-            if (!hasSpecialChar.IsMatch(input))
+            if (!hasSpecialChar.IsMatch(password))
             {
                 errorMessage = Authentication.PasswordValidationSpecialCharacter;
                 return false;
