@@ -1,4 +1,4 @@
-// Stand-in for the production certificate service (OKI) that BoardInit -g (027 OkiBode500) asks for the
+// Stand-in for the production certificate service (OKI) that BoardInit -g (SolbeLor.Embedded.BoardHelper OkiBode500) asks for the
 // device certificate: GET /echo answers; POST /certificates with {"serialNumber", "csr"} (JSON, the request
 // as PEM, "Authorization: Bearer TOKEN") checks the request's signature and that its subject names the
 // serial number (CN=BODE500-<serial>), then signs it with a test CA and answers the certificate as PEM.

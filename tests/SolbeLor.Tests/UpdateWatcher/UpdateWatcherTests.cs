@@ -8,7 +8,7 @@ using Xunit;
 namespace SolbeLor.Tests.UpdateWatcher;
 
 /// <summary>
-/// The update watcher (004) run as its own process, as the process watcher runs it, on a private bus
+/// The update watcher (SolbeLor.Embedded.UpdateWatcher) run as its own process, as the process watcher runs it, on a private bus
 /// (dbus-daemon) with the RAUC stand-in (stubs/rauc); its requests come from this process, as the web
 /// interface raises them.
 /// </summary>

@@ -146,7 +146,7 @@ namespace SolbeLor.Bode100.MidLayer
         }
 
         /// <summary>
-        /// The demo devices of the demo folder (026), read from their configuration files by
+        /// The demo devices of the demo folder (SolbeLor.DemoDevice), read from their configuration files by
         /// <see cref="QueryDemoDevices"/>.
         /// </summary>
         private static readonly Lazy<DemoDeviceManager> DemoDevices = new(() => new DemoDeviceManager());

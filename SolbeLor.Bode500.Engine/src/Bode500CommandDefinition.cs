@@ -449,7 +449,7 @@ public enum Bode500SourceAttenuator : ushort
     [Display(Name = nameof(Properties.Resources.Attenuator2_16dB), ResourceType = typeof(Properties.Resources))]
     Attenuator2_16dB = 2048,
 
-    // Other names of the same attenuators, as the mid layer's calibration (025) reads them: by bit value
+    // Other names of the same attenuators, as the mid layer's calibration (SolbeLor.Bode500.MidLayer) reads them: by bit value
     // (Attenuator0DB..Attenuator2048DB, the keys of the calibration document), the lower-case "p" names,
     // and D60..D1p86 for the first placement, D60R2..D1p86R2 for the second (largest to smallest step).
     [Display(Name = nameof(Properties.Resources.NoAttenuation), ResourceType = typeof(Properties.Resources))]

@@ -18,7 +18,7 @@ public enum CorruptSampleBlockReason
     DeviceConnectionLost = 0x00002000,
 
     /// <summary>
-    /// A ground loop was found; the measurement suite recalculates its corrections (020).
+    /// A ground loop was found; the measurement suite recalculates its corrections (SolbeLor.BaseMidLayer).
     /// </summary>
     GroundLoopDetected = 0x00004000,
 
