@@ -139,9 +139,7 @@ public class WatchdogHelper
     private static byte[] GetCharacter(char c)
     {
         // Convert.ToByte throws for characters above 255; only ASCII is passed here.
-        byte b = Convert.ToByte(c);
-        byte[] data = new byte[] { b };
-        return data;
+        return [Convert.ToByte(c)];
     }
 
     /// <summary>

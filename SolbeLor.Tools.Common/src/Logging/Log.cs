@@ -86,9 +86,9 @@ namespace SolbeLor.Tools.Common.Logging
         {
             if (Environment.OSVersion.Platform != PlatformID.Unix || !File.Exists("/mnt/board_data/logToDebugConsole"))
                 return null;
-            if (!Enum.TryParse(typeof(LogLevel), File.ReadAllText("/mnt/board_data/logToDebugConsole"), true, out object result))
+            if (!Enum.TryParse<LogLevel>(File.ReadAllText("/mnt/board_data/logToDebugConsole"), true, out var result))
                 return null;
-            return (LogLevel)result;
+            return result;
         });
         public static void Write(Func<string> message, string source = "Generic", LogLevel level = LogLevel.Info, object sender = null, Exception exception = null, [CallerMemberName] string method = null, [CallerFilePath] string filePath = null, [CallerLineNumber] int lineNumber = 0)
         {

@@ -125,9 +125,7 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
         {
             // Blocks the caller on the async initialization; running it on the thread pool keeps
             // its continuations off any captured context the caller may hold.
-            var task = Task.Run(async () => await InitializeAsync().ConfigureAwait(false));
-            var result = task.Result;
-            return result;
+            return Task.Run(async () => await InitializeAsync().ConfigureAwait(false)).Result;
         }
 
         /// <summary>
