@@ -76,14 +76,16 @@ internal class PipeData: IDisposable
 	public void Stop()
 	{
 		cancellationTokenSource?.Cancel();
-		cancellationTokenSource?.Dispose();
-		cancellationTokenSource = null;
 
-		// Blocks the caller, polling until the listener task has finished.
+		// Blocks the caller, polling until the listener task has finished; the read path reads the
+		// token source until then.
 		while (rxBufferListener?.IsCompleted == false)
 		{
 			ThreadTools.WaitOne();
 		}
+
+		cancellationTokenSource?.Dispose();
+		cancellationTokenSource = null;
 	}
 
 	public void Dispose()

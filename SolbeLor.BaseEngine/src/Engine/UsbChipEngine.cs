@@ -98,9 +98,9 @@ internal abstract class UsbChipEngine<TDevice> : EngineBase<TDevice, IUsbChipCom
         CommandPool.Flush();
         if (LastCommandQueued != null)
         {
-            // The source counts as on when the last queued command has the DDS enabled or is the
-            // source-off command itself.
-            IsPowerOn = LastCommandQueued.DdsPowerOn || LastCommandQueued.CommandIndex == CommonDefinitions.SourceOffCommandIndex;
+            // The source counts as on when the last queued command has the DDS enabled and is not
+            // the source-off command, which keeps the DDS enabled to power it down.
+            IsPowerOn = LastCommandQueued.DdsPowerOn && LastCommandQueued.CommandIndex != CommonDefinitions.SourceOffCommandIndex;
         }
     }
 

@@ -108,8 +108,9 @@ internal class MeasurementQueue
                var tasksRemoved = 0;
                // A task split into several chunks occupies several consecutive entries at the head
                // of ActiveTasks; all of them are removed together once the task leaves hardware
-               // sampling.
-               while (ActiveTasks.TryPeek(out var t) && t.Task == task)
+               // sampling, and with them the entries of tasks cancelled behind it, which no longer
+               // report their states.
+               while (ActiveTasks.TryPeek(out var t) && (t.Task == task || t.Task.State == MeasurementTaskState.Canceled))
                {
                   task.StateChanged -= Task_StateChanged;
                   if (ActiveTasks.TryDequeue(out _)) { tasksRemoved ++; }
@@ -133,7 +134,8 @@ internal class MeasurementQueue
             case MeasurementTaskState.Canceled:
                task.StateChanged -= Task_StateChanged;
                // Only entries at the head of each queue are removed; entries for the task further
-               // back stay in place and are reported by the log lines below.
+               // back are reported by the log lines below and removed once they reach the head of
+               // ActiveTasks behind a task that is done.
                while (ActiveTasks.TryPeek(out var t) && t.Task == task)
                {
                   ActiveTasks.TryDequeue(out t);

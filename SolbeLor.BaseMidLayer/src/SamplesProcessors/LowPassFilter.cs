@@ -32,7 +32,9 @@ public partial class LowPassFilter : ISamplesProcessor
 			biQuadDegree = value;
 
 			// The arrays are sized to the degree. InitializeFilterValues writes indices 0 through
-			// 5, so the degree must be at least six.
+			// 5, the prototype of six sections, so the degree must be six: a further section would
+			// have no prototype and a zero gain.
+			ArgumentOutOfRangeException.ThrowIfGreaterThan(value, 6);
 			NR_IIR = new double[BiQuadDegree];
 			NI_IIR = new double[BiQuadDegree];
 			ZI_IIR = new double[BiQuadDegree];

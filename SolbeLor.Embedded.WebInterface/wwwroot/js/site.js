@@ -6,6 +6,27 @@ function GetBrowserDate() {
     return new Date(now.getTime() - now.getTimezoneOffset() * 60000).toISOString().slice(0, -1);
 }
 
+// Posts the login to /login as a form with the page's antiforgery token, so the password is not
+// in the address.
+function PostLoginForm(username, password, rememberMe) {
+    const form = document.createElement("form");
+    form.method = "post";
+    form.action = "/login";
+    const fields = {
+        paramUsername: username, paramPassword: password, rememberMe: rememberMe,
+        __RequestVerificationToken: document.querySelector("input[name=__RequestVerificationToken]").value
+    };
+    for (const [name, value] of Object.entries(fields)) {
+        const input = document.createElement("input");
+        input.type = "hidden";
+        input.name = name;
+        input.value = value;
+        form.appendChild(input);
+    }
+    document.body.appendChild(form);
+    form.submit();
+}
+
 // Unsaved settings: the browser asks before the page is left.
 let settingsChanged = false;
 window.addEventListener("beforeunload", event => {

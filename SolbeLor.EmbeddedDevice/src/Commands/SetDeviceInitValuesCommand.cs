@@ -55,11 +55,16 @@ namespace SolbeLor.EmbeddedDevice.Commands
         /// <exception cref="StatusInterfaceException">Thrown if the parsed response is not a valid response</exception>
         public SetDeviceInitValuesResult ParseResult(ReadOnlySpan<byte> response)
         {
-            // Only the length is checked here. The type echo and the trailing status byte are not
-            // examined, and a mismatch throws ArgumentOutOfRangeException.
+            // A wrong length throws ArgumentOutOfRangeException; a wrong type echo or a trailing
+            // status byte other than 0x01 throws StatusInterfaceException.
             if (response.Length != Length)
             {
                 throw new ArgumentOutOfRangeException(nameof(response));
+            }
+
+            if (response[1] != CommandType || response[response.Length - 1] != 0x01)
+            {
+                throw new StatusInterfaceException(nameof(SetDeviceInitValuesCommand));
             }
 
             var result = new SetDeviceInitValuesResult

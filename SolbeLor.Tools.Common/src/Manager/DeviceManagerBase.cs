@@ -74,10 +74,11 @@ namespace SolbeLor.Tools.Common.Manager
             foreach (var device in await QueryConnectedDevicesAsync().ConfigureAwait(false))
             {
                 device.IsInUse = IsDeviceInUse(device);
-                // Under the lock of the added and removed events, which discovery raises meanwhile.
+                // Under the lock of the added and removed events, which discovery raises meanwhile,
+                // and on the dispatcher, as those events change the collection.
                 lock (AddRemoveLock)
                 {
-                    ConnectedDevices[device.Key] = device;
+                    DispatcherAction.Invoke(() => ConnectedDevices[device.Key] = device);
                 }
             }
             
@@ -244,7 +245,7 @@ namespace SolbeLor.Tools.Common.Manager
             }
             lock (AddRemoveLock)
             {
-                ConnectedDevices.Clear();
+                DispatcherAction.Invoke(() => ConnectedDevices.Clear());
             }
         }
 

@@ -361,9 +361,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device
             // entry is then neither recorded in the register nor queued.
             this.standardEventStatusRegister |= standardEvent;
 
-            // An error is queued only when its standard event bit is enabled. A disabled error
-            // still sets the register bit, but it never reaches the queue.
-            if ((this.standardEventStatusEnable & standardEvent) > 0)
+            // Every error is queued, whatever the enable mask; the operation complete event only
+            // when its standard event bit is enabled. An unlisted type is never queued.
+            if (standardEvent is not StandardEventStatusBits.None and not StandardEventStatusBits.OperationComplete
+                || (this.standardEventStatusEnable & standardEvent) > 0)
             {
                 this.ErrorEventQueue.Enqueue(errorEvent);
             }
@@ -488,12 +489,11 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.Device
             this.statusByteRegister = ((this.operationStatusEnable & this.operationStatusEvent) > 0) ? this.statusByteRegister | StatusByteBits.OperationSummary : this.statusByteRegister & ~StatusByteBits.OperationSummary;
             this.statusByteRegister = ((this.standardEventStatusEnable & this.standardEventStatusRegister) > 0) ? this.statusByteRegister | StatusByteBits.StandardEventSummary : this.statusByteRegister & ~StatusByteBits.StandardEventSummary;
             this.statusByteRegister = ((this.questionableStatusEnable & this.questionableStatusEvent) > 0) ? this.statusByteRegister | StatusByteBits.QuestionableSummary : this.statusByteRegister & ~StatusByteBits.QuestionableSummary;
-            // The summary bit is computed from the byte as it stands after the three lines above,
-            // so it must stay after them; the error queue bit is set only below, so a non-empty
-            // queue alone does not raise the summary bit until a later Update sees it. A bit
+            this.statusByteRegister = (this.ErrorEventQueue.Count > 0) ? this.statusByteRegister | StatusByteBits.ErrorEventQueue : this.statusByteRegister & ~StatusByteBits.ErrorEventQueue;
+            // The summary bit is computed from the byte as it stands after the four lines above,
+            // so it must stay after them; a non-empty queue raises it in the same Update. A bit
             // already set by a previous Update also feeds this test.
             this.statusByteRegister = ((this.serviceRequestEnable & this.statusByteRegister) > 0) ? this.statusByteRegister | StatusByteBits.Request : this.statusByteRegister & ~StatusByteBits.Request;
-            this.statusByteRegister = (this.ErrorEventQueue.Count > 0) ? this.statusByteRegister | StatusByteBits.ErrorEventQueue : this.statusByteRegister & ~StatusByteBits.ErrorEventQueue;
 
             // The change event fires only when the byte actually differs, so a setter that writes
             // an unchanged value stays silent.

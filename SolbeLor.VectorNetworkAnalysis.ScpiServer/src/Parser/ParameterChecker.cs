@@ -1133,8 +1133,9 @@ public static class ParameterChecker
         if (typeof(T).IsArray && typeof(T).GetElementType() == typeof(double))
         {
             const int bitMask = 0b_0011_1111;
-            int srAttenuation = sourceAttenuation & bitMask;
-            int blockAttenuation = (sourceAttenuation >> 6) & bitMask;
+            // Read back as ConvertToDeviceSourceAttenuation writes it: the block in the low bits.
+            int blockAttenuation = sourceAttenuation & bitMask;
+            int srAttenuation = (sourceAttenuation >> 6) & bitMask;
             double blockAttenuationDouble = blockAttenuation / 2.0;
             double srAttenuationDouble = srAttenuation / 2.0;
             double[] result = [blockAttenuationDouble, srAttenuationDouble];

@@ -563,11 +563,10 @@ namespace SolbeLor.VectorNetworkAnalysis.ScpiServer.ScpiMidLayer
 				return this.state;
 			}
 
-			// On failure, Ok, Cancelled, Error and DeviceLost are kept. Any other state, including
+			// On failure, Cancelled, Error and DeviceLost are kept. Any other state, including Ok,
 			// Overload and CalibrationMandatory, is reported as Error.
 			switch (this.state)
 			{
-				case ExecutionState.Ok:
 				case ExecutionState.Cancelled:
 				case ExecutionState.Error:
 				case ExecutionState.DeviceLost:

@@ -100,6 +100,15 @@ public class Bode500EngineTests
     }
 
     [Fact]
+    public void InitValuesReplyWithAFailureStatusIsRefused()
+    {
+        var command = new SetDeviceInitValuesCommand(170);
+
+        Assert.True(command.ParseResult(new byte[] { 0, 0x18, 0, 0x01 }).OperationOk);
+        Assert.Throws<StatusInterfaceException>(() => command.ParseResult(new byte[] { 0, 0x18, 0, 0 }));
+    }
+
+    [Fact]
     public void StatusReportsTheLedsAndSourceOffsetsThatWereSet()
     {
         var device = new Bode500TestDevice();

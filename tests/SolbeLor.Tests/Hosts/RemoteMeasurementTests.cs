@@ -225,3 +225,28 @@ public class RemoteMeasurementTests(ManagementHostFixture host) : IClassFixture<
         Assert.True(condition());
     }
 }
+
+public class DeviceSearchTests
+{
+    [Fact]
+    public async Task SearchChangesTheConnectedDevicesOnlyOnTheDispatcher()
+    {
+        Bode500Device.IsTestEngineAvailable = true;
+        VnaDeviceManager.EnableDemoDevices = false;
+        var onDispatcher = false;
+        using var manager = new VnaDeviceManager(action =>
+        {
+            onDispatcher = true;
+            action();
+            onDispatcher = false;
+        }, func => func());
+        var changesOffTheDispatcher = 0;
+        manager.ConnectedDevices.CollectionChanged += (_, _) => changesOffTheDispatcher += onDispatcher ? 0 : 1;
+
+        var devices = await manager.SearchConnectedDevicesAsync();
+        await manager.SearchConnectedDevicesAsync();
+
+        Assert.Contains(devices.Values, device => device.Hardware.Group == DeviceGroup.Bode500);
+        Assert.Equal(0, changesOffTheDispatcher);
+    }
+}

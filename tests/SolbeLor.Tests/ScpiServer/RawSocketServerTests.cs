@@ -131,7 +131,7 @@ public sealed class RawSocketServerTests : IAsyncLifetime
     public void CommandErrorShowsInTheEventStatusRegister()
     {
         using var client = new Client(server.Port);
-        // Errors reach the queue when their event is enabled.
+        // An error sets its event bit when the event is enabled.
         client.Write("*ESE 255");
         client.Query("*ESR?");
 
@@ -139,6 +139,23 @@ public sealed class RawSocketServerTests : IAsyncLifetime
 
         Assert.Equal(0x20, int.Parse(client.Query("*ESR?")) & 0x20);
         Assert.Equal("0", client.Query("*ESR?"));
+        Assert.StartsWith("-113,", client.Query("SYST:ERR?"));
+    }
+
+    [Fact]
+    public void QueuedErrorRequestsServiceAtOnceAndReachesTheQueueWithNoEventEnabled()
+    {
+        using var client = new Client(server.Port);
+        client.Write("*ESE 255");
+        client.Write("*SRE 4");
+        client.Write("SENS:FREQ:STRT 1E3");
+
+        Assert.Equal(0x44, int.Parse(client.Query("*STB?")) & 0x44);
+        client.Query("SYST:ERR?");
+
+        client.Write("*ESE 0");
+        client.Write("*SRE 0");
+        client.Write("SENS:FREQ:STRT 1E3");
         Assert.StartsWith("-113,", client.Query("SYST:ERR?"));
     }
 

@@ -21,7 +21,7 @@ public class ScpiParserTests : IClassFixture<ScpiParserTests.ConnectedDevice>
 
     /// <summary>
     /// The parser and one device connected to the test device, locked, with every error event
-    /// enabled so that errors reach the queue.
+    /// enabled.
     /// </summary>
     public sealed class ConnectedDevice : IAsyncLifetime
     {
@@ -78,6 +78,14 @@ public class ScpiParserTests : IClassFixture<ScpiParserTests.ConnectedDevice>
         Assert.True(ParameterChecker.TryCheckForValueWithUnits(connected.Device, argument, out var value, false, unit));
 
         Assert.Equal(expected, value, 9);
+    }
+
+    [Fact]
+    public void TwoSourceAttenuationsAreReadBackInTheirOrder()
+    {
+        var register = ParameterChecker.ConvertToDeviceSourceAttenuation(1.5, 10);
+
+        Assert.Equal([1.5, 10], ParameterChecker.ConvertFromDeviceSourceAttenuation<double[]>(register));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
@@ -7,6 +8,8 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using SolbeLor.BaseCommon;
+using SolbeLor.Embedded.Helper.Configuration.Helper;
 using SolbeLor.Embedded.WebInterface.Controller;
 using SolbeLor.Embedded.WebInterface.Helper;
 using Xunit;
@@ -52,6 +55,19 @@ public class DabAuthenticationTests
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.OK, right.StatusCode);
         Assert.Equal("application/zip", right.Content.Headers.ContentType?.MediaType);
+
+        // A signed settings archive whose settings fail validation is refused, not reported as applied.
+        var folder = Directory.CreateTempSubdirectory("solbelor-dab-").FullName;
+        File.WriteAllText(Path.Combine(folder, CommonBodeDefinitions.DeviceSettingsFileName), "<Settings />");
+        var upload = Request("admin:Abcdef1!");
+        upload.Method = HttpMethod.Post;
+        upload.RequestUri = new Uri("/api/dab", UriKind.Relative);
+        upload.Content = JsonContent.Create(new DabData
+        {
+            SettingsData = SettingsFileHelper.SignAndZipFileOrFolder(Path.Combine(folder, CommonBodeDefinitions.DeviceSettingsFileName), "settings.zip")!.ToArray(),
+            UserData = SettingsFileHelper.SignAndZipFileOrFolder(folder, "userdata.zip")!.ToArray()
+        });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.SendAsync(upload)).StatusCode);
     }
 
     private static HttpRequestMessage Request(string credentials) => new(HttpMethod.Get, "/api/dab/settings")

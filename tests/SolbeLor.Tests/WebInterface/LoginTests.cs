@@ -1,5 +1,7 @@
 using System.Security.Claims;
+using Bunit;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -32,13 +34,13 @@ public class LoginTests
             }
         };
 
-        var refused = await login.OnGetAsync("admin", "abcdef1!", false);
+        var refused = await login.OnPostAsync("admin", "abcdef1!", false);
 
         Assert.Equal("/", Assert.IsType<LocalRedirectResult>(refused).Url);
         Assert.Empty(authentication.SignIns);
         Assert.False(string.IsNullOrEmpty(RedirectToLogin.RedirectMessage));
 
-        var accepted = await login.OnGetAsync("admin", "Abcdef1!", true);
+        var accepted = await login.OnPostAsync("admin", "Abcdef1!", true);
 
         Assert.Equal("/config", Assert.IsType<LocalRedirectResult>(accepted).Url);
         var (scheme, user, properties) = Assert.Single(authentication.SignIns);
@@ -46,6 +48,24 @@ public class LoginTests
         Assert.Equal("admin", user.Identity?.Name);
         Assert.True(user.Identity?.IsAuthenticated);
         Assert.True(properties?.IsPersistent);
+    }
+
+    [Fact]
+    public void LoginFormPostsThePasswordAndLeavesTheAddressAsItIs()
+    {
+        var userConfiguration = WebSettings.Reset().CurrentSettings.UserConfiguration;
+        userConfiguration.IsFirstLogin = true;
+        userConfiguration.IsLoginRequired = true;
+        using var context = WebSettings.CreateContext();
+        context.AddAuthorization();
+        var page = context.Render<SolbeLor.Embedded.WebInterface.Pages.Index>();
+
+        page.Find("#indexPasswordInput").Input("Abcdef1!");
+        page.Find("#indexLoginButton").Click();
+
+        Assert.DoesNotContain("Abcdef1", context.Services.GetRequiredService<NavigationManager>().Uri);
+        var post = Assert.Single(context.JSInterop.Invocations, invocation => invocation.Identifier == "PostLoginForm");
+        Assert.Equal(["admin", "Abcdef1!", false], post.Arguments);
     }
 
     /// <summary>

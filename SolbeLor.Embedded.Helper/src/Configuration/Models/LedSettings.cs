@@ -135,14 +135,22 @@ namespace SolbeLor.Embedded.Helper.Configuration.Models
         }
 
         /// <summary>
-        /// Channel1 and Channel2 are shared with the source, not copied, so editing a channel here
-        /// also changes the source's channel.
+        /// Channel1 and Channel2 are copied, so editing a channel here leaves the source's channel
+        /// as it is.
         /// </summary>
         public LedSettings(LedSettings ledSettings)
         {
             StatusLedColor = ledSettings.StatusLedColor;
-            Channel1 = ledSettings.Channel1;
-            Channel2 = ledSettings.Channel2;
+            Channel1 = new InputChannelLedSettings
+            {
+                Brightness1MegaOhm = ledSettings.Channel1.Brightness1MegaOhm,
+                Brightness50Ohm = ledSettings.Channel1.Brightness50Ohm
+            };
+            Channel2 = new InputChannelLedSettings
+            {
+                Brightness1MegaOhm = ledSettings.Channel2.Brightness1MegaOhm,
+                Brightness50Ohm = ledSettings.Channel2.Brightness50Ohm
+            };
             BrightnessSourceOn = ledSettings.BrightnessSourceOn;
             UseColoredButtons = ledSettings.UseColoredButtons;
             BrightnessPowerStatus = ledSettings.BrightnessPowerStatus;

@@ -149,8 +149,8 @@ public class DabController : ControllerBase
                 var xmlContent = System.IO.File.ReadAllText(settingsFilePath);
 
                 var isValidSettings = XmlValidationHelper.ValidateXml(xmlContent);
-                // If validation fails, nothing is applied, no error is returned, and processing
-                // continues with the user data archive.
+                // If validation fails, nothing is applied and the user data archive is not
+                // processed.
                 if (isValidSettings)
                 {
                     // The settings are converted from the version found in the XML; an empty
@@ -179,6 +179,10 @@ public class DabController : ControllerBase
 
                         return StatusCode(422, new { message = "Invalid settings file." });
                     }
+                }
+                else
+                {
+                    return StatusCode(422, new { message = "Invalid settings file." });
                 }
             }
             else

@@ -11,8 +11,8 @@ using SolbeLor.Tools.Common.Logging;
 namespace SolbeLor.Embedded.WebInterface.Models;
 
 /// <summary>
-/// Page model of /login, which the login form and the password page call with the password in the
-/// query. The only user is "admin"; its password is stored as a hash in the user configuration.
+/// Page model of /login, to which the login form and the password page post the password as a form
+/// (site.js PostLoginForm, with the antiforgery token of the page). The only user is "admin"; its password is stored as a hash in the user configuration.
 /// </summary>
 public class LoginModel(SettingsService settingsService) : PageModel
 {
@@ -22,7 +22,7 @@ public class LoginModel(SettingsService settingsService) : PageModel
     /// back to the login page with a message. At the first login no password is set yet: the user
     /// is signed in and sent to the password page to set one.
     /// </summary>
-    public async Task<IActionResult> OnGetAsync(string paramUsername, string paramPassword, bool rememberMe)
+    public async Task<IActionResult> OnPostAsync(string paramUsername, string paramPassword, bool rememberMe)
     {
         var userConfiguration = settingsService.CurrentSettings.UserConfiguration;
         var passwordMatches = paramUsername == "admin" &&

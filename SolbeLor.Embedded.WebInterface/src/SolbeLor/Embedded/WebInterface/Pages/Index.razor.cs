@@ -11,6 +11,7 @@ using System.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.JSInterop;
 using LogLevel = SolbeLor.Tools.Common.Logging.LogLevel;
 
 namespace SolbeLor.Embedded.WebInterface.Pages
@@ -96,7 +97,8 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 		{
 			Log.Write(()=>$"{nameof(HandleLoginRequest)}", "WebInterface", LogLevel.Debug, this, method: nameof(HandleLoginRequest));
 
-			NavigationManager.NavigateTo($"/login?paramUsername={Encode("admin")}&paramPassword={Encode(Password)}&rememberMe={this.RememberMe}", forceLoad: true);
+			// Posted as a form, so the password stays out of the address, the history and the logs.
+			JsRuntimeService.InvokeVoidAsync("PostLoginForm", "admin", Password, RememberMe).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -182,6 +184,12 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 		/// </summary>
 		[Inject]
 		private NavigationManager NavigationManager { get; set; }
+
+		/// <summary>
+		/// The <see cref="IJSRuntime"/> that posts the login form
+		/// </summary>
+		[Inject]
+		private IJSRuntime JsRuntimeService { get; set; }
 
 		/// <summary>
 		/// The <see cref="UpdateService"/> to be used by the page

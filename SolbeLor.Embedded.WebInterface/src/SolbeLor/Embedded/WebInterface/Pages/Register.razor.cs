@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.JSInterop;
 using SolbeLor.Embedded.Helper.Configuration;
 using SolbeLor.Embedded.Helper.Configuration.Helper;
 using SolbeLor.Embedded.Helper.Configuration.Models;
@@ -45,6 +46,7 @@ namespace SolbeLor.Embedded.WebInterface.Pages
         [Inject] private NavigationManager NavigationManager { get; set; }
         [Inject] private INotificationService NotificationService { get; set; }
         [Inject] private SettingsService SettingsService { get; set; }
+        [Inject] private IJSRuntime JsRuntimeService { get; set; }
 
         public void Dispose()
         {
@@ -188,8 +190,8 @@ namespace SolbeLor.Embedded.WebInterface.Pages
             Log.Write(() => string.Format(Configuration.ActionSuccess, Authentication.ChangePassword), "WebInterface",
                 LogLevel.Info);
 
-            NavigationManager.NavigateTo(
-                $"/login?paramUsername={Encode("admin")}&paramPassword={Encode(Password)}&rememberMe={false}", true);
+            // Posted as a form, so the password stays out of the address, the history and the logs.
+            JsRuntimeService.InvokeVoidAsync("PostLoginForm", "admin", Password, false).ConfigureAwait(false);
         }
 
         private void CurrentSettings_PropertyChanged(object sender, PropertyChangedEventArgs e)
