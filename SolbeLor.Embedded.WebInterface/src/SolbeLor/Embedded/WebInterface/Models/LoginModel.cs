@@ -12,7 +12,8 @@ namespace SolbeLor.Embedded.WebInterface.Models;
 
 /// <summary>
 /// Page model of /login, to which the login form and the password page post the password as a form
-/// (site.js PostLoginForm, with the antiforgery token of the page). The only user is "admin"; its password is stored as a hash in the user configuration.
+/// (site.js PostLoginForm, with the antiforgery token of the page). The only user is "admin"; its
+/// password is stored as a hash in the user configuration.
 /// </summary>
 public class LoginModel(SettingsService settingsService) : PageModel
 {
