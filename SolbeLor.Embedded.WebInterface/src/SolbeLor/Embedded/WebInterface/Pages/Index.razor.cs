@@ -7,7 +7,6 @@ using SolbeLor.Tools.Common.Logging;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
-using System.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -81,14 +80,6 @@ namespace SolbeLor.Embedded.WebInterface.Pages
 		#endregion Protected Methods
 
 		#region Private Methods
-
-		/// <summary>
-		/// Method to escape invalid characters in an URI
-		/// </summary>
-		private static string Encode(string param)
-		{
-			return HttpUtility.UrlEncode(param);
-		}
 
 		/// <summary>
 		/// Method handling the login request

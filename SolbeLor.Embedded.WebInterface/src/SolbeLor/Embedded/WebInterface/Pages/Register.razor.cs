@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Web;
 using Blazorise;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -43,7 +42,6 @@ namespace SolbeLor.Embedded.WebInterface.Pages
         private string HoverTextColor { get; set; }
 
         [Inject] private OverlayService OverlayService { get; set; }
-        [Inject] private NavigationManager NavigationManager { get; set; }
         [Inject] private INotificationService NotificationService { get; set; }
         [Inject] private SettingsService SettingsService { get; set; }
         [Inject] private IJSRuntime JsRuntimeService { get; set; }
@@ -89,11 +87,6 @@ namespace SolbeLor.Embedded.WebInterface.Pages
                     await PasswordTextInputCurrent.FocusAsync().ConfigureAwait(false);
                 }
             }
-        }
-
-        private static string Encode(string param)
-        {
-            return HttpUtility.UrlEncode(param);
         }
 
         /// <summary>
