@@ -13,7 +13,7 @@ namespace SolbeLor.BaseCommon
         /// of flash array.
         /// </summary>
         /// <param name="flash">Flash to perform operation on.</param>
-        public static void
+        public new void
             ApplyCheckSum( byte[] flash )
         {
             var checksum =
@@ -35,7 +35,7 @@ namespace SolbeLor.BaseCommon
         /// <summary>
         /// Inserts the checksum at the last 2 positions of the flash collection.
         /// </summary>
-        public static int
+        public new int
             ApplyCheckSum( ObservableCollection<MemoryValue> flash )
         {
             // The checksum is computed over a copy sorted by Address, and the two writes below

@@ -599,8 +599,8 @@ internal class Bode500R1Device : IEmbeddedDevice, IDevice<Bode500R1Device>
         Log.Write(() => $"{nameof(this.dataFiFoOverflowPin)}: {this.dataFiFoOverflowPin.Value}", logLevel);
         Log.Write(() => $"{nameof(this.ledErrorPin)}: {this.ledErrorPin.Value}", logLevel);
         Log.Write(() => $"{nameof(this.hwResetStatePin)}: {this.hwResetStatePin.Value}", logLevel);
-        Log.Write(() => $"{nameof(this.temperatureSensor1)}: {this.temperatureSensor1.Temperature}", logLevel);
-        Log.Write(() => $"{nameof(this.temperatureSensor2)}: {this.temperatureSensor2.Temperature}", logLevel);
+        Log.Write(() => $"{nameof(this.temperatureSensor1)}: {this.temperatureSensor1?.Temperature}", logLevel);
+        Log.Write(() => $"{nameof(this.temperatureSensor2)}: {this.temperatureSensor2?.Temperature}", logLevel);
     }
 
     /// <summary>

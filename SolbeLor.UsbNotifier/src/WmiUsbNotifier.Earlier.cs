@@ -142,7 +142,8 @@ namespace SolbeLor.UsbNotifier
         /// <summary>
         /// Takes the quoted DeviceID after the last '='. For example,
         /// USB\\VID_1A2B&amp;PID_3C4D\\ABC123 splits, with empty parts dropped, into vendor 6699,
-        /// product 15437 and serial ABC123. Fewer than two segments throws.
+        /// product 15437 and serial ABC123. Fewer than two segments throws, so the handlers pass it
+        /// only ids with a vendor part.
         /// </summary>
         private static (Int32, Int32, String) ParseWmiId(String wmiId)
         {
@@ -181,6 +182,12 @@ namespace SolbeLor.UsbNotifier
             var dependentString         = properties.Properties["Dependent"]
                                                     .Value
                                                     .ToString();
+
+            // A root hub or another dependent without vendor and product parts is no device to report.
+            if (!dependentString.Contains("VID_"))
+            {
+                return;
+            }
 
             var (vendorId, productId, serial) = ParseWmiId(dependentString);
 
@@ -238,6 +245,12 @@ namespace SolbeLor.UsbNotifier
             var dependentString               = properties.Properties["Dependent"]
                                                           .Value
                                                           .ToString();
+
+            // A root hub or another dependent without vendor and product parts is no device to report.
+            if (!dependentString.Contains("VID_"))
+            {
+                return;
+            }
 
             var (vendorId, productId, serial) = ParseWmiId(dependentString);
 

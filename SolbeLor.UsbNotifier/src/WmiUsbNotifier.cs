@@ -126,7 +126,8 @@ public class WmiUsbNotifier : MarshalByRefObject, IDisposable
     /// <summary>
     /// Example: a Dependent ending DeviceID="USB\\VID_1234&amp;PID_00AB\\SN0001" gives (4660, 171,
     /// "SN0001"). The doubled backslashes leave empty pieces, which the split removes. Throws when
-    /// there are fewer than two '\' or '&amp;' parts.
+    /// there are fewer than two '\' or '&amp;' parts, so the handlers pass it only ids with a vendor
+    /// part.
     /// </summary>
     private static (int vendorId, int productId, string serialNumber) ParseWmiId(string wmiId)
     {
@@ -146,6 +147,8 @@ public class WmiUsbNotifier : MarshalByRefObject, IDisposable
         if (e.NewEvent.Properties["TargetInstance"].Value is not ManagementBaseObject idBaseObject) return;
 
         var wmiId = idBaseObject.Properties["Dependent"].Value.ToString();
+        // A root hub or another dependent without vendor and product parts is no device to report.
+        if (!wmiId.Contains("VID_")) return;
         var (vendorId, productId, serialNumber) = ParseWmiId(wmiId);
 
         // Used when no PnP entity matches: empty name, version 1.0.
@@ -185,6 +188,8 @@ public class WmiUsbNotifier : MarshalByRefObject, IDisposable
         if (e.NewEvent.Properties["TargetInstance"].Value is not ManagementBaseObject idBaseObject) return;
 
         var wmiId = idBaseObject.Properties["Dependent"].Value.ToString();
+        // A root hub or another dependent without vendor and product parts is no device to report.
+        if (!wmiId.Contains("VID_")) return;
         var (vendorId, productId, serialNumber) = ParseWmiId(wmiId);
 
         // No lookup on removal: the name is empty and the revision is null.

@@ -88,9 +88,9 @@ public abstract class ProcessWatcherServiceBase : IHostedService, IDisposable
     // stopped.
     var process = ActiveProcess;
 
-    // Returns when no process exists or it has already exited, so signals go only to a live
-    // process.
-    if (process?.HasExited != false)
+    // Returns when no process exists, it was never started (autostart disabled) or it has already
+    // exited, so signals go only to a live process.
+    if (process == null || !process.IsRunning() || process.HasExited)
     {
       return;
     }

@@ -136,6 +136,19 @@ public class ProcessWatcherTests
         }
     }
 
+    [Fact]
+    public async Task WatcherWithoutAutostartStopsWithoutEverStartingTheChild()
+    {
+        var child = new Child("exec sleep 600");
+        var service = new ChildService(child.File, 3, autostartDisabled: true);
+        await service.StartAsync(CancellationToken.None);
+
+        await service.StopAsync();
+        service.Dispose();
+
+        Assert.Empty(child.Starts);
+    }
+
     private static string RunWatcherToEnd()
     {
         using var watcher = SecondProcess.StartAssembly("processWatcher.dll");
@@ -186,7 +199,7 @@ public class ProcessWatcherTests
     /// <summary>
     /// A service of the watcher for a child program, started as the current user.
     /// </summary>
-    private sealed class ChildService(string file, int restarts) : ProcessWatcherServiceBase
+    private sealed class ChildService(string file, int restarts, bool autostartDisabled = false) : ProcessWatcherServiceBase
     {
         protected override string ProcessName => Path.GetFileName(file);
 
@@ -202,6 +215,6 @@ public class ProcessWatcherTests
 
         protected override int RestartCount { get; set; } = restarts;
 
-        protected override bool AutostartDisabled { get; set; }
+        protected override bool AutostartDisabled { get; set; } = autostartDisabled;
     }
 }
